@@ -1,0 +1,24 @@
+namespace MediaEncoders;
+
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+
+public class UnManagedString
+{
+    public static unsafe void String2string(AnsiString* @out, string @in)
+    {
+        IntPtr hglobal = Marshal.StringToHGlobalAnsi(@in);
+        Module1.dar( @out );
+        Module1.cqg( @out, (sbyte*)hglobal.ToPointer());
+        Marshal.FreeHGlobal(hglobal);
+    }
+
+    public static unsafe void String2wstring(NativeStream* @out, string @in)
+    {
+        IntPtr hglobal = Marshal.StringToHGlobalUni(@in);
+        Module1.czj( @out );
+        Module1.cqf( @out, (char*)hglobal.ToPointer());
+        Marshal.FreeHGlobal(hglobal);
+    }
+}

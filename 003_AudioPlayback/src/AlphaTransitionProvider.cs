@@ -1,0 +1,12 @@
+/*
+ * Builds a ZoomTransition from the stored scale for the base class's one-time cache.
+ */
+using AudioPlayback;
+
+internal class AlphaTransitionProvider : AlphaTransitionProviderBase {
+	private float scale;
+
+	public ITransition CreateTransition() {
+		return new ZoomTransition(scale);
+	}
+}

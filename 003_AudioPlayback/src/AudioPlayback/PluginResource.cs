@@ -1,0 +1,9 @@
+namespace AudioPlayback
+{
+    /// <summary>
+    /// プラグイン用リソース。プロジェクトエディタからシリアライズ・デシリアライズして使用する
+    /// </summary>
+    public abstract class PluginResource
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using AudioPlayback;
+using libecou;
+
+namespace AudioPlayback
+{
+	public class RandomSizeGenerateCom : GenerateCom
+	{
+		public RandomSizeGenerateCom( string name_, long time_ ):base( name_, time_ ){
+			livingScl = false;
+	        RandomSclEnabled = true;
+	    }
+	}
+}

@@ -1,0 +1,154 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+using System.Diagnostics;
+
+namespace AudioPlayback
+{
+    /// <summary>
+    /// トランジションの表示名・文字コード・生成処理を保持する.
+    /// </summary>
+    public partial class TransitionData
+    {
+        private readonly string _name;
+
+        private readonly string _charCode;
+
+         private readonly Func<ITransition> _transition;
+
+		static List<TransitionData> inTransitionData = new List<TransitionData>();
+		static List<TransitionData> outTransitionData = new List<TransitionData>();
+		static TransitionData()
+		{
+			try
+			{
+				// Overlap,Blur,White、互換性があるものは両設定に追加
+				Init("textTransitionNameOverlap", TransitionCharCodes.Overlap, AudioPlayback.TransitionData.Filter(0, 0f, 0f));
+                Init("textTransitionNameBlur", TransitionCharCodes.Blur, AudioPlayback.TransitionData.Filter(7, 10f, 10f));
+                Init("textTransitionNameWhite", TransitionCharCodes.White, AudioPlayback.TransitionData.White());
+
+                // IN,move
+                var dirLeftIn = AudioPlayback.TransitionData.Move(MoveTransition.MoveDirection.Left, false);
+                var dirRightIn = AudioPlayback.TransitionData.Move(MoveTransition.MoveDirection.Right, false);
+                var dirTopIn = AudioPlayback.TransitionData.Move(MoveTransition.MoveDirection.Top, false);
+                var dirBottomIn = AudioPlayback.TransitionData.Move(MoveTransition.MoveDirection.Bottom, false);
+                InitIn("textTransitionNameMoveLeftIn", TransitionCharCodes.MoveLeft, dirLeftIn);
+                InitIn("textTransitionNameMoveRightIn", TransitionCharCodes.MoveRight, dirRightIn);
+                InitIn("textTransitionNameMoveTopIn", TransitionCharCodes.MoveTop, dirTopIn);
+                InitIn("textTransitionNameMoveBottomIn", TransitionCharCodes.MoveBottom, dirBottomIn);
+                // OUT,move
+                InitOut("textTransitionNameMoveLeftOut", TransitionCharCodes.MoveLeft, dirLeftIn);
+                InitOut("textTransitionNameMoveRightOut", TransitionCharCodes.MoveRight, dirRightIn);
+                InitOut("textTransitionNameMoveTopOut", TransitionCharCodes.MoveTop, dirTopIn);
+                InitOut("textTransitionNameMoveBottomOut", TransitionCharCodes.MoveBottom, dirBottomIn);
+                // IN,move,alpha
+                var dirLeftInAlpha = AudioPlayback.TransitionData.Move(MoveTransition.MoveDirection.Left, true);
+                var dirRightInAlpha = AudioPlayback.TransitionData.Move(MoveTransition.MoveDirection.Right, true);
+                var dirTopInAlpha = AudioPlayback.TransitionData.Move(MoveTransition.MoveDirection.Top, true);
+                var dirBottomInAlpha = AudioPlayback.TransitionData.Move(MoveTransition.MoveDirection.Bottom, true);
+                InitIn("textTransitionNameMoveLeftIn", TransitionCharCodes.MoveLeftAlpha, dirLeftInAlpha);
+                InitIn("textTransitionNameMoveRightIn", TransitionCharCodes.MoveRightAlpha, dirRightInAlpha);
+                InitIn("textTransitionNameMoveTopIn", TransitionCharCodes.MoveTopAlpha, dirTopInAlpha);
+                InitIn("textTransitionNameMoveBottomIn", TransitionCharCodes.MoveBottomAlpha, dirBottomInAlpha);
+                // OUT,move,alpha
+                InitOut("textTransitionNameMoveLeftOut", TransitionCharCodes.MoveLeftAlpha, dirLeftInAlpha);
+                InitOut("textTransitionNameMoveRightOut", TransitionCharCodes.MoveRightAlpha, dirRightInAlpha);
+                InitOut("textTransitionNameMoveTopOut", TransitionCharCodes.MoveTopAlpha, dirTopInAlpha);
+                InitOut("textTransitionNameMoveBottomOut", TransitionCharCodes.MoveBottomAlpha, dirBottomInAlpha);
+                // wipe
+                var wipeLeft = AudioPlayback.TransitionData.Wipe(WipeTransition.WipeDirection.Left);
+                var wipeRight = AudioPlayback.TransitionData.Wipe(WipeTransition.WipeDirection.Right);
+                var wipeTop = AudioPlayback.TransitionData.Wipe(WipeTransition.WipeDirection.Top);
+                var wipeBottom = AudioPlayback.TransitionData.Wipe(WipeTransition.WipeDirection.Bottom);
+                InitIn("textTransitionWipeLeftIn", TransitionCharCodes.WipeLeft, wipeLeft);
+                InitIn("textTransitionWipeRightIn", TransitionCharCodes.WipeRight, wipeRight);
+                InitIn("textTransitionWipeTopIn", TransitionCharCodes.WipeTop, wipeTop);
+                InitIn("textTransitionWipeBottomIn", TransitionCharCodes.WipeBottom, wipeBottom);
+                InitOut("textTransitionWipeLeftOut", TransitionCharCodes.WipeLeft, wipeLeft);
+                InitOut("textTransitionWipeRightOut", TransitionCharCodes.WipeRight, wipeRight);
+                InitOut("textTransitionWipeTopOut", TransitionCharCodes.WipeTop, wipeTop);
+                InitOut("textTransitionWipeBottomOut", TransitionCharCodes.WipeBottom, wipeBottom);
+                // Zoom
+                var zoomIn = AudioPlayback.TransitionData.Zoom(0.7f);
+                var zoomOut = AudioPlayback.TransitionData.Zoom(1.4f);
+                var zoomReversIn = AudioPlayback.TransitionData.Zoom(1.5f);
+                InitIn("textTransitionNameZoomIn", TransitionCharCodes.ZoomIn, zoomIn);
+                InitIn("textTransitionNameZoomOut", TransitionCharCodes.ZoomOut, zoomOut);
+                InitOut("textTransitionNameZoomIn", TransitionCharCodes.ZoomIn, zoomReversIn);
+                InitOut("textTransitionNameZoomOut", TransitionCharCodes.ZoomOut, zoomIn);
+                // ZoomSmall
+                var zoomInSmall = AudioPlayback.TransitionData.Zoom(0.85f);
+                var zoomOutSmall = AudioPlayback.TransitionData.Zoom(1.2f);
+                var zoomReversInSmall = AudioPlayback.TransitionData.Zoom(1.29f);
+                InitIn("textTransitionNameZoomIn", TransitionCharCodes.ZoomInSmall, zoomInSmall);
+                InitIn("textTransitionNameZoomOut", TransitionCharCodes.ZoomOutSmall, zoomOutSmall);
+                InitOut("textTransitionNameZoomIn", TransitionCharCodes.ZoomInSmall, zoomReversInSmall);
+                InitOut("textTransitionNameZoomOut", TransitionCharCodes.ZoomOutSmall, zoomInSmall);
+                // blur x,y
+                Init("textTransitionNameBlurX", TransitionCharCodes.XBlur, AudioPlayback.TransitionData.Filter(7, 10f, 0f));
+                Init("textTransitionNameBlurY", TransitionCharCodes.YBlur, AudioPlayback.TransitionData.Filter(7, 0f, 10f));
+                Init("textTransitionNameGlow", TransitionCharCodes.Glow, AudioPlayback.TransitionData.Glow());
+			}
+			catch (NormalError ex)
+			{
+				Debug.Print(ex.ToString());
+			}
+		}
+        /// <summary>
+        /// 初期化する.
+        /// </summary>
+        public TransitionData(string name, string char_code, Func<ITransition> transition)
+        {
+            _name = name;
+            _charCode = char_code;
+            _transition = transition;
+        }
+
+        /// <summary>
+        /// 取得する.
+        /// </summary>
+        public string Name
+        {
+			get { return _name; }
+        }
+
+        /// <summary>
+        /// 取得する.
+        /// </summary>
+        public string CharCode
+        {
+			get { return _charCode; }
+        }
+
+        /// <summary>
+        /// 取得する.
+        /// </summary>
+        public ITransition Transition
+        {
+			get { return _transition != null ? _transition() : null; }
+        }
+		public static IEnumerable<TransitionData> In
+		{
+			get { return inTransitionData; }
+		}
+		public static IEnumerable<TransitionData> Out
+		{
+			get { return outTransitionData; }
+		}
+
+		static void InitIn(string name, string charcode, Func<ITransition> t)
+		{
+			inTransitionData.Add(new TransitionData(MessageTable.get(name), charcode, t));
+		}
+		static void InitOut(string name, string charcode, Func<ITransition> t)
+		{
+			outTransitionData.Add(new TransitionData(MessageTable.get(name), charcode, t));
+		}
+		static void Init(string name, string charcode, Func<ITransition> t)
+		{
+			inTransitionData.Add(new TransitionData(MessageTable.get(name), charcode, t));
+			outTransitionData.Add(new TransitionData(MessageTable.get(name), charcode, t));
+		}
+    }
+}

@@ -1,0 +1,52 @@
+using AudioPlayback;
+using libecou;
+using System;
+
+namespace AudioPlayback{
+	public class TransparencyCom : I_ParticleCommand ,IDisposable{
+		protected C_ParamFloat param;
+		public TransparencyCom( C_ParamFloat param_ ){
+			param = param_;
+
+		}
+		public virtual void Proc( C_Particle tgt_, DrawSchedule schedule_ ){
+			if( param != null && tgt_ != null && schedule_ != null ){
+
+				float a;
+				long t;
+				t = schedule_.renderTime - tgt_.StartTime;
+				a = param.Calc( t );
+
+				tgt_.Transparency = a;
+			}
+		}
+
+		protected virtual void Dispose(bool a){
+			if(a){
+				//disposeメソッドから呼ばれた場合は、デストラクタ内部で開放したリソースを解放していく。
+				if( param != null ){
+					IDisposable d = param as IDisposable;
+					if( d != null ) d.Dispose();
+					param = null;
+				}
+			}else{
+				//finalizerで呼ばれた場合は、必ず他のクラスのdisposeメソッドを呼ぶ。
+				ReleaseParam();
+			}
+		}
+
+		private void ReleaseParam(){
+			if( param != null ){
+				IDisposable d = param as IDisposable;
+				if( d != null ) d.Dispose();
+				param = null;
+			}
+		}
+
+		public  void Dispose(){
+			Dispose(true);
+			System.GC.SuppressFinalize(this);
+		}
+
+	}
+}

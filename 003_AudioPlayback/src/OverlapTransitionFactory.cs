@@ -1,0 +1,35 @@
+using System;
+using AudioPlayback;
+
+/// <summary>
+/// オーバーラップ系トランジションを一度だけ生成して使い回します.
+/// </summary>
+internal class OverlapTransitionFactoryBase
+{
+	private ITransition transition;
+
+	internal Func<ITransition> CreateFactory()
+	{
+		return new Func<ITransition>(GetTransition);
+	}
+
+	private ITransition GetTransition()
+	{
+		if (transition == null) {
+			transition = ((OverlapTransitionFactory)this).CreateTransition();
+		}
+		return transition;
+	}
+}
+
+internal class OverlapTransitionFactory : OverlapTransitionFactoryBase
+{
+	private int blurLevel;
+	private float blurStrengthH;
+	private float blurStrengthV;
+
+	public ITransition CreateTransition()
+	{
+		return new OverlapTransition((uint)blurLevel, blurStrengthH, blurStrengthV);
+	}
+}
