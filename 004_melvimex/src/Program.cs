@@ -1,0 +1,37 @@
+/*
+ * The program's start: it does the host program's part and no more. Each typed command creates
+ * the real classes and sets one job going.
+ */
+using System;
+
+namespace melvimex
+{
+	public static class Program
+	{
+		const string Usage =
+			"usage: melvimex <command> [arguments]\n" +
+			"  check    run the framework check (DotNetCheck)";
+
+		public static int Main(string[] args)
+		{
+			string command = args.Length > 0 ? args[0] : null;
+			try
+			{
+				switch (command)
+				{
+					case "check":
+						Console.WriteLine("check returned {0}", DotNetCheck.check(null));
+						return 0;
+					default:
+						Console.WriteLine(Usage);
+						return command == null ? 0 : 2;
+				}
+			}
+			catch (Exception exc)
+			{
+				Console.WriteLine("{0} failed: {1}", command, exc);
+				return 1;
+			}
+		}
+	}
+}
