@@ -47,6 +47,12 @@ namespace melvimex.DiscCreator
 		void write(IDriveLock drive_lock);
 	}
 
+	/// <summary>What a DVD-Video creator adds: where each title goes when it ends.</summary>
+	public interface IDVDCreator
+	{
+		RepeatMode RepeatMode { get; set; }
+	}
+
 	public enum RepeatMode
 	{
 		None = 0,

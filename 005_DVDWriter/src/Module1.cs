@@ -50,10 +50,10 @@ internal unsafe partial class Module1
     /// AllocHGlobal address itself. secondaryFuncTable starts out equal to it.
     /// </summary>
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static delegate*<void>* primaryFuncTable;
+    internal static void** primaryFuncTable;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static delegate*<void>* secondaryFuncTable;
+    internal static void** secondaryFuncTable;
 
     /// <summary>
     /// GetManagedHandleObject turns a non-null value here back into a GCHandle with FromIntPtr.
@@ -83,10 +83,8 @@ internal unsafe partial class Module1
     /// name. Renaming the C# method does not change which export is called, but changing the number
     /// does.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "#1454", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void NativeExit(int code);
+    public static void NativeExit(int code) => System.Environment.Exit(code);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
@@ -96,29 +94,21 @@ internal unsafe partial class Module1
     /// SelectDevice calls Sleep with 200 after every failed selection attempt. The argument is in
     /// milliseconds.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void Sleep(uint milliseconds);
+    public static void Sleep(uint milliseconds) => System.Threading.Thread.Sleep((int)milliseconds);
 
     /// <summary>
     /// InitializeModule passes the stage message it reads from the context's GC handle, together
     /// with the caught exception, or null when the thrown object was not an Exception.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "#1300", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void ThrowModuleLoadException(string message, System.Exception innerException);
+    public static void ThrowModuleLoadException(string message, System.Exception innerException) => throw new System.Exception(message, innerException);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void ThrowModuleLoadMessage(string message);
+    public static void ThrowModuleLoadMessage(string message) => throw new System.Exception(message);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void NativeTerminate();
+    public static void NativeTerminate() => DVDAuthoring.NativeTerminate();
 
     /// <summary>
     /// CompleteUnloadWithError passes the error that started the unload together with the one
@@ -132,17 +122,15 @@ internal unsafe partial class Module1
     /// <summary>
     /// RegisterUnloadEvents hands OnDomainUnload to this import.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void RegisterModuleUninitializer(System.EventHandler handler);
+    public static void RegisterModuleUninitializer(System.EventHandler handler) { System.AppDomain.CurrentDomain.DomainUnload += handler; System.AppDomain.CurrentDomain.ProcessExit += handler; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern void NativeCleanup();
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern void NativeReset();
@@ -156,42 +144,32 @@ internal unsafe partial class Module1
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern dm.NodeHeader* NextNode(dm.NodeHeader* node);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "#1319", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern NativeBuffer* AssignBuffer(NativeBuffer* target, NativeBuffer* source);
+    public static NativeBuffer* AssignBuffer(NativeBuffer* target, NativeBuffer* source) { AssignText(&target->text, &target->length, GetBufferText(source), source->length); return target; }
 
     /// <summary>
     /// ReleaseOoHandle calls DestroyBuffer on the buffer at byte 12 of an OoHandle, and
     /// CopyOoHandle and InitOoHandle read that same buffer.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void DestroyBuffer(NativeBuffer* buffer);
+    public static void DestroyBuffer(NativeBuffer* buffer) { NativeFree(buffer->text); buffer->text = null; buffer->length = 0; }
 
     /// <summary>
     /// GetNameBuffer, GetNameBufferB, GetOoBuffer and InitOoHandle get their text pointers from
     /// this call.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern sbyte* GetBufferText(NativeBuffer* buffer);
+    public static sbyte* GetBufferText(NativeBuffer* buffer) => buffer->text != null ? buffer->text : EmptyText;
 
     /// <summary>
     /// PushFreeNode gets its 8-byte list nodes from NativeAlloc. The deleting helpers further down
     /// return memory through NativeFree when bit 0 of their flags argument is set.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void* NativeAlloc(uint size);
+    public static void* NativeAlloc(uint size) => (void*)System.Runtime.InteropServices.Marshal.AllocHGlobal((int)System.Math.Max(size, 1u));
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void NativeFree(void* memory);
+    public static void NativeFree(void* memory) { if (memory != null) System.Runtime.InteropServices.Marshal.FreeHGlobal((System.IntPtr)memory); }
 
     /// <summary>
     /// InitializeModule calls this with the module context, after the failure message has been
@@ -205,228 +183,172 @@ internal unsafe partial class Module1
     /// <summary>
     /// DrainFreeList brackets its list walk with NativeLock and NativeUnlock on lock id 0.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void NativeLock(int lockId);
+    public static void NativeLock(int lockId) => System.Threading.Monitor.Enter(CrtLock(lockId));
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "#1298", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void NativeUnlock(int lockId);
+    public static void NativeUnlock(int lockId) => System.Threading.Monitor.Exit(CrtLock(lockId));
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern DeviceSession* CopySession(DeviceSession* target, DeviceSession* source);
+    public static DeviceSession* CopySession(DeviceSession* target, DeviceSession* source) { target->what = DuplicateText(source->what); return target; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void DestroySession(DeviceSession* session);
+    public static void DestroySession(DeviceSession* session) { NativeFree(session->what); session->what = null; }
 
     /// <summary>
     /// InvokeIfSucceeded calls NativeAbort when RegisterExitCallback reports a nonzero result.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void NativeAbort();
+    public static void NativeAbort() => System.Environment.FailFast("abort() was called");
 
     /// <summary>
     /// InitializeFirstTable and InitializeSecondTable store what this returns for their freshly
     /// allocated blocks.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void* EncodePointer(void* pointer);
+    public static void* EncodePointer(void* pointer) => (void*)((nint)pointer ^ PointerCookie);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void* DecodePointer(void* pointer);
+    public static void* DecodePointer(void* pointer) => (void*)((nint)pointer ^ PointerCookie);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern void* GetNativeContext();
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int QueryDeviceStatus(DeviceStatus* status);
+    public static int QueryDeviceStatus(DeviceStatus* status) => DVDAuthoring.QueryDeviceStatus(status);
 
     /// <summary>
     /// The StdCall device and project imports return an int status. SelectDevice, AddHpToQw and the
     /// ThrowIfFailed helpers treat 0 as success and turn any other code into AuthorScriptException.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int ReleaseDevice(DeviceContext* device);
+    public static int ReleaseDevice(DeviceContext* device) => DVDAuthoring.ReleaseDevice(device);
 
     /// <summary>
     /// SelectDevice wraps this call and retries it up to five times.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int SelectNativeDevice(uint index, DeviceContext* device);
+    public static int SelectNativeDevice(uint index, DeviceContext* device) => DVDAuthoring.SelectNativeDevice(index, device);
 
     /// <summary>
     /// InitOoHandle stores this length plus one in the handle header.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern uint GetBufferLength(NativeBuffer* buffer);
+    public static uint GetBufferLength(NativeBuffer* buffer) => buffer->length;
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern NativeBuffer* AssignBufferChars(NativeBuffer* buffer, uint count, sbyte character);
+    public static NativeBuffer* AssignBufferChars(NativeBuffer* buffer, uint count, sbyte character) { FillText(&buffer->text, &buffer->length, count, character); return buffer; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern NativeBuffer* CopyBuffer(NativeBuffer* target, NativeBuffer* source);
+    public static NativeBuffer* CopyBuffer(NativeBuffer* target, NativeBuffer* source) { *target = default(NativeBuffer); AssignText(&target->text, &target->length, GetBufferText(source), source->length); return target; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern NativeCopyHelperTwo* CopyHelper(NativeCopyHelperTwo* target, NativeCopyHelperTwo* source);
+    public static NativeCopyHelperTwo* CopyHelper(NativeCopyHelperTwo* target, NativeCopyHelperTwo* source) => target;
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern sbyte* GetSessionName(DeviceSession* session);
+    public static sbyte* GetSessionName(DeviceSession* session) => session->what != null ? session->what : EmptyText;
 
     /// <summary>
     /// MarshalAs U1 passes a bool as a single byte. The same rule applies to SetDeviceState,
     /// AddQxTl and SetHpFlag.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int SetDeviceOption(DeviceContext* device, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool enabled);
+    public static int SetDeviceOption(DeviceContext* device, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool enabled) => DVDAuthoring.SetDeviceOption(device, enabled);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetDevicePv(DeviceContext* device, pr.PvHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int ResetDevice(DeviceContext* device);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int GetDeviceStrings(DeviceContext* device, PwHandle* first, PwHandle* second, PwHandle* third);
+    public static int GetDeviceStrings(DeviceContext* device, PwHandle* first, PwHandle* second, PwHandle* third) => DVDAuthoring.GetDeviceStrings(device, first, second, third);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetDeviceTable(DeviceContext* device, DeviceContext.HsTable* table);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int GetDeviceCapacity(DeviceContext* device, ulong* capacity);
+    public static int GetDeviceCapacity(DeviceContext* device, ulong* capacity) => DVDAuthoring.GetDeviceCapacity(device, capacity);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetDevicePu(DeviceContext* device, pr.PuHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetDeviceValue(DeviceContext* device, uint index, DeviceContext.HsValue* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int GetDeviceCount(uint* count);
+    public static int GetDeviceCount(uint* count) => DVDAuthoring.GetDeviceCount(count);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int GetDeviceName(DeviceContext* device, PwHandle* name);
+    public static int GetDeviceName(DeviceContext* device, PwHandle* name) => DVDAuthoring.GetDeviceName(device, name);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern NativeBuffer* AssignBufferText(NativeBuffer* buffer, sbyte* text);
+    public static NativeBuffer* AssignBufferText(NativeBuffer* buffer, sbyte* text) { AssignText(&buffer->text, &buffer->length, text, (uint)StrLen(text)); return buffer; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int NativeStartup();
+    public static int NativeStartup() => DVDAuthoring.NativeStartup();
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int SetNativeOption(uint option);
+    public static int SetNativeOption(uint option) => DVDAuthoring.SetNativeOption(option);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int CompareText(sbyte* first, sbyte* second);
+    public static int CompareText(sbyte* first, sbyte* second) { while (*first != 0 && *first == *second) { first++; second++; } return (byte)*first - (byte)*second; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int GetNativeText(uint length, sbyte* text);
+    public static int GetNativeText(uint length, sbyte* text) => DVDAuthoring.GetNativeText(length, text);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetNativeVersion(uint* version);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int FreeNativeString(PwHandle* text);
+    public static int FreeNativeString(PwHandle* text) => DVDAuthoring.FreeNativeString(text);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int SetProjectPath(HpHandle* project, PwHandle* path);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int SetDevicePath(DeviceContext* device, PwHandle* path);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int ValidatePath(PwHandle* path);
+    public static int ValidatePath(PwHandle* path) => DVDAuthoring.ValidatePath(path);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern void NativeRaise(void* pointer, int code);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int NativeGetState();
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int RegisterExitCallback(void* callback);
+    public static int RegisterExitCallback(void* callback) { nint f = (nint)callback; System.AppDomain.CurrentDomain.ProcessExit += (s, e) => ((delegate*<void>)f)(); return 0; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int NativeCompare(void* first, void* second);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int NativeInvoke(void* target, void* argument, int flags, void* result);
@@ -435,130 +357,114 @@ internal unsafe partial class Module1
     /// InitRl reads the wide buffer at byte 12 of an RlHandle through GetWideBufferLength and
     /// GetWideBufferText, and ReleaseRlHandle destroys it.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void DestroyWideBuffer(OvHandle* buffer);
+    public static void DestroyWideBuffer(OvHandle* buffer) { NativeFree(buffer->text); buffer->text = null; buffer->length = 0; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern uint GetWideBufferLength(OvHandle* buffer);
+    public static uint GetWideBufferLength(OvHandle* buffer) => buffer->length;
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern OvHandle* AssignWideText(OvHandle* buffer, char* text);
+    public static OvHandle* AssignWideText(OvHandle* buffer, char* text) { int n = 0; while (text[n] != 0) n++; AssignText(&buffer->text, &buffer->length, text, (uint)n); return buffer; }
 
     /// <summary>
     /// MarshalAs U2 passes the character as one 16-bit unit.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern OvHandle* AssignWideChars(OvHandle* buffer, uint count, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U2)] char character);
+    public static OvHandle* AssignWideChars(OvHandle* buffer, uint count, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U2)] char character) { FillText(&buffer->text, &buffer->length, count, character); return buffer; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern char* GetWideBufferText(OvHandle* buffer);
+    public static char* GetWideBufferText(OvHandle* buffer) => buffer->text != null ? buffer->text : (char*)EmptyText;
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int NativeGetFlags();
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int QueryQx(QxHandle* handle, QxHandle.QxInner.QxInnerDeep kind, QxHandle.QxInner* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetQxTi(QxHandle* handle, TiHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int AddQxTl(QxHandle* handle, TlHandle* value, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool first, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool second);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int AddToTl(ToHandle* handle, TlHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int SetQxTi(QxHandle* handle, TiHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int RunHpOnDevice(HpHandle* project, DeviceContext* device, PwHandle* path);
+    public static int RunHpOnDevice(HpHandle* project, DeviceContext* device, PwHandle* path) => DVDAuthoring.RunHpOnDevice(project, device, path);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int SetDeviceState(DeviceContext* device, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool state);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int GetHpRf(HpHandle* project, RfHandle* value);
+    public static int GetHpRf(HpHandle* project, RfHandle* value) => DVDAuthoring.GetHpRf(project, value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int SetTrRf(TrHandle* handle, RfHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetTrRf(TrHandle* handle, RfHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetHpTr(HpHandle* project, TrHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int CopyRf(RfHandle* target, RfHandle* source);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int SetRiRf(RiHandle* handle, RfHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int CreateHpQx(HpHandle* project, QxHandle.RbValue first, QxHandle.RcValue second);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int ReleaseRr(RrItem* item);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetToTs(ToHandle* handle, TsHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int LinkTi(TiHandle* handle, TlHandle* first, TlHandle* second, TsHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int AddTiTl(TiHandle* handle, TlHandle* value);
+    public static int AddTiTl(TiHandle* handle, TlHandle* value) => DVDAuthoring.AddTiTl(handle, value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetTiTj(TiHandle* handle, TiHandle.TiTj* value);
@@ -567,98 +473,78 @@ internal unsafe partial class Module1
     /// The bool* argument points at a one-byte managed bool. Pointer arguments get no marshalling,
     /// so the value is written in place.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetTiFlag(TiHandle* handle, bool* flag);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int GetTtItem(TtHandle* handle, uint index, TiHandle* item);
+    public static int GetTtItem(TtHandle* handle, uint index, TiHandle* item) => DVDAuthoring.GetTtItem(handle, index, item);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetTtCount(TtHandle* handle, uint* count);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int CreateRfTo(RfHandle* handle, ToHandle.ToTp kind, ToHandle* value);
+    public static int CreateRfTo(RfHandle* handle, ToHandle.ToTp kind, ToHandle* value) => DVDAuthoring.CreateRfTo(handle, kind, value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int CreateRfToAt(RfHandle* handle, ToHandle.ToTp kind, uint index, ToHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int AddHpRr(HpHandle* project, RrItem* item);
+    public static int AddHpRr(HpHandle* project, RrItem* item) => DVDAuthoring.AddHpRr(project, item);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int GetHpTt(HpHandle* project, PwHandle* path, TtHandle* value);
+    public static int GetHpTt(HpHandle* project, PwHandle* path, TtHandle* value) => DVDAuthoring.GetHpTt(project, path, value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int SetRiByte(RiHandle* handle, byte value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetQxRi(QxHandle* handle, TuHandle* key, RiHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int GetRfTv(RfHandle* handle, uint index, TvHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int ReleaseQx(QxHandle* handle);
+    public static int ReleaseQx(QxHandle* handle) => DVDAuthoring.ReleaseQx(handle);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern int AddHpQx(HpHandle* project, QxHandle* handle);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int SetHpFlag(HpHandle* project, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool flag);
+    public static int SetHpFlag(HpHandle* project, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool flag) => DVDAuthoring.SetHpFlag(project, flag);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern int CreateHp(PwHandle* path, HpHandle.hq first, HpHandle.hr second, HpHandle* project);
+    public static int CreateHp(PwHandle* path, HpHandle.hq first, HpHandle.hr second, HpHandle* project) => DVDAuthoring.CreateHp(path, first, second, project);
 
     /// <summary>
     /// The bounds and iterator checks further down report violations through this call.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern void InvalidParameter();
+    public static void InvalidParameter() => throw new System.ArgumentException("Invalid parameter passed to a C runtime function.");
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
     public static extern void NativeFrCall(void* pointer, FrHandle* value);
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern DeviceSession* CreateSession(DeviceSession* session);
+    public static DeviceSession* CreateSession(DeviceSession* session) { session->what = null; return session; }
 
-    [System.Runtime.InteropServices.DllImport("vbc_dvdwriter", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.ThisCall)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static extern DeviceSession* CreateSessionFromText(DeviceSession* session, sbyte** text);
+    public static DeviceSession* CreateSessionFromText(DeviceSession* session, sbyte** text) { session->what = DuplicateText(*text); return session; }
 
     /// <summary>
     /// Returns false only when ace has all 32 bits set. Every other value, 0 and 1 included, yields
@@ -1285,7 +1171,7 @@ internal unsafe partial class Module1
         if (Module1.EnsureAndCheckLock() == expected)
         {
             System.IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            yz = (delegate*<void>*)Module1.EncodePointer(ptr.ToPointer());
+            yz = (void**)Module1.EncodePointer(ptr.ToPointer());
             za = yz;
             yx = 32u;
             result = 1;
@@ -1305,7 +1191,7 @@ internal unsafe partial class Module1
         if (Module1.EnsureAndCheckLock() == expected)
         {
             System.IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            primaryFuncTable = (delegate*<void>*)Module1.EncodePointer(ptr.ToPointer());
+            primaryFuncTable = (void**)Module1.EncodePointer(ptr.ToPointer());
             secondaryFuncTable = primaryFuncTable;
             bufferSize = 32u;
         }
@@ -1365,12 +1251,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// A DeviceHandle whose first 4 bytes are 0 holds no device, so ReleaseDevice is skipped and
+    /// A DeviceHandle whose handle field is 0 holds no device, so ReleaseDevice is skipped and
     /// disposal does nothing.
     /// </summary>
     internal static void DisposeDevice(DeviceHandle* device)
     {
-        if (0 != *(int*)device)
+        if (0 != *(nint*)device)
         {
             Module1.ReleaseDevice((DeviceContext*)device);
         }
@@ -1668,13 +1554,13 @@ internal unsafe partial class Module1
     internal static UnicodeHandle* AllocUnicodeString(UnicodeHandle* handle, string text)
     {
         System.IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(text);
-        *(int*)handle = (int)ptr.ToPointer();
+        *(nint*)handle = (nint)ptr;
         return handle;
     }
 
     internal static void FreeUnicodeString(UnicodeHandle* handle)
     {
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.Marshal.FreeHGlobal(value);
     }
 
@@ -1683,7 +1569,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static char* GetUnicodeString(UnicodeHandle* handle)
     {
-        char* result = (char*)*(int*)handle;
+        char* result = (char*)*(nint*)handle;
         return result;
     }
 
@@ -1888,14 +1774,14 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Lays out a ReHandle: the source pointer at 0, a 0 at 4, and an RhHandle at 8 that adh sets
+    /// Lays out a ReHandle: the source pointer at 0, a 0 at 8, and an RhHandle at 16 that adh sets
     /// up. DisposeReHandle releases that RhHandle again.
     /// </summary>
     internal static ReHandle* InitReHandle(ReHandle* handle, RfHandle* source)
     {
-        *(int*)handle = (int)source;
-        *(int*)((nint)handle + 4) = 0;
-        Module1.adh((RhHandle*)((nint)handle + 8));
+        *(nint*)handle = (nint)source;
+        *(int*)((nint)handle + 8) = 0;
+        Module1.adh((RhHandle*)((nint)handle + 16));
         return handle;
     }
 
@@ -1951,24 +1837,24 @@ internal unsafe partial class Module1
     internal static RmHandle* AllocRmHandle(RmHandle* handle)
     {
         System.IntPtr ptr = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
-        *(int*)handle = (int)ptr.ToPointer();
+        *(nint*)handle = (nint)ptr;
         return handle;
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
     internal static void FreeRmHandle(RmHandle* handle)
     {
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         gCHandle.Free();
-        *(int*)handle = 0;
+        *(nint*)handle = 0;
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
     internal static RmHandle* SetRmCallback(RmHandle* handle, System.Action<string> callback)
     {
         RmHandle* result;
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         gCHandle.Target = callback;
         result = handle;
@@ -1982,7 +1868,7 @@ internal unsafe partial class Module1
     internal static System.Action<string> GetRmCallback(RmHandle* handle)
     {
         System.Action<string> result;
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         result = (System.Action<string>)gCHandle.Target;
         return result;
@@ -1992,24 +1878,24 @@ internal unsafe partial class Module1
     internal static RnHandle* AllocRnHandle(RnHandle* handle)
     {
         System.IntPtr ptr = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
-        *(int*)handle = (int)ptr.ToPointer();
+        *(nint*)handle = (nint)ptr;
         return handle;
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
     internal static void FreeRnHandle(RnHandle* handle)
     {
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         gCHandle.Free();
-        *(int*)handle = 0;
+        *(nint*)handle = 0;
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
     internal static RnHandle* SetRnCallback(RnHandle* handle, System.Action<double> callback)
     {
         RnHandle* result;
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         gCHandle.Target = callback;
         result = handle;
@@ -2023,7 +1909,7 @@ internal unsafe partial class Module1
     internal static System.Action<double> GetRnCallback(RnHandle* handle)
     {
         System.Action<double> result;
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         result = (System.Action<double>)gCHandle.Target;
         return result;
@@ -2033,24 +1919,24 @@ internal unsafe partial class Module1
     internal static RoHandle* AllocRoHandle(RoHandle* handle)
     {
         System.IntPtr ptr = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
-        *(int*)handle = (int)ptr.ToPointer();
+        *(nint*)handle = (nint)ptr;
         return handle;
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
     internal static void FreeRoHandle(RoHandle* handle)
     {
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         gCHandle.Free();
-        *(int*)handle = 0;
+        *(nint*)handle = 0;
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
     internal static RoHandle* SetRoPredicate(RoHandle* handle, System.Func<bool> predicate)
     {
         RoHandle* result;
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         gCHandle.Target = predicate;
         result = handle;
@@ -2064,7 +1950,7 @@ internal unsafe partial class Module1
     internal static System.Func<bool> GetRoPredicate(RoHandle* handle)
     {
         System.Func<bool> result;
-        System.IntPtr value = new System.IntPtr(*(int*)handle);
+        System.IntPtr value = new System.IntPtr(*(nint*)handle);
         System.Runtime.InteropServices.GCHandle gCHandle = (System.Runtime.InteropServices.GCHandle)value;
         result = (System.Func<bool>)gCHandle.Target;
         return result;
@@ -2099,13 +1985,13 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// An RqVector keeps its allocator helper at byte 8, then three item pointers: first at 12,
-    /// last used at 16, and end of storage at 20. Items are 36 bytes, so the count is the used byte
+    /// An RqVector keeps its allocator helper at byte 16, then three item pointers: first at 24,
+    /// last used at 32, and end of storage at 40. Items are 36 bytes, so the count is the used byte
     /// distance divided by 36. For example, first 0x1000 and last 0x1048 give 72/36 = 2 items.
     /// </summary>
     internal static uint GetRqCount(RqVector* vector)
     {
-        uint result = (uint)((*(int*)((nint)vector + 16) - *(int*)((nint)vector + 12)) / 36);
+        uint result = (uint)((*(nint*)((nint)vector + 32) - *(nint*)((nint)vector + 24)) / 36);
         return result;
     }
 
@@ -2126,7 +2012,7 @@ internal unsafe partial class Module1
         {
             Module1.InvalidParameter();
         }
-        RrItem* result = (RrItem*)(*(int*)((nint)vector + 12) + (int)(index * 36u));
+        RrItem* result = (RrItem*)(*(nint*)((nint)vector + 24) + (nint)(index * 36u));
         return result;
     }
 
@@ -2232,7 +2118,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Reads a node's key, the first int of the pair stored at byte 12.
+    /// Reads a node's key, the first int of the pair stored at byte 24.
     /// </summary>
     internal static int* GetSgValue(SfTree.SfNode* node)
     {
@@ -2268,7 +2154,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// The handle must have an owner and must not sit on the sentinel, which is the byte-24 field
     /// of the object adj returns for it. Both violations go to InvalidParameter. Otherwise it
-    /// returns the key/value pair at byte 12 of the node.
+    /// returns the key/value pair at byte 24 of the node.
     /// </summary>
     internal static RpHandle* GetQhRp(QfTree.QfHandle* handle)
     {
@@ -2338,13 +2224,13 @@ internal unsafe partial class Module1
     internal static uint GetRqSize(RqVector* vector)
     {
         int num;
-        if (0 == *(int*)((nint)vector + 12))
+        if (0 == *(nint*)((nint)vector + 24))
         {
             num = 0;
         }
         else
         {
-            num = (*(int*)((nint)vector + 20) - *(int*)((nint)vector + 12)) / 36;
+            num = (int)((*(nint*)((nint)vector + 40) - *(nint*)((nint)vector + 24)) / 36);
         }
         uint result = (uint)num;
         return result;
@@ -2389,9 +2275,9 @@ internal unsafe partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool ResizeRq(RqVector* vector, uint count)
     {
-        *(int*)((nint)vector + 12) = 0;
-        *(int*)((nint)vector + 16) = 0;
-        *(int*)((nint)vector + 20) = 0;
+        *(nint*)((nint)vector + 24) = 0;
+        *(nint*)((nint)vector + 32) = 0;
+        *(nint*)((nint)vector + 40) = 0;
         bool result;
         if (count == 0)
         {
@@ -2405,9 +2291,9 @@ internal unsafe partial class Module1
             }
             else
             {
-                *(int*)((nint)vector + 12) = (int)Module1.AllocRrBlock((NativeCopyHelperThree*)((nint)vector + 8), count);
-                *(int*)((nint)vector + 16) = *(int*)((nint)vector + 12);
-                *(int*)((nint)vector + 20) = *(int*)((nint)vector + 12) + (int)count * 36;
+                *(nint*)((nint)vector + 24) = (nint)Module1.AllocRrBlock((NativeCopyHelperThree*)((nint)vector + 16), count);
+                *(nint*)((nint)vector + 32) = *(nint*)((nint)vector + 24);
+                *(nint*)((nint)vector + 40) = *(nint*)((nint)vector + 24) + (nint)count * 36;
             }
             result = true;
         }
@@ -2421,14 +2307,14 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void ClearRq(RqVector* vector)
     {
-        if (*(int*)((nint)vector + 12) != 0)
+        if (*(nint*)((nint)vector + 24) != 0)
         {
-            Module1.InitRrRange(vector, (RrItem*)*(int*)((nint)vector + 12), (RrItem*)*(int*)((nint)vector + 16));
-            Module1.ReleaseRwBlock((NativeCopyHelperThree*)((nint)vector + 8), (RrItem*)*(int*)((nint)vector + 12), (uint)((*(int*)((nint)vector + 20) - *(int*)((nint)vector + 12)) / 36));
+            Module1.InitRrRange(vector, (RrItem*)*(nint*)((nint)vector + 24), (RrItem*)*(nint*)((nint)vector + 32));
+            Module1.ReleaseRwBlock((NativeCopyHelperThree*)((nint)vector + 16), (RrItem*)*(nint*)((nint)vector + 24), (uint)((*(nint*)((nint)vector + 40) - *(nint*)((nint)vector + 24)) / 36));
         }
-        *(int*)((nint)vector + 12) = 0;
-        *(int*)((nint)vector + 16) = 0;
-        *(int*)((nint)vector + 20) = 0;
+        *(nint*)((nint)vector + 24) = 0;
+        *(nint*)((nint)vector + 32) = 0;
+        *(nint*)((nint)vector + 40) = 0;
     }
 
     /// <summary>
@@ -2437,7 +2323,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static RrItem* MoveRr(RqVector* vector, RrItem* first, uint count, RrItem* value)
     {
-        Module1.adh(first, count, value, (NativeCopyHelperThree*)((nint)vector + 8));
+        Module1.adh(first, count, value, (NativeCopyHelperThree*)((nint)vector + 16));
         RrItem* result = (RrItem*)((nint)first + (int)(count * 36u));
         return result;
     }
@@ -2641,13 +2527,13 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Byte 21 of a node flags the sentinel: InitQf sets it to 1, and every walk below stops where
-    /// it is nonzero. A node holds its left child at 0, parent at 4, right child at 8, the
-    /// key/value pair at 12, a byte at 20, and this flag at 21.
+    /// Byte 33 of a node flags the sentinel: InitQf sets it to 1, and every walk below stops where
+    /// it is nonzero. A node holds its left child at 0, parent at 8, right child at 16, the
+    /// key/value pair at 24, a byte at 32, and this flag at 33.
     /// </summary>
     internal static sbyte* GetSgBytes(SfTree.SfNode* node)
     {
-        sbyte* result = (sbyte*)((nint)node + 21);
+        sbyte* result = (sbyte*)((nint)node + 33);
         return result;
     }
 
@@ -2663,19 +2549,19 @@ internal unsafe partial class Module1
 
     internal static SfTree.SfNode** GetSgParent(SfTree.SfNode* node)
     {
-        SfTree.SfNode** result = (SfTree.SfNode**)((nint)node + 4);
+        SfTree.SfNode** result = (SfTree.SfNode**)((nint)node + 8);
         return result;
     }
 
     internal static SfTree.SfNode** GetSgRight(SfTree.SfNode* node)
     {
-        SfTree.SfNode** result = (SfTree.SfNode**)((nint)node + 8);
+        SfTree.SfNode** result = (SfTree.SfNode**)((nint)node + 16);
         return result;
     }
 
     internal static RpHandle* GetSgRp(SfTree.SfNode* node)
     {
-        RpHandle* result = (RpHandle*)((nint)node + 12);
+        RpHandle* result = (RpHandle*)((nint)node + 24);
         return result;
     }
 
@@ -2690,12 +2576,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// The count sits at byte 28. InitQf and ClearQf set it to 0, and no other code shown here
+    /// The count sits at byte 32. InitQf and ClearQf set it to 0, and no other code shown here
     /// changes it.
     /// </summary>
     internal static uint GetQfSize(QfTree* tree)
     {
-        uint result = (uint)(*(int*)((nint)tree + 28));
+        uint result = (uint)(*(int*)((nint)tree + 32));
         return result;
     }
 
@@ -2706,12 +2592,12 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void InitQf(QfTree* tree)
     {
-        *(int*)((nint)tree + 24) = (int)Module1.ahy(tree);
-        *Module1.GetSgBytes((SfTree.SfNode*)*(int*)((nint)tree + 24)) = 1;
-        *(int*)Module1.GetQfRoot(tree) = *(int*)((nint)tree + 24);
-        *(int*)Module1.GetQfTail(tree) = *(int*)((nint)tree + 24);
-        *(int*)Module1.GetQfHead(tree) = *(int*)((nint)tree + 24);
-        *(int*)((nint)tree + 28) = 0;
+        *(nint*)((nint)tree + 24) = (nint)Module1.ahy(tree);
+        *Module1.GetSgBytes((SfTree.SfNode*)*(nint*)((nint)tree + 24)) = 1;
+        *(nint*)Module1.GetQfRoot(tree) = *(nint*)((nint)tree + 24);
+        *(nint*)Module1.GetQfTail(tree) = *(nint*)((nint)tree + 24);
+        *(nint*)Module1.GetQfHead(tree) = *(nint*)((nint)tree + 24);
+        *(int*)((nint)tree + 32) = 0;
     }
 
     /// <summary>
@@ -2723,18 +2609,18 @@ internal unsafe partial class Module1
     /// </summary>
     internal static SfTree.SfNode* FindQfNode(QfTree* tree, int* key)
     {
-        SfTree.SfNode* pointer = (SfTree.SfNode*)*(int*)Module1.GetQfRoot(tree);
-        SfTree.SfNode* pointer2 = (SfTree.SfNode*)*(int*)((nint)tree + 24);
+        SfTree.SfNode* pointer = (SfTree.SfNode*)*(nint*)Module1.GetQfRoot(tree);
+        SfTree.SfNode* pointer2 = (SfTree.SfNode*)*(nint*)((nint)tree + 24);
         while (0 == *Module1.GetSgBytes(pointer))
         {
             if (Module1.IsKeyLess((QoComparer*)((nint)tree + 8), Module1.GetSgValue(pointer), key))
             {
-                pointer = (SfTree.SfNode*)*(int*)Module1.GetSgRight(pointer);
+                pointer = (SfTree.SfNode*)*(nint*)Module1.GetSgRight(pointer);
             }
             else
             {
                 pointer2 = pointer;
-                pointer = (SfTree.SfNode*)*(int*)Module1.GetSgLeft(pointer);
+                pointer = (SfTree.SfNode*)*(nint*)Module1.GetSgLeft(pointer);
             }
         }
         SfTree.SfNode* result = pointer2;
@@ -2747,7 +2633,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static SfTree.SfNode** GetQfHead(QfTree* tree)
     {
-        SfTree.SfNode** result = Module1.GetSgRight((SfTree.SfNode*)*(int*)((nint)tree + 24));
+        SfTree.SfNode** result = Module1.GetSgRight((SfTree.SfNode*)*(nint*)((nint)tree + 24));
         return result;
     }
 
@@ -2845,13 +2731,13 @@ internal unsafe partial class Module1
     /// </summary>
     internal static uint GetRqCapacity(RqVector* vector)
     {
-        uint result = Module1.GetRwMaxSize((NativeCopyHelperThree*)((nint)vector + 8));
+        uint result = Module1.GetRwMaxSize((NativeCopyHelperThree*)((nint)vector + 16));
         return result;
     }
 
     internal static void InitRrRange(RqVector* vector, RrItem* first, RrItem* last)
     {
-        Module1.adh(first, last, (NativeCopyHelperThree*)((nint)vector + 8));
+        Module1.adh(first, last, (NativeCopyHelperThree*)((nint)vector + 16));
     }
 
     internal static void ReleaseRwBlock(NativeCopyHelperThree* helper, RrItem* block, uint count)
@@ -3021,12 +2907,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Returns the address of the byte at offset 20 of a node, the byte just before the sentinel
+    /// Returns the address of the byte at offset 32 of a node, the byte just before the sentinel
     /// flag.
     /// </summary>
     internal static sbyte* GetSgValueBytes(SfTree.SfNode* node)
     {
-        sbyte* result = (sbyte*)((nint)node + 20);
+        sbyte* result = (sbyte*)((nint)node + 32);
         return result;
     }
 
@@ -3046,16 +2932,16 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void ClearQf(QfTree* tree)
     {
-        Module1.EraseQfSubtree(tree, (SfTree.SfNode*)*(int*)Module1.GetQfRoot(tree));
-        *(int*)Module1.GetQfRoot(tree) = *(int*)((nint)tree + 24);
-        *(int*)((nint)tree + 28) = 0;
-        *(int*)Module1.GetQfTail(tree) = *(int*)((nint)tree + 24);
-        *(int*)Module1.GetQfHead(tree) = *(int*)((nint)tree + 24);
+        Module1.EraseQfSubtree(tree, (SfTree.SfNode*)*(nint*)Module1.GetQfRoot(tree));
+        *(nint*)Module1.GetQfRoot(tree) = *(nint*)((nint)tree + 24);
+        *(int*)((nint)tree + 32) = 0;
+        *(nint*)Module1.GetQfTail(tree) = *(nint*)((nint)tree + 24);
+        *(nint*)Module1.GetQfHead(tree) = *(nint*)((nint)tree + 24);
     }
 
     internal static SfTree.SfNode** GetQfTail(QfTree* tree)
     {
-        SfTree.SfNode** result = Module1.GetSgLeft((SfTree.SfNode*)*(int*)((nint)tree + 24));
+        SfTree.SfNode** result = Module1.GetSgLeft((SfTree.SfNode*)*(nint*)((nint)tree + 24));
         return result;
     }
 
@@ -3067,34 +2953,34 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void RemoveQfNode(QfTree* tree, SfTree.SfNode* node)
     {
-        SfTree.SfNode* pointer = (SfTree.SfNode*)*(int*)Module1.GetSgRight(node);
-        *(int*)Module1.GetSgRight(node) = *(int*)Module1.GetSgLeft(pointer);
-        if (0 == *Module1.GetSgBytes((SfTree.SfNode*)*(int*)Module1.GetSgLeft(pointer)))
+        SfTree.SfNode* pointer = (SfTree.SfNode*)*(nint*)Module1.GetSgRight(node);
+        *(nint*)Module1.GetSgRight(node) = *(nint*)Module1.GetSgLeft(pointer);
+        if (0 == *Module1.GetSgBytes((SfTree.SfNode*)*(nint*)Module1.GetSgLeft(pointer)))
         {
-            *(int*)Module1.GetSgParent((SfTree.SfNode*)*(int*)Module1.GetSgLeft(pointer)) = (int)node;
+            *(nint*)Module1.GetSgParent((SfTree.SfNode*)*(nint*)Module1.GetSgLeft(pointer)) = (nint)node;
         }
-        *(int*)Module1.GetSgParent(pointer) = *(int*)Module1.GetSgParent(node);
+        *(nint*)Module1.GetSgParent(pointer) = *(nint*)Module1.GetSgParent(node);
         // Rewires the parent link: the root slot when node was the root, otherwise whichever child
         // slot of the parent held node.
-        if ((nint)node == (nint)(uint)(*(int*)Module1.GetQfRoot(tree)))
+        if ((nint)node == (*(nint*)Module1.GetQfRoot(tree)))
         {
-            *(int*)Module1.GetQfRoot(tree) = (int)pointer;
+            *(nint*)Module1.GetQfRoot(tree) = (nint)pointer;
         }
-        else if ((nint)node == (nint)(uint)(*(int*)Module1.GetSgLeft((SfTree.SfNode*)*(int*)Module1.GetSgParent(node))))
+        else if ((nint)node == (*(nint*)Module1.GetSgLeft((SfTree.SfNode*)*(nint*)Module1.GetSgParent(node))))
         {
-            *(int*)Module1.GetSgLeft((SfTree.SfNode*)*(int*)Module1.GetSgParent(node)) = (int)pointer;
+            *(nint*)Module1.GetSgLeft((SfTree.SfNode*)*(nint*)Module1.GetSgParent(node)) = (nint)pointer;
         }
         else
         {
-            *(int*)Module1.GetSgRight((SfTree.SfNode*)*(int*)Module1.GetSgParent(node)) = (int)pointer;
+            *(nint*)Module1.GetSgRight((SfTree.SfNode*)*(nint*)Module1.GetSgParent(node)) = (nint)pointer;
         }
-        *(int*)Module1.GetSgLeft(pointer) = (int)node;
-        *(int*)Module1.GetSgParent(node) = (int)pointer;
+        *(nint*)Module1.GetSgLeft(pointer) = (nint)node;
+        *(nint*)Module1.GetSgParent(node) = (nint)pointer;
     }
 
     internal static SfTree.SfNode** GetQfRoot(QfTree* tree)
     {
-        SfTree.SfNode** result = Module1.GetSgParent((SfTree.SfNode*)*(int*)((nint)tree + 24));
+        SfTree.SfNode** result = Module1.GetSgParent((SfTree.SfNode*)*(nint*)((nint)tree + 24));
         return result;
     }
 
@@ -3104,27 +2990,27 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void RemoveQfNodeAlt(QfTree* tree, SfTree.SfNode* node)
     {
-        SfTree.SfNode* pointer = (SfTree.SfNode*)*(int*)Module1.GetSgLeft(node);
-        *(int*)Module1.GetSgLeft(node) = *(int*)Module1.GetSgRight(pointer);
-        if (0 == *Module1.GetSgBytes((SfTree.SfNode*)*(int*)Module1.GetSgRight(pointer)))
+        SfTree.SfNode* pointer = (SfTree.SfNode*)*(nint*)Module1.GetSgLeft(node);
+        *(nint*)Module1.GetSgLeft(node) = *(nint*)Module1.GetSgRight(pointer);
+        if (0 == *Module1.GetSgBytes((SfTree.SfNode*)*(nint*)Module1.GetSgRight(pointer)))
         {
-            *(int*)Module1.GetSgParent((SfTree.SfNode*)*(int*)Module1.GetSgRight(pointer)) = (int)node;
+            *(nint*)Module1.GetSgParent((SfTree.SfNode*)*(nint*)Module1.GetSgRight(pointer)) = (nint)node;
         }
-        *(int*)Module1.GetSgParent(pointer) = *(int*)Module1.GetSgParent(node);
-        if ((nint)node == (nint)(uint)(*(int*)Module1.GetQfRoot(tree)))
+        *(nint*)Module1.GetSgParent(pointer) = *(nint*)Module1.GetSgParent(node);
+        if ((nint)node == (*(nint*)Module1.GetQfRoot(tree)))
         {
-            *(int*)Module1.GetQfRoot(tree) = (int)pointer;
+            *(nint*)Module1.GetQfRoot(tree) = (nint)pointer;
         }
-        else if ((nint)node == (nint)(uint)(*(int*)Module1.GetSgRight((SfTree.SfNode*)*(int*)Module1.GetSgParent(node))))
+        else if ((nint)node == (*(nint*)Module1.GetSgRight((SfTree.SfNode*)*(nint*)Module1.GetSgParent(node))))
         {
-            *(int*)Module1.GetSgRight((SfTree.SfNode*)*(int*)Module1.GetSgParent(node)) = (int)pointer;
+            *(nint*)Module1.GetSgRight((SfTree.SfNode*)*(nint*)Module1.GetSgParent(node)) = (nint)pointer;
         }
         else
         {
-            *(int*)Module1.GetSgLeft((SfTree.SfNode*)*(int*)Module1.GetSgParent(node)) = (int)pointer;
+            *(nint*)Module1.GetSgLeft((SfTree.SfNode*)*(nint*)Module1.GetSgParent(node)) = (nint)pointer;
         }
-        *(int*)Module1.GetSgRight(pointer) = (int)node;
-        *(int*)Module1.GetSgParent(node) = (int)pointer;
+        *(nint*)Module1.GetSgRight(pointer) = (nint)node;
+        *(nint*)Module1.GetSgParent(node) = (nint)pointer;
     }
 
     /// <summary>
@@ -3333,8 +3219,8 @@ internal unsafe partial class Module1
         SfTree.SfNode* pointer = node;
         while (0 == *Module1.GetSgBytes(pointer))
         {
-            Module1.EraseQfSubtree(tree, (SfTree.SfNode*)*(int*)Module1.GetSgRight(pointer));
-            pointer = (SfTree.SfNode*)*(int*)Module1.GetSgLeft(pointer);
+            Module1.EraseQfSubtree(tree, (SfTree.SfNode*)*(nint*)Module1.GetSgRight(pointer));
+            pointer = (SfTree.SfNode*)*(nint*)Module1.GetSgLeft(pointer);
             Module1.FreeSgNode((SxHandle*)((nint)tree + 12), node);
             Module1.ReleaseSxBlock((SxHandle*)((nint)tree + 12), node, 1u);
             node = pointer;
@@ -3347,9 +3233,9 @@ internal unsafe partial class Module1
     /// </summary>
     internal static SfTree.SfNode* GetSgRightmost(SfTree.SfNode* node)
     {
-        while (0 == *Module1.GetSgBytes((SfTree.SfNode*)*(int*)Module1.GetSgRight(node)))
+        while (0 == *Module1.GetSgBytes((SfTree.SfNode*)*(nint*)Module1.GetSgRight(node)))
         {
-            node = (SfTree.SfNode*)*(int*)Module1.GetSgRight(node);
+            node = (SfTree.SfNode*)*(nint*)Module1.GetSgRight(node);
         }
         SfTree.SfNode* result = node;
         return result;
@@ -3357,9 +3243,9 @@ internal unsafe partial class Module1
 
     internal static SfTree.SfNode* GetSgLeftmost(SfTree.SfNode* node)
     {
-        while (0 == *Module1.GetSgBytes((SfTree.SfNode*)*(int*)Module1.GetSgLeft(node)))
+        while (0 == *Module1.GetSgBytes((SfTree.SfNode*)*(nint*)Module1.GetSgLeft(node)))
         {
-            node = (SfTree.SfNode*)*(int*)Module1.GetSgLeft(node);
+            node = (SfTree.SfNode*)*(nint*)Module1.GetSgLeft(node);
         }
         SfTree.SfNode* result = node;
         return result;
@@ -3460,12 +3346,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Moves the range through adj with the vector's allocator helper at byte 8, and returns what
+    /// Moves the range through adj with the vector's allocator helper at byte 16, and returns what
     /// adj returns.
     /// </summary>
     internal static RrItem* MoveRrRange(RqVector* vector, RrItem* first, RrItem* last, RrItem* destination)
     {
-        RrItem* result = Module1.adj(first, last, destination, (NativeCopyHelperThree*)((nint)vector + 8));
+        RrItem* result = Module1.adj(first, last, destination, (NativeCopyHelperThree*)((nint)vector + 16));
         return result;
     }
 
@@ -3535,11 +3421,11 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Releases the RhHandle at byte 8 that InitReHandle set up.
+    /// Releases the RhHandle at byte 16 that InitReHandle set up.
     /// </summary>
     internal static void DisposeReHandle(ReHandle* handle)
     {
-        Module1.ReleaseRhHandle((RhHandle*)((nint)handle + 8));
+        Module1.ReleaseRhHandle((RhHandle*)((nint)handle + 16));
     }
 
     /// <summary>

@@ -94,6 +94,11 @@ namespace melvimex.DVDWriter
         /// </summary>
         readonly DriveLock x;
 
+        internal DriveLockProxy(Drive drive)
+        {
+            this.x = new DriveLock(drive);
+        }
+
         void closeLock()
         {
         }
@@ -183,11 +188,36 @@ namespace melvimex.DVDWriter
             set { is_ntsc = value; }
         }
 
+        public melvimex.DiscCreator.RepeatMode RepeatMode
+        {
+            get { return this.repeat; }
+            set { this.repeat = value; }
+        }
+
         /// <summary>
         /// The single writer owned by this creator. closeCreator disposes it and sets it to null.
         /// </summary>
         Writer writer = null;
 
+
+        /// <summary>
+        /// Creates the writer on the first movie, with the options and callbacks set by then.
+        /// Cancellation is asked of IsCancelled each time, so it may be set later.
+        /// </summary>
+        void createWriterIfNot()
+        {
+            if(writer != null){
+                return;
+            }
+            var x = new Writer(this.IsNtsc? VideoType.NTSC: VideoType.PAL, () => IsCancelled != null && IsCancelled());
+            x.VolumeLabel = this.VolumeLabel;
+            x.Eject = this.Eject;
+            x.SkipMenuOnFirstPlay = this.SkipMenuOnFirstPlay;
+            x.RepeatMode = (RepeatMode)this.repeat;
+            x.Message += this.notifyMessage;
+            x.Progress += this.notifyProgress;
+            writer = x;
+        }
 
         //----------------
         void closeCreator()
@@ -218,7 +248,7 @@ namespace melvimex.DVDWriter
 
         //################
         // overlay is used in both chapter menu and top menu
-        readonly TempFileManager tempFiles;
+        readonly TempFileManager tempFiles = new TempFileManager();
 
         /// <summary>
         /// Scales the image to 720 wide and 480 or 576 high, saves it to a registered temp file and
@@ -310,9 +340,20 @@ namespace melvimex.DVDWriter
             }
         }
 
+        public bool addMovie(string movie_file)
+        {
+            return this.addMovie(new[]{ movie_file });
+        }
+
         public bool addMovie(IEnumerable<string> streams)
         {
             var r = false;
+            try{
+                this.createWriterIfNot();
+                r = writer.add(streams);
+            }catch(AuthorScriptException e){
+                throw new ProxyException(e);
+            }
             return r;
         }
 
