@@ -2,7 +2,7 @@ using System;
 
 internal class Module1
 {
-	internal static void ThrowIfFailed(int result)
+	internal unsafe static void ThrowIfFailed(int result)
 	{
 		if (0 != result)
 		{
@@ -10,7 +10,7 @@ internal class Module1
 		}
 	}
 
-	internal unsafe static void ThrowIfFailed(int result, hp* errorInfo)
+	internal unsafe static void ThrowIfFailed(int result, cs_object* errorInfo)
 	{
 		if (0 != result)
 		{

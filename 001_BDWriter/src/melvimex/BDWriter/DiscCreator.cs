@@ -53,19 +53,19 @@ namespace melvimex.BDWriter
                 }
                 catch (MediaWriteProtected exc)
                 {
-                    throw new DriveLockException(DriveLockException.Code.MEDIA_WRITE_PROTETED, exc);
+                    throw new DriveLockException(DriveLockException.Code.WriteProtected, exc);
                 }
                 catch (MediaIncompatible exc)
                 {
-                    throw new DriveLockException(DriveLockException.Code.MEDIA_INCOMPATIBLE, exc);
+                    throw new DriveLockException(DriveLockException.Code.MediaIncompatible, exc);
                 }
                 catch (MediaNotPresent exc)
                 {
-                    throw new DriveLockException(DriveLockException.Code.MEDIA_NOT_PRESENT, exc);
+                    throw new DriveLockException(DriveLockException.Code.MediaNotPresent, exc);
                 }
                 catch (DeviceError exc)
                 {
-                    throw new DriveLockException(DriveLockException.Code.DEVICE_ERROR, exc);
+                    throw new DriveLockException(DriveLockException.Code.Unknown, exc);
                 }
             }
         }
@@ -81,6 +81,8 @@ namespace melvimex.BDWriter
     public sealed class DriveLockProxy : IDriveLock
     {
         readonly DriveLock m_lock;
+
+        internal DriveLockProxy(Drive drv) { m_lock = new DriveLock(drv); }
 
         void releaseHandle()
         {
@@ -128,6 +130,24 @@ namespace melvimex.BDWriter
         {
             if (m_writer != null) m_writer.Dispose();
             m_writer = null;
+        }
+
+        void createWriterIfNot()
+        {
+            if (m_writer != null) return;
+            m_writer = new Writer();
+            m_writer.VolumeLabel = m_volumeLabel;
+            m_writer.Eject = m_eject;
+            m_writer.SkipMenuOnFirstPlay = m_skipMenu;
+            m_writer.RepeatMode = (RepeatMode)m_repeatMode;
+            m_writer.IsCancelled = isWriterCancelled;
+            m_writer.Progress += onWriterProgress;
+            m_writer.Message += onWriterMessage;
+        }
+
+        bool isWriterCancelled()
+        {
+            return IsCancelled != null && IsCancelled();
         }
 
         public IMenuData createMenuData(MenuTemplate menu_template, string top_bg_movie, IEnumerable<ChapterBgInfo> chapter_bg_movies)
