@@ -30,6 +30,27 @@ namespace Tests
 		}
 
 		[Fact]
+		public void BurnWritesTheAuthoredDiscIntoTheDriveFolder()
+		{
+			Directory.CreateDirectory(drive);
+			var output = new StringWriter();
+			var saved = Console.Out;
+			Console.SetOut(output);
+			try { Assert.Equal(0, melvimex.Program.Main(new[] { "burn", "bd", drive, Movie("a.mp4"), Movie("b.m2ts"), "--label", "TRIP" })); }
+			finally { Console.SetOut(saved); }
+
+			var progress = output.ToString().Split('\n').Where(l => l.StartsWith("progress ")).Select(l => double.Parse(l.Substring(9))).ToList();
+			Assert.Equal(0.0, progress.First());
+			Assert.Equal(1.0, progress.Last());
+			Assert.Equal(progress.OrderBy(p => p), progress);
+			Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(drive, "BDMV", "STREAM", "00001.m2ts")));
+			string disc = File.ReadAllText(Path.Combine(drive, "disc.txt"));
+			Assert.Contains("Blu-ray disc \"TRIP\"", disc);
+			Assert.Contains("first play: menu 0", disc);
+			Assert.Contains("button chapter 2 at 160,200, overlay none -> title 1", disc);
+		}
+
+		[Fact]
 		public unsafe void ProgressIsSmoothedAcrossStagesAndRestarts()
 		{
 			bd::qz state;

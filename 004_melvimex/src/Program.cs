@@ -10,7 +10,8 @@ namespace melvimex
 	{
 		const string Usage =
 			"usage: melvimex <command> [arguments]\n" +
-			"  check    run the framework check (DotNetCheck)";
+			"  check    run the framework check (DotNetCheck)\n" +
+			Burn.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -22,6 +23,8 @@ namespace melvimex
 					case "check":
 						Console.WriteLine("check returned {0}", DotNetCheck.check(null));
 						return 0;
+					case "burn":
+						return Burn.Run(args);
 					default:
 						Console.WriteLine(Usage);
 						return command == null ? 0 : 2;
