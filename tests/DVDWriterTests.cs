@@ -20,7 +20,7 @@ using SfNode = dvd::SfTree.SfNode;
 
 namespace Tests
 {
-	[Collection("DriveFolders")]
+	[Collection("DiscDrives")]
 	public unsafe class DVDWriterTests : IDisposable
 	{
 		readonly string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
