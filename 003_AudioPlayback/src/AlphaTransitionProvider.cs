@@ -6,6 +6,10 @@ using AudioPlayback;
 internal class AlphaTransitionProvider : AlphaTransitionProviderBase {
 	private float scale;
 
+	internal AlphaTransitionProvider(float scale) {
+		this.scale = scale;
+	}
+
 	public ITransition CreateTransition() {
 		return new ZoomTransition(scale);
 	}

@@ -9,6 +9,12 @@ internal sealed class EmphasizeTransition : TransitionBase
 	private readonly DrawingEffect blurEffect;
 	private readonly CycleTarget blurTarget;
 
+	public EmphasizeTransition() : base("Transition\\emphasize.fxo")
+	{
+		this.blurEffect = new DrawingEffect("Transition\\overlap.fxo");
+		this.blurTarget = new CycleTarget(640, 480);
+	}
+
 	public sealed override void apply(CycleTarget target, CycleTarget input, ITransition.Parameter param)
 	{
 		if (1 <= param.progress) {
@@ -55,7 +61,7 @@ internal sealed class EmphasizeTransition : TransitionBase
 	{
 	}
 
-	protected sealed override void Dispose6(bool disposing)
+	protected sealed override void Dispose2(bool disposing)
 	{
 		if (disposing) {
 			try {

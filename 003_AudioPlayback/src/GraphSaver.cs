@@ -34,7 +34,7 @@
             }
         }
 
-        internal bool _Deleted
+        internal bool IsCompleted
         {
             get
             {

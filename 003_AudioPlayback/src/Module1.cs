@@ -405,7 +405,7 @@ unsafe partial class Module1 {
 		}
 	}
 
-	static EffectPluginFactory CreateEffectFactory(Assembly assembly, Type type)
+	internal static EffectPluginFactory CreateEffectFactory(Assembly assembly, Type type)
 	{
 		// When the attributes are missing, priority stays 0 and category stays null.
 		double priority = 0;
@@ -423,17 +423,17 @@ unsafe partial class Module1 {
 		return new EffectPluginFactory(assembly, type.FullName, priority, category);
 	}
 
-	static FileSourcePluginFactory CreateFileSourceFactory(Assembly assembly, Type type)
+	internal static FileSourcePluginFactory CreateFileSourceFactory(Assembly assembly, Type type)
 	{
 		return new FileSourcePluginFactory(assembly, type.FullName);
 	}
 
-	static TextSourcePluginFactory CreateTextSourceFactory(Assembly assembly, Type type)
+	internal static TextSourcePluginFactory CreateTextSourceFactory(Assembly assembly, Type type)
 	{
 		return new TextSourcePluginFactory(assembly, type.FullName);
 	}
 
-	static CaptorPluginFactory CreateCaptorFactory(Assembly assembly, Type type)
+	internal static CaptorPluginFactory CreateCaptorFactory(Assembly assembly, Type type)
 	{
 		return new CaptorPluginFactory(assembly, type.FullName);
 	}
@@ -1002,32 +1002,32 @@ unsafe partial class Module1 {
 	/// Each transition helper builds a provider from its arguments and returns that provider's
 	/// factory delegate, so a new transition can be created on every call.
 	/// </summary>
-	static Func<ITransition> CreateNbTransition(int mode, float first, float second)
+	internal static Func<ITransition> CreateNbTransition(int mode, float first, float second)
 	{
-		return new OverlapTransitionFactory(mode, first, second).bee();
+		return new OverlapTransitionFactory(mode, first, second).CreateFactory();
 	}
 
-	static Func<ITransition> CreateNdTransition()
+	internal static Func<ITransition> CreateNdTransition()
 	{
-		return new WhiteTransitionFactory().bel();
+		return new WhiteTransitionFactory().CreateFactory();
 	}
 
-	static Func<ITransition> CreateNfTransition(MoveTransition.MoveDirection direction, bool flag)
+	internal static Func<ITransition> CreateNfTransition(MoveTransition.MoveDirection direction, bool flag)
 	{
 		return new TransitionProvider(direction, flag).TransitionFactory();
 	}
 
-	static Func<ITransition> CreateNhTransition(WipeTransition.WipeDirection direction)
+	internal static Func<ITransition> CreateNhTransition(WipeTransition.WipeDirection direction)
 	{
 		return new ShaderTransitionProvider(direction).TransitionFactory();
 	}
 
-	static Func<ITransition> CreateNjTransition(float value)
+	internal static Func<ITransition> CreateNjTransition(float value)
 	{
 		return new AlphaTransitionProvider(value).TransitionFactory();
 	}
 
-	static Func<ITransition> CreateNlTransition()
+	internal static Func<ITransition> CreateNlTransition()
 	{
 		return new NullTransitionProvider().TransitionFactory();
 	}

@@ -28,6 +28,13 @@ internal class OverlapTransitionFactory : OverlapTransitionFactoryBase
 	private float blurStrengthH;
 	private float blurStrengthV;
 
+	internal OverlapTransitionFactory(int blurLevel, float blurStrengthH, float blurStrengthV)
+	{
+		this.blurLevel = blurLevel;
+		this.blurStrengthH = blurStrengthH;
+		this.blurStrengthV = blurStrengthV;
+	}
+
 	public ITransition CreateTransition()
 	{
 		return new OverlapTransition((uint)blurLevel, blurStrengthH, blurStrengthV);

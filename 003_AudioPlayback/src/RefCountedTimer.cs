@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Ink;
-using hellosysapp;
 using System.Windows.Media.Animation;
 
 static class RefCountedTimer

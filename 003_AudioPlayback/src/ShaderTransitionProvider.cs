@@ -6,6 +6,10 @@ using AudioPlayback;
 internal class ShaderTransitionProvider : TransitionProviderBase2 {
 	private WipeTransition.WipeDirection direction;
 
+	internal ShaderTransitionProvider(WipeTransition.WipeDirection direction) {
+		this.direction = direction;
+	}
+
 	public ITransition CreateTransition() {
 		return new WipeTransition(direction);
 	}

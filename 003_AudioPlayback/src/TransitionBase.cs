@@ -5,6 +5,12 @@ abstract class TransitionBase : AudioPlayback.ITransition, IDisposable
     protected readonly AudioPlayback.DrawingEffect drawEffect;
     protected readonly AudioPlayback.DrawingEffect auxEffect;
 
+    protected TransitionBase(string fxo)
+    {
+        this.drawEffect = new AudioPlayback.DrawingEffect(fxo);
+        this.auxEffect = new AudioPlayback.DrawingEffect(fxo);
+    }
+
     public abstract void apply(AudioPlayback.CycleTarget target, AudioPlayback.CycleTarget input, AudioPlayback.ITransition.Parameter param);
 
     protected static void Draw(AudioPlayback.DrawingEffect effect, AudioPlayback.CycleTarget target, AudioPlayback.Vertex vertex, AudioPlayback.TextureFiltering filtering)

@@ -7,6 +7,11 @@ internal class TransitionProvider : TransitionProviderBase {
 	private MoveTransition.MoveDirection direction;
 	private bool option;
 
+	internal TransitionProvider(MoveTransition.MoveDirection direction, bool option) {
+		this.direction = direction;
+		this.option = option;
+	}
+
 	public ITransition CreateTransition() {
 		return new MoveTransition(direction, option);
 	}

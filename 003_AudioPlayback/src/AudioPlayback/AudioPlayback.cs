@@ -415,6 +415,7 @@ namespace AudioPlayback {
 		EaseOutS = 4,
 		EaseInEaseOutW = 5,
 		EaseInEaseOutS = 6,
+		General = 7,
 	}
 
 	/// <summary>

@@ -164,6 +164,11 @@ namespace AudioPlayback
 		{
 		}
 
+		public C_KeyFloat(float value_, string ease_) : base(ease_)
+		{
+			this.value = value_;
+		}
+
 		public override float Calc(float next_, float t_)
 		{
 			t_ = this.easing.Calc(t_);

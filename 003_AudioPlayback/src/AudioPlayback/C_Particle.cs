@@ -497,7 +497,7 @@ namespace AudioPlayback
       if(dirty)
       {
         dirty = false;
-        cp* pParentMtx = null;
+        NativeMatrix* pParentMtx = null;
         if(null != sprite && null != sprite.Transform)
         {
           pParentMtx=sprite.Transform.D3D9_Matrix;
@@ -510,6 +510,39 @@ namespace AudioPlayback
       }
     }
     
+    /// <summary>
+    /// Draws this particle's sprite with its matrix, colour and transparency, then its children
+    /// </summary>
+    /// <param name="arg_">The draw argument (a boxed DrawArg)</param>
+    /// <param name="is_customColorOp_">Whether the particle's own colour op replaces the argument's</param>
+    public virtual void Draw(ValueType arg_, bool is_customColorOp_)
+    {
+      DrawArg arg = (DrawArg)arg_;
+      if(!IsDead() && null != sprite && null != instance_info && 0L != processed_counter)
+      {
+        List<Vector4> constants = new List<Vector4>();
+        constants.Add(new Vector4(color_mod.x, color_mod.y, color_mod.z, transparency * transparency_rate));
+        arg.PixelShaderConstant = constants;
+        arg.Vertex = sprite.VertexData;
+        arg.Texture0 = sprite.SpriteTexture;
+        arg.LocalWorldMatrix = matrix;
+        arg.notClearRenderTarget = true;
+        if(is_customColorOp_)
+        {
+          arg.destColorOp = destColorOp;
+        }
+        Drawing.Draw(arg);
+        foreach(Vector4 c in constants)
+        {
+          c.Dispose();
+        }
+      }
+      foreach(C_Particle child in childs)
+      {
+        child.Draw(arg_, is_customColorOp_);
+      }
+    }
+
     /// <summary>
     /// Determine whether it is ready to die
     /// </summary>

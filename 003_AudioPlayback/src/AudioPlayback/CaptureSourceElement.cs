@@ -83,6 +83,88 @@ namespace AudioPlayback
             return null;
         }
 
+        #region media info (read from the cached getMediaInfo result)
+        public virtual int Width
+        {
+            get { return mediaInfo is MediaInfo ? ((MediaInfo)mediaInfo).Width : 0; }
+        }
+
+        public virtual int Height
+        {
+            get { return mediaInfo is MediaInfo ? ((MediaInfo)mediaInfo).Height : 0; }
+        }
+
+        public virtual double FrameRate
+        {
+            get { return mediaInfo is MediaInfo ? ((MediaInfo)mediaInfo).FrameRate : 0.0; }
+        }
+
+        public virtual bool HasVideo
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { return mediaInfo is MediaInfo && ((MediaInfo)mediaInfo).HasVisual; }
+        }
+
+        public virtual bool HasAudio
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { return mediaInfo is MediaInfo && ((MediaInfo)mediaInfo).HasAudio; }
+        }
+
+        public virtual bool IsInterlaced
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get { return mediaInfo is MediaInfo && ((MediaInfo)mediaInfo).IsInterlaced; }
+        }
+
+        public virtual int AspectRatioX
+        {
+            get { return mediaInfo is MediaInfo ? ((MediaInfo)mediaInfo).AspectRatioX : 0; }
+        }
+
+        public virtual int AspectRatioY
+        {
+            get { return mediaInfo is MediaInfo ? ((MediaInfo)mediaInfo).AspectRatioY : 0; }
+        }
+        #endregion
+
+        #region event raisers
+        protected void raise_OnAnalyzed([MarshalAs(UnmanagedType.U1)] bool isVideo, [MarshalAs(UnmanagedType.U1)] bool isAudio)
+        {
+            CaptureSourceOnAnalyzed handler = OnAnalyzed;
+            if (handler != null)
+                handler(isVideo, isAudio);
+        }
+
+        protected void raise_OnRenderedVideoData()
+        {
+            CaptureSourceOnRenderedVideoData handler = OnRenderedVideoData;
+            if (handler != null)
+                handler();
+        }
+
+        protected void raise_OnRenderedAudioData()
+        {
+            CaptureSourceOnRenderedAudioData handler = OnRenderedAudioData;
+            if (handler != null)
+                handler();
+        }
+
+        protected void raise_OnResolutionChangedEvt(int width, int height)
+        {
+            CaptureSourceOnResolutionChanged handler = OnResolutionChangedEvt;
+            if (handler != null)
+                handler(width, height);
+        }
+
+        protected void raise_OnRenderingErrorEvt(Exception exception)
+        {
+            CaptureSourceOnRenderingError handler = OnRenderingErrorEvt;
+            if (handler != null)
+                handler(exception);
+        }
+        #endregion
+
         public virtual long OneFrameTime
         {
             get {

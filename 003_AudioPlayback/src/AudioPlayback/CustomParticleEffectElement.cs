@@ -1,4 +1,3 @@
-using Index.Interface;
 using System.Windows;
 using System.Windows.Media.Effects;
 

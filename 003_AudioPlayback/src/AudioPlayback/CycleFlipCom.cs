@@ -1,5 +1,4 @@
 using AudioPlayback;
-using libecou;
 using System;
 
 namespace AudioPlayback{

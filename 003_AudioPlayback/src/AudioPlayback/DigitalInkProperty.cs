@@ -4,7 +4,6 @@ using System.Runtime.InteropServices; // need for unmanaged C++ export
 using System.Reflection; // need for dynamic method accessing
 using System.Timers; // need for timer class
 using System.Windows.Ink;
-using utilities;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;

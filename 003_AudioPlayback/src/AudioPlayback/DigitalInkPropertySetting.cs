@@ -909,6 +909,40 @@ namespace AudioPlayback
 		}
 
 		/// <summary>
+		/// 記憶しているストローク情報とマウスポインタ情報を読み取り、描画情報の一覧を返す
+		/// only_get が true のときは現在のストローク集だけを取得し（getStrokeCollection と同じ）、
+		/// false のときは read_time の時点のストロークを読み直す（refresh で読み直しを強制）
+		/// </summary>
+		/// <param name="param_list"></param>
+		/// <param name="output_property"></param>
+		/// <param name="only_get"></param>
+		/// <param name="refresh"></param>
+		/// <param name="read_time"></param>
+		public static unsafe List<ParamStrokeCollection.RecordInfo> readStrokeCollectionCore(List<IParam> param_list, ParticleProperty output_property, bool only_get, bool refresh, long read_time)
+		{
+			ParamStrokeCollection param = getParamStrokeCollectionFromParamList(param_list);
+			if (null == param || null == output_property) {
+				return new List<ParamStrokeCollection.RecordInfo>();
+			}
+
+			if (only_get) {
+				getStrokeCollection(param_list, output_property);
+			} else {
+				output_property.obtainedStrokeCollectionIsUpdated = param.readRecordInfo(refresh, read_time, output_property.viewStrokeCollection) || output_property.obtainedStrokeCollectionIsUpdated;
+				output_property.readTimeOfViewStrokeCollection = param.readTime;
+			}
+
+			fixed (bool* is_visible = &output_property.mousePointerIsVisible)
+			fixed (Point* position = &output_property.mousePosition)
+			fixed (double* opacity = &output_property.mousePointerOpacity)
+			fixed (float* pressure = &output_property.mousePressure)
+			{
+				param.getMousePointerInfo(is_visible, position, opacity, pressure);
+			}
+			return param.getRecordList();
+		}
+
+		/// <summary>
 		/// 表示制限でのコレクションの取得（経過時間的なもの専用）
 		/// </summary>
 		/// <param name="param_list"></param>

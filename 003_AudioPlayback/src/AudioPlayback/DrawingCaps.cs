@@ -5,7 +5,7 @@ using System.Windows.Ink;
 
 namespace AudioPlayback
 {
-    public class DrawingCaps
+    public partial class DrawingCaps
     {
         private unsafe static DeviceCaps* drawingCaps = null;
         private unsafe static Direct3D9* direct3D = null;

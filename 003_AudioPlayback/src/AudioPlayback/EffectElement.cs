@@ -1,5 +1,3 @@
-using Core;
-using Platform.VideoEditing;
 using System.Diagnostics; // Debug.
 
 namespace AudioPlayback

@@ -141,7 +141,7 @@ namespace AudioPlayback {
 
         public static TextSourceElement CreateTextSourceElement() {
             foreach(TextSourcePluginFactory p in s_text_source_list) {
-                Element e = p.CreateInstance();
+                Element e = (Element)p.CreateInstance();
                 return (e as TextSourceElement);
             }
             return null;
@@ -150,7 +150,7 @@ namespace AudioPlayback {
         public static EffectElement CreateEffectElement(string char_code) {
             foreach(EffectPluginFactory p in s_effect_list.AsReadOnly()) {
                 if(p.charCode == char_code) {
-                    Element e = p.CreateInstance();
+                    Element e = (Element)p.CreateInstance();
                     return (e as EffectElement);
                 }
             }
@@ -162,7 +162,7 @@ namespace AudioPlayback {
             CaptureGraph g = null;
             if(s_cap_list != null) {
                 foreach(CaptorPluginFactory p in s_cap_list) {
-                    Element tmp = p.CreateInstance();
+                    Element tmp = (Element)p.CreateInstance();
                     e = (tmp as CaptureSourceElement);
                     if(e != null) {
                         g = new CaptureGraph(e);
@@ -461,6 +461,24 @@ namespace AudioPlayback {
         #endregion
 
         #region privatemethod
+        // the assemblies scanned for plug-ins: the engine's own and each one in the plug-in folder
+        private static void get_assemblies() {
+            s_assemblies = new List<Assembly>();
+            s_assemblies.Add(Assembly.GetExecutingAssembly());
+            string dir = getPluginDirPath();
+            if(Directory.Exists(dir)) {
+                foreach(string path in Directory.GetFiles(dir, "*.dll")) {
+                    try {
+                        Assembly asm = Assembly.LoadFrom(path);
+                        s_assemblies.Add(asm);
+                        Debug.Log(" " + asm.FullName);
+                    }
+                    catch(Exception) {
+                    }
+                }
+            }
+        }
+
         private static void get_pluginlist(List<FileSourcePluginFactory> factories,
                                                      Type targetType)
         {
@@ -474,7 +492,7 @@ namespace AudioPlayback {
                         && type.IsSubclassOf(targetType))
                     {
                         try {
-                            factory = FileSourcePluginFactory.Create(
+                            factory = Module1.CreateFileSourceFactory(
                                 asm, type);
                             factories.Add(factory);
                             Debug.Log(string.Format(
@@ -503,7 +521,7 @@ namespace AudioPlayback {
                         && type.IsSubclassOf(targetType))
                     {
                         try {
-                            factory = TextSourcePluginFactory.Create(
+                            factory = Module1.CreateTextSourceFactory(
                                 asm, type);
                             factories.Add(factory);
                             Debug.Log(string.Format(
@@ -532,7 +550,7 @@ namespace AudioPlayback {
                         && type.IsSubclassOf(targetType))
                     {
                         try {
-                            factory = EffectPluginFactory.Create(
+                            factory = Module1.CreateEffectFactory(
                                 asm, type);
                             factories.Add(factory);
                             Debug.Log(string.Format(
@@ -561,7 +579,7 @@ namespace AudioPlayback {
                         && type.IsSubclassOf(targetType))
                     {
                         try {
-                            factory = CaptorPluginFactory.Create(
+                            factory = Module1.CreateCaptorFactory(
                                 asm, type);
                             factories.Add(factory);
                             Debug.Log(string.Format(

@@ -1,5 +1,3 @@
-using Core;
-using Platform.VideoEditing;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;  // Debug

@@ -5,11 +5,9 @@ using System.Reflection; // need for dynamic method accessing
 using System.Timers; // need for timer class
 using System.Windows.Controls;
 using System.Windows.Ink;
-using utilities;
 using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
-using hellosysapp;
 
 namespace AudioPlayback
 {

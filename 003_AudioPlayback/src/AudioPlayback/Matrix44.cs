@@ -3,7 +3,7 @@
  * native builders: 2D transform, perspective, off-center orthographic, look-at, inverse and
  * transpose. Allocation reserves 16 extra bytes and records, in the byte just before the aligned
  * start, how far the pointer was moved; every free subtracts that byte to recover the allocated
- * address. D3D9_Matrix hands out the aligned pointer itself, and op_Subscript, Identity and
+ * address. D3D9_Matrix hands out the aligned pointer itself, and the indexer, Identity and
  * ToString treat it as 16 floats, four per row.
  */
 using System;
@@ -20,7 +20,7 @@ namespace AudioPlayback
         private NativeAlignedMatrix* mat;
         public Matrix44()
         {
-            byte* temp = (byte*)Module1.Allocate((uint) sizeof(float) * 4 * 4 + 16);
+            byte* temp = (byte*)Module1.MemAlloc((uint) sizeof(float) * 4 * 4 + 16);
             if (temp != null)
             {
                 // The offset is between 1 and 16, never 0: an address ending in 8 gets 8, and one
@@ -38,9 +38,9 @@ namespace AudioPlayback
             NativeAlignedMatrix* obj = mat;
             if (obj != null)
             {
-                // Steps back by the stored offset to reach the pointer Module1.Allocate returned,
+                // Steps back by the stored offset to reach the pointer Module1.MemAlloc returned,
                 // because only that address can be freed.
-                Module1.Free((byte*)obj - *((byte*)obj - 1));
+                Module1.MemFree((byte*)obj - *((byte*)obj - 1));
                 mat = null;
             }
         }
@@ -50,7 +50,7 @@ namespace AudioPlayback
             NativeAlignedMatrix* temp = mat;
             if (temp != null)
             {
-                Module1.Free((byte*)temp - *((byte*)temp - 1));
+                Module1.MemFree((byte*)temp - *((byte*)temp - 1));
                 mat = null;
             }
         }
@@ -107,7 +107,7 @@ namespace AudioPlayback
             // The result goes into a fresh aligned block, so the old matrix is still intact while
             // MatrixInverse reads it; only then is the old block freed and mat pointed at the new
             // one.
-            byte* temp = (byte*)Module1.Allocate((uint)sizeof(float) * 4 * 4 + 16);
+            byte* temp = (byte*)Module1.MemAlloc((uint)sizeof(float) * 4 * 4 + 16);
             if (temp != null)
             {
                 byte offset = (byte)(16 - ((long)temp & 15));
@@ -119,7 +119,7 @@ namespace AudioPlayback
           
             if (mat != null)
             {
-                Module1.Free((byte*)mat - *((byte*)mat - 1));
+                Module1.MemFree((byte*)mat - *((byte*)mat - 1));
             }
             mat = inverse;
         }
@@ -154,14 +154,14 @@ namespace AudioPlayback
             values[0] = 1f;
         }
 
-        public Vector4 op_Subscript(int index)
+        public Vector4 this[int index] { get
         {
             // Row index starts at float offset index × 4, so row 2 covers floats 8 to 11, and
             // valid indices are 0 to 3; the returned Vector4 is a copy with its own block, which
             // the caller must dispose.
             float* row = (float*)mat + index * 4;
             return new Vector4(row[0], row[1], row[2], row[3]);
-        }
+        } }
 
         public NativeMatrix* D3D9_Matrix
         {
@@ -199,7 +199,7 @@ namespace AudioPlayback
             {
                 if (mat != null)
                 {
-                    Module1.Free((byte*)mat - *((byte*)mat - 1));
+                    Module1.MemFree((byte*)mat - *((byte*)mat - 1));
                     mat = null;
                 }
             }

@@ -302,6 +302,12 @@ namespace AudioPlayback
         }
         #endregion
 
+        // every field is a value or an immutable string, so the copy shares nothing
+        public object deepCopy()
+        {
+            return this;
+        }
+
         #region saving to project-file
         /// <summary>
         /// ProjectWriterにxml形式で情報を出力する。
@@ -336,7 +342,7 @@ namespace AudioPlayback
         {
             if (this._hasVisual) {
                 string mt_str = "";
-                if (videoStreamType!=VideoStreamType.Null||audioStreamType!=AudioStreamType.Null) {
+                if (videoStreamType!=VideoStreamType.Unchecked||audioStreamType!=AudioStreamType.Unchecked) {
                     AudioStreamType audioType = audioStreamType;
                     VideoStreamType videoType = videoStreamType;
                     mt_str = string.Format("({0} {1})", videoType.ToString(), audioType.ToString());
@@ -370,7 +376,7 @@ namespace AudioPlayback
             }
             string mt_temp = "";
             AudioStreamType val1 = audioStreamType;
-            if (val1 != AudioStreamType.Null) {
+            if (val1 != AudioStreamType.Unchecked) {
                 AudioStreamType mt_temp2 = val1;
                 mt_temp = mt_temp2.ToString();
             }

@@ -1,4 +1,3 @@
-using Platform.VideoEditing;
 
 namespace AudioPlayback
 {
@@ -79,6 +78,32 @@ namespace AudioPlayback
 				*outWidth = maxWidth;
 				*outHeight = maxHeight;
 			}
+		}
+		private int privatePreviewWidth;
+		private int privatePreviewHeight;
+		/// <summary>
+		/// プレビューでの出力サイズ (未設定ならオリジナルの解像度)
+		/// </summary>
+		public virtual int previewWidth
+		{
+			get { return ( 0 != privatePreviewWidth ) ? privatePreviewWidth : Width; }
+			set { privatePreviewWidth = value; }
+		}
+		public virtual int previewHeight
+		{
+			get { return ( 0 != privatePreviewHeight ) ? privatePreviewHeight : Height; }
+			set { privatePreviewHeight = value; }
+		}
+		/// <summary>
+		/// プレビューでのピクセル数 (pixelWidth/pixelHeight をプレビューの縮小率で縮めたもの)
+		/// </summary>
+		public virtual int previewPixelWidth
+		{
+			get { return ( 0 != Width ) ? (int)( (long)pixelWidth * previewWidth / Width ) : pixelWidth; }
+		}
+		public virtual int previewPixelHeight
+		{
+			get { return ( 0 != Height ) ? (int)( (long)pixelHeight * previewHeight / Height ) : pixelHeight; }
 		}
 		/// <summary>
 		/// プレビュー解像度がオリジナルのままかどうかの状態

@@ -454,6 +454,21 @@ namespace AudioPlayback
 
 		}
 
+		/// <summary>
+		/// 読み込んだパラメータの値（プロジェクトに保存される状態とキーフレーム）を適用する
+		/// </summary>
+		protected void setValueCore(ParamBase<Type> src)
+		{
+			lock (this.lockObject)
+			{
+				this.Enable = src.Enable;
+				this.Animated = src.Animated;
+				this.EditableKeyframes = src.EditableKeyframes;
+				this.ValueNotAnimated = src.ValueNotAnimated;
+				ParamBase<Type>.CopyKeyframe(this, src);
+			}
+		}
+
 
 		/// <summary>
 		/// キーフレームのグループ分けをする
@@ -1229,6 +1244,11 @@ namespace AudioPlayback
 		/// <param name="max_val"> MaxValueを初期化する文字列</param>
 		/// <param name="min_val"> MinValueを初期化する文字列</param>
 		/// <param name="default_val"> DefaultValueを初期化する文字列</param>
+		public ParamDouble()
+			: this(null, null, Double.MaxValue, Double.MinValue, 0.0)
+		{
+		}
+
 		public ParamDouble(string name, string code,
 						   Double max_val, Double min_val,
 						   Double default_val)
@@ -1357,6 +1377,11 @@ namespace AudioPlayback
         public override bool IsSameValue(double a, double b)
         {
             return a == b ? true : false;
+        }
+
+        public override void setValue(IParam var)
+        {
+            this.setValueCore((ParamDouble)var);
         }
 
         /// <summary>

@@ -14,6 +14,11 @@ namespace AudioPlayback
 	{
 		private List<string> stringItem;
 
+		public ParamCheckBox()
+			: this(null, null, false, "")
+		{
+		}
+
 		public ParamCheckBox(String name, String code, bool default_value, String group)
 			: base(name, code, default_value, group)
 		{
@@ -72,6 +77,11 @@ namespace AudioPlayback
 		public override bool IsSameValue(bool a, bool b)
 		{
 			return (a == b);
+		}
+
+		public override void setValue(IParam var)
+		{
+			setValueCore((ParamCheckBox)var);
 		}
 
 		public override object deepCopy()

@@ -44,6 +44,10 @@ namespace AudioPlayback
         {
             return ((((((a.A == b.A) && (a.R == b.R)))) && (a.G == b.G))) && (a.B == b.B);
         }
+        public override void setValue(IParam var)
+        {
+            setValueCore((ParamColorPicker)var);
+        }
         public override object deepCopy()
         {
             var color_picker_param = (ParamColorPicker)MemberwiseClone();

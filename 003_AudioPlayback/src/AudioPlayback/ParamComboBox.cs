@@ -11,6 +11,11 @@ namespace AudioPlayback
 
 		public new event ComboBoxChangedEventHandler onChanged;
 
+		public ParamComboBox()
+			: this(null, null, "", null)
+		{
+		}
+
 		public ParamComboBox(String name, String code, String default_value, System.Collections.Generic.SortedList<string, string> item)
 			: base(name, code, default_value)
 		{
@@ -103,6 +108,11 @@ namespace AudioPlayback
 		public override bool IsSameValue(string a, string b)
 		{
 			return (0 == a.CompareTo(b));
+		}
+
+		public override void setValue(IParam var)
+		{
+			setValueCore((ParamComboBox)var);
 		}
 
 		public override object deepCopy()

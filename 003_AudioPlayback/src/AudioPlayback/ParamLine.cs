@@ -10,6 +10,13 @@ namespace AudioPlayback
 		private double thickness;
 		private Color color;
 
+		public ParamLine(string name, string code, double thickness, Color color)
+			: base(name, code, 0.0)
+		{
+			this.thickness = thickness;
+			this.color = color;
+		}
+
 		public double lineStrokeThickness
 		{
 			get

@@ -9,6 +9,11 @@ namespace AudioPlayback
 	{
 		System.Collections.Generic.SortedList<string, string> keyValue;
 
+		public ParamRadioButton()
+			: this(null, null, "", null)
+		{
+		}
+
 		public ParamRadioButton(String name, String code, String default_value, System.Collections.Generic.SortedList<string, string> item)
 			: base(name, code, default_value)
 		{
@@ -76,6 +81,11 @@ namespace AudioPlayback
 		public override bool IsSameValue(string a, string b)
 		{
 			return (0 == a.CompareTo(b));
+		}
+
+		public override void setValue(IParam var)
+		{
+			setValueCore((ParamRadioButton)var);
 		}
 
 		public override object deepCopy()

@@ -7,6 +7,11 @@ namespace AudioPlayback
 	// string型のパラメータ
 	public class ParamString : ParamBase<string>
 	{
+		public ParamString() :
+			this(null, null, "")
+		{
+		}
+
 		public ParamString(string name, string code, string default_val) :
 			base(name, code, default_val)
 		{
@@ -31,6 +36,11 @@ namespace AudioPlayback
 		public override bool IsSameValue(string a, string b)
 		{
 			return (0 == a.CompareTo(b));
+		}
+
+		public override void setValue(IParam var)
+		{
+			setValueCore((ParamString)var);
 		}
 
 		public override object deepCopy()

@@ -511,6 +511,11 @@ namespace AudioPlayback
         }
 
 
+        public ParamStrokeCollection()
+            : this(null, null, new GUIDStrokeCollection())
+        {
+        }
+
         public ParamStrokeCollection(String name, String code, GUIDStrokeCollection default_value)
             : base(name, code, default_value, false)
         {
@@ -1218,6 +1223,29 @@ namespace AudioPlayback
         public override bool IsSameValue(GUIDStrokeCollection a, GUIDStrokeCollection b)
         {
             return StrokeUtil.PrepareStrokeCollection(a, b);
+        }
+
+        public override void setValue(IParam var)
+        {
+            ParamStrokeCollection src = (ParamStrokeCollection)var;
+            lock_record_info_list();
+            try
+            {
+                setValueCore(src);
+
+                record_info_list = new List<RecordInfo>();
+                foreach (RecordInfo r in src.record_info_list)
+                {
+                    record_info_list.Add(r.Clone());
+                }
+                last_read_result_collection = src.last_read_result_collection.Clone();
+                last_read_time = 0;
+                last_ending_time = 0;
+            }
+            finally
+            {
+                unlock_record_info_list();
+            }
         }
 
         public override Object deepCopy()

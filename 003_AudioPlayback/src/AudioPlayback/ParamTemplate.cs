@@ -25,6 +25,11 @@ namespace AudioPlayback
 		String bufSelectedXamlName;
 		public TemplateViewMode viewMode;
 
+		public ParamTemplate()
+			: this(null, null, null, "")
+		{
+		}
+
 		public ParamTemplate(String name, String code, List<ParamTemplateListElement> list, String default_value)
 			: base(name, code, default_value)
 		{
@@ -102,6 +107,13 @@ namespace AudioPlayback
 		public override bool IsSameValue(string a, string b)
 		{
 			return (0 == a.CompareTo(b));
+		}
+
+		public override void setValue(IParam var)
+		{
+			ParamTemplate param = (ParamTemplate)var;
+			setValueCore(param);
+			this.viewMode = param.viewMode;
 		}
 
 		public override object deepCopy()

@@ -22,6 +22,10 @@ namespace AudioPlayback
             return base.AddKeyframe(keyframe);
         }
         public override bool IsSameValue(Vector2 a, Vector2 b) { return a.x == b.x && a.y == b.y;}
+        public override void setValue(IParam var)
+        {
+            setValueCore((ParamVector2)var);
+        }
         public override object deepCopy()
         {
             var vector2_x = (ParamVector2)MemberwiseClone();

@@ -785,7 +785,7 @@ namespace AudioPlayback {
 			try {
 				dig_ink_prop.startReference();
 				foreach(var record in record_list) {
-					if(record.strokeState == ParamStrokeCollection.RecordInfo.StrokeState.None)
+					if(record.strokeState == ParamStrokeCollection.RecordInfo.StrokeState.BeforeDraw)
 						continue;
 					C_ParticleSystem tSys_ = null;
 					if(!record.particleInfo.declaredDead) {

@@ -250,6 +250,12 @@ namespace AudioPlayback
             }
         }
 
+        /// <summary> 深いコピー </summary>
+        public object deepCopy()
+        {
+            return this;
+        }
+
         /// <summary>
         /// キーフレームのシリアライズ
         /// </summary>
@@ -334,6 +340,12 @@ namespace AudioPlayback
             return this.m_Value * interpolationRate + (1.0 - interpolationRate) * @base;
         }
 
+        /// <summary> 深いコピー </summary>
+        public object deepCopy()
+        {
+            return this;
+        }
+
         /// <summary>
         /// キーフレームのシリアライズ
         /// </summary>
@@ -360,6 +372,55 @@ namespace AudioPlayback
             }
 
             writer.endNode();
+        }
+
+        /// <summary>
+        /// キーフレームのデシリアライズ
+        /// </summary>
+        /// <param name="XmlReader">プロジェクトのNode読み込み位置</param>
+        public void load(XmlReader reader)
+        {
+            // Ｎｏｄｅの位置にいない場合
+            if (reader.Name != "BezierDoubleKeyframe" ||
+                reader.NodeType != XmlNodeType.Element)
+            {
+                // プロジェクトの更新時にバグを検出する
+                Debug.Assert(false);
+            }
+
+            // 値を読み込む
+            // Ｔｉｍｅ
+            {
+                string tmp = reader.GetAttribute("Time");
+                if (tmp != null)
+                {
+                    this.m_Time = Int64.Parse(tmp);
+                }
+            }
+            // Ｖａｌｕｅ
+            {
+                string tmp = reader.GetAttribute("Value");
+                if (tmp != null)
+                {
+                    this.m_Value = Double.Parse(tmp);
+                }
+            }
+            // Ｒｏｌｅ
+            {
+                string tmp = reader.GetAttribute("Role");
+                if (tmp != null)
+                {
+                    this.m_RoleID = (KeyframeRoleID)int.Parse(tmp);
+                }
+            }
+            // 補間 (save は列挙名で書く)
+            {
+                string tmp = reader.GetAttribute("InterpolationType");
+                if (tmp != null)
+                {
+                    this.m_InterpolationType = (InterpolationTypes)Enum.Parse(typeof(InterpolationTypes), tmp);
+                }
+            }
         }
 
         /// <summary> 時間情報 </summary>
@@ -498,6 +559,17 @@ namespace AudioPlayback
             }
         }
 
+        /// <summary> 深いコピー(値のベクトルも複製する) </summary>
+        public object deepCopy()
+        {
+            LinearVector2Keyframe copy = this;
+            if (this.m_Value != null)
+            {
+                copy.m_Value = (Vector2)this.m_Value.deepCopy();
+            }
+            return copy;
+        }
+
         /// <summary>
         /// キーフレームのシリアライズ
         /// </summary>
@@ -598,6 +670,17 @@ namespace AudioPlayback
             return new Vector2(x, y);
         }
 
+        /// <summary> 深いコピー(値のベクトルも複製する) </summary>
+        public object deepCopy()
+        {
+            BezierVector2Keyframe copy = this;
+            if (this.m_Value != null)
+            {
+                copy.m_Value = (Vector2)this.m_Value.deepCopy();
+            }
+            return copy;
+        }
+
         /// <summary>
         /// キーフレームのシリアライズ
         /// </summary>
@@ -625,6 +708,68 @@ namespace AudioPlayback
             }
 
             writer.endNode();
+        }
+
+        /// <summary>
+        /// キーフレームのデシリアライズ
+        /// </summary>
+        /// <param name="XmlReader">プロジェクトのNode読み込み位置</param>
+        public void load(XmlReader reader)
+        {
+            // Ｎｏｄｅの位置にいない場合
+            if (reader.Name != "BezierVector2Keyframe" ||
+                reader.NodeType != XmlNodeType.Element)
+            {
+                // プロジェクトの更新時にバグを検出する
+                Debug.Assert(false);
+            }
+
+            // 値を読み込む
+            // Ｔｉｍｅ
+            {
+                string tmp = reader.GetAttribute("Time");
+                if (tmp != null)
+                {
+                    this.m_Time = Int64.Parse(tmp);
+                }
+            }
+            // Ｖａｌｕｅ
+            {
+                float x = 0.0f;
+                {
+                    string tmp = reader.GetAttribute("X");
+                    if (tmp != null)
+                    {
+                        x = Single.Parse(tmp);
+                    }
+                }
+                float y = 0.0f;
+                {
+                    string tmp = reader.GetAttribute("Y");
+                    if (tmp != null)
+                    {
+                        y = Single.Parse(tmp);
+                    }
+                }
+
+                this.m_Value = new Vector2(x, y);
+            }
+            // Ｒｏｌｅ
+            {
+                string tmp = reader.GetAttribute("Role");
+                if (tmp != null)
+                {
+                    this.m_RoleID = (KeyframeRoleID)int.Parse(tmp);
+                }
+            }
+            // 補間 (save は列挙名で書く)
+            {
+                string tmp = reader.GetAttribute("InterpolationType");
+                if (tmp != null)
+                {
+                    this.m_InterpolationType = (InterpolationTypes)Enum.Parse(typeof(InterpolationTypes), tmp);
+                }
+            }
         }
 
         /// <summary> 時間情報 </summary>
@@ -762,6 +907,12 @@ namespace AudioPlayback
             {
                 // 効果なし
             }
+        }
+
+        /// <summary> 深いコピー </summary>
+        public object deepCopy()
+        {
+            return this;
         }
 
         /// <summary>
@@ -917,6 +1068,12 @@ namespace AudioPlayback
             }
         }
 
+        /// <summary> 深いコピー </summary>
+        public object deepCopy()
+        {
+            return this;
+        }
+
         /// <summary>
         /// キーフレームのシリアライズ
         /// </summary>
@@ -1022,6 +1179,12 @@ namespace AudioPlayback
             return result;
         }
 
+        /// <summary> 深いコピー </summary>
+        public object deepCopy()
+        {
+            return this;
+        }
+
         /// <summary>
         /// キーフレームのシリアライズ
         /// </summary>
@@ -1048,6 +1211,56 @@ namespace AudioPlayback
             }
 
             writer.endNode();
+        }
+
+        /// <summary>
+        /// キーフレームのデシリアライズ
+        /// </summary>
+        /// <param name="XmlReader">プロジェクトのNode読み込み位置</param>
+        public void load(XmlReader reader)
+        {
+            // Ｎｏｄｅの位置にいない場合
+            if (reader.Name != "BezierColorKeyframe" ||
+                reader.NodeType != XmlNodeType.Element)
+            {
+                // プロジェクトの更新時にバグを検出する
+                Debug.Assert(false);
+            }
+
+            // 値を読み込む
+            // Ｔｉｍｅ
+            {
+                string tmp = reader.GetAttribute("Time");
+                if (tmp != null)
+                {
+                    this.m_Time = Int64.Parse(tmp);
+                }
+            }
+            // Ｖａｌｕｅ
+            {
+                string tmp = reader.GetAttribute("Value");
+                if (tmp != null)
+                {
+                    Color color = (Color)ColorConverter.ConvertFromString(tmp);
+                    this.m_Value = color;
+                }
+            }
+            // Ｒｏｌｅ
+            {
+                string tmp = reader.GetAttribute("Role");
+                if (tmp != null)
+                {
+                    this.m_RoleID = (KeyframeRoleID)int.Parse(tmp);
+                }
+            }
+            // 補間 (save は列挙名で書く)
+            {
+                string tmp = reader.GetAttribute("InterpolationType");
+                if (tmp != null)
+                {
+                    this.m_InterpolationType = (InterpolationTypes)Enum.Parse(typeof(InterpolationTypes), tmp);
+                }
+            }
         }
 
         /// <summary> 時間情報 </summary>
@@ -1188,6 +1401,12 @@ namespace AudioPlayback
             {
                 // 効果なし
             }
+        }
+
+        /// <summary> 深いコピー </summary>
+        public object deepCopy()
+        {
+            return this;
         }
 
         /// <summary>

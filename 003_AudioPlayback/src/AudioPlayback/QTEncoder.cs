@@ -89,7 +89,7 @@ namespace AudioPlayback
 		{
 			VideoFrameInfo* frame = gVideoFrame;
 			if (frame->isValid != 0){
-				surface.copySurface(frame->width, frame->height);
+				surface.copySurface(frame->baseAddress, frame->bufferSize);
 			
 				addVideoSamplesToMedia(gVideoMedia, gVideoFrame);
 			}
@@ -136,7 +136,7 @@ namespace AudioPlayback
 			string filter = null;
 			foreach(ExportableFileInfo f in QTEncoder.getExportableFileList()){
 				if(preset_info.deviceType == f.deviceType) {
-					if(preset_info.format == QTFILEOUT_FORMAT.nonFormat || preset_info.format == f.format){
+					if(preset_info.format == QTFILEOUT_FORMAT.noSelect || preset_info.format == f.format){
 						if(filter != null) {
 							filter += "|";
 						}
@@ -169,13 +169,13 @@ namespace AudioPlayback
 			ExportableFileInfo file_info = null;
 			foreach(ExportableFileInfo f in QTEncoder.getExportableFileList()){
 				if(preset_info.deviceType == f.deviceType) {
-					if(preset_info.format == QTFILEOUT_FORMAT.nonFormat || preset_info.format == f.format) {
+					if(preset_info.format == QTFILEOUT_FORMAT.noSelect || preset_info.format == f.format) {
 						file_info = f;
 						break;
 					}
 				}
 			}
-			if(preset_info.presetType != QTFILEOUT_PRESETTYPE.Default){
+			if(preset_info.presetType != QTFILEOUT_PRESETTYPE.noSelect){
 				string presetFileName = getPresetFileName(preset_info.deviceType, preset_info.presetType);
 				if(presetFileName != null) {
 					file_info.presetFileName = presetFileName;

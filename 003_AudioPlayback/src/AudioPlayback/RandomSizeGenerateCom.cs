@@ -1,5 +1,4 @@
 using AudioPlayback;
-using libecou;
 
 namespace AudioPlayback
 {

@@ -57,7 +57,7 @@ namespace AudioPlayback
 
         public override bool Draw(Texture input, TargetTexture output, DrawSchedule info)
         {
-            if (InstanceResourceState == EffectResourceState.Uninitialized)
+            if (InstanceResourceState == ResourceState.None)
             {
                 return false;
             }
@@ -95,7 +95,7 @@ namespace AudioPlayback
             }
             else
             {
-                return InstanceResourceState != EffectResourceState.Uninitialized && this.OnDraw(input, output, info);
+                return InstanceResourceState != ResourceState.None && this.OnDraw(input, output, info);
             }
         }
     }

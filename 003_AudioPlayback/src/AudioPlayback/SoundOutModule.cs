@@ -1,7 +1,6 @@
 namespace AudioPlayback
 {
     using System.Runtime.CompilerServices;
-    using utilities;
 
     public abstract class SoundOutModule
     {

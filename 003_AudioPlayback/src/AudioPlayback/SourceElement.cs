@@ -76,12 +76,12 @@ public abstract class SourceElement:Element {
 			writer.writeAttribute("BaselineWidth",transform.baselineWidth.ToString());
 			writer.writeAttribute("BaselineHeight",transform.baselineHeight.ToString());
 
-			transform.anchorPoint.save(writer);
-			transform.scale.save(writer);
-			transform.translate.save(writer);
-			transform.rotate.save(writer);
-			transform.verticalFlip.save(writer);
-			transform.horizontalFlip.save(writer);
+			transform.anchorPoint.WriteToProject(writer);
+			transform.scale.WriteToProject(writer);
+			transform.translate.WriteToProject(writer);
+			transform.rotate.WriteToProject(writer);
+			transform.verticalFlip.WriteToProject(writer);
+			transform.horizontalFlip.WriteToProject(writer);
 
 			writer.endNode();
 		}
@@ -304,7 +304,7 @@ public abstract class SourceElement:Element {
 		int breath = schd.isStrictMode ? 0 : 5;
 		//: -- リソース生成・破棄タイミング
 		if(	isPlayTime(schd)
-		   || (!schd.isParentPlayTime && 0 <= breath*1000000000L + schd.timeToInPoint && schd.timeToInPoint < 0 && !( schd.isSeeked && PlaySchedule.directorOrder.seek == schd.seekMode) && schd.state != PlayState.PAUSE)
+		   || (!schd.isParentPlayTime && 0 <= breath*1000000000L + schd.timeToInPoint && schd.timeToInPoint < 0 && !( schd.isSeeked && SeekMode.FLUSH == schd.seekMode) && schd.state != PlayState.PAUSE)
 		   ){
 			if(	ResourceState.None == InstanceResourceState){
 				OnCreateInstanceResource(schd,setting);

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Xml.Serialization;
 using System.Windows.Interop;
 
-using utility;
 
 namespace AudioPlayback
 {
@@ -325,7 +324,7 @@ namespace AudioPlayback
 
             switch (property.textType)
             {
-                case BaseTextProperty.TextType.BillBoard:
+                case BaseTextProperty.TextType.Static:
                 case BaseTextProperty.TextType.Stopwatch:
                     Rect r = getTextArea(width, height, property.resolutionWidth, property.resolutionHeight, property.isVertical);
                     property.width = (int)(r.Width);

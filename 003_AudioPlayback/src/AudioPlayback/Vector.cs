@@ -1,7 +1,7 @@
 /*
  * Wraps 2-, 3- and 4-component float vectors whose storage lives in unmanaged memory from
- * Module1.Allocate, so the raw pointer can go straight to the native math routines through
- * D3D9_Vector. Each object owns its block and frees it with Module1.Free on Dispose, then nulls
+ * Module1.MemAlloc, so the raw pointer can go straight to the native math routines through
+ * D3D9_Vector. Each object owns its block and frees it with Module1.MemFree on Dispose, then nulls
  * the pointer so a second Dispose does nothing. The component properties read and write that
  * memory directly, so changes are visible to any native code holding the same pointer. Component i
  * sits at float offset i: x at 0, y at 1, z at 2 and w at 3.
@@ -27,7 +27,7 @@ namespace AudioPlayback
         /// </summary>
         public Vector2(Vector2 v)
         {
-            NativeVector2* temp = (NativeVector2*)Module1.Allocate(2 * sizeof(float));
+            NativeVector2* temp = (NativeVector2*)Module1.MemAlloc(2 * sizeof(float));
             vec = temp;
             NativeVector2* temp2 = v.vec;
             ((float*)temp)[0] = ((float*)temp2)[0];
@@ -40,7 +40,7 @@ namespace AudioPlayback
         /// </summary>
         public Vector2(NativeVector4* pin_vec)
         {
-            NativeVector2* temp = (NativeVector2*)Module1.Allocate(2 * sizeof(float));
+            NativeVector2* temp = (NativeVector2*)Module1.MemAlloc(2 * sizeof(float));
             NativeVector2* temp2;
             if (temp != null)
             {
@@ -60,7 +60,7 @@ namespace AudioPlayback
         /// </summary>
         public Vector2(float x, float y)
         {
-            NativeVector2* temp = (NativeVector2*)Module1.Allocate(2 * sizeof(float));
+            NativeVector2* temp = (NativeVector2*)Module1.MemAlloc(2 * sizeof(float));
             NativeVector2* temp2;
             if (temp != null)
             {
@@ -79,7 +79,7 @@ namespace AudioPlayback
         {
             if (vec != null)
             {
-                Module1.Free(vec);
+                Module1.MemFree(vec);
                 vec = null;
             }
         }
@@ -88,7 +88,7 @@ namespace AudioPlayback
         {
             if (vec != null)
             {
-                Module1.Free(vec);
+                Module1.MemFree(vec);
                 vec = null;
             }
         }
@@ -164,7 +164,7 @@ namespace AudioPlayback
             {
                 if (vec != null)
                 {
-                    Module1.Free(vec);
+                    Module1.MemFree(vec);
                     vec = null;
                 }
             }
@@ -192,7 +192,7 @@ namespace AudioPlayback
         private NativeVector3* vec;
         public Vector3(Vector3 vector)
         {
-            NativeVector3* temp = (NativeVector3*)Module1.Allocate(3 * sizeof(float));
+            NativeVector3* temp = (NativeVector3*)Module1.MemAlloc(3 * sizeof(float));
             vec = temp;
             NativeVector3* temp2 = vector.vec;
             ((float*)temp)[0] = ((float*)temp2)[0];
@@ -205,7 +205,7 @@ namespace AudioPlayback
         /// </summary>
         public Vector3(float x, float y, float z)
         {
-            NativeVector3* temp = (NativeVector3*)Module1.Allocate(3 * sizeof(float));
+            NativeVector3* temp = (NativeVector3*)Module1.MemAlloc(3 * sizeof(float));
             NativeVector3* temp2;
             if (temp != null)
             {
@@ -225,7 +225,7 @@ namespace AudioPlayback
         {
             if (vec != null)
             {
-                Module1.Free(vec);
+                Module1.MemFree(vec);
                 vec = null;
             }
         }
@@ -234,7 +234,7 @@ namespace AudioPlayback
         {
             if (vec != null)
             {
-                Module1.Free(vec);
+                Module1.MemFree(vec);
                 vec = null;
             }
         }
@@ -419,7 +419,7 @@ namespace AudioPlayback
             {
                 if (vec != null)
                 {
-                    Module1.Free(vec);
+                    Module1.MemFree(vec);
                     vec = null;
                 }
             }
@@ -450,7 +450,7 @@ namespace AudioPlayback
         /// </summary>
         public Vector4(Vector4 vector)
         {
-            NativeVector4* temp = (NativeVector4*)Module1.Allocate(4 * sizeof(float));
+            NativeVector4* temp = (NativeVector4*)Module1.MemAlloc(4 * sizeof(float));
             vec = temp;
             NativeVector4* temp2 = vector.vec;
             ((float*)temp)[0] = ((float*)temp2)[0];
@@ -464,7 +464,7 @@ namespace AudioPlayback
         /// </summary>
         public Vector4(float x, float y, float z, float w)
         {
-            NativeVector4* temp = (NativeVector4*)Module1.Allocate(4 * sizeof(float));
+            NativeVector4* temp = (NativeVector4*)Module1.MemAlloc(4 * sizeof(float));
             NativeVector4* temp2;
             if (temp != null)
             {
@@ -485,7 +485,7 @@ namespace AudioPlayback
         {
             if (vec != null)
             {
-                Module1.Free(vec);
+                Module1.MemFree(vec);
                 vec = null;
             }
         }
@@ -494,7 +494,7 @@ namespace AudioPlayback
         {
             if (vec != null)
             {
-                Module1.Free(vec);
+                Module1.MemFree(vec);
                 vec = null;
             }
         }
@@ -578,7 +578,7 @@ namespace AudioPlayback
             {
                 if (vec != null)
                 {
-                    Module1.Free(vec);
+                    Module1.MemFree(vec);
                     vec = null;
                 }
             }

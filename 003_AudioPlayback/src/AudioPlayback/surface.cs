@@ -16,7 +16,7 @@ namespace AudioPlayback
     {
 		protected int width = 0;
 		protected int height = 0;
-		protected ColorFmt privateFormat = ColorFmt.Undefined;
+		protected ColorFmt privateFormat = ColorFmt.unknown;
 
         public abstract unsafe NativeHandle* D3D9_GetSurface();
 

@@ -129,7 +129,7 @@ namespace AudioPlayback
 
                     // Copies one row; the remaining destination size is passed along with the row
                     // length.
-                    Module1.memcpy(buffer, (uint)(buffer_size), src_buffer, (uint)(block_copy_size));	// CopySize x height copy to dst buffer
+                    Module1.MemCopy(buffer, (uint)(buffer_size), src_buffer, (uint)(block_copy_size));	// CopySize x height copy to dst buffer
 
                     src_buffer += src_pitch;
                     buffer_size -= block_copy_size;
@@ -145,7 +145,7 @@ namespace AudioPlayback
                 {
                     if (buffer_size <= 0)
                         break;
-                    Module1.memcpy((void*)buffer, (uint)(buffer_size), src_buffer + h, (uint)(block_copy_size));	// CopySize x height copy to dst buffer
+                    Module1.MemCopy((void*)buffer, (uint)(buffer_size), src_buffer + h, (uint)(block_copy_size));	// CopySize x height copy to dst buffer
 
                     h -= src_pitch;
                     buffer_size -= block_copy_size;
@@ -260,6 +260,7 @@ namespace AudioPlayback
         public SystemMemorySurfaceYV12(int w, int h, ColorFmt fmt)
             : base(w, h, fmt)
         {
+            createPlanes();
         }
         #endregion
         public override void onLostDevice()
@@ -335,6 +336,7 @@ namespace AudioPlayback
         {
             sysmemSurfaceY = null;
             sysmemSurfaceUV = null;
+            createPlanes();
         }
         #endregion
         public override void onLostDevice()

@@ -1,0 +1,9 @@
+using System;
+
+namespace AudioPlayback
+{
+    public class CouldNotPlayException : Exception
+    {
+        public CouldNotPlayException(string message) : base(message) { }
+    }
+}

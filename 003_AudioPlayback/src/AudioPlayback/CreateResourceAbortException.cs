@@ -1,0 +1,9 @@
+using System;
+
+namespace AudioPlayback
+{
+    public class CreateResourceAbortException : Exception
+    {
+        public CreateResourceAbortException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace AudioPlayback
+{
+    public class NotSupportedFileException : Exception
+    {
+        public NotSupportedFileException(string message) : base(message) { }
+    }
+}

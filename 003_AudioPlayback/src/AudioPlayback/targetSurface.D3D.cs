@@ -1,0 +1,241 @@
+/*
+ * The rest of the surface classes: making and releasing the native surfaces, reading a render
+ * target back into a system-memory surface, and copying a system-memory surface's pixels out to a
+ * buffer (packed formats row by row; YV12 as its Y, V and U planes, NV12 as its Y and interleaved
+ * UV planes, one after the other).
+ */
+using System;
+
+namespace AudioPlayback
+{
+    public sealed partial class TargetSurface
+    {
+        /// <summary>A render target surface; YUV formats get an RGB surface (see D3D9_GetFmt).</summary>
+        public TargetSurface(int width, int height, ColorFmt format)
+        {
+            this.width = width;
+            this.height = height;
+            this.privateFormat = format;
+            create();
+        }
+
+        private unsafe void create()
+        {
+            NativeHandle* surface;
+            Drawing.check(D3D9.CreateRenderTarget(Drawing.D3D9_GetDevice(), width, height, D3D9_GetFmt(), &surface), "CreateRenderTarget");
+            pSurface = surface;
+        }
+
+        private unsafe void clear()
+        {
+            lock (lockObject)
+            {
+                if (pSurface != null)
+                {
+                    D3D9.Release(pSurface);
+                    pSurface = null;
+                }
+            }
+        }
+
+        /// <summary>Releases the surface; onResetDevice makes it again.</summary>
+        public sealed override void onLostDevice()
+        {
+            clear();
+        }
+
+        private void onDestruct()
+        {
+            clear();
+        }
+
+        private void onFinalize()
+        {
+            clear();
+        }
+
+        public SystemMemorySurface GetResultSysSurface(SystemMemorySurface cached_surface, ColorFmt format)
+        {
+            return SystemMemorySurface.readRenderTarget(this, cached_surface, format);
+        }
+    }
+
+    public partial class SystemMemorySurface
+    {
+        /// <summary>
+        /// A surface in system memory. Packed formats get one surface now; the planar subclasses
+        /// make their plane surfaces themselves.
+        /// </summary>
+        public SystemMemorySurface(int w, int h, ColorFmt fmt)
+        {
+            width = w;
+            height = h;
+            privateFormat = fmt;
+            if (fmt != ColorFmt.YV12 && fmt != ColorFmt.I420 && fmt != ColorFmt.NV12)
+            {
+                createSurface();
+            }
+        }
+
+        protected static unsafe NativeHandle* createPlane(int w, int h, D3DFormat format)
+        {
+            NativeHandle* surface;
+            Drawing.check(D3D9.CreateOffscreenPlainSurface(Drawing.D3D9_GetDevice(), w, h, format, Direct3DPool.m_systemmem, &surface),
+                "CreateOffscreenPlainSurface");
+            return surface;
+        }
+
+        protected static unsafe void releasePlane(ref NativeHandle* surface)
+        {
+            if (surface != null)
+            {
+                D3D9.Release(surface);
+                surface = null;
+            }
+        }
+
+        private unsafe void createSurface()
+        {
+            pSurface = createPlane(width, height, D3D9_GetFmt());
+        }
+
+        protected virtual unsafe void clear()
+        {
+            lock (lockObject)
+            {
+                NativeHandle* surface = pSurface;
+                releasePlane(ref surface);
+                pSurface = surface;
+            }
+        }
+
+        public virtual unsafe void copySurface(byte* buffer_ptr, int buffer_size)
+        {
+            copySurface(buffer_ptr, buffer_size, COPYSURFACEMODE.NORMAL);
+        }
+
+        /// <summary>
+        /// Copies height rows of block_copy_size bytes out of a plane into a packed buffer
+        /// (bottom row first with INVERSE); answers the bytes written.
+        /// </summary>
+        protected unsafe int copyPlane(NativeHandle* plane, byte* buffer_ptr, int buffer_size, int block_copy_size, int height, COPYSURFACEMODE copy_mode)
+        {
+            void* bits;
+            int pitch;
+            Drawing.check(D3D9.LockRect(plane, &bits, &pitch), "LockRect");
+            try
+            {
+                surfaceBlockMemcpy(buffer_ptr, buffer_size, (byte*)bits, pitch, block_copy_size, height, copy_mode == COPYSURFACEMODE.INVERSE);
+            }
+            finally
+            {
+                D3D9.UnlockRect(plane);
+            }
+            return Math.Min(buffer_size, block_copy_size * height);
+        }
+
+        /// <summary>Copies height rows of block_copy_size bytes (the packed surface) into the buffer.</summary>
+        public virtual unsafe void copySurface(byte* buffer_ptr, int block_copy_size, int height, COPYSURFACEMODE copy_mode)
+        {
+            lock (lockObject)
+            {
+                copyPlane(pSurface, buffer_ptr, block_copy_size * height, block_copy_size, height, copy_mode);
+            }
+        }
+
+        /// <summary>
+        /// Reads the render target's pixels into cached_surface when it has the target's actual
+        /// size and the format asked for, else into a new surface, and returns it. The target's
+        /// pixels are RGB; the surface must have the target's own format.
+        /// </summary>
+        internal static unsafe SystemMemorySurface readRenderTarget(IRenderTarget target, SystemMemorySurface cached_surface, ColorFmt format)
+        {
+            SystemMemorySurface result = cached_surface;
+            if (result == null || result.Width != target.actualWidth || result.Height != target.actualHeight || result.Format != format)
+            {
+                result = new SystemMemorySurface(target.actualWidth, target.actualHeight, format);
+            }
+            Drawing.@lock();
+            try
+            {
+                Drawing.check(D3D9.GetRenderTargetData(Drawing.D3D9_GetDevice(), target.D3D9_GetSurface(), result.D3D9_GetSurface()),
+                    "GetRenderTargetData");
+            }
+            finally
+            {
+                Drawing.unlock();
+            }
+            return result;
+        }
+    }
+
+    public partial class SystemMemorySurfaceYV12
+    {
+        /// <summary>Y is width x height bytes, V and U each (width / 2) x (height / 2).</summary>
+        private unsafe void createPlanes()
+        {
+            sysmemSurfaceY = createPlane(width, height, D3DFormat.L8);
+            sysmemSurfaceU = createPlane(width / 2, height / 2, D3DFormat.L8);
+            sysmemSurfaceV = createPlane(width / 2, height / 2, D3DFormat.L8);
+        }
+
+        protected override unsafe void clear()
+        {
+            lock (lockObject)
+            {
+                NativeHandle* y = sysmemSurfaceY, u = sysmemSurfaceU, v = sysmemSurfaceV;
+                releasePlane(ref y);
+                releasePlane(ref u);
+                releasePlane(ref v);
+                sysmemSurfaceY = y;
+                sysmemSurfaceU = u;
+                sysmemSurfaceV = v;
+            }
+            base.clear();
+        }
+
+        /// <summary>Copies Y, then V, then U (the YV12 order) into the buffer, as far as it holds.</summary>
+        public override unsafe void copySurface(byte* buffer_ptr, int buffer_size, COPYSURFACEMODE copy_mode)
+        {
+            lock (lockObject)
+            {
+                int written = copyPlane(sysmemSurfaceY, buffer_ptr, buffer_size, width, height, copy_mode);
+                written += copyPlane(sysmemSurfaceV, buffer_ptr + written, buffer_size - written, width / 2, height / 2, copy_mode);
+                copyPlane(sysmemSurfaceU, buffer_ptr + written, buffer_size - written, width / 2, height / 2, copy_mode);
+            }
+        }
+    }
+
+    public partial class SystemMemorySurfaceNV12
+    {
+        /// <summary>Y is width x height bytes; UV is height / 2 rows of width bytes (U, V pairs).</summary>
+        private unsafe void createPlanes()
+        {
+            sysmemSurfaceY = createPlane(width, height, D3DFormat.L8);
+            sysmemSurfaceUV = createPlane(width / 2, height / 2, D3DFormat.A8L8);
+        }
+
+        protected override unsafe void clear()
+        {
+            lock (lockObject)
+            {
+                NativeHandle* y = sysmemSurfaceY, uv = sysmemSurfaceUV;
+                releasePlane(ref y);
+                releasePlane(ref uv);
+                sysmemSurfaceY = y;
+                sysmemSurfaceUV = uv;
+            }
+            base.clear();
+        }
+
+        /// <summary>Copies Y, then the interleaved UV plane, into the buffer, as far as it holds.</summary>
+        public override unsafe void copySurface(byte* buffer_ptr, int buffer_size, COPYSURFACEMODE copy_mode)
+        {
+            lock (lockObject)
+            {
+                int written = copyPlane(sysmemSurfaceY, buffer_ptr, buffer_size, width, height, copy_mode);
+                copyPlane(sysmemSurfaceUV, buffer_ptr + written, buffer_size - written, (width / 2) * 2, height / 2, copy_mode);
+            }
+        }
+    }
+}

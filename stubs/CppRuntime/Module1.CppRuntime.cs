@@ -1,0 +1,244 @@
+/*
+ * Stand-in for the C++ runtime that the engine's mixed-mode module was built with: its start-up and
+ * unload bookkeeping (module state, the exit-procedure table, the unload events, module-load
+ * errors, the lock object), its heap (malloc/free) and the few library helpers Module1.cs calls on
+ * strings, iterators and buffers. There is no native part here: the state is kept and handed
+ * back, exit procedures are run from the table Module1 builds, and memory comes from the process
+ * heap (Marshal.AllocHGlobal), the same heap Module1.MemAlloc uses.
+ */
+using System;
+using System.Runtime.InteropServices;
+using AudioPlayback;
+
+unsafe partial class Module1 {
+	// module state: xg/xa the start-up stage markers, ok/om the initialised flags of the default
+	// and the current domain, os the native part's flag, xd its domain count, oo the users' count
+	internal static uint xg;
+	internal static uint xa;
+	internal static bool ok;
+	internal static bool om;
+	internal static bool os;
+	internal static int xd;
+	internal static int oo;
+	// the exit-procedure table: first entry, end of the used entries, capacity
+	internal static delegate*<void>* qa;
+	internal static delegate*<void>* qb;
+	internal static uint py;
+
+	// whether this is the process's default domain
+	static bool xn()
+	{
+		return AppDomain.CurrentDomain.IsDefaultAppDomain();
+	}
+
+	// whether the native part has been started
+	static bool xo()
+	{
+		return os;
+	}
+
+	// initialises the default domain's part
+	static void xq()
+	{
+		ok = true;
+	}
+
+	// starts the native part
+	static void yd(e* state)
+	{
+		os = true;
+		xd = xd + 1;
+	}
+
+	// the native part's domain cleanup
+	static void zh()
+	{
+		xd = 0;
+	}
+
+	// the native part's last cleanup
+	static void yf()
+	{
+		os = false;
+	}
+
+	// runs the exit procedures registered in the table, last first, and empties it
+	static void yv()
+	{
+		delegate*<void>* entry = qb;
+		while (qa != null && entry > qa)
+		{
+			entry = entry - 1;
+			if (*entry != null)
+			{
+				(*entry)();
+				*entry = null;
+			}
+		}
+		qb = qa;
+	}
+
+	// the current domain's part goes away
+	static void ys()
+	{
+		om = false;
+	}
+
+	// registers the handler for the domain's unload and the process's exit
+	static void yg(EventHandler handler)
+	{
+		AppDomain.CurrentDomain.DomainUnload += handler;
+		AppDomain.CurrentDomain.ProcessExit += handler;
+	}
+
+	// a module-load error with the message of the stage that failed
+	static void yg(string message, Exception inner)
+	{
+		throw new InvalidOperationException(message, inner);
+	}
+
+	// a module-load error raised while cleaning up after another
+	static void yg(Exception error, Exception cleanupError)
+	{
+		throw new AggregateException(error, cleanupError);
+	}
+
+	// keeps the module's lock object behind HandlePointer
+	static void yg(object lockObject)
+	{
+		HandlePointer = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToPointer();
+	}
+
+	// the module's lock object, or null
+	static object yk()
+	{
+		ValueType handle = GetQcObject();
+		return handle != null ? ((GCHandle)handle).Target : null;
+	}
+
+	// lets the module's lock object go
+	static void yl()
+	{
+		ValueType handle = GetQcObject();
+		if (handle != null)
+		{
+			((GCHandle)handle).Free();
+		}
+		HandlePointer = null;
+	}
+
+	// pointer encoding of the exit table: addresses are kept as they are
+	static void* yc(void* pointer)
+	{
+		return pointer;
+	}
+
+	// the time left of a QuickTime export, as text
+	static void yg(string timeLeft)
+	{
+		AudioPlayback.Debug.Print(timeLeft);
+	}
+
+	// malloc / free
+	internal static void* yi(uint size)
+	{
+		return Marshal.AllocHGlobal((IntPtr)size).ToPointer();
+	}
+
+	internal static void ya(void* memory)
+	{
+		Marshal.FreeHGlobal((IntPtr)memory);
+	}
+
+	// releases an iterator or holder from the library's iterator bookkeeping (none kept here)
+	static void yi(void* item)
+	{
+	}
+
+	// the lock kept in native memory
+	static void yh(LockHandle* lockHandle)
+	{
+		NativeLock.Enter(lockHandle);
+	}
+
+	static void yd(LockHandle* lockHandle)
+	{
+		NativeLock.Leave(lockHandle);
+	}
+
+	// a counted string's characters: inline below 16 of capacity, else behind the address at 4
+	static sbyte* bgs(aj* text)
+	{
+		byte* s = (byte*)text;
+		return *(uint*)(s + 24) >= 16u ? (sbyte*)*(int*)(s + 4) : (sbyte*)(s + 4);
+	}
+
+	// string ordering of two keys
+	static bool bgz(dg* first, dg* second)
+	{
+		sbyte* a = bgs((aj*)first);
+		sbyte* b = bgs((aj*)second);
+		uint na = *(uint*)((byte*)first + 20);
+		uint nb = *(uint*)((byte*)second + 20);
+		uint n = na < nb ? na : nb;
+		for (uint i = 0; i < n; i++)
+		{
+			if ((byte)a[i] != (byte)b[i])
+			{
+				return (byte)a[i] < (byte)b[i];
+			}
+		}
+		return na < nb;
+	}
+
+	// an iterator starts with no owner and no node
+	static void bgh(hw.hx* iterator)
+	{
+		*(long*)iterator = 0L;
+	}
+
+	static void bgi(hz.ia* iterator)
+	{
+		*(long*)iterator = 0L;
+	}
+
+	// iterators of different containers, or of none
+	static void yg()
+	{
+		throw new InvalidOperationException("iterators incompatible");
+	}
+
+	// a buffer asked to hold more than fits
+	static void zb()
+	{
+		throw new InvalidOperationException("vector<T> too long");
+	}
+
+	// the buffer allocator: room for count floats
+	static float* yg(NativeValue* allocator, uint count)
+	{
+		return (float*)yi(count * 4u);
+	}
+
+	// destroys a node's payload: its key string gives back its characters' block
+	static void yg(jc* payload)
+	{
+		byte* s = (byte*)payload;
+		if (*(uint*)(s + 24) >= 16u)
+		{
+			ya((void*)*(int*)(s + 4));
+		}
+		*(uint*)(s + 24) = 15u;
+		*(uint*)(s + 20) = 0u;
+		*(s + 4) = 0;
+	}
+
+	// destructors of items that own nothing
+	static void yg(js* item)
+	{
+	}
+
+	static void yg(im* item)
+	{
+	}
+}
