@@ -70,6 +70,20 @@ namespace AudioPlayback {
 		PlaySlowestForward = 11,
 		PlayFastestReverse = 12,
 		PlaySlowestReverse = 13,
+		PreviewStartVideo = 14,
+		CaptureStart = 15,
+		CapturePause = 16,
+		CaptureStop = 17,
+		PlayerOpenOneFile = 18,
+		PlayerCloseFile = 19,
+		PlayerPlay = 20,
+		PlayerPause = 21,
+		PlayerStop = 22,
+		PlayerSeekToParcent = 23,
+		PlayerPauseAllMediaPins = 24,
+		PlayerResumeAllMediaPins = 25,
+		PreviewCapturePin = 26,
+		PreviewPreviewPin = 27,
 	}
 
 	public delegate void CaptureGraphErrorHandler(CaptureGraph CaptureGraph, global::System.Exception exception);
@@ -122,7 +136,7 @@ namespace AudioPlayback {
 	}
 
 	/// <summary>
-	/// unknown is 11 and comes last, so default(ColorFmt) is A8R8G8B8, not unknown. Code that needs
+	/// unknown is 11, not 0, so default(ColorFmt) is A8R8G8B8, not unknown. Code that needs
 	/// an explicit unset value must assign unknown itself.
 	/// </summary>
 	public enum ColorFmt : int {
@@ -138,6 +152,9 @@ namespace AudioPlayback {
 		V8U8 = 9,
 		A8L8 = 10,
 		unknown = 11,
+		GRAY32 = 12,
+		BGR32 = 13,
+		UYVY = 14,
 	}
 
 	public delegate void ComboBoxChangedEventHandler(ParamComboBox sender);

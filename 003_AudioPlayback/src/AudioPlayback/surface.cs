@@ -52,6 +52,12 @@ namespace AudioPlayback
                     return 2;
                 case ColorFmt.A8L8:
                     return 2;
+                case ColorFmt.GRAY32:
+                    return 4;
+                case ColorFmt.BGR32:
+                    return 4;
+                case ColorFmt.UYVY:
+                    return 2;
             }
             Debug.Assert(false);
             return 0;
@@ -85,6 +91,12 @@ namespace AudioPlayback
                 case ColorFmt.V8U8:
                     return 2;
                 case ColorFmt.A8L8:
+                    return 2;
+                case ColorFmt.GRAY32:
+                    return 4;
+                case ColorFmt.BGR32:
+                    return 4;
+                case ColorFmt.UYVY:
                     return 2;
             }
             Debug.Assert(false);
