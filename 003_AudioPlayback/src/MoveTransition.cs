@@ -43,7 +43,7 @@ internal sealed class MoveTransition : TransitionBase
 				offset[0] = 0;
 				offset[1] = (float)(1 - progress);
 				break;
-			case MoveDirection.Left:
+			case MoveDirection.Top:
 				offset[0] = 0;
 				offset[1] =  progress - 1;
 				break;
@@ -51,7 +51,7 @@ internal sealed class MoveTransition : TransitionBase
 				offset[0] = (float)(1 - progress);
 				offset[1] = 0;
 				break;
-			case MoveDirection.Center:
+			case MoveDirection.Left:
 				offset[0] = progress - 1;
 				offset[1] = 0;
 				break;
