@@ -10,7 +10,6 @@ using System.Threading;
 using melvimex.DiscCreator;
 using Xunit;
 using DVD = dvd::melvimex.DVDWriter;
-using Module1 = dvd::Module1;
 using DeviceHandle = dvd::DeviceHandle;
 using QfTree = dvd::QfTree;
 using RhHandle = dvd::RhHandle;
@@ -20,6 +19,9 @@ using SfNode = dvd::SfTree.SfNode;
 
 namespace Tests
 {
+	// inside the namespace: 003's own global Module1 is visible to the tests too
+	using Module1 = dvd::Module1;
+
 	[Collection("DiscDrives")]
 	public unsafe class DVDWriterTests : IDisposable
 	{

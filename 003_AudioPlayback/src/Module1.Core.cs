@@ -1,5 +1,8 @@
 using System.Timers;
 
+// the csproj's InternalsVisibleTo item is not generated (GenerateAssemblyInfo is off)
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 // Module1 members called by the core files.
 unsafe partial class Module1
 {
