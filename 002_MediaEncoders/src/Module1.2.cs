@@ -392,10 +392,10 @@ internal partial class Module1
         videoStreamType = default(VideoStreamType);
         audioStreamType = default(AudioStreamType);
 
-        // By default, manual setup is skipped when the global decode mode is CPU. A manualSetup
+        // By default, manual setup is skipped when the integrated decoder is disabled. A manualSetup
         // value overrides that either way: true forces an attempt, and false returns false at
         // once.
-        bool flag = (IntegratedCodecManager.decodeMode == IntegratedCodecManager.DecodeMode.CPU);
+        bool flag = (IntegratedCodecManager.decodeMode == IntegratedCodecManager.DecodeMode.Disabled);
         if (manualSetup.HasValue)
         {
             flag = !manualSetup.Value;
@@ -1338,8 +1338,8 @@ internal partial class Module1
 
     /// <summary>
     /// Returns true when the reader's position has reached the last set bit of the data, or has
-    /// passed the end of the data. The data start is at offset 4, the byte length at offset 8 and
-    /// the bit position at offset 12.
+    /// passed the end of the data. The data start is at offset 0 (pointer-sized), the byte length
+    /// at offset 8 and the bit position at offset 12.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool HasMoreBits(BitReader* reader)
@@ -1350,13 +1350,13 @@ internal partial class Module1
         {
             return true;
         }
-        int num3 = *(int*)((byte*)reader + 4);
+        nint num3 = *(nint*)reader;
         // Starts at the final byte and walks back past zero bytes to find the last byte that has a
         // set bit.
         byte* pv2 = (byte*)(num2 + num3 - 1);
         if (*pv2 == 0)
         {
-            while (!((uint)num3 > (uint)pv2))
+            while (!((nuint)num3 > (nuint)pv2))
             {
                 pv2--;
                 if (*pv2 != 0)
@@ -1366,7 +1366,7 @@ internal partial class Module1
             }
         }
         // If no nonzero byte is found, the method reports true.
-        if (!((uint)pv2 >= (uint)num3))
+        if (!((nuint)pv2 >= (nuint)num3))
         {
             Debug.DebugAssert(false);
             return true;

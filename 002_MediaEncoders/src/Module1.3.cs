@@ -110,7 +110,7 @@ internal partial class Module1
             }
             default:
             {
-                MediaEncoders.Debug.Assert(false);
+                AudioPlayback.Debug.Assert(false);
                 return 0;
             }
         }
@@ -129,7 +129,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)list + 12)) <= (uint)last))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)list;
         *(int*)((byte*)result + 4) = (int)last;
@@ -140,7 +140,7 @@ internal partial class Module1
     {
         if (index >= (uint)((*(int*)((byte*)list + 16) - *(int*)((byte*)list + 12)) >> 4))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         return (ph*)(*(int*)((byte*)list + 12) + (int)(index * 16u));
     }
@@ -153,7 +153,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (position > (uint)(*(int*)((byte*)source + 28) + (int)start))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)source;
         *(int*)((byte*)result + 4) = (int)position;
@@ -168,7 +168,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (start > position)
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)source;
         *(int*)((byte*)result + 4) = (int)position;
@@ -190,7 +190,7 @@ internal partial class Module1
         }
         if ((byte)hasContainer == 0 || (byte)((int)container == *(int*)right ? 1 : 0) == 0)
         {
-            cqf();
+            ThrowOutOfRange();
         }
         return (byte)(*(int*)((byte*)left + 4) == *(int*)((byte*)right + 4) ? 1 : 0) == 0;
     }
@@ -201,7 +201,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)container + 12)) <= (uint)position))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)container;
         *(int*)((byte*)result + 4) = (int)position;
@@ -214,7 +214,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)position <= (uint)(*(int*)((byte*)container + 16))))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)container;
         *(int*)((byte*)result + 4) = (int)position;
@@ -227,7 +227,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)position <= (uint)(*(int*)((byte*)container + 16))))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)container;
         *(int*)((byte*)result + 4) = (int)position;
@@ -240,7 +240,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)container + 12)) <= (uint)position))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)container;
         *(int*)((byte*)result + 4) = (int)position;
@@ -500,28 +500,30 @@ internal partial class Module1
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    // The parser keeps its buffer's start, end, current and next positions as addresses at
+    // 266784, 266792, 266800 and 266808; sizes and counts stay ints.
     internal static unsafe bool FillBitstreamBuffer(lp* parser)
     {
         int* sizeSlot;
         int lengthSize;
-        uint current;
+        nint current;
         int size;
         uint length;
         int bufferSize;
-        int* nextSlot;
+        nint* nextSlot;
         uint remaining;
         byte* cursor;
         byte* next;
-        int bufferStart;
-        uint pending;
+        nint bufferStart;
+        nint pending;
         byte* first;
         if (*((byte*)parser + 266764) == 0)
         {
-            nextSlot = (int*)((byte*)parser + 266756);
-            if (*(int*)((byte*)parser + 266748) == 0 && *nextSlot == 0)
+            nextSlot = (nint*)((byte*)parser + 266808);
+            if (*(nint*)((byte*)parser + 266800) == 0 && *nextSlot == 0)
             {
-                first = FindStartCode(parser, (byte*)(*(int*)((byte*)parser + 266736)));
-                *(int*)((byte*)parser + 266748) = (int)first;
+                first = FindStartCode(parser, (byte*)(*(nint*)((byte*)parser + 266784)));
+                *(nint*)((byte*)parser + 266800) = (nint)first;
                 if (first == null)
                 {
                     return false;
@@ -529,25 +531,25 @@ internal partial class Module1
             }
             else
             {
-                pending = (uint)(*nextSlot);
-                if (pending == 0u)
+                pending = *nextSlot;
+                if (pending == 0)
                 {
                     return false;
                 }
-                *(int*)((byte*)parser + 266748) = (int)pending;
+                *(nint*)((byte*)parser + 266800) = pending;
             }
-            current = (uint)(*(int*)((byte*)parser + 266748));
+            current = *(nint*)((byte*)parser + 266800);
             next = FindStartCode(parser, (byte*)current);
-            *nextSlot = (int)next;
+            *nextSlot = (nint)next;
             if (next == null)
             {
                 sizeSlot = (int*)((byte*)parser + 266752);
-                *sizeSlot = *(int*)((byte*)parser + 266740) - (int)current;
+                *sizeSlot = (int)(*(nint*)((byte*)parser + 266792) - current);
             }
             else
             {
                 sizeSlot = (int*)((byte*)parser + 266752);
-                *sizeSlot = (int)next - (int)current - 3;
+                *sizeSlot = (int)((nint)next - current - 3);
             }
             if (*sizeSlot <= 0)
             {
@@ -556,10 +558,10 @@ internal partial class Module1
             }
             return true;
         }
-        current = (uint)(*(int*)((byte*)parser + 266748));
-        if (current == 0u)
+        current = *(nint*)((byte*)parser + 266800);
+        if (current == 0)
         {
-            bufferStart = *(int*)((byte*)parser + 266736);
+            bufferStart = *(nint*)((byte*)parser + 266784);
             cursor = (byte*)bufferStart;
             length = 0u;
             lengthSize = *(int*)((byte*)parser + 266768);
@@ -589,7 +591,7 @@ internal partial class Module1
             {
                 return false;
             }
-            *(int*)((byte*)parser + 266748) = lengthSize + bufferStart;
+            *(nint*)((byte*)parser + 266800) = lengthSize + bufferStart;
         }
         else
         {
@@ -603,8 +605,8 @@ internal partial class Module1
             {
                 return false;
             }
-            length = ReadBigEndianBits(parser, (byte*)(size + (int)current), lengthSize);
-            *(int*)((byte*)parser + 266748) = lengthSize + size + (int)current;
+            length = ReadBigEndianBits(parser, (byte*)(size + current), lengthSize);
+            *(nint*)((byte*)parser + 266800) = lengthSize + size + current;
             *sizeSlot = (int)length;
         }
         size = *sizeSlot;
@@ -618,8 +620,8 @@ internal partial class Module1
     internal static unsafe byte* FindStartCode(lp* parser, byte* start)
     {
         byte* cursor = start;
-        uint limit = (uint)(*(int*)((byte*)parser + 266740) - 3);
-        if (!((uint)start > limit))
+        nuint limit = (nuint)(*(nint*)((byte*)parser + 266792) - 3);
+        if (!((nuint)start > limit))
         {
             do
             {
@@ -629,7 +631,7 @@ internal partial class Module1
                 }
                 cursor += 1;
             }
-            while ((uint)cursor <= limit);
+            while ((nuint)cursor <= limit);
         }
         return null;
     }
@@ -704,8 +706,8 @@ internal partial class Module1
             *((byte*)sps + 1712) = hasChromaLocation;
             if (hasChromaLocation != 0)
             {
-                *(int*)((byte*)sps + 1716) = (int)cpz(reader);
-                *(int*)((byte*)sps + 1720) = (int)cpz(reader);
+                *(int*)((byte*)sps + 1716) = (int)ReadBits(reader);
+                *(int*)((byte*)sps + 1720) = (int)ReadBits(reader);
             }
             hasTiming = (byte)(cqe((lf*)reader) ? 1 : 0);
             *((byte*)sps + 1724) = hasTiming;
@@ -737,12 +739,12 @@ internal partial class Module1
             if (hasRestriction != 0)
             {
                 *(bool*)((byte*)sps + 2571) = cqe((lf*)reader);
-                *(int*)((byte*)sps + 2572) = (int)cpz(reader);
-                *(int*)((byte*)sps + 2576) = (int)cpz(reader);
-                *(int*)((byte*)sps + 2584) = (int)cpz(reader);
-                *(int*)((byte*)sps + 2580) = (int)cpz(reader);
-                *(int*)((byte*)sps + 2588) = (int)cpz(reader);
-                *(int*)((byte*)sps + 2592) = (int)cpz(reader);
+                *(int*)((byte*)sps + 2572) = (int)ReadBits(reader);
+                *(int*)((byte*)sps + 2576) = (int)ReadBits(reader);
+                *(int*)((byte*)sps + 2584) = (int)ReadBits(reader);
+                *(int*)((byte*)sps + 2580) = (int)ReadBits(reader);
+                *(int*)((byte*)sps + 2588) = (int)ReadBits(reader);
+                *(int*)((byte*)sps + 2592) = (int)ReadBits(reader);
             }
         }
     }
@@ -769,7 +771,7 @@ internal partial class Module1
         long heightMbs;
         int frameMbsFactor;
         byte isValid = hasSps;
-        MediaEncoders.Debug.DebugAssert(isValid != 0);
+        AudioPlayback.Debug.DebugAssert(isValid != 0);
         spsIndex = *(int*)((byte*)parser + 266776);
         if (spsIndex < 0)
         {
@@ -778,7 +780,7 @@ internal partial class Module1
         sps = (lw*)((byte*)parser + spsIndex * 2600);
         if (*(byte*)sps == 0)
         {
-            MediaEncoders.Debug.Print("cannot calc DPB size, no sps recived.");
+            AudioPlayback.Debug.Print("cannot calc DPB size, no sps recived.");
             return 16;
         }
         int factor;
@@ -795,7 +797,7 @@ internal partial class Module1
         widthMbs = (long)(*(int*)((byte*)sps + 1640)) + 1;
         if (heightMbs <= 0 || widthMbs <= 0)
         {
-            MediaEncoders.Debug.Print("invalid picture size, cannot calc DPB size");
+            AudioPlayback.Debug.Print("invalid picture size, cannot calc DPB size");
             return 16;
         }
         switch (*(int*)((byte*)sps + 12) - 9)
@@ -890,7 +892,7 @@ internal partial class Module1
             }
             default:
             {
-                MediaEncoders.Debug.Print("undefined level, cannot calc DPB size");
+                AudioPlayback.Debug.Print("undefined level, cannot calc DPB size");
                 return 16;
             }
         }
@@ -909,7 +911,7 @@ internal partial class Module1
             maxDecFrameBuffering = *(int*)((byte*)sps + 2592);
             if (maxDecFrameBuffering > cappedDpb)
             {
-                MediaEncoders.Debug.Print("vui.max_dec_frame_buffering larger than max DPB size");
+                AudioPlayback.Debug.Print("vui.max_dec_frame_buffering larger than max DPB size");
                 return 16;
             }
             int atLeastOne;
@@ -1007,7 +1009,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)position <= (uint)(*(int*)((byte*)container + 16))))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)container;
         *(int*)((byte*)result + 4) = (int)position;
@@ -1020,7 +1022,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)container + 12)) <= (uint)position))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)container;
         *(int*)((byte*)result + 4) = (int)position;
@@ -1033,7 +1035,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)position <= (uint)(*(int*)((byte*)container + 16))))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)container;
         *(int*)((byte*)result + 4) = (int)position;
@@ -1046,7 +1048,7 @@ internal partial class Module1
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)container + 12)) <= (uint)position))
         {
-            cqf();
+            ThrowOutOfRange();
         }
         *(int*)result = *(int*)container;
         *(int*)((byte*)result + 4) = (int)position;

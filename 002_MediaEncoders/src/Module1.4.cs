@@ -187,14 +187,14 @@ internal unsafe partial class Module1
         int nFramesCopying;
         int pointer;
         int pointer2;
-        uint hBuffer = (uint)(*(int*)((nint)pThis + 324));
-        if (hBuffer != 0u)
+        nint hBuffer = *(nint*)((nint)pThis + 320);
+        if (hBuffer != 0)
         {
             pointer2 = *(int*)((nint)pThis + 344);
             if (pointer2 == 0)
                 *(long*)((nint)pThis + 336) = position;
             pointer = pointer2 * 2;
-            nFramesCopying = pBuffer.soundData(pointer + (int)hBuffer, *(int*)((nint)pThis + 328) - pointer, bytes_to_play, 16);
+            nFramesCopying = pBuffer.soundData((void*)(pointer + hBuffer), *(int*)((nint)pThis + 328) - pointer, bytes_to_play, 16);
             *(int*)((nint)pThis + 344) = *(int*)((nint)pThis + 344) + nFramesCopying;
             if (bytes_to_play <= nFramesCopying)
                 SetEventHandle(*(int*)((nint)pThis + 316));

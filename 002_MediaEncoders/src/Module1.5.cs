@@ -34,7 +34,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool CheckStatusMatch(DeviceState* state, uint status)
 	{
-		return 0u == cqg(*(int*)((nint)state + 324), status);
+		return 0u == WaitForHandle(*(int*)((nint)state + 324), status);
 	}
 
 	internal unsafe static ResultCode CheckBufferFlags(HandleBase* handle, BufferInfo* info)
@@ -113,15 +113,15 @@ internal partial class Module1
 		if (handle != 0u)
 		{
 			*(sbyte*)((nint)encoder + 548) = 1;
-			cqg(handle, uint.MaxValue);
-			cqa(*(int*)((nint)encoder + 544));
+			WaitForHandle(handle, uint.MaxValue);
+			CloseNativeHandle(*(int*)((nint)encoder + 544));
 			*(sbyte*)((nint)encoder + 548) = 0;
 			*(int*)((nint)encoder + 544) = 0;
 		}
 		guard = (LockGuard*)((nint)encoder + 552);
-		cqg(guard);
+		EnterLock(guard);
 		cqe(encoder);
-		cqf(guard);
+		LeaveLock(guard);
 		return (ResultCode)0;
 	}
 
@@ -321,7 +321,7 @@ internal partial class Module1
 			do
 			{
 				current = (NativeBlock*)((nint)current - 24);
-				dao((NativeBlock*)((nint)offset + (nint)current), current);
+				AssignElementBuffer((NativeBlock*)((nint)offset + (nint)current), current);
 			}
 			while ((nint)current != (nint)first);
 		}
@@ -444,6 +444,8 @@ internal partial class Module1
 		return 0;
 	}
 
+	// The extension-buffer list's address sits at 400 and its count at 396; addresses are
+	// pointer-sized throughout the block.
 	internal unsafe static void ConfigureStereoFormat(ConfigBlock* config, [MarshalAs(UnmanagedType.U1)] bool extended, int rate)
 	{
 		*(short*)((nint)config + 336) = 1;
@@ -468,8 +470,8 @@ internal partial class Module1
 		*(int*)((nint)config + 628) = 64;
 		*(short*)((nint)config + 680) = 16;
 		entries = (ConfigBlock*)((nint)config + 688);
-		*(int*)entries = (int)header;
-		*(int*)((nint)config + 392) = (int)entries;
+		*(nint*)entries = (nint)header;
+		*(nint*)((nint)config + 400) = (nint)entries;
 		*(short*)((nint)config + 396) = 1;
 		*(short*)((nint)config + 344) = 3750;
 	}
@@ -671,12 +673,12 @@ internal partial class Module1
 		secondEntry = (OutputConfig*)((nint)config + 688);
 		*(int*)secondEntry = 1347637059;
 		*(int*)((nint)config + 692) = 24;
-		*(int*)((nint)config + 696) = (int)data;
+		*(nint*)((nint)config + 696) = (nint)data;
 		*(short*)((nint)config + 704) = (short)length;
 		entries = (OutputConfig*)((nint)config + 712);
-		*(int*)entries = (int)firstEntry;
-		*(int*)((nint)config + 716) = (int)secondEntry;
-		*(int*)((nint)config + 392) = (int)entries;
+		*(nint*)entries = (nint)firstEntry;
+		*(nint*)((nint)config + 720) = (nint)secondEntry;
+		*(nint*)((nint)config + 400) = (nint)entries;
 		*(short*)((nint)config + 396) = 2;
 	}
 

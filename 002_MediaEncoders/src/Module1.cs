@@ -480,10 +480,10 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Deque layout used by every ring method below: base pointer at offset 4, capacity in 4-byte
-	/// slots at 8, read index at 12, write index at 16, stored count at 20, running total pushed at
-	/// 24, and a flag byte at 28 passed to the converters. Zeroing the four counters empties the
-	/// ring without touching its storage.
+	/// Deque layout used by every ring method below: base pointer at offset 0 (pointer-sized),
+	/// capacity in 4-byte slots at 8, read index at 12, write index at 16, stored count at 20,
+	/// running total pushed at 24, and a flag byte at 28 passed to the converters. Zeroing the four
+	/// counters empties the ring without touching its storage.
 	/// </summary>
 	internal unsafe static void ResetDequeIndices(DequeNative* deque)
 	{
@@ -510,8 +510,8 @@ internal partial class Module1
 		// A request larger than the stored count prints, asserts and copies nothing.
 		if (readCount > *(int*)((nint)deque + 20))
 		{
-			MediaEncoders.Debug.Print("couldnot pop front data.");
-			MediaEncoders.Debug.Assert(false);
+			AudioPlayback.Debug.Print("couldnot pop front data.");
+			AudioPlayback.Debug.Assert(false);
 			return;
 		}
 		int head = *(int*)((nint)deque + 12);
@@ -534,12 +534,12 @@ internal partial class Module1
 		if (firstCount > 0)
 		{
 			uint firstBytes = (uint)(firstCount * 4);
-			MemoryCopy((void*)data, firstBytes, (void*)(head * 4 + *(int*)((nint)deque + 4)), firstBytes);
+			MemoryCopy((void*)data, firstBytes, (void*)(head * 4 + *(nint*)deque), firstBytes);
 		}
 		if (secondCount > 0)
 		{
 			uint secondBytes = (uint)(secondCount * 4);
-			MemoryCopy((void*)(firstCount * 4 + (nint)data), secondBytes, (void*)(*(int*)((nint)deque + 4)), secondBytes);
+			MemoryCopy((void*)(firstCount * 4 + (nint)data), secondBytes, (void*)(*(nint*)deque), secondBytes);
 		}
 	}
 
@@ -549,14 +549,14 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void PushBackShorts(DequeNative* deque, short* data, int count, int format)
 	{
-		MediaEncoders.Debug.Assert(true);
+		AudioPlayback.Debug.Assert(true);
 		int freeCount = *(int*)((nint)deque + 8) - *(int*)((nint)deque + 20);
 		int pushCount = count;
 		// Input beyond the free space is dropped, not queued. Example: capacity 1024 holding 1000
 		// leaves 24 free, so a push of 50 stores 24.
 		if (count > freeCount)
 		{
-			MediaEncoders.Debug.Print("couldnot push back data. AudioDeque overflow!");
+			AudioPlayback.Debug.Print("couldnot push back data. AudioDeque overflow!");
 			pushCount = freeCount;
 		}
 		int tail = *(int*)((nint)deque + 16);
@@ -577,11 +577,11 @@ internal partial class Module1
 		{
 			if (format == 3)
 			{
-				Convert24BitSamples(tail * 4 + *(int*)((nint)deque + 4), (byte*)data, firstCount);
+				Convert24BitSamples(tail * 4 + *(nint*)deque, (byte*)data, firstCount);
 			}
 			else
 			{
-				Convert16BitSamples(tail * 4 + *(int*)((nint)deque + 4), (void*)data, firstCount, *(byte*)((nint)deque + 28) != 0);
+				Convert16BitSamples(tail * 4 + *(nint*)deque, (void*)data, firstCount, *(byte*)((nint)deque + 28) != 0);
 			}
 		}
 		// After both chunks, the write index advances modulo capacity. The stored count and the
@@ -593,11 +593,11 @@ internal partial class Module1
 				// The second chunk's source offset follows the input width, 3 bytes per sample for
 				// format 3 and 2 bytes otherwise. The destination always restarts at the ring
 				// base.
-				Convert24BitSamples(*(int*)((nint)deque + 4), (byte*)(firstCount * 3 + (nint)data), secondCount);
+				Convert24BitSamples(*(nint*)deque, (byte*)(firstCount * 3 + (nint)data), secondCount);
 			}
 			else
 			{
-				Convert16BitSamples(*(int*)((nint)deque + 4), (void*)(firstCount * 2 + (nint)data), secondCount, *(byte*)((nint)deque + 28) != 0);
+				Convert16BitSamples(*(nint*)deque, (void*)(firstCount * 2 + (nint)data), secondCount, *(byte*)((nint)deque + 28) != 0);
 			}
 		}
 		*(int*)((nint)deque + 16) = (*(int*)((nint)deque + 16) + pushCount) % *(int*)((nint)deque + 8);
@@ -611,12 +611,12 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void PushBackBytes(DequeNative* deque, byte* data, int count, int format)
 	{
-		MediaEncoders.Debug.Assert(true);
+		AudioPlayback.Debug.Assert(true);
 		int freeCount = *(int*)((nint)deque + 8) - *(int*)((nint)deque + 20);
 		int pushCount = count;
 		if (count > freeCount)
 		{
-			MediaEncoders.Debug.Print("couldnot push back data. AudioDeque overflow!");
+			AudioPlayback.Debug.Print("couldnot push back data. AudioDeque overflow!");
 			pushCount = freeCount;
 		}
 		int tail = *(int*)((nint)deque + 16);
@@ -637,11 +637,11 @@ internal partial class Module1
 		{
 			if (format == 3)
 			{
-				Convert24BitSamples(tail * 4 + *(int*)((nint)deque + 4), data, firstCount);
+				Convert24BitSamples(tail * 4 + *(nint*)deque, data, firstCount);
 			}
 			else
 			{
-				Convert8BitSamples(tail * 4 + *(int*)((nint)deque + 4), (void*)data, firstCount, *(byte*)((nint)deque + 28) != 0);
+				Convert8BitSamples(tail * 4 + *(nint*)deque, (void*)data, firstCount, *(byte*)((nint)deque + 28) != 0);
 			}
 		}
 		if (secondCount > 0)
@@ -650,11 +650,11 @@ internal partial class Module1
 			{
 				// Format 3 always steps the source 3 bytes per sample, whatever pointer type was
 				// passed in.
-				Convert24BitSamples(*(int*)((nint)deque + 4), (byte*)(firstCount * 3 + (nint)data), secondCount);
+				Convert24BitSamples(*(nint*)deque, (byte*)(firstCount * 3 + (nint)data), secondCount);
 			}
 			else
 			{
-				Convert8BitSamples(*(int*)((nint)deque + 4), (void*)(firstCount + (nint)data), secondCount, *(byte*)((nint)deque + 28) != 0);
+				Convert8BitSamples(*(nint*)deque, (void*)(firstCount + (nint)data), secondCount, *(byte*)((nint)deque + 28) != 0);
 			}
 		}
 		*(int*)((nint)deque + 16) = (*(int*)((nint)deque + 16) + pushCount) % *(int*)((nint)deque + 8);
@@ -667,12 +667,12 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void PushBackInts(DequeNative* deque, int* data, int count, int format)
 	{
-		MediaEncoders.Debug.Assert(true);
+		AudioPlayback.Debug.Assert(true);
 		int freeCount = *(int*)((nint)deque + 8) - *(int*)((nint)deque + 20);
 		int pushCount = count;
 		if (count > freeCount)
 		{
-			MediaEncoders.Debug.Print("couldnot push back data. AudioDeque overflow!");
+			AudioPlayback.Debug.Print("couldnot push back data. AudioDeque overflow!");
 			pushCount = freeCount;
 		}
 		int tail = *(int*)((nint)deque + 16);
@@ -693,22 +693,22 @@ internal partial class Module1
 		{
 			if (format == 3)
 			{
-				Convert24BitSamples(tail * 4 + *(int*)((nint)deque + 4), (byte*)data, firstCount);
+				Convert24BitSamples(tail * 4 + *(nint*)deque, (byte*)data, firstCount);
 			}
 			else
 			{
-				Convert32BitSamples(tail * 4 + *(int*)((nint)deque + 4), (void*)data, firstCount, *(byte*)((nint)deque + 28) != 0);
+				Convert32BitSamples(tail * 4 + *(nint*)deque, (void*)data, firstCount, *(byte*)((nint)deque + 28) != 0);
 			}
 		}
 		if (secondCount > 0)
 		{
 			if (format == 3)
 			{
-				Convert24BitSamples(*(int*)((nint)deque + 4), (byte*)(firstCount * 3 + (nint)data), secondCount);
+				Convert24BitSamples(*(nint*)deque, (byte*)(firstCount * 3 + (nint)data), secondCount);
 			}
 			else
 			{
-				Convert32BitSamples(*(int*)((nint)deque + 4), (void*)(firstCount * 4 + (nint)data), secondCount, *(byte*)((nint)deque + 28) != 0);
+				Convert32BitSamples(*(nint*)deque, (void*)(firstCount * 4 + (nint)data), secondCount, *(byte*)((nint)deque + 28) != 0);
 			}
 		}
 		*(int*)((nint)deque + 16) = (*(int*)((nint)deque + 16) + pushCount) % *(int*)((nint)deque + 8);
@@ -798,7 +798,7 @@ internal partial class Module1
 		int currentHeight;
 		int reducedHeight;
 		int reducedWidth;
-		int divisor = MediaEncoders.MediaInfo.GetGCD(*width, *height);
+		int divisor = AudioPlayback.MediaInfo.GetGCD(*width, *height);
 		if (divisor == 0)
 		{
 			currentWidth = *width;
@@ -890,11 +890,11 @@ internal partial class Module1
 		*(int*)root = 0;
 	}
 
-	internal unsafe static MediaEncoders.AudioPacket GetAudioPacket(AudioPacketRoot* root)
+	internal unsafe static AudioPlayback.AudioPacket GetAudioPacket(AudioPacketRoot* root)
 	{
 		System.IntPtr value = new System.IntPtr(*(int*)root);
 		System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
-		return (MediaEncoders.AudioPacket)gcHandle.Target;
+		return (AudioPlayback.AudioPacket)gcHandle.Target;
 	}
 
 	[System.Diagnostics.DebuggerStepThrough]
@@ -906,11 +906,11 @@ internal partial class Module1
 		*(int*)root = 0;
 	}
 
-	internal unsafe static MediaEncoders.DynamicTexture GetDynamicTexture(DynamicTextureRoot* root)
+	internal unsafe static AudioPlayback.DynamicTexture GetDynamicTexture(DynamicTextureRoot* root)
 	{
 		System.IntPtr value = new System.IntPtr(*(int*)root);
 		System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
-		return (MediaEncoders.DynamicTexture)gcHandle.Target;
+		return (AudioPlayback.DynamicTexture)gcHandle.Target;
 	}
 
 	internal unsafe static NativeHolderA* ClearFirstField(NativeHolderA* holder)
@@ -1102,7 +1102,7 @@ internal partial class Module1
 			*(int*)((nint)pipeline + 552) = 16;
 			*(int*)((nint)pipeline + 556) = 9;
 		}
-		int divisor = MediaEncoders.MediaInfo.GetGCD(*(int*)((nint)pipeline + 552), *(int*)((nint)pipeline + 556));
+		int divisor = AudioPlayback.MediaInfo.GetGCD(*(int*)((nint)pipeline + 552), *(int*)((nint)pipeline + 556));
 		if (divisor != 0)
 		{
 			*(int*)((nint)pipeline + 552) = *(int*)((nint)pipeline + 552) / divisor;
@@ -1168,7 +1168,7 @@ internal partial class Module1
 		if (*height == 1088)
 		{
 			*height = 1080;
-			int divisor = MediaEncoders.MediaInfo.GetGCD(*(int*)((nint)pipeline + 552), *(int*)((nint)pipeline + 556));
+			int divisor = AudioPlayback.MediaInfo.GetGCD(*(int*)((nint)pipeline + 552), *(int*)((nint)pipeline + 556));
 			if (divisor != 0)
 			{
 				*(int*)((nint)pipeline + 552) = *(int*)((nint)pipeline + 552) / divisor;
@@ -1195,7 +1195,7 @@ internal partial class Module1
 				*aspectWidth = 16;
 				*aspectHeight = 9;
 			}
-			int frameDivisor = MediaEncoders.MediaInfo.GetGCD(*aspectWidth, *aspectHeight);
+			int frameDivisor = AudioPlayback.MediaInfo.GetGCD(*aspectWidth, *aspectHeight);
 			if (frameDivisor != 0)
 			{
 				*aspectWidth = *aspectWidth / frameDivisor;
@@ -1203,7 +1203,7 @@ internal partial class Module1
 			}
 		}
 		// A final reduction keeps the ratio in lowest terms whichever path set it.
-		int finalDivisor = MediaEncoders.MediaInfo.GetGCD(*(int*)((nint)pipeline + 552), *(int*)((nint)pipeline + 556));
+		int finalDivisor = AudioPlayback.MediaInfo.GetGCD(*(int*)((nint)pipeline + 552), *(int*)((nint)pipeline + 556));
 		if (finalDivisor != 0)
 		{
 			*(int*)((nint)pipeline + 552) = *(int*)((nint)pipeline + 552) / finalDivisor;
@@ -1275,7 +1275,7 @@ internal partial class Module1
 		*(bool*)((nint)pipeline + 530) = resyncClock;
 		*(long*)((nint)pipeline + 512) = curMediaClockNanoSec;
 		*(sbyte*)((nint)pipeline + 528) = 1;
-		*(long*)((nint)pipeline + 536) = MediaEncoders.NanoClock.Now;
+		*(long*)((nint)pipeline + 536) = AudioPlayback.NanoClock.Now;
 		return true;
 	}
 
@@ -1289,7 +1289,7 @@ internal partial class Module1
 			{
 				if (0 == CloseNativeHandle(*(int*)((nint)pipeline + 388)))
 				{
-					MediaEncoders.Debug.Print("close handle failed");
+					AudioPlayback.Debug.Print("close handle failed");
 				}
 				*(int*)((nint)pipeline + 388) = CreateMutexHandle(0, 0, 0);
 			}

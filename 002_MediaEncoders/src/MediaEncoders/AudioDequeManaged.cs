@@ -107,7 +107,7 @@ public partial class AudioDequeManaged : IDisposable
 
         int* dest = packet.samples;
         DequeNative* src = m_dq;
-        Module1.cqe( src, dest, data_count );
+        Module1.CopyFrontData( src, dest, data_count );
         *(int*)((nint)src + 12) = (*(int*)((nint)src + 12) + data_count) % *(int*)((nint)src + 8);
         *(int*)((nint)src + 20) = *(int*)((nint)src + 20) - data_count;
 

@@ -194,14 +194,14 @@ namespace MediaEncoders
                 // The return value is the smaller of the request and what the packet still holds:
                 // asking for 4096 when unsoundedDataCount is 1024 reports 1024.
                 int writed_data_count = (write_data_count > packet.unsoundedDataCount ? packet.unsoundedDataCount : write_data_count);
-                // The audio pin pointer sits 116 bytes into the same native object.
-                rg* pin = *(rg**)((byte*)avmux_ptr_ + 116);
+                // The audio pin pointer sits 120 bytes into the same native object.
+                rg* pin = *(rg**)((byte*)avmux_ptr_ + 120);
 
                 if (null != pin)
                 {
                     // The pin takes REFERENCE_TIME, so the caller's timestamp is converted first.
                     long REFERENCE_TIME_time_stamp = NanoClock.toREFERENCE_TIME(time_stamp);
-                    Module1.WriteSoundData(pin, packet, write_data_count, REFERENCE_TIME_time_stamp);
+                    Module1.WriteSoundData(pin, packet, writed_data_count, REFERENCE_TIME_time_stamp);
                 }
 
                 // The count is reported even when the pin was null and nothing was written.

@@ -7,8 +7,17 @@ using System;
 
 namespace MediaEncoders
 {
-    public abstract class DShowEncoder : IEncoder
+    public abstract class DShowEncoder : IEncoder, AudioPlayback.IEncoder
     {
+        /// <summary>
+        /// Every encoder declares its own Dispose, which ends the encode; this one serves a
+        /// subclass that does not.
+        /// </summary>
+        void IDisposable.Dispose()
+        {
+            end();
+        }
+
         public abstract void begin(String output_path,
                                     int src_width, int src_height, double src_fps,
                                     int src_num_channel, int src_freq);

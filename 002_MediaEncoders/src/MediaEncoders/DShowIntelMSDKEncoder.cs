@@ -6,7 +6,7 @@ namespace MediaEncoders
         None
     }
 
-    public abstract class DShowIntelMSDKEncoder : DShowIntelMSDKEncoderBase
+    public abstract partial class DShowIntelMSDKEncoder : DShowIntelMSDKEncoderBase
     {
         protected abstract unsafe void createVideoEncoder(global::NativeErrorInfo** @out);
         protected abstract unsafe void createAudioEncoder(global::NativeErrorInfo** @out);

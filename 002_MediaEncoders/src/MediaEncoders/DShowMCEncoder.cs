@@ -142,12 +142,12 @@ namespace MediaEncoders
                 // Returns the smaller of the request and unsoundedDataCount, the same clamp the
                 // other encoders use.
                 int writed_data_count = (write_data_count > packet.unsoundedDataCount ? packet.unsoundedDataCount : write_data_count);
-                rg* audio_pin = *(rg**)((byte*)avmux_ptr_ + 116);
+                rg* audio_pin = *(rg**)((byte*)avmux_ptr_ + 120);
 
                 if (null != audio_pin)
                 {
                     long REFERENCE_TIME_time_stamp = NanoClock.toREFERENCE_TIME(time_stamp);
-                    Module1.WriteSoundData(audio_pin, packet, write_data_count, REFERENCE_TIME_time_stamp);
+                    Module1.WriteSoundData(audio_pin, packet, writed_data_count, REFERENCE_TIME_time_stamp);
                 }
 
                 data_written_ = true;

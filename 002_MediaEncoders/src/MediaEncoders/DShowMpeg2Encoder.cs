@@ -1,6 +1,6 @@
 /*
  * DirectShow MPEG-2 encoder with the same input path as the others: writeVideo and writeAudio read
- * the video and audio pin pointers at byte offsets 112 and 116 of the native mux object and pass
+ * the video and audio pin pointers at byte offsets 112 and 120 of the native mux object and pass
  * frames and samples to Module1. Input frames are GRAY32, and audio timestamps are converted to
  * REFERENCE_TIME before they are written.
  */
@@ -44,12 +44,12 @@ namespace MediaEncoders
                 // For example, a request of 4096 with 1024 samples left in the packet returns
                 // 1024.
                 int writed_data_count = (write_data_count > packet.unsoundedDataCount ? packet.unsoundedDataCount : write_data_count);
-                rg* audio_pin = *(rg**)((byte*)avmux_ptr_ + 116);
+                rg* audio_pin = *(rg**)((byte*)avmux_ptr_ + 120);
 
                 if (null != audio_pin)
                 {
                     long REFERENCE_TIME_time_stamp = NanoClock.toREFERENCE_TIME(time_stamp);
-                    Module1.WriteSoundData(audio_pin, packet, write_data_count, REFERENCE_TIME_time_stamp);
+                    Module1.WriteSoundData(audio_pin, packet, writed_data_count, REFERENCE_TIME_time_stamp);
                 }
 
                 return writed_data_count;

@@ -87,12 +87,12 @@ namespace MediaEncoders
                 // For example, a request of 2048 with 3000 samples left in the packet returns
                 // 2048.
                 int writed_data_count = (write_data_count > packet.unsoundedDataCount ? packet.unsoundedDataCount : write_data_count);
-                rg* audio_pin = *(rg**)((byte*)srcFilter + 116);
+                rg* audio_pin = *(rg**)((byte*)srcFilter + 120);
 
                 if (null != audio_pin)
                 {
                     long REFERENCE_TIME_time_stamp = NanoClock.toREFERENCE_TIME(time_stamp);
-                    Module1.WriteSoundData(audio_pin, packet, write_data_count, REFERENCE_TIME_time_stamp);
+                    Module1.WriteSoundData(audio_pin, packet, writed_data_count, REFERENCE_TIME_time_stamp);
                 }
 
                 return writed_data_count;
@@ -270,19 +270,19 @@ namespace MediaEncoders
 
         /// <summary>
         /// Unlike the other encoders there is no hasAudio test, so every call goes to the audio pin
-        /// at offset 116, and the return value is the smaller of the request and
+        /// at offset 120, and the return value is the smaller of the request and
         /// unsoundedDataCount.
         /// </summary>
         public unsafe override int writeAudio(AudioPacket packet, int write_data_count, long time_stamp)
         {
             {
                 int writed_data_count = (write_data_count > packet.unsoundedDataCount ? packet.unsoundedDataCount : write_data_count);
-                rg* audio_pin = *(rg**)((byte*)avmux_ptr_ + 116);
+                rg* audio_pin = *(rg**)((byte*)avmux_ptr_ + 120);
 
                 if (null != audio_pin)
                 {
                     long REFERENCE_TIME_time_stamp = NanoClock.toREFERENCE_TIME(time_stamp);
-                    Module1.WriteSoundData(audio_pin, packet, write_data_count, REFERENCE_TIME_time_stamp);
+                    Module1.WriteSoundData(audio_pin, packet, writed_data_count, REFERENCE_TIME_time_stamp);
                 }
 
                 return writed_data_count;

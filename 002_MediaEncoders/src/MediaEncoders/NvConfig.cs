@@ -6,7 +6,7 @@ namespace MediaEncoders
         MPEG4 = 3,
         MPEG2 = 2,
         MPEG1 = 1,
-        H264  = 4,
+        H264  = 0,
     }
 
     public enum NvMuxType {

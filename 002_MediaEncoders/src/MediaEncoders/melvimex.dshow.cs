@@ -13,7 +13,6 @@ using System.Security.Permissions;
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 using Microsoft.VisualC;
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
@@ -526,11 +525,11 @@ public sealed partial class DShowCapture : IDisposable
     }
 
     /// <summary>
-    /// ColorFmtNV12 is the result whenever the native device is gone.
+    /// NV12 is the result whenever the native device is gone.
     /// </summary>
     public unsafe ColorFmt GetColorFmt()
     {
-      ColorFmt colorFmt = ColorFmt.ColorFmtNV12;
+      ColorFmt colorFmt = ColorFmt.NV12;
       if (this.nativeDevice != null)
         colorFmt = global::Module1.cqg(this.nativeDevice);
       return colorFmt;

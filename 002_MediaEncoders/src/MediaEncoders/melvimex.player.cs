@@ -289,7 +289,7 @@ public partial class DShowPlayer : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     get
     {
-      if (this.videoPipeline != null && (this.mediaFormat == ColorFmt.ColorFmtYV12 || this.mediaFormat == ColorFmt.ColorFmtNV12))
+      if (this.videoPipeline != null && (this.mediaFormat == ColorFmt.YV12 || this.mediaFormat == ColorFmt.NV12))
         return global::Module1.cpw(this.videoPipeline);
       return false;
     }
@@ -480,9 +480,9 @@ public partial class DXVADecoderH264Managed
   unsafe global::NativeH264Decoder* decoder = null;
 
   /// <summary>
-  /// The buffer from cqf(296U) is set up by cqe with the width, height and frame duration. If that
-  /// call throws, the buffer goes to cqw before the exception propagates, and the decoder field
-  /// stays null.
+  /// The buffer from cqf(296U) is set up by ConstructH264Decoder with the width, height and frame
+  /// duration. If that call throws, the buffer goes to cqw before the exception propagates, and
+  /// the decoder field stays null.
   /// </summary>
   public unsafe DXVADecoderH264Managed(int w, int h, long one_frame_time)
   {
@@ -492,7 +492,7 @@ public partial class DXVADecoderH264Managed
     try
     {
       if (lkPtr2 != null)
-        lkPtr1 = global::Module1.cqe(lkPtr2, w, h, one_frame_time);
+        lkPtr1 = global::Module1.ConstructH264Decoder(lkPtr2, w, h, one_frame_time);
       constructed = true;
     }
     finally
