@@ -14,16 +14,17 @@ using System.Text;
 using System.Threading;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using melvimex;
+using AudioPlayback;
+using MediaEncoders;
 
-public class MediaFoundation
+public partial class MediaFoundation
 {
 	// Methods
 	public static void Startup()
 	{
 		uint num = (uint) 131184;
 		uint num2 = 0;
-		int num3 = NativeMethods.MFStartup(num, num2);
+		int num3 = MFNativeMethods.MFStartup(num, num2);
 		// A negative result is a failure code. The flag below is never set, so a later Shutdown
 		// call will skip MFShutdown.
 		if (num3 < 0)
@@ -46,7 +47,7 @@ public class MediaFoundation
 	{
 		if (IsStarted)
 		{
-			int num = NativeMethods.MFShutdown();
+			int num = MFNativeMethods.MFShutdown();
 			if (num < 0)
 			{
 				int num2 = num;
@@ -514,8 +515,8 @@ internal class StringInterop
 		// string yields IntPtr.Zero, and FreeHGlobal ignores IntPtr.Zero.
 		IntPtr ptr = Marshal.StringToHGlobalAnsi(str);
 		// Clears the target before assigning, so no earlier contents survive.
-		NativeMethods.Clear(file);
-		NativeMethods.Assign(file, (sbyte*)((void*)((void*)ptr)));
+		MFNativeMethods.Clear(file);
+		MFNativeMethods.Assign(file, (sbyte*)((void*)((void*)ptr)));
 		// The temporary buffer is freed as soon as Assign returns, so it exists only for the
 		// length of that call.
 		Marshal.FreeHGlobal(ptr);
@@ -526,8 +527,8 @@ internal class StringInterop
 		// StringToHGlobalUni makes a null-terminated UTF-16 copy, which matches the char pointer
 		// passed to Assign.
 		IntPtr ptr = Marshal.StringToHGlobalUni(str);
-		NativeMethods.Clear(buf);
-		NativeMethods.Assign(buf, (char*)((void*)((void*)ptr)));
+		MFNativeMethods.Clear(buf);
+		MFNativeMethods.Assign(buf, (char*)((void*)((void*)ptr)));
 		Marshal.FreeHGlobal(ptr);
 	}
 }
@@ -544,8 +545,8 @@ internal struct NativeStructHelper
 	[SpecialName]
 	public static unsafe void Assign(NativeStructHelper* left, NativeStructHelper* right)
 	{
-		// Passes the left pointer first and the right second to NativeMethods.Copy.
-		NativeMethods.Copy(left, right);
+		// Passes the left pointer first and the right second to MFNativeMethods.Copy.
+		MFNativeMethods.Copy(left, right);
 	}
 }
 
@@ -556,7 +557,7 @@ internal struct PointerPairHelper
 	[SpecialName]
 	public static unsafe void Assign(PointerPairHelper* left, PointerPairHelper* right)
 	{
-		// Works like NativeStructHelper.Assign: it passes left then right to NativeMethods.Copy.
-		NativeMethods.Copy(left, right);
+		// Works like NativeStructHelper.Assign: it passes left then right to MFNativeMethods.Copy.
+		MFNativeMethods.Copy(left, right);
 	}
 }

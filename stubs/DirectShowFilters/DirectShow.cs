@@ -21,7 +21,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
-internal static unsafe class DShow
+internal static unsafe partial class DShow
 {
 	public const int S_OK = 0;
 	public const int S_FALSE = 1;

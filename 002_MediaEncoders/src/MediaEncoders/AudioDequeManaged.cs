@@ -52,6 +52,14 @@ public partial class AudioDequeManaged : IDisposable
         Module1.cyt(m_dq, count);
     }
 
+    /// <summary>
+    /// Appends count 16-bit PCM samples (all channels interleaved) as full-scale slots.
+    /// </summary>
+    public unsafe void pushBack(short* data, int count)
+    {
+        Module1.PushBackShorts(m_dq, data, count, 0);
+    }
+
     public unsafe void clear()
     {
         DequeNative* dq = m_dq;

@@ -49,13 +49,14 @@ namespace MediaEncoders
         /// <summary>
         /// The colour format of the decoded frames; unknown until a source is opened.
         /// </summary>
-        ColorFmt mediaFormat = ColorFmt.unknown;
+        public ColorFmt mediaFormat = ColorFmt.unknown;
 
         /// <summary>
         /// Lets go of the native objects and the audio packet and marks the player closed.
         /// </summary>
         unsafe void clearInstanceResource()
         {
+            releaseGraph();
             if (this.audioPacket != null)
             {
                 this.audioPacket.Dispose();

@@ -184,8 +184,8 @@ public partial class DShowPlayer : IDisposable
 
   /// <summary>
   /// Each overload sets the shared byte at offset 496 to 1 for a texture and 0 for null, then
-  /// retargets its own GCHandle. The handle for this kind is at offset 508, the YV handle at 504
-  /// and the dynamic texture at 500. Setting one kind leaves the other handles' targets untouched,
+  /// retargets its own GCHandle (pointer-sized). The handle for this kind is at offset 616, the YV
+  /// handle at 608 and the dynamic texture at 600. Setting one kind leaves the other handles' targets untouched,
   /// and passing null clears this handle's target.
   /// </summary>
   public unsafe void setOutputTexture(PlanerYUVTextureSetNV tex_set)
@@ -194,7 +194,7 @@ public partial class DShowPlayer : IDisposable
     if (pipeline == null)
       return;
     *((sbyte*) pipeline + 496) = (sbyte) (tex_set != null ? 1 : 0);
-    GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*) ((byte*) pipeline + 508)));
+    GCHandle handle = GCHandle.FromIntPtr(*(IntPtr*) ((byte*) pipeline + 616));
     handle.Target = (object) tex_set;
   }
 
@@ -204,7 +204,7 @@ public partial class DShowPlayer : IDisposable
     if (pipeline == null)
       return;
     *((sbyte*) pipeline + 496) = (sbyte) (tex_set != null ? 1 : 0);
-    GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*) ((byte*) pipeline + 504)));
+    GCHandle handle = GCHandle.FromIntPtr(*(IntPtr*) ((byte*) pipeline + 608));
     handle.Target = (object) tex_set;
   }
 
@@ -214,7 +214,7 @@ public partial class DShowPlayer : IDisposable
     if (pipeline == null)
       return;
     *((sbyte*) pipeline + 496) = (sbyte) (texture != null ? 1 : 0);
-    GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*) ((byte*) pipeline + 500)));
+    GCHandle handle = GCHandle.FromIntPtr(*(IntPtr*) ((byte*) pipeline + 600));
     handle.Target = (object) texture;
   }
 

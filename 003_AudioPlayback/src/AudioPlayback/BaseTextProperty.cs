@@ -581,6 +581,8 @@ namespace AudioPlayback
             Static,
             StaffRoll,
             Stopwatch,
+            // the text source's names: typed text, and the staff roll drawn as a scroll over a tall surface
+            Normal = Static, Scroll = StaffRoll, HighSpeedSurface = StaffRoll,
         }
 
         #region ストップウォッチ

@@ -152,6 +152,48 @@ namespace AudioPlayback
 			this.writeOptionalData( writer );
 			writer.endNode();
 		}
+		/// <summary>
+		/// Takes a movie or sound file's MediaInfo: size, interlacing, frame time, duration, which
+		/// of visual and audio it has, and in and out points over the whole duration.
+		/// </summary>
+		protected void applyMediaInfo( MediaInfo info )
+		{
+			hasVisual = info.HasVisual;
+			hasAudio = info.HasAudio;
+			Width = info.Width;
+			Height = info.Height;
+			isInterlacedOutput = info.IsInterlaced;
+			OneFrameTime = info.OneFrameTime;
+			Duration = info.Duration;
+			setInOutPoint( StartTime, EndTime );
+		}
+		/// <summary>
+		/// Fills copy, a new decoder of the same kind, with this one's file, media info, times,
+		/// parameters, effects, sub-elements and transform; answers copy.
+		/// </summary>
+		protected object deepCopyTo( FileSourceElement copy )
+		{
+			copy.fileUri = fileUri;
+			copy.proxyFileUri = proxyFileUri;
+			ValueType info = getMediaInfo();
+			if( info != null )
+			{
+				copy.setMediaInfo( info );
+			}
+			copy.srcSpeed = srcSpeed;
+			copy.StartTime = StartTime;
+			copy.privateInPoint = privateInPoint;
+			copy.privateOutPoint = privateOutPoint;
+			copy.ParamList = paramDeepCopy();
+			copy.SubElementList = subElementDeepCopy();
+			foreach( EffectElement effect in EffectList )
+			{
+				copy.AddEffect( (EffectElement)effect.deepCopy() );
+			}
+			copy.transform = (TransformParam)transform.deepCopy();
+			copy.isInitLayerTransform = isInitLayerTransform;
+			return copy;
+		}
 		private bool isInterlacedOutput_ = false;
 		public virtual bool isInterlacedOutput
 		{

@@ -24,6 +24,12 @@ namespace AudioPlayback
         public int width = 0;
         public int height = 0;
         #region コンストラクタ
+        public PlanerYUVTextureSetYV(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+            create();
+        }
         /// <summary>
         /// Chroma textures are half size in each direction, e.g. 640x480 gives a 640x480 Y texture
         /// and two 320x240 ones; odd sizes round down, so 641 gives 320.
@@ -160,6 +166,12 @@ namespace AudioPlayback
         public int width = 0;
         public int height = 0;
         #region コンストラクタ
+        public PlanerYUVTextureSetNV(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+            create();
+        }
         protected void create()
         {
             texY = new DynamicTexture(width, height, ColorFmt.L8);
