@@ -1373,6 +1373,20 @@ namespace AudioPlayback
 
 		}
 
+		/// <summary>
+		/// 指定時刻にその時刻の値でキーフレームを挿入する
+		/// </summary>
+		/// <param name="time">挿入したい時間</param>
+		/// <returns>挿入できたか（同じ時刻のキーフレームがあれば値を更新して false）</returns>
+		[return: MarshalAs(UnmanagedType.U1)]
+		public override bool AddKeyframe(long time)
+		{
+			LinearDoubleKeyframe key = new LinearDoubleKeyframe();
+			key.Time = time;
+			key.Value = this.GetValue(time);
+			return null == this.AddKeyframe(key);
+		}
+
         [return: MarshalAs(UnmanagedType.U1)]
         public override bool IsSameValue(double a, double b)
         {

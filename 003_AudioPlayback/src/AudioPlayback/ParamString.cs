@@ -106,6 +106,29 @@ namespace AudioPlayback
 			{
 				this.ValueNotAnimated = attr;
 			}
+
+			if (!reader.IsEmptyElement)
+			{
+				int dpth = reader.Depth;
+				if (reader.Read())
+				{
+					do
+					{
+						if (reader.NodeType == XmlNodeType.Element)
+						{
+							IParamKeyframe<string> key = KeyframeFactory.LoadKeyframe<string>(reader);
+							if (null != key)
+								this.PrivateKeyframeList.Add(key);
+						}
+						else if (reader.NodeType == XmlNodeType.EndElement &&
+								 reader.Name == "ParamString" &&
+								 reader.Depth == dpth)
+						{
+							break;
+						}
+					} while (reader.Depth > dpth && reader.Read());
+				}
+			}
 		}
 	}
 

@@ -183,6 +183,29 @@ namespace AudioPlayback
 			{
 				viewMode.mode = TemplateViewMode.convListStringToViewMode(attr);
 			}
+
+			if (!reader.IsEmptyElement)
+			{
+				int dpth = reader.Depth;
+				if (reader.Read())
+				{
+					do
+					{
+						if (reader.NodeType == XmlNodeType.Element)
+						{
+							IParamKeyframe<string> key = KeyframeFactory.LoadKeyframe<string>(reader);
+							if (null != key)
+								this.PrivateKeyframeList.Add(key);
+						}
+						else if (reader.NodeType == XmlNodeType.EndElement &&
+								 reader.Name == "ParamTemplate" &&
+								 reader.Depth == dpth)
+						{
+							break;
+						}
+					} while (reader.Depth > dpth && reader.Read());
+				}
+			}
 		}
 	}
 }

@@ -131,7 +131,12 @@ internal sealed class EasingFunctions
 {
     public static double ApplyEasing(AudioPlayback.InterpolationTypes interpolateType, double keyFrameProgress)
     {
-        if (AudioPlayback.InterpolationTypes.EaseInW == interpolateType)
+        if (AudioPlayback.InterpolationTypes.Linear == interpolateType)
+        {
+            AudioPlayback.BezierInterpolateHelper.SetB(0.0, 0.0);
+            AudioPlayback.BezierInterpolateHelper.SetC(1.0, 1.0);
+        }
+        else if (AudioPlayback.InterpolationTypes.EaseInW == interpolateType)
         {
             AudioPlayback.BezierInterpolateHelper.SetB(0.35, 0.0);
             AudioPlayback.BezierInterpolateHelper.SetC(1.0, 0.65);
@@ -182,7 +187,7 @@ namespace AudioPlayback
             {
                 return -1;
             }
-            return 1;
+            return x.Time > y.Time ? 1 : 0;
         }
     }
 
