@@ -138,11 +138,23 @@ public sealed partial class Graph
 		writer.writeAttribute("Name", this.Info.Name);
 		writer.writeAttribute("CharCode", this.Info.CharCode);
 		writer.writeAttribute("IsSimpleGraph", this.isSimpleGraph.ToString());
+		writer.writeAttribute("Width", this.Width.ToString());
+		writer.writeAttribute("Height", this.Height.ToString());
+		writer.writeAttribute("InPoint", this.InPoint.ToString());
+		writer.writeAttribute("OutPoint", this.OutPoint.ToString());
 		this.writeParamList(writer);
 		this.writeEffectList(writer);
 		this.writeTransformParam(writer);
+		this.writeOptionalData(writer);
+		this.writeSubElementList(writer);
 		foreach (GraphLayer layer in this.graphLayers)
 		{
+			FileSourceElement fileSource = layer.source as FileSourceElement;
+			if (check_fileExists && fileSource != null && !System.IO.File.Exists(fileSource.fileUri))
+			{
+				Debug.Print("save: leaves out the missing file " + fileSource.fileUri);
+				continue;
+			}
 			layer.save(writer, true);
 		}
 		writer.endNode();
