@@ -11,7 +11,9 @@ namespace melvimex
 		const string Usage =
 			"usage: melvimex <command> [arguments]\n" +
 			"  check    run the framework check (DotNetCheck)\n" +
-			Burn.Usage;
+			Burn.Usage + "\n" +
+			Save.Usage + "\n" +
+			Open.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -25,6 +27,10 @@ namespace melvimex
 						return 0;
 					case "burn":
 						return Burn.Run(args);
+					case "save":
+						return Save.Run(args);
+					case "open":
+						return Open.Run(args);
 					default:
 						Console.WriteLine(Usage);
 						return command == null ? 0 : 2;

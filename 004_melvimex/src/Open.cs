@@ -1,0 +1,200 @@
+/*
+ * The open command: the host's part of opening a project file. It reads <Project> and, graph by
+ * graph and layer by layer, calls the engine's load helpers (parameter lists with their keyframes,
+ * effect lists, layer transform, optional data, sub-elements, the file's URIs) and hands what they
+ * return to the graphs and sources it creates; then it renders the timeline in strict mode.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Media;
+using System.Windows.Threading;
+using System.Xml;
+using AudioPlayback;
+
+namespace melvimex
+{
+	static class Open
+	{
+		public const string Usage =
+			"  open     <project>\n" +
+			"           open a project file (as save writes it) and render it frame by frame (needs WPF)";
+
+		// what an element's node holds besides its layers, read by the engine's load helpers
+		sealed class Parts
+		{
+			List<IParam> parameters;
+			List<EffectElement> effects;
+			TransformParam transform;
+			Dictionary<string, string> optional;
+			List<SubElement> subElements;
+
+			public void Read(XmlReader reader)
+			{
+				switch (reader.Name)
+				{
+					case "ParamList": parameters = Element.loadParameterList(reader); break;
+					case "EffectList": effects = SourceElement.loadEffectList(reader); break;
+					case "LayerTransform": transform = SourceElement.loadLayerTransform(reader); break;
+					case "Optional": optional = Element.loadOptionalData(reader); break;
+					default:
+						if (reader.Name == SourceElement.SubElementListName) subElements = SourceElement.loadSubElementList(reader);
+						break;
+				}
+			}
+
+			public void ApplyTo(SourceElement element)
+			{
+				element.setParameter(parameters);
+				if (effects != null) element.setEffect(effects);
+				if (transform != null) element.setTransform(transform);
+				if (optional != null) element.setOptionalData(optional);
+				element.setSubElement(subElements);
+			}
+		}
+
+		// calls child for each element directly under the reader's element; leaves the reader on its end
+		static void Children(XmlReader reader, Action<XmlReader> child)
+		{
+			if (reader.IsEmptyElement) return;
+			int depth = reader.Depth;
+			while (reader.Read() && reader.Depth > depth)
+				if (reader.NodeType == XmlNodeType.Element && reader.Depth == depth + 1)
+					child(reader);
+		}
+
+		internal static Graph Load(string path)
+		{
+			using (XmlReader reader = XmlReader.Create(path))
+			{
+				if (reader.MoveToContent() != XmlNodeType.Element || reader.Name != "Project")
+					throw new InvalidDataException(path + " is not a project file");
+				Graph graph = null;
+				Children(reader, r => { if (r.Name == "Graph" && graph == null) graph = LoadGraph(r, Path.GetDirectoryName(path)); });
+				if (graph == null) throw new InvalidDataException(path + " holds no graph");
+				return graph;
+			}
+		}
+
+		// a <Graph>: the timeline, whose layers hold simple graphs, or a simple graph of one source
+		// (null when it holds none)
+		static Graph LoadGraph(XmlReader reader, string folder)
+		{
+			bool simple = bool.Parse(reader.GetAttribute("IsSimpleGraph"));
+			long inPoint = long.Parse(reader.GetAttribute("InPoint"));
+			long outPoint = long.Parse(reader.GetAttribute("OutPoint"));
+			Graph graph = null;
+			if (!simple)
+			{
+				graph = Graph.createTimelineGraph();
+				graph.Width = int.Parse(reader.GetAttribute("Width"));
+				graph.Height = int.Parse(reader.GetAttribute("Height"));
+			}
+			var parts = new Parts();
+			Children(reader, r =>
+			{
+				if (r.Name != "Layer") { parts.Read(r); return; }
+				long start = long.Parse(r.GetAttribute("StartPoint"));
+				double priority = double.Parse(r.GetAttribute("Priority"));
+				Children(r, source =>
+				{
+					Graph loaded = LoadSource(source, folder);
+					if (simple) graph = loaded;
+					else if (loaded != null) graph.AddInput(loaded, start, priority);
+				});
+			});
+			if (graph == null) return null; // its file was missing when it was saved
+			parts.ApplyTo(graph);
+			graph.setInOutPoint(inPoint, outPoint);
+			return graph;
+		}
+
+		// a layer's source: a nested graph, or a file or text source wrapped in its simple graph
+		static Graph LoadSource(XmlReader reader, string folder)
+		{
+			if (reader.Name == "Graph") return LoadGraph(reader, folder);
+			if (reader.Name == "File")
+			{
+				string uri = FileSourceElement.loadFileUri(reader);
+				string relative = FileSourceElement.loadFileRelativeUri(reader);
+				string proxy = FileSourceElement.loadProxyFileUri(reader);
+				if (!File.Exists(uri) && relative != null && File.Exists(Path.Combine(folder, relative)))
+					uri = Path.GetFullPath(Path.Combine(folder, relative));
+				long inPoint = long.Parse(reader.GetAttribute("InPoint"));
+				long outPoint = long.Parse(reader.GetAttribute("OutPoint"));
+				var parts = new Parts();
+				Children(reader, parts.Read);
+				Graph graph = Graph.createSimpleFileSourceGraph(uri, proxy, false);
+				SourceElement source = graph.GetInput(0);
+				source.setInOutPoint(inPoint, outPoint);
+				parts.ApplyTo(source);
+				return graph;
+			}
+			if (reader.Name == TextSourceElement.SaveDataNode)
+			{
+				var property = new Dictionary<string, object>();
+				while (reader.MoveToNextAttribute())
+					property[reader.Name] = TextValue(reader.Name, reader.Value);
+				reader.MoveToElement();
+				var info = new PluginInfo { Name = (string)property[TextSourceElement.IDName], CharCode = (string)property[TextSourceElement.IDCharCode] };
+				string[] version = ((string)property[TextSourceElement.IDVersion]).Split('.');
+				info.MajorVersion = uint.Parse(version[0]);
+				info.MinorVersion = uint.Parse(version[1]);
+				info.BuildVersion = uint.Parse(version[2]);
+				property[TextSourceElement.IDInfo] = info;
+				Children(reader, r => { if (r.Name == "ParamList") property["ParamList"] = Element.loadParameterList(r); });
+				return Graph.createSimpleTextSourceGraph(property);
+			}
+			throw new InvalidDataException("unknown layer source " + reader.Name);
+		}
+
+		// a <Text> attribute as BaseTextProperty.setLoadedTextProperty and TextSourceElement take it
+		static object TextValue(string name, string value)
+		{
+			switch (name)
+			{
+				case "ResolutionWidth": case "ResolutionHeight": case "Width": case "Height": return int.Parse(value);
+				case "InPoint": case "OutPoint": case "StopwatchStartTime": case "StopwatchEndTime": return long.Parse(value);
+				case "IsVertical": case "IsStaffRollMode": return bool.Parse(value);
+				case "Document": return FlowDocumentHelper.ParseXamlReaderFormat(value);
+				case "DropShadowColor": case "CurbingInsideColor": case "CurbingOutsideColor": case "BackgroundColor": return ColorConverter.ConvertFromString(value);
+				case "DropShadowType": return Enum.Parse(typeof(BaseTextProperty.DropShadowType), value);
+				case "CurbingType": return Enum.Parse(typeof(BaseTextProperty.CurbingType), value);
+				case "TextType": return Enum.Parse(typeof(BaseTextProperty.TextType), value);
+				case "StopwatchCountDirection": return Enum.Parse(typeof(BaseTextProperty.StopwatchCountDirection), value);
+				case "StopwatchTextType": return Enum.Parse(typeof(BaseTextProperty.StopwatchTextType), value);
+				default: return value;
+			}
+		}
+
+		// renders the graph from its in point to its out point, one report per frame
+		static int Render(Graph graph)
+		{
+			int frames = 0;
+			var finished = new DispatcherFrame();
+			graph.onRendered += (visual, target, audio, packet) => Console.WriteLine("frame {0}: video {1}, audio {2}", ++frames, visual, audio);
+			graph.onStrictModeFinished += () => finished.Continue = false;
+			graph.StartStrictMode(graph.InPoint, graph.OutPoint, graph.Width, graph.Height, 0, 1.0, false, false);
+			Dispatcher.PushFrame(finished);
+			graph.Stop();
+			return frames;
+		}
+
+		public static int Run(string[] args)
+		{
+			if (args.Length < 2) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
+			string path = Path.GetFullPath(args[1]);
+			return Save.OnWpfThread(() =>
+			{
+				Graph timeline = Load(path);
+				for (int i = 0; i < timeline.GetInputCount(); i++)
+				{
+					GraphLayer layer = timeline.GetInputLayer(i);
+					Console.WriteLine("layer {0}: start {1}, {2} parameter(s), {3} effect(s)", i, layer.StartPoint, layer.source.ParamList.Count, layer.source.EffectList.Count);
+				}
+				Console.WriteLine("rendered {0} frame(s)", Render(timeline));
+				return 0;
+			});
+		}
+	}
+}
