@@ -93,6 +93,22 @@ internal static unsafe class D3DX
 		return D3D9.S_OK;
 	}
 
+	/// <summary>Reads the HLSL file and compiles its text as CompileShader does; D3DERR_NOTFOUND if it cannot be read.</summary>
+	public static int CompileShaderFromFile(string file, out byte[] function, NativeHlslShader** constant_table)
+	{
+		function = null;
+		string source;
+		try
+		{
+			source = System.IO.File.ReadAllText(file);
+		}
+		catch (IOException)
+		{
+			return D3DERR_NOTFOUND;
+		}
+		return CompileShader(source, out function, constant_table);
+	}
+
 	public static int SetFloat(NativeHlslShader* constant_table, Direct3DDevice* device, string name, float value)
 	{
 		D3D9.Get<Constants>(constant_table).Set(name, &value, 1);

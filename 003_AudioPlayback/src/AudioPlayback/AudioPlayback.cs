@@ -155,6 +155,7 @@ namespace AudioPlayback {
 		GRAY32 = 12,
 		BGR32 = 13,
 		UYVY = 14,
+		RGBA = A8R8G8B8, ARGB32 = A8R8G8B8, ARGB64 = A8R8G8B8,
 	}
 
 	public delegate void ComboBoxChangedEventHandler(ParamComboBox sender);
@@ -170,6 +171,16 @@ namespace AudioPlayback {
 		EraseByStrokeAndAnime = 7,
 		AllErase = 8,
 		PageFeed = 9,
+	}
+
+	/// <summary>
+	/// How Drawing.CreateRectVertex lays out a rectangle: UV_TYPE_0 one texture-coordinate set
+	/// running 0-1 over it; Z_NEAR_FLAG puts it on the near plane of the default view.
+	/// </summary>
+	[global::System.Flags]
+	public enum Draw3DResourceReplaceVertexMode : int {
+		UV_TYPE_0 = 0,
+		Z_NEAR_FLAG = 1,
 	}
 
 	/// <summary>
@@ -217,6 +228,7 @@ namespace AudioPlayback {
 			Mul = 4,
 			SmoothAdd = 5,
 			PreMulAlpha = 6,
+			Copy = None, Clear = None,
 		}
 
 	}
@@ -225,6 +237,7 @@ namespace AudioPlayback {
 		Pen = 0,
 		Tuning = 1,
 		Effect = 2,
+		Camera = Pen, PenChange = Pen, Color = Tuning, __RGB = Tuning, Filter = Effect, Background = Effect,
 	}
 
 	public delegate void GraphErrorHandler(Graph graph, global::System.Exception exception);
@@ -456,6 +469,7 @@ namespace AudioPlayback {
 		STOP = 0,
 		PLAY_FORWARD = 1,
 		PAUSE = 2,
+		PLAY = PLAY_FORWARD, Play = PLAY_FORWARD, RELEASE = PLAY_FORWARD,
 	}
 
 	public enum PrimType : int {
@@ -524,6 +538,9 @@ namespace AudioPlayback {
 		None = 0,
 		Creating = 1,
 		Created = 2,
+		Nothing = None, Released = None, EMPTY = None, Empty = None, NEW = None, NotResource = None,
+		PREPARING = Creating, CREATING_INSTANCE = Creating, CreatingInstanceResource = Creating,
+		Active = Created, READY = Created, Loaded = Created, OPEN = Created, Resourced = Created,
 	}
 
 	public enum SeekMode : int {
@@ -591,11 +608,20 @@ namespace AudioPlayback {
 	public enum TextureFiltering : int {
 		Point = 0,
 		Linear = 1,
+		POINT = Point, Off = Point, Bilinear = Linear,
 	}
 
 	public enum TimeRemapState : int {
 		NoTimeRemap = 0,
 		TimeRemap = 1,
+	}
+
+	/// <summary>
+	/// A rectangle vertex with a diffuse colour (white) and one or two texture-coordinate sets.
+	/// </summary>
+	public enum VertexType : int {
+		RgbaPlusUv = 0,
+		RgbaPlusTwoUv = 1,
 	}
 
 	/// <summary>

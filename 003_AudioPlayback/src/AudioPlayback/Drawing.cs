@@ -107,6 +107,22 @@ namespace AudioPlayback
             return CreateRectVertexDiffuse(texture_count, color, w, h, true);
         }
 
+        public static Vertex CreateRectVertex(VertexType type, int w, int h, [MarshalAs(UnmanagedType.U1)] bool is_point_offset)
+        {
+            return createRect(type == VertexType.RgbaPlusTwoUv ? 2 : 1, true, 0xffffffff, w, h, is_point_offset, 0.0f, 0.0f, 0.0f, 1.0f, 1.0f);
+        }
+        public static Vertex CreateRectVertex(VertexType type, int w, int h)
+        {
+            return CreateRectVertex(type, w, h, true);
+        }
+
+        /// <summary>The near plane of the default view (eye at z -10) and projection (near 0.1) is z -9.9.</summary>
+        public static Vertex CreateRectVertex(Draw3DResourceReplaceVertexMode mode, int w, int h, [MarshalAs(UnmanagedType.U1)] bool is_point_offset)
+        {
+            float z = (mode & Draw3DResourceReplaceVertexMode.Z_NEAR_FLAG) != 0 ? -9.9f : 0.0f;
+            return CreateRectVertex(1, w, h, is_point_offset, z);
+        }
+
         static public void clearRenderTarget(IRenderTarget render_target)
         {
             clearRenderTarget(render_target, 0);

@@ -9,7 +9,7 @@ namespace AudioPlayback
 {
     public class ParamColorPicker : ParamBase<Color>, IDisposable
     {
-        public enum UIType { Normal, Compact };
+        public enum UIType { Normal, Compact, ColorKey };
 
         UIType uiType_;
 

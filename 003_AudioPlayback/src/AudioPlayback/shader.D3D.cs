@@ -73,13 +73,13 @@ namespace AudioPlayback
 
     public partial class PixelShaderHLSL
     {
-        /// <summary>Compiles the HLSL source and makes the pixel shader from it.</summary>
-        public unsafe PixelShaderHLSL(string code)
+        /// <summary>Compiles the HLSL file (the plug-ins give a path) and makes the pixel shader from it.</summary>
+        public unsafe PixelShaderHLSL(string path)
         {
-            this.code = code;
+            this.code = path;
             byte[] function;
             NativeHlslShader* compiled;
-            Drawing.check(D3DX.CompileShader(code, out function, &compiled), "CompileShader");
+            Drawing.check(D3DX.CompileShaderFromFile(path, out function, &compiled), "CompileShaderFromFile " + path);
             shader = compiled;
             NativePixelShader* created;
             Drawing.check(D3D9.CreatePixelShader(Drawing.D3D9_GetDevice(), function, &created), "CreatePixelShader");

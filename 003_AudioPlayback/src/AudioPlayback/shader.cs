@@ -142,7 +142,7 @@ namespace AudioPlayback
     public partial class PixelShaderHLSL : PixelShaderBase
     {
 		/// <summary>
-		/// Compiled HLSL object and the source text it came from, held apart from the base Shader
+		/// Compiled HLSL object and the file it came from, held apart from the base Shader
 		/// pointer.
 		/// </summary>
 		unsafe NativeHlslShader* shader;
