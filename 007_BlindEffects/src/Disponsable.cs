@@ -3,13 +3,13 @@ using System.IO;
 
 internal class TextureHolder : IDisposable
 {
-	private melvimex.Texture texture = null;
+	private AudioPlayback.Texture texture = null;
 
 	public TextureHolder()
 	{
 	}
 
-	public melvimex.Texture GetTexture()
+	public AudioPlayback.Texture GetTexture()
 	{
 		return texture;
 	}
@@ -19,7 +19,7 @@ internal class TextureHolder : IDisposable
 		return texture == null;
 	}
 
-	public void SetTexture( melvimex.Texture tex )
+	public void SetTexture( AudioPlayback.Texture tex )
 	{
 		if( !ReferenceEquals( texture, tex ) )
 		{
@@ -31,9 +31,9 @@ internal class TextureHolder : IDisposable
 		}
 	}
 
-	public melvimex.Texture TakeTexture()
+	public AudioPlayback.Texture TakeTexture()
 	{
-		melvimex.Texture tex = texture;
+		AudioPlayback.Texture tex = texture;
 		texture = null;
 		return tex;
 	}

@@ -144,8 +144,8 @@ namespace BlindEffects
 
 			// Same size as the output; the pen content is rendered into it and it is then sampled
 			// as Texture1, the mask.
-			TargetTexture tempTexture = new TargetTexture(output.Width, output.Height, output.actualWidth, output.actualHeight, BlindEffects.ColorFmt.A8R8G8B8);
-			this.procAndRender(null, tempTexture, info, BlindEffects.DrawArg.DestColorOp.None);
+			TargetTexture tempTexture = new TargetTexture(output.Width, output.Height, output.actualWidth, output.actualHeight, ColorFmt.A8R8G8B8);
+			this.procAndRender(null, tempTexture, info, DrawArg.DestColorOp.None);
 			
 			DrawArg da = new DrawArg();
 			da.RenderingTarget = output;

@@ -143,6 +143,34 @@ namespace BlindEffects
 			return (object)newEffect;
 		}
 
+		/// <summary>
+		/// Draws input into output through the shared ColorKey effect: the View parameter picks
+		/// its technique (the frame before keying, the key mask, or the keyed result), and the key
+		/// colour and the three 0-255 levels are handed to it as 0-1 values at the render time.
+		/// </summary>
+		[return: MarshalAs(UnmanagedType.U1)]
+		public sealed override bool OnDraw(Texture input, TargetTexture output, DrawSchedule info)
+		{
+			string view = ((ParamComboBox)findParam("View")).GetValue(info.renderTime);
+			Color key = ((ParamColorPicker)findParam("KeyColor")).GetValue(info.renderTime);
+			DrawingEffect effect = resource_.ColorShader;
+
+			effect.setTechnique(view == "00Before" ? "Before" : view == "10Mask" ? "Mask" : "FinalResult");
+			effect.setFloatArray("keyColor", new float[] { key.R / 255f, key.G / 255f, key.B / 255f });
+			effect.setFloat("strength", (float)(((ParamDouble)findParam("Strength")).GetValue(info.renderTime) / 255.0));
+			effect.setFloat("clipBlack", (float)(((ParamDouble)findParam("ClipBlack")).GetValue(info.renderTime) / 255.0));
+			effect.setFloat("clipWhite", (float)(((ParamDouble)findParam("ClipWhite")).GetValue(info.renderTime) / 255.0));
+
+			DrawArg da = new DrawArg();
+			da.Vertex = drawingVertex_;
+			da.RenderingTarget = output;
+			da.Texture0 = input;
+			da.Effect = effect;
+
+			Drawing.Draw(da);
+			return true;
+		}
+
 		public sealed override PluginResource CreatePluginResource()
 		{
 			ColorKeyEffectResource res = new ColorKeyEffectResource();

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Effect;
-using PluginLib;
 
 namespace melvimex
 {

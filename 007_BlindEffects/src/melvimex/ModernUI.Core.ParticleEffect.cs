@@ -7,9 +7,5 @@ namespace melvimex
     [EffectElementPriority(90d)]
     public sealed partial class ParticleEffect : ParticleEffectElement
     {
-        #region Overriding
-
-        private ParticleEffectElementResource particleResource;
-        #endregion
     }
 }

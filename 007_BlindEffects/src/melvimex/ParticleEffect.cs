@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using PluginLib;
-using Effect;
 using System.Runtime.CompilerServices;
 
 namespace melvimex
