@@ -452,7 +452,7 @@ unsafe partial class Module1 {
 	/// Builds a length-prefixed copy: byte 0 holds the length and up to 255 characters follow, with
 	/// no terminator. For "abc" the buffer is 4 bytes, holding 3 and then a, b, c.
 	/// </summary>
-	static byte* ToPascalString(sbyte* text)
+	internal static byte* ToPascalString(sbyte* text)
 	{
 		sbyte* end = text;
 		if (*text != 0)
@@ -522,7 +522,7 @@ unsafe partial class Module1 {
 		return string.Format("{0:D2}:{1:D2}:{2:D2}", (object)(int)(nanoseconds / 3600000000000L), (object)((int)(nanoseconds / 60000000000L) % 60), (object)((int)(nanoseconds / 1000000000L) % 60));
 	}
 
-	static short OnConvertProgress(MovieHandle** movie, short message, short flags, int percent, int refCon)
+	internal static short OnConvertProgress(MovieHandle** movie, short message, short flags, int percent, int refCon)
 	{
 		int stage;
 		short result = 0;
@@ -552,7 +552,7 @@ unsafe partial class Module1 {
 		return result;
 	}
 
-	static int OnIndexCallback(IndexHandle* index, gj status, int error, gk state, byte* data, void* context)
+	internal static int OnIndexCallback(IndexHandle* index, gj status, int error, gk state, byte* data, void* context)
 	{
 		// The lock stored 8 bytes into the index is held while the two flag bytes are written, so
 		// readers see both change together.
@@ -574,7 +574,7 @@ unsafe partial class Module1 {
 		return 0;
 	}
 
-	static uint IncrementIndexCounter(IndexHandle* index)
+	internal static uint IncrementIndexCounter(IndexHandle* index)
 	{
 		*(int*)((byte*)index + 32) = *(int*)((byte*)index + 32) + 1;
 		return (uint)*(int*)((byte*)index + 32);

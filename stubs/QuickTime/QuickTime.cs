@@ -1,11 +1,15 @@
 /*
  * Stand-in for QuickTime (QTML start-up, the movie toolbox and its media handlers, and the session
  * licence service; outside libraries not had here), as far as the engine's QuickTime export calls
- * it. A movie file is written as it is built, as a run of chunks: a 4-byte tag, a 4-byte payload
+ * it. A movie's file is written as it is built, as a run of chunks: a 4-byte tag, a 4-byte payload
  * length, the payload (little-endian ints):
  *   "trak" track id, width, height           (a sound track has width and height 0)
  *   "mdia" track id, media type, time scale
  *   "smpl" track id, duration, byte count, then the sample's bytes as given
+ * The movie export component converts nothing: ConvertMovieToFile writes an "expt" chunk (the file
+ * type, then the exporter's settings as given) and copies the movie's chunks after it, calling the
+ * progress proc (message 0 open, 1 per chunk with the share done as a 16.16 fixed value, 2 close)
+ * and stopping when the proc answers non-zero, which it hands back.
  * Calls answer 0 (no error). A session licence is never granted: the request always answers
  * LicenseRefused and hands back no licence.
  */
@@ -75,6 +79,7 @@ internal static unsafe class NQT
 {
 	sealed class Movie
 	{
+		public string path;
 		public FileStream file;
 		public int trackCount;
 	}
@@ -104,6 +109,7 @@ internal static unsafe class NQT
 	public static short CreateMovie(string path, short* res_ref_num, MovieHandle*** movie)
 	{
 		Movie m = new Movie();
+		m.path = path;
 		m.file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read);
 		*movie = (MovieHandle**)newHandle(m);
 		*res_ref_num = 1;
@@ -116,7 +122,7 @@ internal static unsafe class NQT
 		Track t = new Track();
 		t.movie = m;
 		t.id = ++m.trackCount;
-		chunk(m, "trak", t.id, width, height);
+		chunk(m.file, "trak", t.id, width, height);
 		return (TrackHandle**)newHandle(t);
 	}
 
@@ -125,7 +131,7 @@ internal static unsafe class NQT
 		Track t = target<Track>(track);
 		Media d = new Media();
 		d.track = t;
-		chunk(t.movie, "mdia", t.id, (int)media_type, time_scale);
+		chunk(t.movie.file, "mdia", t.id, (int)media_type, time_scale);
 		return (MediaHandle**)newHandle(d);
 	}
 
@@ -136,7 +142,7 @@ internal static unsafe class NQT
 		byte[] bytes = new byte[size];
 		if (size > 0)
 			Marshal.Copy((IntPtr)data, bytes, 0, size);
-		chunk(d.track.movie, "smpl", bytes, d.track.id, duration, size);
+		chunk(d.track.movie.file, "smpl", bytes, d.track.id, duration, size);
 		return 0;
 	}
 
@@ -148,6 +154,34 @@ internal static unsafe class NQT
 			m.file = null;
 		}
 		return 0;
+	}
+
+	/// <summary>
+	/// Exports the (closed) movie to the file named by the Pascal string, as file_type with the
+	/// exporter settings given; answers what the progress proc answered when it stopped the export.
+	/// </summary>
+	public static short ConvertMovieToFile(MovieHandle** movie, byte* file_name, uint file_type, byte* settings, int settings_size,
+		delegate*<MovieHandle**, short, short, int, int, short> progress, int ref_con)
+	{
+		byte[] data = File.ReadAllBytes(target<Movie>(movie).path);
+		byte[] settings_bytes = new byte[settings_size];
+		if (settings_size > 0)
+			Marshal.Copy((IntPtr)settings, settings_bytes, 0, settings_size);
+		string path = new string((sbyte*)file_name, 1, file_name[0]);
+		using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read)) {
+			chunk(output, "expt", settings_bytes, (int)file_type);
+			short result = progress(movie, 0, 0, 0, ref_con);
+			int done = 0, percent = 0;
+			while (result == 0 && done < data.Length) {
+				int size = 8 + BitConverter.ToInt32(data, done + 4);
+				output.Write(data, done, size);
+				done += size;
+				percent = (int)((long)done * 0x10000 / data.Length);
+				result = progress(movie, 1, 0, percent, ref_con);
+			}
+			progress(movie, 2, 0, result == 0 ? 0x10000 : percent, ref_con);
+			return result;
+		}
 	}
 
 	public static void ReleaseMovie(MovieHandle** movie)
@@ -166,18 +200,18 @@ internal static unsafe class NQT
 		freeHandle(media);
 	}
 
-	static void chunk(Movie m, string tag, params int[] values)
+	static void chunk(Stream s, string tag, params int[] values)
 	{
-		chunk(m, tag, new byte[0], values);
+		chunk(s, tag, new byte[0], values);
 	}
 
-	static void chunk(Movie m, string tag, byte[] tail, params int[] values)
+	static void chunk(Stream s, string tag, byte[] tail, params int[] values)
 	{
-		m.file.Write(Encoding.ASCII.GetBytes(tag), 0, 4);
-		m.file.Write(BitConverter.GetBytes(values.Length * 4 + tail.Length), 0, 4);
+		s.Write(Encoding.ASCII.GetBytes(tag), 0, 4);
+		s.Write(BitConverter.GetBytes(values.Length * 4 + tail.Length), 0, 4);
 		foreach (int v in values)
-			m.file.Write(BitConverter.GetBytes(v), 0, 4);
-		m.file.Write(tail, 0, tail.Length);
+			s.Write(BitConverter.GetBytes(v), 0, 4);
+		s.Write(tail, 0, tail.Length);
 	}
 
 	// A handle is a pointer to a block that holds a GCHandle of the object behind it.

@@ -1,9 +1,13 @@
 namespace AudioPlayback
 {
 	using System;
+	using System.IO;
+	using System.Runtime.InteropServices;
 
 	/// <summary>
-	/// QTEncoder の残り: QuickTime の初期化と、ムービーの作成・サンプルの追加・終了。
+	/// QTEncoder の残り: QuickTime の初期化と、ムービーの作成・サンプルの追加、終了時の書き出し
+	/// (出力ファイルの種類の書き出しコンポーネントとプリセットで変換。進み具合と取り消しは
+	/// Module1.OnConvertProgress から静的メンバーへ)。
 	/// </summary>
 	public unsafe sealed partial class QTEncoder
 	{
@@ -12,6 +16,19 @@ namespace AudioPlayback
 		const uint SoundMediaType = 0x736F756Eu;	// 'soun'
 		// 映像メディアの 1 フレームの長さ (タイムスケールは fps × これ)
 		const int VideoFrameDuration = 1000;
+
+		// 書き出す形式 (null ならリストの先頭、QuickTime ムービー) と、組み立て中のムービーの一時ファイル
+		protected ExportableFileInfo gExportFileInfo;
+		protected string gMovieFileName;
+
+		/// <summary>プリセット (.rtm) を置くフォルダ。無いプリセットは書き出しコンポーネントの既定の設定になる。</summary>
+		public static string presetFolder = AppDomain.CurrentDomain.BaseDirectory;
+
+		/// <summary>書き出す形式 (getExportableFileList / getFileInfoForExportComponent の 1 つ) を決める。</summary>
+		public void setExportFileInfo(ExportableFileInfo file_info)
+		{
+			gExportFileInfo = file_info;
+		}
 
 		// QuickTime の初期化。ライセンスが要る技術を使うときはセッション ライセンスを取る
 		// (取れなければ licenseRef は null のまま)。
@@ -43,9 +60,17 @@ namespace AudioPlayback
 			gConvertProgress = 0.0;
 			gConvertStartTimeRecord = NanoClock.Now;
 
+			IntPtr ansi = Marshal.StringToHGlobalAnsi(output_path);
+			try {
+				gOutputFileName = Module1.ToPascalString((sbyte*)ansi);
+			} finally {
+				Marshal.FreeHGlobal(ansi);
+			}
+			gMovieFileName = Path.GetTempFileName();
+
 			MovieHandle** movie;
 			short res_ref_num;
-			checkQuickTimeAPIError("CreateMovie", NQT.CreateMovie(output_path, &res_ref_num, &movie));
+			checkQuickTimeAPIError("CreateMovie", NQT.CreateMovie(gMovieFileName, &res_ref_num, &movie));
 			gMovie = movie;
 			gResRefNum = res_ref_num;
 			isFinished = false;
@@ -85,8 +110,31 @@ namespace AudioPlayback
 				return;
 			isFinished = true;
 
-			checkQuickTimeAPIError("CloseMovie", NQT.CloseMovie(gMovie));
+			try {
+				checkQuickTimeAPIError("CloseMovie", NQT.CloseMovie(gMovie));
+				convertMovieToFile();
+			} finally {
+				releaseMovie();
+			}
+		}
 
+		// ムービーを出力ファイルの形式へ変換する。取り消されたときはエラーにしない。
+		void convertMovieToFile()
+		{
+			ExportableFileInfo file_info = gExportFileInfo != null ? gExportFileInfo : getExportableFileList()[0];
+			string preset = Path.Combine(presetFolder, file_info.presetFileName);
+			byte[] settings = File.Exists(preset) ? File.ReadAllBytes(preset) : new byte[0];
+			short err;
+			fixed (byte* p = settings) {
+				err = NQT.ConvertMovieToFile(gMovie, gOutputFileName, file_info.fileType, p, settings.Length, &Module1.OnConvertProgress, 0);
+			}
+			if (!gUserCancelled) {
+				checkQuickTimeAPIError("ConvertMovieToFile", err);
+			}
+		}
+
+		void releaseMovie()
+		{
 			if (gVideoFrame != null) {
 				NQT.HPDisposePtr(gVideoFrame->baseAddress);
 				NQT.HPDisposePtr(gVideoFrame);
@@ -107,8 +155,9 @@ namespace AudioPlayback
 			gAudioMedia = null;
 			gAudioTrack = null;
 			gMovie = null;
-
-			gConvertProgress = 1.0;
+			Module1.ya(gOutputFileName);
+			gOutputFileName = null;
+			File.Delete(gMovieFileName);
 		}
 
 		// 1 フレームをメディアに追加

@@ -175,7 +175,7 @@ namespace AudioPlayback
 					}
 				}
 			}
-			if(preset_info.presetType != QTFILEOUT_PRESETTYPE.noSelect){
+			if(file_info != null && preset_info.presetType != QTFILEOUT_PRESETTYPE.noSelect){
 				string presetFileName = getPresetFileName(preset_info.deviceType, preset_info.presetType);
 				if(presetFileName != null) {
 					file_info.presetFileName = presetFileName;
