@@ -1,14 +1,82 @@
 namespace AudioPlayback
 {
 	using System;
+	using System.Collections.Generic;
 
 	/// <summary>
-	/// WMVEncoder の残り: プロファイルとライターの作成、サンプルの書き込み、終了。
+	/// WMVEncoder の残り: コーデックの一覧と選択、プロファイルとライターの作成、サンプルの書き込み、
+	/// 終了とインデックスの作成 (終わったかどうかは createIndexPolling / isCreateIndexSucceeded で見る)。
 	/// </summary>
 	public sealed unsafe partial class WMVEncoder
 	{
 		private int videoStreamNumber = 0;
 		private int audioStreamNumber = 0;
+		private string outputFileName = null;
+
+		/// <summary>SDK のコーデックを一覧にする。書き出せる映像コーデックは VIDEO_CODEC_TABLE にあるもの。</summary>
+		public WMVEncoder()
+		{
+			availableVideoCodecList = getCodecList(true);
+			availableAudioCodecList = getCodecList(false);
+			exportableVideoCodecList = new List<string>();
+			foreach (string name in WMFormat.VIDEO_CODEC_TABLE) {
+				if (availableVideoCodecList.Contains(name))
+					exportableVideoCodecList.Add(name);
+			}
+		}
+
+		private static List<string> getCodecList(bool video)
+		{
+			int count;
+			checkWMError("GetCodecCount", NWMFormat.GetCodecCount(video, &count));
+			List<string> names = new List<string>();
+			for (int i = 0; i < count; i++) {
+				string name;
+				checkWMError("GetCodecName", NWMFormat.GetCodecName(video, i, out name));
+				names.Add(name);
+			}
+			return names;
+		}
+
+		public List<string> getExportableVideoCodecList()
+		{
+			return exportableVideoCodecList;
+		}
+
+		/// <summary>SDK の音声コーデックのうち AUDIO_CODEC_TABLE にあるもの。</summary>
+		public List<string> getExportableAudioCodecList()
+		{
+			List<string> names = new List<string>();
+			foreach (string name in WMFormat.AUDIO_CODEC_TABLE) {
+				if (availableAudioCodecList.Contains(name))
+					names.Add(name);
+			}
+			return names;
+		}
+
+		/// <summary>
+		/// コーデック (一覧の名前)、音声の形式 (AUDIO_FORMAT_TABLE の番号) と縦横比を決める。
+		/// 一覧に無いコーデックは begin で SDK に断られる。
+		/// </summary>
+		public void setProfile(string video_codec, string audio_codec, int audio_format, int aspect_ratio_width, int aspect_ratio_height)
+		{
+			gVideoCodec = (uint)availableVideoCodecList.IndexOf(video_codec);
+			gAudioCodec = (uint)availableAudioCodecList.IndexOf(audio_codec);
+			gAudioFormat = parseAudioFormat(audio_format);
+			gVideoAspectRatioWidth = aspect_ratio_width;
+			gVideoAspectRatioHeight = aspect_ratio_height;
+		}
+
+		// AUDIO_FORMAT_TABLE の 1 行 (例 "128 kbps, 44 kHz, stereo CBR") を { kbps, kHz, チャンネル数 } に
+		private static int[] parseAudioFormat(int audio_format)
+		{
+			string[] parts = WMFormat.AUDIO_FORMAT_TABLE[audio_format].Split(',');
+			return new int[] {
+				int.Parse(parts[0].Trim().Split(' ')[0]),
+				int.Parse(parts[1].Trim().Split(' ')[0]),
+				parts[2].Trim().StartsWith("stereo") ? 2 : 1
+			};
+		}
 
 		private static void checkWMError(string func_name, int hr)
 		{
@@ -20,6 +88,7 @@ namespace AudioPlayback
 		public void begin(string output_path, int src_width, int src_height, double src_fps, int src_num_channel, int src_freq)
 		{
 			isFinished = false;
+			outputFileName = output_path;
 			gVideoWidth = src_width;
 			gVideoHeight = src_height;
 			gVideoFrameRate = src_fps;
@@ -41,9 +110,9 @@ namespace AudioPlayback
 				videoStreamNumber = number;
 			}
 			if (src_num_channel > 0 && src_freq > 0) {
-				int format_index = (gAudioFormat != null && gAudioFormat.Length > 0) ? gAudioFormat[0] : 0;
+				int[] format = gAudioFormat != null ? gAudioFormat : parseAudioFormat(0);
 				StreamConfigHandle* config;
-				checkWMError("AddAudioStream", NWMFormat.AddAudioStream(gProfile, gAudioCodec, format_index, src_num_channel, src_freq, &config));
+				checkWMError("AddAudioStream", NWMFormat.AddAudioStream(gProfile, gAudioCodec, format[0], format[1], format[2], src_num_channel, src_freq, &config));
 				int number;
 				NWMFormat.GetStreamNumber(config, &number);
 				audioStreamNumber = number;
@@ -54,6 +123,12 @@ namespace AudioPlayback
 			checkWMError("CreateWriter", NWMFormat.CreateWriter(&writer));
 			gWriter = writer;
 			checkWMError("SetProfile", NWMFormat.SetProfile(gWriter, gProfile));
+			if (videoStreamNumber != 0) {
+				HeaderHandle* header;
+				checkWMError("GetHeaderInfo", NWMFormat.GetHeaderInfo(gWriter, &header));
+				gHeader = header;
+				checkWMError("SetAspectRatio", NWMFormat.SetAspectRatio(gHeader, videoStreamNumber, gVideoAspectRatioWidth, gVideoAspectRatioHeight));
+			}
 			checkWMError("SetOutputFilename", NWMFormat.SetOutputFilename(gWriter, output_path));
 			checkWMError("BeginWriting", NWMFormat.BeginWriting(gWriter));
 		}
@@ -101,6 +176,16 @@ namespace AudioPlayback
 			if (gWriter != null)
 				checkWMError("EndWriting", NWMFormat.EndWriting(gWriter));
 			releaseWriterResources();
+			createIndex();
+		}
+
+		// インデックスの作成を始める。終わると Module1.OnIndexCallback が終点の 2 つのフラグを立てる。
+		private void createIndex()
+		{
+			indexEndPoint = (IndexHandle*)Module1.MemAlloc((uint)sizeof(IndexHandle));
+			*indexEndPoint = default(IndexHandle);
+			isEndPointAlreadyRelease = false;
+			checkWMError("StartIndexing", NWMFormat.StartIndexing(outputFileName, indexEndPoint, &Module1.IncrementIndexCounter, &Module1.OnIndexCallback, null));
 		}
 
 		private void releaseWriterResources()
@@ -108,6 +193,10 @@ namespace AudioPlayback
 			if (gWriter != null) {
 				NWMFormat.Release(gWriter);
 				gWriter = null;
+			}
+			if (gHeader != null) {
+				NWMFormat.Release(gHeader);
+				gHeader = null;
 			}
 			if (gStreamConfig != null) {
 				NWMFormat.Release(gStreamConfig);
@@ -119,6 +208,12 @@ namespace AudioPlayback
 			}
 			videoStreamNumber = 0;
 			audioStreamNumber = 0;
+			if (indexEndPoint != null && !isEndPointAlreadyRelease) {
+				NativeLock.Delete(&indexEndPoint->indexLock);
+				Module1.MemFree(indexEndPoint);
+				indexEndPoint = null;
+				isEndPointAlreadyRelease = true;
+			}
 		}
 	}
 }
