@@ -92,7 +92,7 @@ public sealed partial class MediaFoundationDecoder : melvimex.LocalFileSourceEle
         succeeded = false;
         try
         {
-            if (!(MediaFoundationNative.IsAvailable()))
+            if (!(MediaFoundation.IsAvailable()))
             {
                 throw new melvimex.NormalError("cannot use media foundation");
             }
@@ -134,7 +134,7 @@ public sealed partial class MediaFoundationDecoder : melvimex.LocalFileSourceEle
         result = extensions;
         return result;
     }
-    public override int Priority
+    public override int defaultPriority
     {
         get
         {
@@ -147,7 +147,7 @@ public sealed partial class MediaFoundationDecoder : melvimex.LocalFileSourceEle
     {
         DecoderResource created;
         created = null;
-        MediaFoundationNative.Startup();
+        MediaFoundation.Startup();
         created = new DecoderResource();
         melvimex.PluginResource result;
         result = created;
@@ -225,7 +225,7 @@ public sealed partial class MediaFoundationDecoder : melvimex.LocalFileSourceEle
         }
         return null;
     }
-    public override bool CanRenderVideo
+    public override bool isMovieSource
     {
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         get
@@ -235,7 +235,7 @@ public sealed partial class MediaFoundationDecoder : melvimex.LocalFileSourceEle
             return value;
         }
     }
-    public override bool IsStill
+    public override bool hasAnotherViewMode
     {
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         get
@@ -278,7 +278,7 @@ public sealed partial class MediaFoundationDecoder : melvimex.LocalFileSourceEle
             base.Dispose(false);
         }
     }
-    private class PendingFrame
+    private partial class PendingFrame
     {
         public melvimex.Vertex vertexBuffer;
         public melvimex.DynamicTexture texture;
