@@ -215,19 +215,19 @@ internal static unsafe class NQT
 	}
 
 	// A handle is a pointer to a block that holds a GCHandle of the object behind it.
-	static void* newHandle(object o)
+	internal static void* newHandle(object o)
 	{
 		IntPtr* p = (IntPtr*)Marshal.AllocHGlobal(IntPtr.Size);
 		*p = GCHandle.ToIntPtr(GCHandle.Alloc(o));
 		return p;
 	}
 
-	static T target<T>(void* handle) where T : class
+	internal static T target<T>(void* handle) where T : class
 	{
 		return (T)GCHandle.FromIntPtr(*(IntPtr*)handle).Target;
 	}
 
-	static void freeHandle(void* handle)
+	internal static void freeHandle(void* handle)
 	{
 		if (handle == null)
 			return;

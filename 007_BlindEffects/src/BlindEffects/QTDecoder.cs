@@ -12,7 +12,6 @@ namespace BlindEffects
 	using System;
 	using System.Collections.Generic;
 	using System.Threading;
-	using utilities;
 
 	public sealed partial class QTDecoder : LocalFileSourceElement {
 		//! instance resource

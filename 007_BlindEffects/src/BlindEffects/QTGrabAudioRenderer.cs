@@ -5,12 +5,8 @@
 */
 using System;
 using System.Runtime.InteropServices;
-using System.Diagnostics;
 using System.Threading;
 
-using utilities;
-using engine;
-using DSProSample;
 
 
 namespace BlindEffects

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using System.Diagnostics;
 
 namespace BlindEffects {
 	public partial class QTUtility {

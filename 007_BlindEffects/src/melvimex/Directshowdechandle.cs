@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Effect;
-using PluginLib;
-using MXDP;
+using MediaEncoders;
 
 namespace melvimex
 {
@@ -13,7 +11,7 @@ namespace melvimex
 	}
 
 
-sealed public class DirectShowDecoder : LocalFileSourceElement, IForceIntegratedCodecState
+sealed public partial class DirectShowDecoder : LocalFileSourceElement, IForceIntegratedCodecState
 {
 		private class PendingDecodeState
 		{
@@ -224,7 +222,7 @@ public override void  SetPluginResource(PluginResource res)
 				Debug.Assert(InstanceResourceState == ResourceState.OPEN);
 				if(pluginClass.isDXVAMode)
 				{
-						if(!pluginClass.bltDXVAOutput(renderImage,MXDP.NanoClock.toREFERENCE_TIME(info.renderTime)))
+						if(!pluginClass.bltDXVAOutput(renderImage,NanoClock.toREFERENCE_TIME(info.renderTime)))
 						{
 								Debug.Print("DXVA Error @ DirectShowDecoder::OnDraw");
 								this.OnClearInstanceResource();

@@ -1,14 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Diagnostics;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Documents;
 using melvimex;
-using melvimex.math;
 
 namespace melvimex
 {
@@ -728,7 +726,7 @@ namespace melvimex
 			return result;
 		}
 
-		public sealed override void saveOptionalData( System.Collections.Generic.Dictionary<string, string> table )
+		protected sealed override void saveOptionalData( System.Collections.Generic.Dictionary<string, string> table )
 		{
 		}
 
