@@ -54,11 +54,11 @@ namespace AudioPlayback
 
 			if(t>=1.0f)
 			{
-				return new Vector3(next_);
+				return new Vector3(this.value);
 			}
 			else if(t<=0.0f)
 			{
-				return new Vector3(this.value);
+				return new Vector3(next_);
 			}
 			else
 			{
@@ -176,11 +176,11 @@ namespace AudioPlayback
 
 			if(t>=1.0f)
 			{
-				return next_;
+				return this.value;
 			}
 			else if(t<=0.0f)
 			{
-				return this.value;
+				return next_;
 			}
 			else
 			{

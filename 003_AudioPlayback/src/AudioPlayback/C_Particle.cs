@@ -269,9 +269,9 @@ namespace AudioPlayback
           }
         }
         commands.Clear();
+        fields.Clear();
       }
       childs.Clear();
-      fields.Clear();
       status = STATUS.DEAD;
     }
 
@@ -341,14 +341,15 @@ namespace AudioPlayback
     public virtual void RootProc(DrawSchedule schedule_)
     {
       long rt=schedule_.renderTime;
-      for(long tm=prev_time;
+      long tm;
+      for(tm=prev_time;
           tm<rt;
           tm+=ParticleElementDefines.DELTA_TIME)
       {
         schedule_.renderTime=tm;
         Advance(schedule_);
       }
-      prev_time=schedule_.renderTime;
+      prev_time=tm;
       schedule_.renderTime=rt;
     }
     
