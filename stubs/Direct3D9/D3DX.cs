@@ -232,6 +232,8 @@ internal static unsafe class D3DX
 
 	public static int CreateTextureFromFile(Direct3DDevice* device, string file, Direct3DPool pool, NativeTexture** texture)
 	{
+		// the code names files the Windows way (ParticleEffectElement\x.png)
+		file = file.Replace('\\', System.IO.Path.DirectorySeparatorChar);
 		if (!System.IO.File.Exists(file))
 		{
 			return D3DERR_NOTFOUND;
