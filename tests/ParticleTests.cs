@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Tests
 {
+	[Collection("Drawing")]
 	public class ParticleTests
 	{
 		const long Second = 1000000000L;
@@ -24,9 +25,10 @@ namespace Tests
 
 		// A stamp made as the pen makes its own anime stamps (a sprite cut from the stamp texture, which
 		// the test runner's folder holds as the program's does; a generator that emits one sprite that
-		// follows the pen and spins, and shrinks away once the stroke dies), stepped at 30 fps frame times.
+		// follows the pen and spins, and shrinks away once the stroke dies), stepped at 30 fps frame times
+		// and drawn.
 		[Fact]
-		public void StampEmitsOneParticleThatFollowsSpinsScalesFlipsAndDies()
+		public unsafe void StampEmitsOneParticleThatFollowsSpinsScalesFlipsAndDies()
 		{
 			Drawing.initialize(IntPtr.Zero, 640, 360);
 			try
@@ -79,7 +81,11 @@ namespace Tests
 					Assert.Equal(300f, 128 * (x.x + y.x) + t.x, 2);
 					Assert.Equal(50f, 128 * (x.y + y.y) + t.y, 2);
 				}
+				D3D9.Device device = D3D9.Dev(Drawing.D3D9_GetDevice());
+				int drawn = device.DrawCount;
 				system.Draw(new DrawArg { RenderingTarget = new TargetTexture(640, 360, 640, 360, ColorFmt.A8R8G8B8) }, false);
+				Assert.Equal(drawn + 1, device.DrawCount);
+				Assert.EndsWith("EffectPen_Star_Point.png", device.LastDraw.Textures[0].SourceFile);
 
 				// the stroke dies over 1 s: the particle stops following the pen and shrinks away
 				system.Die(18 * Frame, Second);
