@@ -766,21 +766,21 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void NotifyRenderedVideoSample(NativeCaptureDevice* device)
 	{
-		System.IntPtr value = new System.IntPtr(*(int*)((nint)device + 96));
+		System.IntPtr value = *(System.IntPtr*)((nint)device + 96);
 		System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
 		((MediaEncoders.DShowCapture)gcHandle.Target).OnRenderedSampleVideoData();
 	}
 
 	internal unsafe static void NotifyResolutionChanged(NativeCaptureDevice* device, int renderWidth, int renderHeight)
 	{
-		System.IntPtr value = new System.IntPtr(*(int*)((nint)device + 96));
+		System.IntPtr value = *(System.IntPtr*)((nint)device + 96);
 		System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
 		((MediaEncoders.DShowCapture)gcHandle.Target).OnResolutionChanged(renderWidth, renderHeight);
 	}
 
 	internal unsafe static void NotifyRenderingError(NativeCaptureDevice* device, Exception ex)
 	{
-		System.IntPtr value = new System.IntPtr(*(int*)((nint)device + 96));
+		System.IntPtr value = *(System.IntPtr*)((nint)device + 96);
 		System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
 		((MediaEncoders.DShowCapture)gcHandle.Target).OnRenderingError(ex);
 	}
@@ -857,7 +857,7 @@ internal partial class Module1
 
 	internal unsafe static void NotifyAnalyzedGrabInfo(NativeCaptureDevice* device, [MarshalAs(UnmanagedType.U1)] bool shouldReconnect, [MarshalAs(UnmanagedType.U1)] bool shouldRendering)
 	{
-		System.IntPtr value = new System.IntPtr(*(int*)((nint)device + 96));
+		System.IntPtr value = *(System.IntPtr*)((nint)device + 96);
 		System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)value;
 		((MediaEncoders.DShowCapture)gcHandle.Target).OnAnalyzedGrabInfo(shouldReconnect, shouldRendering);
 	}

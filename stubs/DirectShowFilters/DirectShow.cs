@@ -3,10 +3,11 @@
  * with its control and event interfaces, filters and pins and their connection, media samples,
  * the push-source base classes (an output pin delivers what the part hands it; a pin given a
  * fill routine gets a streaming thread on Run that calls it until it answers false, as
- * CSourceStream does), the compressor and capture device categories and the system filters File
- * Writer, AVI Mux, WAV Dest and DV Video Encoder. The categories hold only what this stand-in
- * provides: the video compressors its DV Video Encoder, the audio compressors and the capture
- * devices nothing; no filter has property pages. A transform filter (the codec
+ * CSourceStream does), the compressor categories and the system filters File Writer, AVI Mux,
+ * WAV Dest and DV Video Encoder (the capture side, Sample Grabber and the File Source that reads
+ * what the File Writer wrote, is in DirectShow.Capture.cs; the capture devices in
+ * stubs/CaptureDevice). The categories hold only what this stand-in provides: the video
+ * compressors its DV Video Encoder, the audio compressors nothing; no filter has property pages. A transform filter (the codec
  * stand-ins of stubs/CodecSDKs make theirs here) keeps the settings it is given and passes each
  * sample on unchanged; nothing is encoded. A mux forwards each input's samples numbered by input.
  * The File Writer writes what reaches it to its file: one text line naming each stream and the
@@ -21,7 +22,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
-internal static unsafe class DShow
+internal static unsafe partial class DShow
 {
 	public const int S_OK = 0;
 	public const int S_FALSE = 1;
@@ -314,7 +315,7 @@ internal static unsafe class DShow
 
 		public void CheckComplete()
 		{
-			if (Filters.TrueForAll(f => !(f is FileWriter) || f.Pins.TrueForAll(p => p.Ended)))
+			if (Filters.TrueForAll(f => !(f is FileWriter || f is CaptureFilter) || f.Pins.TrueForAll(p => p.Output || p.Ended)))
 			{
 				complete.Set();
 			}
@@ -435,6 +436,9 @@ internal static unsafe class DShow
 			case "DV Video Encoder":
 				created = new Transform(name);
 				break;
+			case "Sample Grabber":
+				created = new Grabber();
+				break;
 			default:
 				*filter = null;
 				return unchecked((int)0x80040154);
@@ -457,14 +461,6 @@ internal static unsafe class DShow
 	public static string[] EnumCompressors(bool video)
 	{
 		return video ? new[] { "DV Video Encoder" } : new string[0];
-	}
-
-	/// <summary>
-	/// The friendly names of the video or audio capture devices: there are none.
-	/// </summary>
-	public static string[] EnumCaptureDevices(bool video)
-	{
-		return new string[0];
 	}
 
 	/// <summary>
@@ -663,8 +659,8 @@ internal static unsafe class DShow
 	}
 
 	/// <summary>
-	/// IMediaEvent::WaitForCompletion: EC_COMPLETE once every File Writer has seen the end of all
-	/// its inputs, E_ABORT when the time runs out first.
+	/// IMediaEvent::WaitForCompletion: EC_COMPLETE once every File Writer and capture device has
+	/// seen the end of all its inputs, E_ABORT when the time runs out first.
 	/// </summary>
 	public static int WaitForCompletion(void* events, int milliseconds, int* eventCode)
 	{

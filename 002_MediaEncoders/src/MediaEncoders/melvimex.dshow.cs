@@ -67,7 +67,7 @@ public sealed partial class DShowCapture : IDisposable
     /// TransferDeviceCommand stores the command here just before queueing csm with this instance,
     /// so a later call can overwrite it only after isBusy is cleared.
     /// </summary>
-    private CaptureDeviceMode pendingCommand = CaptureDeviceMode.PreviewStartVideo;
+    private CaptureDeviceMode pendingCommand = CaptureDeviceMode.Indetermination;
     /// <summary>
     /// Public and read by StartDeviceWork and OnAnalyzedGrabInfo. A non-null value selects the
     /// video branch in both, even when an audio device is also chosen.
@@ -93,26 +93,26 @@ public sealed partial class DShowCapture : IDisposable
 
     /// <summary>
     /// Maps each CaptureDeviceMode to a fixed integer. SortedList.Add throws on a duplicate key, so
-    /// each mode may appear only once. CaptureStart maps to 4296, the same literal StartDeviceWork
-    /// passes after setting up a video device.
+    /// each mode may appear only once. Play maps to 4296, the same literal StartDeviceWork passes
+    /// after setting up a video device.
     /// </summary>
     static SortedList<CaptureDeviceMode, int> CreateCommandTable()
     {
       SortedList<CaptureDeviceMode, int> sortedList = new SortedList<CaptureDeviceMode, int>();
-      sortedList.Add(CaptureDeviceMode.PreviewStartVideo, 4596);
-      sortedList.Add(CaptureDeviceMode.CaptureStart, 4296);
-      sortedList.Add(CaptureDeviceMode.CapturePause, 4297);
-      sortedList.Add(CaptureDeviceMode.CaptureStop, 4298);
-      sortedList.Add(CaptureDeviceMode.PlayerOpenOneFile, 4300);
-      sortedList.Add(CaptureDeviceMode.PlayerCloseFile, 4301);
-      sortedList.Add(CaptureDeviceMode.PlayerPlay, 4302);
-      sortedList.Add(CaptureDeviceMode.PlayerPause, 4904);
-      sortedList.Add(CaptureDeviceMode.PlayerStop, 4304);
-      sortedList.Add(CaptureDeviceMode.PlayerSeekToParcent, 4905);
-      sortedList.Add(CaptureDeviceMode.PlayerPauseAllMediaPins, 5029);
-      sortedList.Add(CaptureDeviceMode.PlayerResumeAllMediaPins, 5030);
-      sortedList.Add(CaptureDeviceMode.PreviewCapturePin, 5031);
-      sortedList.Add(CaptureDeviceMode.PreviewPreviewPin, 5032);
+      sortedList.Add(CaptureDeviceMode.Indetermination, 4596);
+      sortedList.Add(CaptureDeviceMode.Play, 4296);
+      sortedList.Add(CaptureDeviceMode.Stop, 4297);
+      sortedList.Add(CaptureDeviceMode.Pause, 4298);
+      sortedList.Add(CaptureDeviceMode.FastForward, 4300);
+      sortedList.Add(CaptureDeviceMode.FastRewind, 4301);
+      sortedList.Add(CaptureDeviceMode.Record, 4302);
+      sortedList.Add(CaptureDeviceMode.RecordPause, 4904);
+      sortedList.Add(CaptureDeviceMode.StepForward, 4304);
+      sortedList.Add(CaptureDeviceMode.StepReverse, 4905);
+      sortedList.Add(CaptureDeviceMode.PlayFastestForward, 5029);
+      sortedList.Add(CaptureDeviceMode.PlaySlowestForward, 5030);
+      sortedList.Add(CaptureDeviceMode.PlayFastestReverse, 5031);
+      sortedList.Add(CaptureDeviceMode.PlaySlowestReverse, 5032);
       return sortedList;
     }
 
@@ -173,8 +173,8 @@ public sealed partial class DShowCapture : IDisposable
     }
 
     /// <summary>
-    /// The disposal worker, queued by ReleaseResources. Under syncRoot it passes the pointer to
-    /// cqw, then calls InitializeWithFlags with 1 and clears the pointer. syncRoot is set to null
+    /// The disposal worker, queued by ReleaseResources. Under syncRoot it calls InitializeWithFlags
+    /// with 1 (destroy and free) and clears the pointer. syncRoot is set to null
     /// after the lock is released, so Lock and unLock become no-ops from then on.
     /// </summary>
     static unsafe void ReleaseNativeDevice(object h)
@@ -189,7 +189,6 @@ public sealed partial class DShowCapture : IDisposable
       }
       try
       {
-        global::Module1.cqw(dshowCapture.nativeDevice);
         global::NativeCaptureDevice* device = dshowCapture.nativeDevice;
         if (device != null)
         {
@@ -427,8 +426,26 @@ public sealed partial class DShowCapture : IDisposable
       }
     }
 
-    public void WriteFileToDevice(string file_path)
+    /// <summary>
+    /// Keeps the current device choice and queues WriteFileWork, which plays the file into the
+    /// chosen video device while it records.
+    /// </summary>
+    public unsafe void WriteFileToDevice(string file_path)
     {
+      Debug.Assert(this.nativeDevice != null);
+      Monitor.Enter(this.syncRoot);
+      try
+      {
+        if (this.nativeDevice == null)
+          return;
+        this.isBusy = true;
+        this.outputFilePath = file_path;
+        ThreadPool.QueueUserWorkItem(new WaitCallback(WriteFileWork), (object) this);
+      }
+      finally
+      {
+        Monitor.Exit(this.syncRoot);
+      }
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 /*
  * The members the capture, player, decoder and deque classes call and do not hold: the capture
- * command worker, the player's media format and release, and the Dispose(bool) of the decoder
- * and the deque.
+ * command and write-back workers and the capture's device mode, audio setting and formats, the
+ * player's media format and release, and the Dispose(bool) of the decoder and the deque.
  */
 using System;
 using System.Collections.Generic;
@@ -41,6 +41,67 @@ namespace MediaEncoders
                 if (obj != null)
                     Monitor.Exit(obj);
             }
+        }
+
+        /// <summary>
+        /// The write-back worker queued by WriteFileToDevice: under syncRoot the native side plays
+        /// outputFilePath into the chosen device until all of it is written, then isBusy clears.
+        /// </summary>
+        static unsafe void WriteFileWork(object h)
+        {
+            DShowCapture dshowCapture = (DShowCapture)h;
+            object obj = dshowCapture.syncRoot;
+            if (obj != null)
+                Monitor.Enter(obj);
+            try
+            {
+                if (dshowCapture.nativeDevice != null)
+                    global::Module1.WriteFileToCaptureDevice(dshowCapture.nativeDevice, dshowCapture.outputFilePath);
+                dshowCapture.isBusy = false;
+            }
+            catch (Exception ex)
+            {
+                dshowCapture.OnRenderingError(ex);
+            }
+            finally
+            {
+                if (obj != null)
+                    Monitor.Exit(obj);
+            }
+        }
+
+        /// <summary>
+        /// The mode the device's transport reports, through the command table; Indetermination
+        /// without a device, without a transport or for a number the table does not hold.
+        /// </summary>
+        public unsafe CaptureDeviceMode GetCaptureDeviceMode()
+        {
+            if (this.nativeDevice == null)
+                return CaptureDeviceMode.Indetermination;
+            int index = commandTable.IndexOfValue(global::Module1.GetCaptureTransportMode(this.nativeDevice));
+            return index >= 0 ? commandTable.Keys[index] : CaptureDeviceMode.Indetermination;
+        }
+
+        public unsafe void GetAudioSetting(AudioSetting* setting)
+        {
+            if (this.nativeDevice != null)
+                global::Module1.GetCaptureAudioSetting(this.nativeDevice, setting);
+        }
+
+        /// <summary>
+        /// A video device records through AVI Mux; nothing else has a known format.
+        /// </summary>
+        public CaptureOutputFormat GetOutputFormat()
+        {
+            return this.choosedVideoDevice != null ? CaptureOutputFormat.avi : CaptureOutputFormat.unknown;
+        }
+
+        /// <summary>
+        /// A chosen video device's frames are drawn from the output texture.
+        /// </summary>
+        public CapturePreviewVideoRenderFormat GetPreviewVideoRenderFormat()
+        {
+            return this.choosedVideoDevice != null ? CapturePreviewVideoRenderFormat.standard : CapturePreviewVideoRenderFormat.unknown;
         }
     }
 

@@ -70,20 +70,6 @@ namespace AudioPlayback {
 		PlaySlowestForward = 11,
 		PlayFastestReverse = 12,
 		PlaySlowestReverse = 13,
-		PreviewStartVideo = 14,
-		CaptureStart = 15,
-		CapturePause = 16,
-		CaptureStop = 17,
-		PlayerOpenOneFile = 18,
-		PlayerCloseFile = 19,
-		PlayerPlay = 20,
-		PlayerPause = 21,
-		PlayerStop = 22,
-		PlayerSeekToParcent = 23,
-		PlayerPauseAllMediaPins = 24,
-		PlayerResumeAllMediaPins = 25,
-		PreviewCapturePin = 26,
-		PreviewPreviewPin = 27,
 	}
 
 	public delegate void CaptureGraphErrorHandler(CaptureGraph CaptureGraph, global::System.Exception exception);
@@ -106,12 +92,14 @@ namespace AudioPlayback {
 		unknown = 0,
 		avi = 1,
 		mts = 2,
+		BGRA = 3,
 	}
 
 	public enum CapturePreviewVideoRenderFormat : int {
 		unknown = 0,
 		standard = 1,
 		usingVMR = 2,
+		COLOR_ENHANCEDVIDEORATIO = 3,
 	}
 
 	public delegate void CaptureSourceOnAnalyzed([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool isVideo, [global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool isAudio);

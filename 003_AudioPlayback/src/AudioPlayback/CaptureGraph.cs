@@ -339,6 +339,8 @@ namespace AudioPlayback
 				RefCountedTimer.StopTimer();
 
 				this.isRenderingExclusive = false;
+				if( this.onStopRendering != null )
+					this.onStopRendering( this );
 			}
 		}
 
