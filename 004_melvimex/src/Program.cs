@@ -13,7 +13,8 @@ namespace melvimex
 			"  check    run the framework check (DotNetCheck)\n" +
 			Burn.Usage + "\n" +
 			Save.Usage + "\n" +
-			Open.Usage;
+			Open.Usage + "\n" +
+			Capture.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -31,6 +32,8 @@ namespace melvimex
 						return Save.Run(args);
 					case "open":
 						return Open.Run(args);
+					case "capture":
+						return Capture.Run(args);
 					default:
 						Console.WriteLine(Usage);
 						return command == null ? 0 : 2;

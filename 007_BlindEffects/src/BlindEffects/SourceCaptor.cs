@@ -10,7 +10,7 @@ namespace BlindEffects
 {
 	using System;
 	using System.Collections.Generic;
-	using utilities;
+	using MediaEncoders;
 
 	/// <summary>
 	/// Drawing, audio rendering and instance-resource hooks are no-ops that always report ready,
