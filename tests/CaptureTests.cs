@@ -14,12 +14,12 @@ using MediaFile = enc::DShow.MediaFile;
 namespace Tests
 {
 	/// <summary>
-	/// Capture through DShowCapture on the capture device stand-in: a deck whose tape has 6 frames
+	/// Capture through DShowCapture on the capture device stand-in: a deck whose tape has 10 frames
 	/// of 8x4 YUY2 at 30 fps (every byte of frame i is i) with their sound, a blank deck, a sound input.
 	/// </summary>
 	public class CaptureTests : IDisposable
 	{
-		const int Frames = 6;
+		const int Frames = 10;
 		readonly string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		int frames;
 
@@ -94,7 +94,7 @@ namespace Tests
 				capture.WriteDeviceToFile(output);
 				Wait(() => frames == Frames);
 				capture.CancelWriting();
-				Assert.Equal(0x0505 << 16, packet.getValue(0, 0));
+				Assert.Equal(0x0909 << 16, packet.getValue(0, 0));
 				Assert.Equal(ColorFmt.YUY2, capture.GetColorFmt());
 
 				// the recorded frames are the tape's last ones, through AVI Mux into the file
