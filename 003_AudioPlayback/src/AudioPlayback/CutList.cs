@@ -38,12 +38,15 @@ namespace AudioPlayback
 			get { return this.privateCutList.Count; }
 		}
 
+		// moves cut index's in or out point to time (where get_inPoint and outPoint read them)
 		public void moveInPoint( Int32 index, Int64 time )
 		{
+			this.privateCutList[ index << 1 ] = time;
 		}
 		
 		public void moveOutPoint( Int32 index, Int64 time )
 		{
+			this.privateCutList[ ( index * 2 ) + 1 ] = time;
 		}
 		
 		public Int64 get_inPoint( Int32 ind )

@@ -374,7 +374,9 @@ namespace AudioPlayback
         }
 
         /// <summary>
-        /// Draws arg.Vertex into arg.RenderingTarget (cleared first unless notClearRenderTarget).
+        /// Draws arg.Vertex into arg.RenderingTarget. A draw that replaces the target's pixels
+        /// (no DestColorOp) clears it first unless notClearRenderTarget; a blended draw keeps what
+        /// the target holds, since it is drawn over it (the graph's logo and its layers' opacity).
         /// Nothing is drawn while the device is lost; Engine.verifyDevice resets it.
         /// </summary>
         public static void Draw(DrawArg arg)
@@ -387,7 +389,7 @@ namespace AudioPlayback
                     return;
                 }
                 check(D3D9.SetRenderTarget(device, 0, arg.RenderingTarget.D3D9_GetSurface()), "SetRenderTarget");
-                if (!arg.notClearRenderTarget)
+                if (!arg.notClearRenderTarget && arg.destColorOp == DrawArg.DestColorOp.None)
                 {
                     check(D3D9.Clear(device, 0), "Clear");
                 }

@@ -9,7 +9,7 @@ namespace AudioPlayback
     {
         protected volatile ResourceState PrivateInstanceResourceState;
 
-        public List<IParam> ParamList;
+        public List<IParam> ParamList = new List<IParam>();
 
         // Parameterのタイムマネージメント。派生クラスでは親クラスの処理の後に追加で派生先クラスの処理を記述する。
         abstract public void ControlInstanceResource(DrawSchedule schd, AudioSetting setting);

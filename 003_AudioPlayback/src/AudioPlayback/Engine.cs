@@ -24,16 +24,12 @@ namespace AudioPlayback {
         }
 
         public static void SetDllDir() {
-            string codec_dir = Path.GetDirectoryName(
-                Assembly.GetExecutingAssembly().Location) + "\\DravoNia.Codec"
-                + "\\";
-            string plugin_dir = Path.GetDirectoryName(
-                Assembly.GetExecutingAssembly().Location) + "\\plugins"
-                + "\\";
+            string codec_dir = getCodecDirPath();
+            string plugin_dir = getPluginDirPath();
             string path = Environment.GetEnvironmentVariable(
                 "PATH", EnvironmentVariableTarget.Process);
             Environment.SetEnvironmentVariable(
-                "PATH", string.Format("{0};{1};{2};{3};{4}", codec_dir, plugin_dir,
+                "PATH", string.Join(Path.PathSeparator.ToString(), codec_dir, plugin_dir,
                        Path.Combine(Path.GetDirectoryName(
                            Assembly.GetExecutingAssembly().Location),
                            "DVDWriter" + Path.DirectorySeparatorChar),
@@ -41,6 +37,55 @@ namespace AudioPlayback {
                            Assembly.GetExecutingAssembly().Location),
                            "BDWriter" + Path.DirectorySeparatorChar), path),
                            EnvironmentVariableTarget.Process);
+        }
+
+        /// <summary>
+        /// Starts the engine on the host's window: the engine lock and the plug-in lists, the
+        /// folders the plug-ins' own libraries are found in, Direct3D (the drawing resources'
+        /// lost/reset broadcast, the device and its capabilities, the DXVA decoder budget from the
+        /// GPU), the engine's shaders and textures, the sound output, and the plug-ins found.
+        /// The engine draws only into its own render targets, so the device's back buffer is
+        /// never shown and is the smallest there is.
+        /// </summary>
+        public static unsafe void initialize(IntPtr parent_hwnd) {
+            s_mutex = new Object();
+            s_parent_hwnd = parent_hwnd;
+            s_forceFallBackType = new List<string>();
+            s_file_source_list = new List<FileSourcePluginFactory>();
+            s_text_source_list = new List<TextSourcePluginFactory>();
+            s_effect_list = new List<EffectPluginFactory>();
+            s_cap_list = new List<CaptorPluginFactory>();
+            s_assemblies = new List<Assembly>();
+            CultureInfo = CultureInfo.CurrentUICulture;
+            SetDllDir();
+            DrawingResourceManager.initialize();
+            Drawing.initialize(parent_hwnd, 1, 1);
+            DXVASchedule.initialize();
+            resource = new EngineResource();
+            s_soundout_ex = new DSSoundOut((WindowHandle*)parent_hwnd.ToPointer());
+            UpdatePluginLists();
+        }
+
+        /// <summary>
+        /// Stops what initialize started, in the reverse order; a start that stopped half way
+        /// stops as far as it went.
+        /// </summary>
+        public static void uninitialize() {
+            s_plugin_resource = null;
+            IDisposable sound_out = s_soundout_ex as IDisposable;
+            if(sound_out != null) {
+                sound_out.Dispose();
+            }
+            s_soundout_ex = null;
+            resource = null;
+            if(Drawing.D3D9_GetDeviceIntPtr() != IntPtr.Zero) {
+                Drawing.uninitialize();
+            }
+            DrawingResourceManager.uninitialize();
+        }
+
+        public static System.Collections.Generic.IList<CaptorPluginFactory> CaptorPluginList {
+            get { return s_cap_list.AsReadOnly(); }
         }
 
         public static bool verifyDevice() {
@@ -308,15 +353,15 @@ namespace AudioPlayback {
         }
 
         public static string getPluginDirPath() {
-            return Path.GetDirectoryName(
-                Assembly.GetExecutingAssembly().Location) + "\\plugins"
-                + "\\";
+            return Path.Combine(Path.GetDirectoryName(
+                Assembly.GetExecutingAssembly().Location), "plugins")
+                + Path.DirectorySeparatorChar;
         }
 
         public static string getCodecDirPath() {
-            return Path.GetDirectoryName(
-                Assembly.GetExecutingAssembly().Location) + "\\DravoNia.Codec"
-                + "\\";
+            return Path.Combine(Path.GetDirectoryName(
+                Assembly.GetExecutingAssembly().Location), "DravoNia.Codec")
+                + Path.DirectorySeparatorChar;
         }
 
         public static void resetCurrentDir() {

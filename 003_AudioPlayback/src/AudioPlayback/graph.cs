@@ -1373,6 +1373,15 @@ public sealed partial class Graph : MixElement
 		rotationSettings.Add(new Graph.RotationSettingItem(MessageTable.get("textSingleClipRotation90"), "b0-90-cw", Graph.RotationSettingItem.RotationAngle.Deg90));
 		rotationSettings.Add(new Graph.RotationSettingItem(MessageTable.get("textSingleClipRotation180"), "c0-180-cw", Graph.RotationSettingItem.RotationAngle.Deg180));
 		rotationSettings.Add(new Graph.RotationSettingItem(MessageTable.get("textSingleClipRotation270"), "d0-270-cw", Graph.RotationSettingItem.RotationAngle.Deg270));
+		frameRateSettings = new List<Graph.FrameRateSettingItem>();
+		frameRateSettings.Add(new Graph.FrameRateSettingItem("23.976", "a0-23.976", 24000.0 / 1001.0));
+		frameRateSettings.Add(new Graph.FrameRateSettingItem("24", "b0-24", 24.0));
+		frameRateSettings.Add(new Graph.FrameRateSettingItem("25", "c0-25", 25.0));
+		frameRateSettings.Add(new Graph.FrameRateSettingItem("29.97", "d0-29.97", 30000.0 / 1001.0));
+		frameRateSettings.Add(new Graph.FrameRateSettingItem("30", "e0-30", 30.0));
+		frameRateSettings.Add(new Graph.FrameRateSettingItem("50", "f0-50", 50.0));
+		frameRateSettings.Add(new Graph.FrameRateSettingItem("59.94", "g0-59.94", 60000.0 / 1001.0));
+		frameRateSettings.Add(new Graph.FrameRateSettingItem("60", "h0-60", 60.0));
 		try
 		{
 			levelCorrectionEffect = new DrawingEffect("FXFile\\LevelCorrection.fxo");
@@ -1798,6 +1807,11 @@ public sealed partial class Graph : MixElement
 		{
 			((IDisposable)this.cycleTarget).Dispose();
 			this.cycleTarget = null;
+		}
+		if (this.sourceTarget != null)
+		{
+			this.sourceTarget.Dispose();
+			this.sourceTarget = null;
 		}
 		if (this.renderTarget != null)
 		{

@@ -155,28 +155,59 @@ namespace AudioPlayback
             {
                 result = new SystemMemorySurface(target.actualWidth, target.actualHeight, format);
             }
+            readPlane(target, result.D3D9_GetSurface());
+            return result;
+        }
+
+        /// <summary>Copies a render target's pixels into a system-memory surface of its size and format.</summary>
+        protected static unsafe void readPlane(IRenderTarget target, NativeHandle* plane)
+        {
             Drawing.@lock();
             try
             {
-                Drawing.check(D3D9.GetRenderTargetData(Drawing.D3D9_GetDevice(), target.D3D9_GetSurface(), result.D3D9_GetSurface()),
+                Drawing.check(D3D9.GetRenderTargetData(Drawing.D3D9_GetDevice(), target.D3D9_GetSurface(), plane),
                     "GetRenderTargetData");
             }
             finally
             {
                 Drawing.unlock();
             }
-            return result;
         }
     }
 
     public partial class SystemMemorySurfaceYV12
     {
-        /// <summary>Y is width x height bytes, V and U each (width / 2) x (height / 2).</summary>
+        /// <summary>
+        /// Y is width x height bytes, V and U each (width / 2) x (height / 2). Each plane is kept
+        /// four samples to a 32-bit pixel, the form TargetTexture's conversion draws them in, so a
+        /// plane reads back from its render target as it is.
+        /// </summary>
         private unsafe void createPlanes()
         {
-            sysmemSurfaceY = createPlane(width, height, D3DFormat.L8);
-            sysmemSurfaceU = createPlane(width / 2, height / 2, D3DFormat.L8);
-            sysmemSurfaceV = createPlane(width / 2, height / 2, D3DFormat.L8);
+            sysmemSurfaceY = createPlane(width / 4, height, D3DFormat.A8R8G8B8);
+            sysmemSurfaceU = createPlane(width / 8, height / 2, D3DFormat.A8R8G8B8);
+            sysmemSurfaceV = createPlane(width / 8, height / 2, D3DFormat.A8R8G8B8);
+        }
+
+        /// <summary>
+        /// Reads the Y, U and V planes a TargetTexture converted its w x h picture into, into
+        /// cached_surface when it is a YV12 surface of that size, else into a new one.
+        /// </summary>
+        internal static unsafe SystemMemorySurfaceYV12 readPlanes(SystemMemorySurface cached_surface, int w, int h,
+            IRenderTarget y, IRenderTarget u, IRenderTarget v)
+        {
+            SystemMemorySurfaceYV12 result = cached_surface as SystemMemorySurfaceYV12;
+            if (result == null || result.Width != w || result.Height != h)
+            {
+                result = new SystemMemorySurfaceYV12(w, h, ColorFmt.YV12);
+            }
+            lock (result.lockObject)
+            {
+                readPlane(y, result.sysmemSurfaceY);
+                readPlane(u, result.sysmemSurfaceU);
+                readPlane(v, result.sysmemSurfaceV);
+            }
+            return result;
         }
 
         protected override unsafe void clear()
@@ -208,11 +239,34 @@ namespace AudioPlayback
 
     public partial class SystemMemorySurfaceNV12
     {
-        /// <summary>Y is width x height bytes; UV is height / 2 rows of width bytes (U, V pairs).</summary>
+        /// <summary>
+        /// Y is width x height bytes; UV is height / 2 rows of width bytes (U, V pairs). Both are
+        /// kept four samples to a 32-bit pixel, as TargetTexture's conversion draws them.
+        /// </summary>
         private unsafe void createPlanes()
         {
-            sysmemSurfaceY = createPlane(width, height, D3DFormat.L8);
-            sysmemSurfaceUV = createPlane(width / 2, height / 2, D3DFormat.A8L8);
+            sysmemSurfaceY = createPlane(width / 4, height, D3DFormat.A8R8G8B8);
+            sysmemSurfaceUV = createPlane(width / 4, height / 2, D3DFormat.A8R8G8B8);
+        }
+
+        /// <summary>
+        /// Reads the Y and UV planes a TargetTexture converted its w x h picture into, into
+        /// cached_surface when it is an NV12 surface of that size, else into a new one.
+        /// </summary>
+        internal static unsafe SystemMemorySurfaceNV12 readPlanes(SystemMemorySurface cached_surface, int w, int h,
+            IRenderTarget y, IRenderTarget uv)
+        {
+            SystemMemorySurfaceNV12 result = cached_surface as SystemMemorySurfaceNV12;
+            if (result == null || result.Width != w || result.Height != h)
+            {
+                result = new SystemMemorySurfaceNV12(w, h);
+            }
+            lock (result.lockObject)
+            {
+                readPlane(y, result.sysmemSurfaceY);
+                readPlane(uv, result.sysmemSurfaceUV);
+            }
+            return result;
         }
 
         protected override unsafe void clear()

@@ -3,6 +3,7 @@
  * target's read-back into system memory, and the dynamic texture's upload of rows of pixels.
  */
 using System;
+using System.Collections.Generic;
 
 namespace AudioPlayback
 {
@@ -68,9 +69,104 @@ namespace AudioPlayback
             }
         }
 
+        /// <summary>
+        /// The picture in system memory in the format asked for. RGB formats are read back as
+        /// they are; YV12 and NV12 are first converted on the device by the engine's RGB-to-YUV
+        /// shaders (BT.601, studio range), each output pixel packing four samples of a plane, and
+        /// the planes are read back.
+        /// </summary>
         public SystemMemorySurface GetResultSysSurface(SystemMemorySurface cached_surface, ColorFmt format)
         {
-            return SystemMemorySurface.readRenderTarget(this, cached_surface, format);
+            if (format != ColorFmt.YV12 && format != ColorFmt.NV12)
+            {
+                return SystemMemorySurface.readRenderTarget(this, cached_surface, format);
+            }
+            int w = backStore_actualWidth;
+            int h = backStore_actualHeight;
+            prepareYUV(format);
+            EngineResource resource = Engine.resource;
+            // Y: four neighbouring pixels of a row each
+            float texel = 1.0f / w;
+            convert(surfaceY, vertexY, resource.psRGBtoY, TextureFiltering.Point,
+                new Vector4(-1.5f * texel, 0f, 0f, 0f), new Vector4(-0.5f * texel, 0f, 0f, 0f),
+                new Vector4(0.5f * texel, 0f, 0f, 0f), new Vector4(1.5f * texel, 0f, 0f, 0f),
+                new Vector4(0.257f, 0.504f, 0.098f, 0f), new Vector4(16f / 255f, 16f / 255f, 16f / 255f, 16f / 255f));
+            if (format == ColorFmt.YV12)
+            {
+                // U and V: the means of four 2 x 2 blocks of a row pair each (linear filtering)
+                float[] u = { -0.148f, -0.291f, 0.439f };
+                float[] v = { 0.439f, -0.368f, -0.071f };
+                float[][] coefficients = { u, v };
+                TargetSurface[] planes = { surfaceU, surfaceV };
+                for (int i = 0; i < 2; i++)
+                {
+                    convert(planes[i], vertexUV, resource.psRGBtoUV, TextureFiltering.Linear,
+                        new Vector4(-3f * texel, 0f, 0f, 0f), new Vector4(-1f * texel, 0f, 0f, 0f),
+                        new Vector4(1f * texel, 0f, 0f, 0f), new Vector4(3f * texel, 0f, 0f, 0f),
+                        new Vector4(coefficients[i][0], coefficients[i][1], coefficients[i][2], 0f),
+                        new Vector4(128f / 255f, 128f / 255f, 128f / 255f, 128f / 255f));
+                }
+                return SystemMemorySurfaceYV12.readPlanes(cached_surface, w, h, surfaceY, surfaceU, surfaceV);
+            }
+            // NV12's UV: two U, V pairs of 2 x 2 blocks each (w is the alpha, forced to 1)
+            convert(surfaceUV, vertexUV, resource.psRGBtoUV_NV12, TextureFiltering.Linear,
+                new Vector4(-1f * texel, 0f, 0f, 1f), new Vector4(1f * texel, 0f, 0f, 1f),
+                new Vector4(-0.148f, -0.291f, 0.439f, 128f / 255f), new Vector4(0.439f, -0.368f, -0.071f, 128f / 255f));
+            return SystemMemorySurfaceNV12.readPlanes(cached_surface, w, h, surfaceY, surfaceUV);
+        }
+
+        /// <summary>
+        /// Makes the planes a conversion draws into, once: Y is a quarter of the width; YV12's U
+        /// and V an eighth of the width and half the height, NV12's UV a quarter and a half.
+        /// </summary>
+        private void prepareYUV(ColorFmt format)
+        {
+            int w = backStore_actualWidth;
+            int h = backStore_actualHeight;
+            if (surfaceY == null)
+            {
+                surfaceY = new TargetSurface(w / 4, h, ColorFmt.A8R8G8B8);
+                vertexY = Drawing.CreateRectVertex(1, w / 4, h, true);
+            }
+            if (format == ColorFmt.YV12 && surfaceU == null)
+            {
+                disposeAndNull(ref surfaceUV);
+                disposeAndNull(ref vertexUV);
+                surfaceU = new TargetSurface(w / 8, h / 2, ColorFmt.A8R8G8B8);
+                surfaceV = new TargetSurface(w / 8, h / 2, ColorFmt.A8R8G8B8);
+                vertexUV = Drawing.CreateRectVertex(1, w / 8, h / 2, true);
+            }
+            else if (format == ColorFmt.NV12 && surfaceUV == null)
+            {
+                disposeAndNull(ref surfaceU);
+                disposeAndNull(ref surfaceV);
+                disposeAndNull(ref vertexUV);
+                surfaceUV = new TargetSurface(w / 4, h / 2, ColorFmt.A8R8G8B8);
+                vertexUV = Drawing.CreateRectVertex(1, w / 4, h / 2, true);
+            }
+        }
+
+        /// <summary>Draws this picture into one plane with the shader and its constants.</summary>
+        private void convert(TargetSurface plane, Vertex vertex, PixelShader shader, TextureFiltering filter, params Vector4[] constants)
+        {
+            DrawArg arg = default(DrawArg);
+            arg.RenderingTarget = plane;
+            arg.Texture0 = this;
+            arg.Vertex = vertex;
+            arg.TextureFilter = filter;
+            arg.PixelShader = shader;
+            arg.PixelShaderConstant = new List<Vector4>(constants);
+            try
+            {
+                Drawing.Draw(arg);
+            }
+            finally
+            {
+                foreach (Vector4 constant in constants)
+                {
+                    constant.Dispose();
+                }
+            }
         }
     }
 
