@@ -11,7 +11,7 @@ namespace melvimex
 		const string Usage =
 			"usage: melvimex <command> [arguments]\n" +
 			"  check    run the framework check (DotNetCheck)\n" +
-			Burn.Usage;
+			Burn.Usage + "\n" + Plugins.Usage + Render.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -25,6 +25,10 @@ namespace melvimex
 						return 0;
 					case "burn":
 						return Burn.Run(args);
+					case "plugins":
+						return Plugins.Run(args);
+					case "render":
+						return Render.Run(args);
 					default:
 						Console.WriteLine(Usage);
 						return command == null ? 0 : 2;
