@@ -11,7 +11,10 @@ namespace melvimex
 		const string Usage =
 			"usage: melvimex <command> [arguments]\n" +
 			"  check    run the framework check (DotNetCheck)\n" +
-			Burn.Usage + "\n" + Plugins.Usage + Render.Usage;
+			Burn.Usage + "\n" +
+			Save.Usage + "\n" +
+			Open.Usage + "\n" +
+			Plugins.Usage + Render.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -25,6 +28,10 @@ namespace melvimex
 						return 0;
 					case "burn":
 						return Burn.Run(args);
+					case "save":
+						return Save.Run(args);
+					case "open":
+						return Open.Run(args);
 					case "plugins":
 						return Plugins.Run(args);
 					case "render":
