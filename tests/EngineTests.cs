@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using AudioPlayback;
 using Xunit;
 
@@ -195,6 +196,24 @@ namespace Tests
 					Assert.Equal(128f / 255f, Device.LastDraw.PixelShaderConstants[11]);
 				}
 			});
+		}
+
+		[Fact]
+		public void FactoryComparerPutsTheHigherPriorityFirst()
+		{
+			// the factories' constructors make a plug-in instance (WPF); their priorities are set here
+			Func<int, int, FileSourcePluginFactory> factory = (priority, integrated) =>
+			{
+				var f = (FileSourcePluginFactory)FormatterServices.GetUninitializedObject(typeof(FileSourcePluginFactory));
+				f.priority = priority;
+				f.integratedCodecPriority = integrated;
+				return f;
+			};
+			var list = new List<FileSourcePluginFactory> { factory(1, 5), factory(3, 0), factory(2, 9) };
+			list.Sort(new FileSourcePluginFactoryComparer(false));
+			Assert.Equal(new[] { 3, 2, 1 }, list.Select(f => f.priority));
+			list.Sort(new FileSourcePluginFactoryComparer(true));
+			Assert.Equal(new[] { 9, 5, 0 }, list.Select(f => f.integratedCodecPriority));
 		}
 
 		[Fact]

@@ -2,8 +2,9 @@
  * The plugins command: starts the engine on no window (Engine.initialize), which finds the
  * plug-ins in its own assembly and in the plugins folder beside it, and lists them: file sources
  * with the extensions they open, text sources, effects with their CharCode and category, and
- * captors. WithEngine runs a job between the engine's start and stop; the engine's classes name
- * WPF types, so where WPF does not load (Mono) the start fails and that is what it prints.
+ * captors. WithEngine runs a job between the engine's start and stop (with the host's cache
+ * folder set, in the temporary folder); the engine's classes name WPF types, so where WPF does
+ * not load (Mono) the start fails and that is what it prints.
  */
 using System;
 using System.IO;
@@ -42,6 +43,8 @@ namespace melvimex
 		{
 			try
 			{
+				// the host's cache folder (resized stills)
+				Engine.setCashDir(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melvimex-cache")).FullName);
 				Engine.initialize(IntPtr.Zero);
 				return job();
 			}

@@ -55,7 +55,6 @@ namespace AudioPlayback {
             s_text_source_list = new List<TextSourcePluginFactory>();
             s_effect_list = new List<EffectPluginFactory>();
             s_cap_list = new List<CaptorPluginFactory>();
-            s_assemblies = new List<Assembly>();
             CultureInfo = CultureInfo.CurrentUICulture;
             SetDllDir();
             DrawingResourceManager.initialize();
