@@ -14,6 +14,7 @@ namespace melvimex
 			Burn.Usage + "\n" +
 			Save.Usage + "\n" +
 			Open.Usage + "\n" +
+			Capture.Usage + "\n" +
 			Plugins.Usage + Render.Usage;
 
 		public static int Main(string[] args)
@@ -32,6 +33,8 @@ namespace melvimex
 						return Save.Run(args);
 					case "open":
 						return Open.Run(args);
+					case "capture":
+						return Capture.Run(args);
 					case "plugins":
 						return Plugins.Run(args);
 					case "render":
