@@ -14,7 +14,8 @@ namespace melvimex
 			Burn.Usage + "\n" +
 			Save.Usage + "\n" +
 			Open.Usage + "\n" +
-			Capture.Usage;
+			Capture.Usage + "\n" +
+			Plugins.Usage + Render.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -34,6 +35,10 @@ namespace melvimex
 						return Open.Run(args);
 					case "capture":
 						return Capture.Run(args);
+					case "plugins":
+						return Plugins.Run(args);
+					case "render":
+						return Render.Run(args);
 					default:
 						Console.WriteLine(Usage);
 						return command == null ? 0 : 2;
