@@ -3,7 +3,7 @@
  * DirectShow's file source and Media Foundation's source reader (outside code, none here). A media
  * file here is one the DirectShow File Writer stand-in wrote (stubs/DirectShowFilters), which is
  * what the export encoders make: one header line naming each stream ("video WxH FORMAT FPS fps",
- * "audio C ch R Hz B bit", numbered "stream N" behind a mux, "input N" otherwise), then every
+ * "audio C ch R Hz B bit"; the i-th named is stream i), then every
  * sample as stream number (int), start and stop (long, 100 ns), length (int) and its bytes,
  * uncompressed. Samples come back as they were written, or converted to the video format asked
  * for (4-byte BGRA kinds, R8G8B8, YUY2, UYVY, YV12, I420, NV12; BT.601). Any other file is not a
@@ -16,7 +16,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 
-internal sealed class SampleFile : IDisposable
+internal sealed class SampleFile
 {
 	internal sealed class Stream
 	{
@@ -36,15 +36,16 @@ internal sealed class SampleFile : IDisposable
 		public int Length;
 	}
 
-	static readonly Regex StreamPattern = new Regex(
-		@"(stream|input) (\d+): (?:video (\d+)x(\d+) (\S+) ([0-9.]+) fps|audio (\d+) ch (\d+) Hz (\d+) bit)");
+	static readonly Regex StreamPattern = new Regex(@"video (\d+)x(\d+) (\S+) ([0-9.]+) fps|audio (\d+) ch (\d+) Hz (\d+) bit");
 
 	public readonly List<Stream> Streams = new List<Stream>();
-	readonly FileStream file;
+	/// <summary>Every sample in file order, with the index of its stream in Streams.</summary>
+	public readonly List<KeyValuePair<int, Entry>> Order = new List<KeyValuePair<int, Entry>>();
+	readonly string path;
 
-	SampleFile(FileStream file)
+	SampleFile(string path)
 	{
-		this.file = file;
+		this.path = path;
 	}
 
 	/// <summary>
@@ -52,23 +53,24 @@ internal sealed class SampleFile : IDisposable
 	/// </summary>
 	public static SampleFile Open(string path)
 	{
-		FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-		SampleFile sample_file = new SampleFile(stream);
-		try
+		SampleFile sample_file = new SampleFile(path);
+		using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 		{
-			if (sample_file.index())
+			try
 			{
-				return sample_file;
+				if (sample_file.index(file))
+				{
+					return sample_file;
+				}
+			}
+			catch (EndOfStreamException)
+			{
 			}
 		}
-		catch (EndOfStreamException)
-		{
-		}
-		sample_file.Dispose();
 		return null;
 	}
 
-	bool index()
+	bool index(FileStream file)
 	{
 		List<byte> line = new List<byte>();
 		for (int b = file.ReadByte(); b != '\n'; b = file.ReadByte())
@@ -79,31 +81,21 @@ internal sealed class SampleFile : IDisposable
 			}
 			line.Add((byte)b);
 		}
-		string header = Encoding.UTF8.GetString(line.ToArray());
-		if (!header.StartsWith("input "))
+		foreach (Match m in StreamPattern.Matches(Encoding.UTF8.GetString(line.ToArray())))
 		{
-			return false;
-		}
-		bool muxed = header.Contains("stream ");
-		foreach (Match m in StreamPattern.Matches(header))
-		{
-			if ((m.Groups[1].Value == "stream") != muxed)
-			{
-				continue;
-			}
-			Stream s = new Stream { Number = int.Parse(m.Groups[2].Value), Video = m.Groups[3].Success };
+			Stream s = new Stream { Number = Streams.Count, Video = m.Groups[1].Success };
 			if (s.Video)
 			{
-				s.Width = int.Parse(m.Groups[3].Value);
-				s.Height = int.Parse(m.Groups[4].Value);
-				s.Format = m.Groups[5].Value;
-				s.FramesPerSecond = double.Parse(m.Groups[6].Value, CultureInfo.InvariantCulture);
+				s.Width = int.Parse(m.Groups[1].Value);
+				s.Height = int.Parse(m.Groups[2].Value);
+				s.Format = m.Groups[3].Value;
+				s.FramesPerSecond = double.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture);
 			}
 			else
 			{
-				s.Channels = int.Parse(m.Groups[7].Value);
-				s.SamplesPerSec = int.Parse(m.Groups[8].Value);
-				s.BitsPerSample = int.Parse(m.Groups[9].Value);
+				s.Channels = int.Parse(m.Groups[5].Value);
+				s.SamplesPerSec = int.Parse(m.Groups[6].Value);
+				s.BitsPerSample = int.Parse(m.Groups[7].Value);
 			}
 			Streams.Add(s);
 		}
@@ -118,10 +110,11 @@ internal sealed class SampleFile : IDisposable
 				return false;
 			}
 			file.Position += e.Length;
-			Stream s = Streams.Find(x => x.Number == number);
-			if (s != null)
+			int stream = Streams.FindIndex(x => x.Number == number);
+			if (stream >= 0)
 			{
-				s.Entries.Add(e);
+				Streams[stream].Entries.Add(e);
+				Order.Add(new KeyValuePair<int, Entry>(stream, e));
 			}
 		}
 		return Streams.Count > 0;
@@ -154,7 +147,7 @@ internal sealed class SampleFile : IDisposable
 	public byte[] Read(Entry e)
 	{
 		byte[] data = new byte[e.Length];
-		lock (file)
+		using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 		{
 			file.Position = e.Offset;
 			int read = 0;
@@ -169,11 +162,6 @@ internal sealed class SampleFile : IDisposable
 			}
 		}
 		return data;
-	}
-
-	public void Dispose()
-	{
-		file.Dispose();
 	}
 
 	/// <summary>The bytes of one frame of the format, or 0 for a format not read here.</summary>

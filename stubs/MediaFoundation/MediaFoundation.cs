@@ -216,7 +216,6 @@ internal static unsafe partial class MFNativeMethods
 		SourceReader r = get(reader);
 		if (r != null)
 		{
-			r.File.Dispose();
 			GCHandle.FromIntPtr((IntPtr)reader).Free();
 		}
 		return 0;

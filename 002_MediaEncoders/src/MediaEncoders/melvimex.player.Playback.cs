@@ -31,6 +31,7 @@ namespace MediaEncoders
     long audioQueueStart;
     long shownStart = -1;
     long shownStop = -1;
+    long positionTime;
     DShow.Sample previousSample;
 
     /// <summary>
@@ -125,14 +126,21 @@ namespace MediaEncoders
       if (DShow.AddSourceFilter(graph, path, &file) < 0)
         return false;
       List<string> chain = new List<string>();
-      for (int i = 0; DShow.GetOutputPin(file, i) != null; i++)
+      try
       {
-        void* pin = DShow.GetOutputPin(file, i);
-        DShow.MediaType type = DShow.GetMediaType(pin);
-        if (type.Video && requestVisual && videoPipeline == null && openVideo(graph, pin, type))
-          chain.Add("File Source > Video Renderer (" + type + ")");
-        else if (!type.Video && requestAudio && audioStream == null && type.BitsPerSample == 16 && openAudio(graph, pin, type))
-          chain.Add("File Source > Audio Renderer (" + type + ")");
+        for (int i = 0; DShow.GetOutputPin(file, i) != null; i++)
+        {
+          void* pin = DShow.GetOutputPin(file, i);
+          DShow.MediaType type = DShow.GetPinType(pin);
+          if (type.Video && requestVisual && videoPipeline == null && openVideo(graph, pin, type))
+            chain.Add("File Source > Video Renderer (" + type + ")");
+          else if (!type.Video && requestAudio && audioStream == null && type.BitsPerSample == 16 && openAudio(graph, pin, type))
+            chain.Add("File Source > Audio Renderer (" + type + ")");
+        }
+      }
+      finally
+      {
+        DShow.Release(file);
       }
       filterInfo = string.Join("\n", chain.ToArray());
       isOpened = videoPipeline != null || audioStream != null;
@@ -239,6 +247,7 @@ namespace MediaEncoders
         flushing = false;
         shownStart = shownStop = -1;
         previousSample = null;
+        positionTime = time;
         isFinished = false;
         if (videoPipeline != null)
         {
@@ -364,7 +373,7 @@ namespace MediaEncoders
         int count = sample.Data.Length / 2;
         while (!flushing && (audioQueue.getEmptyCount() < count || GetAudioOutTime(audioQueue.getCount()) >= requestedTime + frameTime + AudioLead))
           Monitor.Wait(renderLock);
-        if (flushing)
+        if (flushing || sample.Stop * 100 <= positionTime)
           return;
         if (audioQueue.getCount() == 0 && audioOutSampleCount == 0)
         {
