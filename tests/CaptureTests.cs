@@ -38,7 +38,7 @@ namespace Tests
 			Directory.Delete(temp, true);
 		}
 
-		static void Write(string path, string header, int video, int audio)
+		internal static void Write(string path, string header, int video, int audio)
 		{
 			using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
 			{

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
+using System.Windows.Documents;
 using AudioPlayback;
 
 namespace melvimex
@@ -19,8 +20,8 @@ namespace melvimex
 	static class Render
 	{
 		public const string Usage =
-			"  render   [--size WxH] [--fps F] [--frames N] <file> [clip options] <file>...\n" +
-			"           build a timeline of the files end to end and render its first N frames (needs WPF)\n";
+			"  render   [--size WxH] [--fps F] [--frames N] <file> [clip options] <file>... [--text TEXT]\n" +
+			"           build a timeline of the files (movies, sound, pictures) and texts end to end and render its first N frames (needs WPF)\n";
 
 		/// <summary>The timeline being built from the command line.</summary>
 		sealed class Timeline
@@ -52,7 +53,32 @@ namespace melvimex
 			{ "--size", (t, v) => { string[] wh = v.Split('x'); t.Width = int.Parse(wh[0]); t.Height = int.Parse(wh[1]); } },
 			{ "--fps", (t, v) => t.FrameRate = double.Parse(v, CultureInfo.InvariantCulture) },
 			{ "--frames", (t, v) => t.Frames = int.Parse(v) },
+			{ "--text", (t, v) => t.Add(Graph.createSimpleTextSourceGraph(new Dictionary<string, object> {
+				{ "ResolutionWidth", t.Width }, { "ResolutionHeight", t.Height }, { "Width", t.Width }, { "Height", t.Height },
+				{ "Document", new FlowDocument(new Paragraph(new Run(v))) } })) },
 		};
+
+		/// <summary>
+		/// The file as a simple graph made by the first plug-in (in the engine's order) that reads
+		/// it: one that cannot gives way to the next.
+		/// </summary>
+		static Graph OpenClip(string path)
+		{
+			for (int level = 0; ; level++)
+			{
+				Graph clip = Graph.createSimpleFileSourceGraph(path, null, false, level);
+				try
+				{
+					clip.initMediaInfo(true);
+					return clip;
+				}
+				catch (NotSupportedFileException exc)
+				{
+					Console.WriteLine("{0}: {1}; the next plug-in tries", path, exc.Message);
+					clip.Dispose();
+				}
+			}
+		}
 
 		public static int Run(string[] args)
 		{
@@ -64,7 +90,7 @@ namespace melvimex
 				{
 					Action<Timeline, string> option;
 					if (!Options.TryGetValue(args[i], out option))
-						t.Add(Graph.createSimpleFileSourceGraph(args[i], null, false));
+						t.Add(OpenClip(args[i]));
 					else if (i + 1 < args.Length)
 						option(t, args[++i]);
 					else

@@ -336,12 +336,22 @@ public partial class MediaDecoder
 		}
 	}
 
+	// the queued samples (all channels) from the queue's start up to one frame past the request
+	int audioPacketCount
+	{
+		get
+		{
+			long wanted = (firstTimestamp + frameTime - audioState.Timestamp) * audioRate / 1000000000L * audioChannels;
+			return (int)Math.Min(audioState.Queue.getCount(), Math.Max(wanted, 0));
+		}
+	}
+
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool HasAudioPacket()
 	{
 		lock (readerLock)
 		{
-			return audioState != null && audioState.Queue.getCount() > 0 && audioState.Timestamp < firstTimestamp + frameTime;
+			return audioState != null && audioPacketCount > 0;
 		}
 	}
 
@@ -352,16 +362,14 @@ public partial class MediaDecoder
 	{
 		lock (readerLock)
 		{
-			long rate = (long)audioRate * audioChannels;
-			long wanted = (firstTimestamp + frameTime - audioState.Timestamp) * rate / 1000000000L;
-			int count = (int)Math.Min(audioState.Queue.getCount(), wanted / audioChannels * audioChannels);
+			int count = audioPacketCount;
 			if (count <= 0)
 			{
 				return null;
 			}
 			AudioPacket packet = audioState.Queue.popAudioPacket(count);
 			packet.timeStamp = audioState.Timestamp;
-			audioState.Timestamp += count * 1000000000L / rate;
+			audioState.Timestamp += count / audioChannels * 1000000000L / audioRate;
 			audioState.dataReady.Set();
 			return packet;
 		}

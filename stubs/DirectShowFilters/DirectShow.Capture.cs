@@ -3,7 +3,8 @@
  * (ISampleGrabber: hands each sample reaching its input to the callback it is given), the media
  * type of a pin, and IGraphBuilder::AddSourceFilter for the files the File Writer stand-in writes
  * (MediaFile reads them back through stubs/MediaFiles). The File Source has an output per stream
- * and pushes every sample, in file order from its position, as fast as it is taken.
+ * and pushes each stream's samples from its position, on the output's own streaming thread, as
+ * fast as they are taken.
  */
 using System;
 using System.Collections.Generic;
@@ -52,60 +53,69 @@ internal static unsafe partial class DShow
 		/// <summary>The end of the last sample, 100 ns.</summary>
 		public long Duration { get { return file == null ? 0 : file.Duration; } }
 
-		/// <summary>The index of the first sample (in file order) that ends after time (100 ns).</summary>
-		public int Find(long time)
+		public int CountOf(int stream)
 		{
-			int index = file == null ? -1 : file.Order.FindIndex(e => e.Value.Stop > time);
-			return index < 0 ? Count : index;
+			return file.Streams[stream].Entries.Count;
+		}
+
+		/// <summary>The index-th sample of the stream.</summary>
+		public Sample ReadOf(int stream, int index)
+		{
+			SampleFile.Entry e = file.Streams[stream].Entries[index];
+			return new Sample { Stream = stream, Start = e.Start, Stop = e.Stop, Data = file.Read(e) };
+		}
+
+		/// <summary>The index of the stream's first sample that ends after time (100 ns).</summary>
+		public int Find(int stream, long time)
+		{
+			return SampleFile.Find(file.Streams[stream], time);
 		}
 	}
 
 	/// <summary>
-	/// Pushes a media file's samples, each to the output of its stream, then ends every output.
+	/// Pushes a media file's samples, each stream's to its output on the output's own streaming
+	/// thread (as a splitter's output queues do), then ends the output.
 	/// </summary>
 	internal sealed class FileSource : Filter
 	{
 		readonly MediaFile file;
-		int next;
+		readonly int[] next;
 
 		public FileSource(string path) : base("File Source")
 		{
 			file = new MediaFile(path);
-			foreach (MediaType type in file.Streams)
+			next = new int[file.Streams.Count];
+			for (int i = 0; i < file.Streams.Count; i++)
 			{
-				AddPin(true, type);
-			}
-			if (Pins.Count > 0)
-			{
-				Pins[0].Fill = Push;
+				int stream = i;
+				AddPin(true, file.Streams[i]).Fill = () => Push(stream);
 			}
 		}
 
 		public long Duration { get { return file.Duration; } }
 
-		/// <summary>IMediaSeeking's position: the pushing goes on from the sample at time.</summary>
+		/// <summary>IMediaSeeking's position: each stream goes on from its sample at time.</summary>
 		public void Seek(long time)
 		{
-			next = file.Find(time);
+			for (int i = 0; i < next.Length; i++)
+			{
+				next[i] = file.Find(i, time);
+			}
 		}
 
-		bool Push()
+		bool Push(int stream)
 		{
-			if (next < file.Count)
+			if (next[stream] >= file.CountOf(stream))
 			{
-				Sample sample = file.Read(next++);
-				Pin output = Pins.Find(p => p.Index == sample.Stream);
-				if (output != null && output.Peer != null)
-				{
-					output.Peer.Owner.Receive(output.Peer, sample);
-				}
-				return true;
+				return false;
 			}
-			for (int i = 1; i < Pins.Count; i++)
+			Sample sample = file.ReadOf(stream, next[stream]++);
+			Pin output = Pins[stream];
+			if (output.Peer != null)
 			{
-				DeliverEndOfStream(Pins[i].Pointer);
+				output.Peer.Owner.Receive(output.Peer, sample);
 			}
-			return false;
+			return true;
 		}
 	}
 

@@ -156,7 +156,8 @@ unsafe partial class Module1
 				}
 				else if (tag != "expt")
 				{
-					QTTrack t = m.Tracks.Find(x => x.Id == reader.ReadInt32());
+					int id = reader.ReadInt32();
+					QTTrack t = m.Tracks.Find(x => x.Id == id);
 					if (t == null)
 					{
 						return moviesError = invalidMovie;
@@ -359,7 +360,7 @@ unsafe partial class Module1
 		NQT.freeHandle(region);
 	}
 
-	// the port's clip: kept, nothing is clipped here
+	// the port's clip region: the frame is always drawn whole here
 	internal static void DShowPlayer_SetClip(Region** region)
 	{
 	}

@@ -2370,9 +2370,9 @@ public sealed partial class Graph : MixElement
 			this.simpleGraph = value;
 		}
 	}
-	public static Graph createSimpleFileSourceGraph(string uri, string proxy_uri, bool is_enable_gpu_decode)
+	public static Graph createSimpleFileSourceGraph(string uri, string proxy_uri, bool is_enable_gpu_decode, int fall_back_level = 0)
 	{
-		FileSourceElement source = Engine.CreateFileSourceElement(uri, 0);
+		FileSourceElement source = Engine.CreateFileSourceElement(uri, fall_back_level);
 		if (source == null)
 		{
 			throw new NotSupportedFileException("not support file");

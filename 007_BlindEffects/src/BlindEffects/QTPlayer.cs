@@ -535,7 +535,16 @@ namespace BlindEffects
 		{
 			if (mediaInfo == null || force_init)
 			{
-				setMediaInfo(QTPlayer.getMediaInfo(fileUri));
+				ValueType info;
+				try
+				{
+					info = QTPlayer.getMediaInfo(fileUri);
+				}
+				catch (CriticalError e)
+				{
+					throw new NotSupportedFileException("QuickTime cannot read " + fileUri + ": " + e.Message);
+				}
+				setMediaInfo(info);
 			}
 		}
 
