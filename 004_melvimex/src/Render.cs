@@ -83,7 +83,8 @@ namespace melvimex
 		public static int Run(string[] args)
 		{
 			if (args.Length < 2) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
-			return Plugins.WithEngine("render", () =>
+			// the job on the host's WPF thread: a text clip takes its text property there
+			return Plugins.WithEngine("render", () => Save.OnWpfThread(() =>
 			{
 				Timeline t = new Timeline();
 				for (int i = 1; i < args.Length; i++)
@@ -99,7 +100,7 @@ namespace melvimex
 				if (t.Clips.Count == 0) { Console.WriteLine("render: no clips"); return 2; }
 				using (Graph timeline = Build(t))
 					return RenderFrames(timeline, t);
-			});
+			}));
 		}
 
 		static Graph Build(Timeline t)
