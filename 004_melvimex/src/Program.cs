@@ -8,7 +8,7 @@ namespace melvimex
 {
 	public static class Program
 	{
-		const string Usage =
+		static readonly string Usage =
 			"usage: melvimex <command> [arguments]\n" +
 			"  check    run the framework check (DotNetCheck)\n" +
 			Burn.Usage + "\n" +

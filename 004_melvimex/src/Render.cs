@@ -7,20 +7,36 @@
  * Options are one table: each entry names an option and what it does with its argument to the
  * timeline being built. An option that makes a clip adds it (Add); one that sets up a clip applies
  * to the last clip named before it (Last). A new option is one more entry.
+ *
+ * Clip options: an in and an out transition and a preset animation (by their codes); effects by
+ * CharCode with parameter values, added to the clip's graph (whose onPreDraw reaches its effects);
+ * a pen (an effect drawn along strokes) with its strokes from a file or from the command line.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Xml;
 using AudioPlayback;
 
 namespace melvimex
 {
 	static class Render
 	{
-		public const string Usage =
+		public static readonly string Usage =
 			"  render   [--size WxH] [--fps F] [--frames N] <file> [clip options] <file>...\n" +
-			"           build a timeline of the files end to end and render its first N frames (needs WPF)\n";
+			"           build a timeline of the files end to end and render its first N frames (needs WPF)\n" +
+			"           clip options, for the file before them:\n" +
+			"           --in <code>, --out <code>  transition into, out of the clip: " +
+			String.Join(" ", TransitionData.In.Concat(TransitionData.Out).Select(d => d.CharCode).Distinct()) + "\n" +
+			"           --preset <code>  preset animation: " + String.Join(" ", PresetAnimationData.All.Select(d => d.CharCode)) + "\n" +
+			"           --effect <CharCode>[:Code=value,...]  an effect (CharCodes as plugins lists them), its parameters\n" +
+			"           --pen <CharCode>[:Code=value,...]  the same, as a pen; then its strokes, from a file or recorded:\n" +
+			"           --strokes <file.xml>  a <ParamStrokeCollection> element as a project holds it\n" +
+			"           --stroke x,y,t;x,y,t...  one stroke through the points (t in seconds)\n";
 
 		/// <summary>The timeline being built from the command line.</summary>
 		sealed class Timeline
@@ -52,7 +68,86 @@ namespace melvimex
 			{ "--size", (t, v) => { string[] wh = v.Split('x'); t.Width = int.Parse(wh[0]); t.Height = int.Parse(wh[1]); } },
 			{ "--fps", (t, v) => t.FrameRate = double.Parse(v, CultureInfo.InvariantCulture) },
 			{ "--frames", (t, v) => t.Frames = int.Parse(v) },
+			{ "--in", (t, v) => t.Last.inTransition.Value = Known(TransitionHelper.getInTransition(v), "in transition " + v) },
+			{ "--out", (t, v) => t.Last.outTransition.Value = Known(TransitionHelper.getOutTransition(v), "out transition " + v) },
+			{ "--preset", (t, v) => t.Last.presetAnimation.Animation = Known(PresetAnimationHelper.getPresetAnimation(v), "preset animation " + v) },
+			{ "--effect", (t, v) => AddEffect(t.Last, v) },
+			{ "--pen", (t, v) =>
+				{
+					if (AddEffect(t.Last, v).findParam(CustomParticleEffectElement.SwitchCheckBoxCharCode) is ParamCheckBox pen)
+						pen.ValueNotAnimated = true;
+				} },
+			{ "--strokes", (t, v) => ReadStrokes(LastPen(t), v) },
+			{ "--stroke", (t, v) => RecordStroke(t.Last, LastPen(t), v) },
 		};
+
+		static T Known<T>(T found, string what) where T : class
+		{
+			if (found == null) throw new ArgumentException("no " + what);
+			return found;
+		}
+
+		/// <summary>
+		/// Makes the effect CharCode[:Code=value,...] from the program's folder (plug-in resources load
+		/// their files by relative path), sets its parameters and adds it to the clip.
+		/// </summary>
+		static EffectElement AddEffect(Graph clip, string spec)
+		{
+			string[] parts = spec.Split(new[] { ':' }, 2);
+			string folder = Environment.CurrentDirectory;
+			EffectElement effect;
+			try
+			{
+				Engine.resetCurrentDir();
+				effect = Known(Engine.CreateEffectElement(parts[0]), "effect " + parts[0]);
+			}
+			finally { Environment.CurrentDirectory = folder; }
+			foreach (string setting in parts.Length > 1 ? parts[1].Split(',') : new string[0])
+			{
+				string[] kv = setting.Split(new[] { '=' }, 2);
+				IParam param = Known(effect.findParam(kv[0]), "parameter " + kv[0] + " in " + parts[0]);
+				if (param is ParamBase<double> number) number.ValueNotAnimated = double.Parse(kv[1], CultureInfo.InvariantCulture);
+				else if (param is ParamBase<string> item) item.ValueNotAnimated = kv[1];
+				else if (param is ParamBase<bool> check) check.ValueNotAnimated = bool.Parse(kv[1]);
+				else if (param is ParamBase<Color> color) color.ValueNotAnimated = (Color)ColorConverter.ConvertFromString(kv[1]);
+				else throw new ArgumentException("parameter " + kv[0] + " in " + parts[0] + " takes no value here");
+			}
+			clip.AddEffect(effect);
+			return effect;
+		}
+
+		/// <summary>The clip's last effect, which must be a pen (it has strokes).</summary>
+		static EffectElement LastPen(Timeline t)
+		{
+			EffectElement pen = t.Last.EffectList.LastOrDefault();
+			Known(pen == null ? null : DigitalInkPropertySetting.getParamStrokeCollectionFromParamList(pen.ParamList), "pen before the strokes");
+			return pen;
+		}
+
+		static void ReadStrokes(EffectElement pen, string file)
+		{
+			ParamStrokeCollection strokes = new ParamStrokeCollection();
+			using (XmlReader reader = XmlReader.Create(file))
+			{
+				if (!reader.ReadToFollowing("ParamStrokeCollection")) throw new ArgumentException("no ParamStrokeCollection in " + file);
+				strokes.ReadFromXml(reader);
+			}
+			DigitalInkPropertySetting.getParamStrokeCollectionFromParamList(pen.ParamList).setValue(strokes);
+		}
+
+		/// <summary>One stroke of points "x,y,t;..." (t in seconds), drawn with the pen's size and stamp.</summary>
+		static void RecordStroke(Graph clip, EffectElement pen, string points)
+		{
+			CustomStylusPointCollection stylus = new CustomStylusPointCollection();
+			foreach (string point in points.Split(';'))
+			{
+				double[] p = point.Split(',').Select(n => double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
+				stylus.Add(new CustomStylusPoint((long)(p[2] * 1e9), new StylusPoint(p[0], p[1])));
+			}
+			ParticleProperty setting = (ParticleProperty)ParticlePropertySetting.getSetting(pen.ParamList, clip, 0);
+			CustomStrokeCollection strokes = new CustomStrokeCollection { new CustomStroke(stylus, setting.drawingAttributes, Guid.NewGuid()) };
+			ParticlePropertySetting.recordStrokeCollection(pen.ParamList, stylus[0].PlotTime, stylus[stylus.Count - 1].PlotTime, strokes, null, setting.selectedParticleInfo);
+		}
 
 		public static int Run(string[] args)
 		{
