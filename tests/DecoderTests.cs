@@ -83,7 +83,7 @@ namespace Tests
 				{
 					Assert.Equal((int)((time + Frame) * 3000 / 1000000000L), packet.sampleCount);
 					Assert.Equal(0, packet.timeStamp);
-					Assert.Equal(0 << 16, packet.samples[0]);
+					Assert.Equal(0x0101 << 16, packet.samples[100]);	// frame 1's sound, every byte 1
 				}
 				player.schedule(true, true, TimeRemapState.NoTimeRemap, 2 * Frame + 1);
 				Wait(() => !player.isVideoBusy);
