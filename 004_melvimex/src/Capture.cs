@@ -1,5 +1,5 @@
 /*
- * The capture command: finds the captor plug-in through the engine (Engine.CreateCaptureGraph over
+ * The capture command: starts the engine and finds the captor plug-in (Engine.CreateCaptureGraph over
  * the plug-ins found in plugins/), sets up the device interface and lists the video and audio
  * devices; then it chooses one and records it to a file for some seconds, sends it a transport
  * command, or writes a file back to it (to tape). It prints the capture graph's events.
@@ -42,7 +42,11 @@ namespace melvimex
 				return 2;
 			}
 
-			Engine.UpdatePluginLists();
+			return Plugins.WithEngine("capture", () => Run(args, first, job));
+		}
+
+		static int Run(string[] args, int first, string job)
+		{
 			CaptureGraph graph = Engine.CreateCaptureGraph();
 			if (graph == null)
 			{

@@ -2,13 +2,13 @@
  * The open command: the host's part of opening a project file. It reads <Project> and, graph by
  * graph and layer by layer, calls the engine's load helpers (parameter lists with their keyframes,
  * effect lists, layer transform, optional data, sub-elements, the file's URIs) and hands what they
- * return to the graphs and sources it creates; then it renders the timeline in strict mode.
+ * return to the graphs and sources it creates; then it renders the timeline as the render command
+ * does. The engine is started first.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Media;
-using System.Windows.Threading;
 using System.Xml;
 using AudioPlayback;
 
@@ -167,24 +167,11 @@ namespace melvimex
 			}
 		}
 
-		// renders the graph from its in point to its out point, one report per frame
-		static int Render(Graph graph)
-		{
-			int frames = 0;
-			var finished = new DispatcherFrame();
-			graph.onRendered += (visual, target, audio, packet) => Console.WriteLine("frame {0}: video {1}, audio {2}", ++frames, visual, audio);
-			graph.onStrictModeFinished += () => finished.Continue = false;
-			graph.StartStrictMode(graph.InPoint, graph.OutPoint, graph.Width, graph.Height, 0, 1.0, false, false);
-			Dispatcher.PushFrame(finished);
-			graph.Stop();
-			return frames;
-		}
-
 		public static int Run(string[] args)
 		{
 			if (args.Length < 2) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
 			string path = Path.GetFullPath(args[1]);
-			return Save.OnWpfThread(() =>
+			return Plugins.WithEngine("open", () => Save.OnWpfThread(() =>
 			{
 				Graph timeline = Load(path);
 				for (int i = 0; i < timeline.GetInputCount(); i++)
@@ -192,9 +179,12 @@ namespace melvimex
 					GraphLayer layer = timeline.GetInputLayer(i);
 					Console.WriteLine("layer {0}: start {1}, {2} parameter(s), {3} effect(s)", i, layer.StartPoint, layer.source.ParamList.Count, layer.source.EffectList.Count);
 				}
-				Console.WriteLine("rendered {0} frame(s)", Render(timeline));
-				return 0;
-			});
+				// the project keeps no frame rate or duration: render's rate, up to the out point
+				var t = new Render.Timeline { Width = timeline.Width, Height = timeline.Height, Frames = int.MaxValue };
+				timeline.FrameRate = t.FrameRate;
+				timeline.Duration = timeline.OutPoint;
+				return Render.RenderFrames(timeline, t);
+			}));
 		}
 	}
 }

@@ -15,7 +15,7 @@ namespace melvimex
 			Save.Usage + "\n" +
 			Open.Usage + "\n" +
 			Capture.Usage + "\n" +
-			Plugins.Usage + Render.Usage;
+			Plugins.Usage + Render.Usage + Export.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -39,8 +39,10 @@ namespace melvimex
 						return Plugins.Run(args);
 					case "render":
 						return Render.Run(args);
+					case "export":
+						return Export.Run(args);
 					default:
-						Console.WriteLine(Usage);
+						Console.WriteLine(Usage + QuickTimeWMV.Usage());
 						return command == null ? 0 : 2;
 				}
 			}

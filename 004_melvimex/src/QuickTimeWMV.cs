@@ -20,7 +20,7 @@ namespace melvimex
 			return info.filter.Substring(0, info.filter.IndexOf('(')).Replace(" ", "").ToLowerInvariant();
 		}
 
-		static string Option(string[] args, string name, string fallback)
+		internal static string Option(string[] args, string name, string fallback)
 		{
 			int at = Array.IndexOf(args, name);
 			return at >= 0 && at + 1 < args.Length ? args[at + 1] : fallback;

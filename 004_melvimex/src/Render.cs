@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Threading;
 using AudioPlayback;
 
@@ -23,7 +24,7 @@ namespace melvimex
 			"           build a timeline of the files end to end and render its first N frames (needs WPF)\n";
 
 		/// <summary>The timeline being built from the command line.</summary>
-		sealed class Timeline
+		internal sealed class Timeline
 		{
 			public int Width = 1280;
 			public int Height = 720;
@@ -59,24 +60,30 @@ namespace melvimex
 			if (args.Length < 2) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
 			return Plugins.WithEngine("render", () =>
 			{
-				Timeline t = new Timeline();
-				for (int i = 1; i < args.Length; i++)
-				{
-					Action<Timeline, string> option;
-					if (!Options.TryGetValue(args[i], out option))
-						t.Add(Graph.createSimpleFileSourceGraph(args[i], null, false));
-					else if (i + 1 < args.Length)
-						option(t, args[++i]);
-					else
-						throw new ArgumentException(args[i] + " needs a value");
-				}
+				Timeline t = Parse(args, 1, new Timeline());
 				if (t.Clips.Count == 0) { Console.WriteLine("render: no clips"); return 2; }
 				using (Graph timeline = Build(t))
 					return RenderFrames(timeline, t);
 			});
 		}
 
-		static Graph Build(Timeline t)
+		/// <summary>Builds up the timeline from the clips and options from args[first] on.</summary>
+		internal static Timeline Parse(string[] args, int first, Timeline t)
+		{
+			for (int i = first; i < args.Length; i++)
+			{
+				Action<Timeline, string> option;
+				if (!Options.TryGetValue(args[i], out option))
+					t.Add(Graph.createSimpleFileSourceGraph(Path.GetFullPath(args[i]), null, false));
+				else if (i + 1 < args.Length)
+					option(t, args[++i]);
+				else
+					throw new ArgumentException(args[i] + " needs a value");
+			}
+			return t;
+		}
+
+		internal static Graph Build(Timeline t)
 		{
 			Graph timeline = Graph.createTimelineGraph();
 			timeline.Width = t.Width;
@@ -100,7 +107,7 @@ namespace melvimex
 			return timeline;
 		}
 
-		static int RenderFrames(Graph timeline, Timeline t)
+		internal static int RenderFrames(Graph timeline, Timeline t)
 		{
 			long frame_time = timeline.OneFrameTime;
 			int frames = (int)Math.Max(1, Math.Min(t.Frames, timeline.Duration / frame_time));

@@ -1,10 +1,9 @@
 /*
- * The save command: builds a timeline of the files named on the command line (one simple graph
- * per file, placed one after another) and saves it as a project file through Graph.save, which
+ * The save command: starts the engine, builds the timeline the render command builds of the files
+ * and options named on the command line, and saves it as a project file through Graph.save, which
  * writes on the dispatcher of the host's WPF Application (ProjectFileWriter's XML).
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -15,8 +14,8 @@ namespace melvimex
 	static class Save
 	{
 		public const string Usage =
-			"  save     <project> <file>... [--size WxH]\n" +
-			"           save a timeline of the files, one after another, as a project file (needs WPF)";
+			"  save     <project> [render options] <file>...\n" +
+			"           start the engine and save the timeline render builds as a project file (needs WPF)";
 
 		// names the program that wrote the project (the Release attribute of <Project>)
 		const string ReleaseId = "melvimex";
@@ -46,41 +45,13 @@ namespace melvimex
 			return job();
 		}
 
-		internal static Graph BuildTimeline(IList<string> files, int width, int height)
-		{
-			Graph timeline = Graph.createTimelineGraph();
-			timeline.Width = width;
-			timeline.Height = height;
-			long start = 0;
-			for (int i = 0; i < files.Count; i++)
-			{
-				Graph clip = Graph.createSimpleFileSourceGraph(Path.GetFullPath(files[i]), null, false);
-				timeline.AddInput(clip, start, i);
-				start += clip.ActualDuration;
-			}
-			return timeline;
-		}
-
 		public static int Run(string[] args)
 		{
-			var files = new List<string>();
-			int width = 1280, height = 720;
-			for (int i = 1; i < args.Length; i++)
+			if (args.Length < 3) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
+			string project = Path.GetFullPath(args[1]);
+			return Plugins.WithEngine("save", () => OnWpfThread(() =>
 			{
-				if (args[i] == "--size" && i + 1 < args.Length)
-				{
-					string[] size = args[++i].Split('x');
-					width = int.Parse(size[0]);
-					height = int.Parse(size[1]);
-				}
-				else files.Add(args[i]);
-			}
-			if (files.Count < 2) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
-			string project = Path.GetFullPath(files[0]);
-			files.RemoveAt(0);
-			return OnWpfThread(() =>
-			{
-				Graph timeline = BuildTimeline(files, width, height);
+				Graph timeline = Render.Build(Render.Parse(args, 2, new Render.Timeline()));
 				string root = Path.GetDirectoryName(project) + Path.DirectorySeparatorChar;
 				using (ProjectFileWriter writer = new ProjectFileWriter(project, ReleaseId, root))
 				{
@@ -88,7 +59,7 @@ namespace melvimex
 				}
 				Console.WriteLine("saved a timeline of {0} clip(s) to {1}", timeline.GetInputCount(), project);
 				return 0;
-			});
+			}));
 		}
 	}
 }

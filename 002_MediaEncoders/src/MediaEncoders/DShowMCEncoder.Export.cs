@@ -30,6 +30,18 @@ namespace MediaEncoders
             quality_ = (int)quality;
         }
 
+        /// <summary>
+        /// H.264 video at the preset and quality given, in the container given (a transport
+        /// stream, AVCHD, MP4 ...).
+        /// </summary>
+        public void setProfileH264(int preset, Quality quality, ContainerKind container)
+        {
+            video_codec = VideoCodecKind.H264;
+            container_ = container;
+            preset_ = preset;
+            quality_ = (int)quality;
+        }
+
         public override unsafe void begin(String output_path,
                                           int src_width, int src_height, double src_fps,
                                           int src_num_channel, int src_freq)
