@@ -15,6 +15,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Documents;
@@ -41,7 +42,7 @@ namespace melvimex
 			"           --text TEXT  a text clip of the timeline's size (in place of a file)\n";
 
 		/// <summary>The timeline being built from the command line.</summary>
-		sealed class Timeline
+		internal sealed class Timeline
 		{
 			public int Width = 1280;
 			public int Height = 720;
@@ -182,24 +183,30 @@ namespace melvimex
 			// the job on the host's WPF thread: a text clip takes its text property there
 			return Plugins.WithEngine("render", () => Save.OnWpfThread(() =>
 			{
-				Timeline t = new Timeline();
-				for (int i = 1; i < args.Length; i++)
-				{
-					Action<Timeline, string> option;
-					if (!Options.TryGetValue(args[i], out option))
-						t.Add(OpenClip(args[i]));
-					else if (i + 1 < args.Length)
-						option(t, args[++i]);
-					else
-						throw new ArgumentException(args[i] + " needs a value");
-				}
+				Timeline t = Parse(args, 1, new Timeline());
 				if (t.Clips.Count == 0) { Console.WriteLine("render: no clips"); return 2; }
 				using (Graph timeline = Build(t))
 					return RenderFrames(timeline, t);
 			}));
 		}
 
-		static Graph Build(Timeline t)
+		/// <summary>Builds up the timeline from the clips and options from args[first] on.</summary>
+		internal static Timeline Parse(string[] args, int first, Timeline t)
+		{
+			for (int i = first; i < args.Length; i++)
+			{
+				Action<Timeline, string> option;
+				if (!Options.TryGetValue(args[i], out option))
+					t.Add(OpenClip(Path.GetFullPath(args[i])));
+				else if (i + 1 < args.Length)
+					option(t, args[++i]);
+				else
+					throw new ArgumentException(args[i] + " needs a value");
+			}
+			return t;
+		}
+
+		internal static Graph Build(Timeline t)
 		{
 			Graph timeline = Graph.createTimelineGraph();
 			timeline.Width = t.Width;
@@ -223,7 +230,7 @@ namespace melvimex
 			return timeline;
 		}
 
-		static int RenderFrames(Graph timeline, Timeline t)
+		internal static int RenderFrames(Graph timeline, Timeline t)
 		{
 			long frame_time = timeline.OneFrameTime;
 			int frames = (int)Math.Max(1, Math.Min(t.Frames, timeline.Duration / frame_time));
