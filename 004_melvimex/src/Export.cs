@@ -145,7 +145,8 @@ namespace melvimex
 				output += 2;
 			if (output + 1 >= args.Length) { Console.WriteLine("usage: melvimex\n" + Usage + QuickTimeWMV.Usage()); return 2; }
 			var job = new Job { Options = args.Skip(2).Take(output - 2).ToArray(), Output = Path.GetFullPath(args[output]) };
-			return Plugins.WithEngine("export", () =>
+			// the job on the host's WPF thread, as render's: a text clip takes its text property there
+			return Plugins.WithEngine("export", () => Save.OnWpfThread(() =>
 			{
 				job.Timeline = Render.Parse(args, output + 1, new Render.Timeline { Frames = int.MaxValue });
 				if (job.Timeline.Clips.Count == 0) { Console.WriteLine("export: no clips"); return 2; }
@@ -173,7 +174,7 @@ namespace melvimex
 					}
 					finally { Console.CancelKeyPress -= cancel; }
 				}
-			});
+			}));
 		}
 	}
 
