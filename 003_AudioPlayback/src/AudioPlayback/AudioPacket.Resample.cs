@@ -19,7 +19,7 @@ namespace AudioPlayback
             int src_count = _sampleCount;
             double step = (double)_samplesPerSec / samples_per_sec;     // 出力 1 サンプルあたりの入力の進み
 
-            double exact = src_count / step + *remain_value;
+            double exact = src_count * samples_per_sec / _samplesPerSec + *remain_value;   // not src_count / step: 480 at 48 kHz came to 440.99.. at 44.1 kHz
             int out_count = Math.Max(0, (int)Math.Floor(exact));
             *remain_value = exact - out_count;
 

@@ -46,7 +46,7 @@ namespace AudioPlayback
 			}
 			catch (Exception e)
 			{
-				System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Windows.Threading.DispatcherOperationCallback(new SoundOutFailure(e).Fail), null);
+				new SoundOutFailure(e).Dispatch();
 			}
 		}
 
