@@ -57,9 +57,10 @@ namespace Tests
 		{
 			public Yv12Frame() : base(W, H, ColorFmt.YV12)
 			{
-				D3D9.ColorFill(Drawing.D3D9_GetDevice(), sysmemSurfaceY, 0x10);
-				D3D9.ColorFill(Drawing.D3D9_GetDevice(), sysmemSurfaceU, 0x20);
-				D3D9.ColorFill(Drawing.D3D9_GetDevice(), sysmemSurfaceV, 0x30);
+				// each plane packs four samples to a 32-bit pixel
+				D3D9.ColorFill(Drawing.D3D9_GetDevice(), sysmemSurfaceY, 0x10101010);
+				D3D9.ColorFill(Drawing.D3D9_GetDevice(), sysmemSurfaceU, 0x20202020);
+				D3D9.ColorFill(Drawing.D3D9_GetDevice(), sysmemSurfaceV, 0x30303030);
 			}
 		}
 

@@ -8,13 +8,14 @@ namespace melvimex
 {
 	public static class Program
 	{
-		const string Usage =
+		static readonly string Usage =
 			"usage: melvimex <command> [arguments]\n" +
 			"  check    run the framework check (DotNetCheck)\n" +
 			Burn.Usage + "\n" +
 			Save.Usage + "\n" +
 			Open.Usage + "\n" +
-			Capture.Usage;
+			Capture.Usage + "\n" +
+			Plugins.Usage + Render.Usage + Export.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -34,8 +35,14 @@ namespace melvimex
 						return Open.Run(args);
 					case "capture":
 						return Capture.Run(args);
+					case "plugins":
+						return Plugins.Run(args);
+					case "render":
+						return Render.Run(args);
+					case "export":
+						return Export.Run(args);
 					default:
-						Console.WriteLine(Usage);
+						Console.WriteLine(Usage + QuickTimeWMV.Usage());
 						return command == null ? 0 : 2;
 				}
 			}
