@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests
 {
+	[Collection("Drawing")]
 	public unsafe class AudioTests
 	{
 		static AudioPacket Packet(int rate, int channels, params int[] data)
@@ -30,38 +31,39 @@ namespace Tests
 		public void PacketsPlayThroughTheEngineToTheDevice(string api, int bytes)
 		{
 			Environment.SetEnvironmentVariable("MELVIMEX_SOUND_API", api);
-			Engine.initializeSoundOut(IntPtr.Zero);
 			try
 			{
-				SoundEndpoint.Clear();
-				var graph = new object();
-				Engine.soundStart(graph);
-				// three 50 ms stereo packets of a ramp that is never silent
-				int[] all = Enumerable.Range(0, 3 * 2205 * 2).Select(i => (i % 20000 + 1) << 16).ToArray();
-				for (int k = 0; k < 3; k++)
+				EngineTests.WithEngine(() =>
 				{
-					AudioPacket p = Packet(44100, 2, all.Skip(k * 4410).Take(4410).ToArray());
-					p.bufferableTime = 1000000000L;
-					Engine.soundOut(graph, p);
-				}
-				byte[] got = null;
-				for (int wait = 0; wait < 300; wait++)
-				{
-					Thread.Sleep(10);
-					got = SoundEndpoint.Received();
-					int start = 0;
-					while (start < got.Length && got[start] == 0) start++;
-					got = got.Skip(start / bytes * bytes).ToArray();
-					if (got.Length >= all.Length * bytes) break;
-				}
-				Engine.soundStop(graph);
-				Assert.Equal(bytes * 8, SoundEndpoint.Format.bitPerSample);
-				int[] played = Enumerable.Range(0, all.Length).Select(i => bytes == 4 ? BitConverter.ToInt32(got, i * 4) : BitConverter.ToInt16(got, i * 2) << 16).ToArray();
-				Assert.Equal(all, played);
+					SoundEndpoint.Clear();
+					var graph = new object();
+					Engine.soundStart(graph);
+					// three 50 ms stereo packets of a ramp that is never silent
+					int[] all = Enumerable.Range(0, 3 * 2205 * 2).Select(i => (i % 20000 + 1) << 16).ToArray();
+					for (int k = 0; k < 3; k++)
+					{
+						AudioPacket p = Packet(44100, 2, all.Skip(k * 4410).Take(4410).ToArray());
+						p.bufferableTime = 1000000000L;
+						Engine.soundOut(graph, p);
+					}
+					byte[] got = null;
+					for (int wait = 0; wait < 300; wait++)
+					{
+						Thread.Sleep(10);
+						got = SoundEndpoint.Received();
+						int start = 0;
+						while (start < got.Length && got[start] == 0) start++;
+						got = got.Skip(start / bytes * bytes).ToArray();          // after the silence played before them
+						if (got.Length >= all.Length * bytes) break;
+					}
+					Engine.soundStop(graph);
+					Assert.Equal(bytes * 8, SoundEndpoint.Format.bitPerSample);
+					int[] played = Enumerable.Range(0, all.Length).Select(i => bytes == 4 ? BitConverter.ToInt32(got, i * 4) : BitConverter.ToInt16(got, i * 2) << 16).ToArray();
+					Assert.Equal(all, played);
+				});
 			}
 			finally
 			{
-				Engine.uninitializeSoundOut();
 				Environment.SetEnvironmentVariable("MELVIMEX_SOUND_API", null);
 			}
 		}

@@ -13,7 +13,7 @@ namespace Tests
 	public class EngineTests
 	{
 		// starts the engine as far as Mono goes (its plug-in scan meets the engine's WPF types)
-		static void WithEngine(Action test)
+		internal static void WithEngine(Action test)
 		{
 			try { Engine.initialize(IntPtr.Zero); }
 			catch (ReflectionTypeLoadException) { }
@@ -42,7 +42,7 @@ namespace Tests
 		[Fact]
 		public void StartCommandsReportTheWpfLoadFailure()
 		{
-			foreach (string[] args in new[] { new[] { "plugins" }, new[] { "render", "clip.mp4" } })
+			foreach (string[] args in new[] { new[] { "plugins" }, new[] { "render", "clip.mp4" }, new[] { "play", "1", "clip.mp4" } })
 			{
 				var output = new StringWriter();
 				var saved = Console.Out;

@@ -15,7 +15,8 @@ namespace melvimex
 			Save.Usage + "\n" +
 			Open.Usage + "\n" +
 			Capture.Usage + "\n" +
-			Plugins.Usage + Render.Usage + Export.Usage;
+			Plugins.Usage + Render.Usage + Export.Usage +
+			Play.Usage;
 
 		public static int Main(string[] args)
 		{
@@ -41,6 +42,8 @@ namespace melvimex
 						return Render.Run(args);
 					case "export":
 						return Export.Run(args);
+					case "play":
+						return Play.Run(args);
 					default:
 						Console.WriteLine(Usage + QuickTimeWMV.Usage());
 						return command == null ? 0 : 2;

@@ -273,20 +273,6 @@ namespace AudioPlayback {
             return s_parent_hwnd;
         }
 
-        // the sound output (Core Audio, else DirectSound on the window), made at start-up
-        public static unsafe void initializeSoundOut(IntPtr hwnd) {
-            if(s_soundout_ex == null) {
-                s_soundout_ex = new DSSoundOut((WindowHandle*)hwnd.ToPointer());
-            }
-        }
-
-        public static void uninitializeSoundOut() {
-            if(s_soundout_ex != null) {
-                ((IDisposable)s_soundout_ex).Dispose();
-                s_soundout_ex = null;
-            }
-        }
-
         public static void soundStart(Object graph) {
             if(s_soundout_ex != null) {
                 s_soundout_ex.start(graph);
