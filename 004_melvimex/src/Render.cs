@@ -18,6 +18,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml;
@@ -29,7 +30,7 @@ namespace melvimex
 	{
 		public static readonly string Usage =
 			"  render   [--size WxH] [--fps F] [--frames N] <file> [clip options] <file>...\n" +
-			"           build a timeline of the files end to end and render its first N frames (needs WPF)\n" +
+			"           build a timeline of the files (movies, sound, pictures) end to end and render its first N frames (needs WPF)\n" +
 			"           clip options, for the file before them:\n" +
 			"           --in <code>, --out <code>  transition into, out of the clip: " +
 			String.Join(" ", TransitionData.In.Concat(TransitionData.Out).Select(d => d.CharCode).Distinct()) + "\n" +
@@ -37,7 +38,8 @@ namespace melvimex
 			"           --effect <CharCode>[:Code=value,...]  an effect (CharCodes as plugins lists them), its parameters\n" +
 			"           --pen <CharCode>[:Code=value,...]  the same, as a pen; then its strokes, from a file or recorded:\n" +
 			"           --strokes <file.xml>  a <ParamStrokeCollection> element as a project holds it\n" +
-			"           --stroke x,y,t;x,y,t...  one stroke through the points (t in seconds)\n";
+			"           --stroke x,y,t;x,y,t...  one stroke through the points (t in seconds)\n" +
+			"           --text TEXT  a text clip of the timeline's size (in place of a file)\n";
 
 		/// <summary>The timeline being built from the command line.</summary>
 		internal sealed class Timeline
@@ -69,6 +71,9 @@ namespace melvimex
 			{ "--size", (t, v) => { string[] wh = v.Split('x'); t.Width = int.Parse(wh[0]); t.Height = int.Parse(wh[1]); } },
 			{ "--fps", (t, v) => t.FrameRate = double.Parse(v, CultureInfo.InvariantCulture) },
 			{ "--frames", (t, v) => t.Frames = int.Parse(v) },
+			{ "--text", (t, v) => t.Add(Graph.createSimpleTextSourceGraph(new Dictionary<string, object> {
+				{ "ResolutionWidth", t.Width }, { "ResolutionHeight", t.Height }, { "Width", t.Width }, { "Height", t.Height },
+				{ "Document", new FlowDocument(new Paragraph(new Run(v))) } })) },
 			{ "--in", (t, v) => t.Last.inTransition.Value = Known(TransitionHelper.getInTransition(v), "in transition " + v) },
 			{ "--out", (t, v) => t.Last.outTransition.Value = Known(TransitionHelper.getOutTransition(v), "out transition " + v) },
 			{ "--preset", (t, v) => t.Last.presetAnimation.Animation = Known(PresetAnimationHelper.getPresetAnimation(v), "preset animation " + v) },
@@ -81,6 +86,28 @@ namespace melvimex
 			{ "--strokes", (t, v) => ReadStrokes(LastPen(t), v) },
 			{ "--stroke", (t, v) => RecordStroke(t.Last, LastPen(t), v) },
 		};
+
+		/// <summary>
+		/// The file as a simple graph made by the first plug-in (in the engine's order) that reads
+		/// it: one that cannot gives way to the next.
+		/// </summary>
+		static Graph OpenClip(string path)
+		{
+			for (int level = 0; ; level++)
+			{
+				Graph clip = Graph.createSimpleFileSourceGraph(path, null, false, level);
+				try
+				{
+					clip.initMediaInfo(true);
+					return clip;
+				}
+				catch (NotSupportedFileException exc)
+				{
+					Console.WriteLine("{0}: {1}; the next plug-in tries", path, exc.Message);
+					clip.Dispose();
+				}
+			}
+		}
 
 		static T Known<T>(T found, string what) where T : class
 		{
@@ -153,13 +180,14 @@ namespace melvimex
 		public static int Run(string[] args)
 		{
 			if (args.Length < 2) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
-			return Plugins.WithEngine("render", () =>
+			// the job on the host's WPF thread: a text clip takes its text property there
+			return Plugins.WithEngine("render", () => Save.OnWpfThread(() =>
 			{
 				Timeline t = Parse(args, 1, new Timeline());
 				if (t.Clips.Count == 0) { Console.WriteLine("render: no clips"); return 2; }
 				using (Graph timeline = Build(t))
 					return RenderFrames(timeline, t);
-			});
+			}));
 		}
 
 		/// <summary>Builds up the timeline from the clips and options from args[first] on.</summary>
@@ -169,7 +197,7 @@ namespace melvimex
 			{
 				Action<Timeline, string> option;
 				if (!Options.TryGetValue(args[i], out option))
-					t.Add(Graph.createSimpleFileSourceGraph(Path.GetFullPath(args[i]), null, false));
+					t.Add(OpenClip(Path.GetFullPath(args[i])));
 				else if (i + 1 < args.Length)
 					option(t, args[++i]);
 				else
