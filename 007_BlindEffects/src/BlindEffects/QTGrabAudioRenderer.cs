@@ -6,6 +6,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
+using melvimex;
 
 
 

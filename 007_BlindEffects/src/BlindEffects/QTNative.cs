@@ -36,13 +36,6 @@ namespace BlindEffects
 	{
 		public short top, left, bottom, right;
 	}
-
-	public enum QT_AVRENDERMODE
-	{
-		NORMAL = 0,
-		VIDEOSYNC = 1,
-		DIRECTSHOW = 2,
-	}
 }
 
 unsafe partial class Module1
