@@ -1,3 +1,5 @@
+extern alias enc;
+
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -196,6 +198,44 @@ namespace Tests
 					Assert.Equal(128f / 255f, Device.LastDraw.PixelShaderConstants[11]);
 				}
 			});
+		}
+
+		/// <summary>
+		/// Export's encoder side: the rendered picture reaches the NV encoder as YUY2 and the Intel
+		/// ones as UYVY, two bytes a pixel, from the Y and the U, V planes converted on the device
+		/// (U, V pairs for each row: the plane has the picture's height; the stand-in draws nothing,
+		/// so the planes hold 0, not the picture's RGB).
+		/// </summary>
+		[Fact]
+		public unsafe void ExportReadsThePictureBackAsYuy2AndUyvy()
+		{
+			var nv = new enc::MediaEncoders.DShowNvEncoder();
+			nv.setProfile(true, true, enc::MediaEncoders.NvCodecType.H264);
+			var intel = new enc::MediaEncoders.DShowIntelMSDKMP4Encoder();
+			intel.configure(1, 4000, 6000, 2, true);
+			foreach (var (encoder, headerLines) in new (IEncoder, int)[] { (nv, 2), (intel, 1) })
+			{
+				string path = Path.GetTempFileName();
+				WithEngine(() =>
+				{
+					using (TargetTexture target = new TargetTexture(16, 8, 16, 8))
+					using (var feed = new melvimex.EncoderFeed(encoder, path, 16, 8, 30, 2, 48000))
+					{
+						Drawing.clearRenderTarget(target, 0xFF336699);
+						feed.Write(true, target, false, null);
+						feed.Write(true, target, false, null);
+						Assert.Equal(8, Device.LastDraw.RenderTarget.Height);
+					}
+				});
+				// the File Writer's samples after the header lines: stream, start, stop, length, bytes
+				using (var reader = new BinaryReader(File.OpenRead(path)))
+				{
+					for (int n = 0; n < headerLines; ) if (reader.ReadByte() == '\n') n++;
+					byte[][] frames = Enumerable.Range(0, 2).Select(_ => { reader.ReadBytes(20); return reader.ReadBytes(reader.ReadInt32()); }).ToArray();
+					Assert.All(frames, frame => Assert.Equal(Enumerable.Repeat((byte)0, 16 * 8 * 2), frame));
+				}
+				File.Delete(path);
+			}
 		}
 
 		[Fact]

@@ -2,7 +2,7 @@
  * The rest of the surface classes: making and releasing the native surfaces, reading a render
  * target back into a system-memory surface, and copying a system-memory surface's pixels out to a
  * buffer (packed formats row by row; YV12 as its Y, V and U planes, NV12 as its Y and interleaved
- * UV planes, one after the other).
+ * UV planes, one after the other; YUY2 and UYVY with their Y and UV planes interleaved).
  */
 using System;
 
@@ -63,7 +63,7 @@ namespace AudioPlayback
     public partial class SystemMemorySurface
     {
         /// <summary>
-        /// A surface in system memory. Packed formats get one surface now; the planar subclasses
+        /// A surface in system memory. Packed RGB formats get one surface now; the YUV subclasses
         /// make their plane surfaces themselves.
         /// </summary>
         public SystemMemorySurface(int w, int h, ColorFmt fmt)
@@ -71,7 +71,7 @@ namespace AudioPlayback
             width = w;
             height = h;
             privateFormat = fmt;
-            if (fmt != ColorFmt.YV12 && fmt != ColorFmt.I420 && fmt != ColorFmt.NV12)
+            if (fmt != ColorFmt.YV12 && fmt != ColorFmt.I420 && fmt != ColorFmt.NV12 && fmt != ColorFmt.YUY2 && fmt != ColorFmt.UYVY)
             {
                 createSurface();
             }
@@ -289,6 +289,79 @@ namespace AudioPlayback
             {
                 int written = copyPlane(sysmemSurfaceY, buffer_ptr, buffer_size, width, height, copy_mode);
                 copyPlane(sysmemSurfaceUV, buffer_ptr + written, buffer_size - written, (width / 2) * 2, height / 2, copy_mode);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A YUY2 or UYVY picture in system memory, kept as the Y and U, V planes a TargetTexture
+    /// converts its picture into (four samples to a 32-bit pixel, the UV plane one row of U, V
+    /// pairs per picture row), interleaved as it is copied out.
+    /// </summary>
+    public class SystemMemorySurfaceYUY2 : SystemMemorySurface
+    {
+        protected unsafe NativeHandle* sysmemSurfaceY = null;
+        protected unsafe NativeHandle* sysmemSurfaceUV = null;
+
+        public unsafe SystemMemorySurfaceYUY2(int w, int h, ColorFmt fmt)
+            : base(w, h, fmt)
+        {
+            sysmemSurfaceY = createPlane(w / 4, h, D3DFormat.A8R8G8B8);
+            sysmemSurfaceUV = createPlane(w / 4, h, D3DFormat.A8R8G8B8);
+        }
+
+        /// <summary>
+        /// Reads the Y and UV planes into cached_surface when it is one of this size and format,
+        /// else into a new one.
+        /// </summary>
+        internal static unsafe SystemMemorySurfaceYUY2 readPlanes(SystemMemorySurface cached_surface, int w, int h, ColorFmt fmt,
+            IRenderTarget y, IRenderTarget uv)
+        {
+            SystemMemorySurfaceYUY2 result = cached_surface as SystemMemorySurfaceYUY2;
+            if (result == null || result.Width != w || result.Height != h || result.Format != fmt)
+            {
+                result = new SystemMemorySurfaceYUY2(w, h, fmt);
+            }
+            lock (result.lockObject)
+            {
+                readPlane(y, result.sysmemSurfaceY);
+                readPlane(uv, result.sysmemSurfaceUV);
+            }
+            return result;
+        }
+
+        protected override unsafe void clear()
+        {
+            lock (lockObject)
+            {
+                NativeHandle* y = sysmemSurfaceY, uv = sysmemSurfaceUV;
+                releasePlane(ref y);
+                releasePlane(ref uv);
+                sysmemSurfaceY = y;
+                sysmemSurfaceUV = uv;
+            }
+            base.clear();
+        }
+
+        /// <summary>
+        /// Two bytes a pixel, as far as the buffer holds: Y0 U Y1 V per pixel pair for YUY2,
+        /// U Y0 V Y1 for UYVY.
+        /// </summary>
+        public override unsafe void copySurface(byte* buffer_ptr, int buffer_size, COPYSURFACEMODE copy_mode)
+        {
+            byte[] y = new byte[width * height], uv = new byte[width * height];
+            lock (lockObject)
+            {
+                fixed (byte* py = y, puv = uv)
+                {
+                    copyPlane(sysmemSurfaceY, py, y.Length, width, height, copy_mode);
+                    copyPlane(sysmemSurfaceUV, puv, uv.Length, width, height, copy_mode);
+                }
+            }
+            int luma = Format == ColorFmt.YUY2 ? 0 : 1;
+            for (int i = 0; i < Math.Min(buffer_size, y.Length * 2); i++)
+            {
+                buffer_ptr[i] = (i & 1) == luma ? y[i >> 1] : uv[i >> 1];
             }
         }
     }

@@ -71,13 +71,14 @@ namespace AudioPlayback
 
         /// <summary>
         /// The picture in system memory in the format asked for. RGB formats are read back as
-        /// they are; YV12 and NV12 are first converted on the device by the engine's RGB-to-YUV
-        /// shaders (BT.601, studio range), each output pixel packing four samples of a plane, and
-        /// the planes are read back.
+        /// they are; YV12, NV12, YUY2 and UYVY are first converted on the device by the engine's
+        /// RGB-to-YUV shaders (BT.601, studio range), each output pixel packing four samples of a
+        /// plane, and the planes are read back (YUY2's and UYVY's Y and U, V planes interleave
+        /// as they are copied out).
         /// </summary>
         public SystemMemorySurface GetResultSysSurface(SystemMemorySurface cached_surface, ColorFmt format)
         {
-            if (format != ColorFmt.YV12 && format != ColorFmt.NV12)
+            if (format != ColorFmt.YV12 && format != ColorFmt.NV12 && format != ColorFmt.YUY2 && format != ColorFmt.UYVY)
             {
                 return SystemMemorySurface.readRenderTarget(this, cached_surface, format);
             }
@@ -108,21 +109,28 @@ namespace AudioPlayback
                 }
                 return SystemMemorySurfaceYV12.readPlanes(cached_surface, w, h, surfaceY, surfaceU, surfaceV);
             }
-            // NV12's UV: two U, V pairs of 2 x 2 blocks each (w is the alpha, forced to 1)
+            // UV: two U, V pairs of 2 x 2 blocks each for NV12, of 2 x 1 (one row) for YUY2 and
+            // UYVY (w is the alpha, forced to 1)
             convert(surfaceUV, vertexUV, resource.psRGBtoUV_NV12, TextureFiltering.Linear,
                 new Vector4(-1f * texel, 0f, 0f, 1f), new Vector4(1f * texel, 0f, 0f, 1f),
                 new Vector4(-0.148f, -0.291f, 0.439f, 128f / 255f), new Vector4(0.439f, -0.368f, -0.071f, 128f / 255f));
+            if (format != ColorFmt.NV12)
+            {
+                return SystemMemorySurfaceYUY2.readPlanes(cached_surface, w, h, format, surfaceY, surfaceUV);
+            }
             return SystemMemorySurfaceNV12.readPlanes(cached_surface, w, h, surfaceY, surfaceUV);
         }
 
         /// <summary>
         /// Makes the planes a conversion draws into, once: Y is a quarter of the width; YV12's U
-        /// and V an eighth of the width and half the height, NV12's UV a quarter and a half.
+        /// and V an eighth of the width and half the height, NV12's UV a quarter and a half,
+        /// YUY2's and UYVY's UV a quarter and the whole height.
         /// </summary>
         private void prepareYUV(ColorFmt format)
         {
             int w = backStore_actualWidth;
             int h = backStore_actualHeight;
+            int uv_height = format == ColorFmt.NV12 ? h / 2 : h;
             if (surfaceY == null)
             {
                 surfaceY = new TargetSurface(w / 4, h, ColorFmt.A8R8G8B8);
@@ -136,13 +144,14 @@ namespace AudioPlayback
                 surfaceV = new TargetSurface(w / 8, h / 2, ColorFmt.A8R8G8B8);
                 vertexUV = Drawing.CreateRectVertex(1, w / 8, h / 2, true);
             }
-            else if (format == ColorFmt.NV12 && surfaceUV == null)
+            else if (format != ColorFmt.YV12 && (surfaceUV == null || surfaceUV.Height != uv_height))
             {
                 disposeAndNull(ref surfaceU);
                 disposeAndNull(ref surfaceV);
+                disposeAndNull(ref surfaceUV);
                 disposeAndNull(ref vertexUV);
-                surfaceUV = new TargetSurface(w / 4, h / 2, ColorFmt.A8R8G8B8);
-                vertexUV = Drawing.CreateRectVertex(1, w / 4, h / 2, true);
+                surfaceUV = new TargetSurface(w / 4, uv_height, ColorFmt.A8R8G8B8);
+                vertexUV = Drawing.CreateRectVertex(1, w / 4, uv_height, true);
             }
         }
 
