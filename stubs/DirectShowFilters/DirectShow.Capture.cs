@@ -2,9 +2,9 @@
  * Stand-in for the DirectShow parts a capture graph uses besides the devices: the Sample Grabber
  * (ISampleGrabber: hands each sample reaching its input to the callback it is given), the media
  * type of a pin, and IGraphBuilder::AddSourceFilter for the files the File Writer stand-in writes
- * (MediaFile reads them back: the first line names the streams, the i-th format named being
- * stream i, "video WxH SUBTYPE FPS fps" or "audio C ch R Hz B bit"; then the samples). The File
- * Source has an output per stream and pushes every sample, in file order, as fast as it is taken.
+ * (MediaFile reads them back through stubs/MediaFiles). The File Source has an output per stream
+ * and pushes each stream's samples from its position, on the output's own streaming thread, as
+ * fast as they are taken.
  */
 using System;
 using System.Collections.Generic;
@@ -16,98 +16,106 @@ using System.Text.RegularExpressions;
 internal static unsafe partial class DShow
 {
 	/// <summary>
-	/// A file in the File Writer's layout: the formats its first line names and where each
-	/// sample lies. A file that does not exist has no streams and no samples.
+	/// A file in the File Writer's layout, as stubs/MediaFiles reads it: its streams' formats and
+	/// its samples in file order. A file that does not exist, or is not in that layout, has no
+	/// streams and no samples.
 	/// </summary>
 	internal sealed class MediaFile
 	{
-		static readonly Regex Format = new Regex(@"video (\d+)x(\d+) (\S+) ([\d.]+) fps|audio (\d+) ch (\d+) Hz (\d+) bit");
-		readonly string path;
+		readonly SampleFile file;
 		public readonly List<MediaType> Streams = new List<MediaType>();
-		readonly List<long> offsets = new List<long>();
 
 		public MediaFile(string path)
 		{
-			this.path = path;
 			if (!File.Exists(path))
 			{
 				return;
 			}
-			using (BinaryReader reader = new BinaryReader(File.OpenRead(path)))
+			file = SampleFile.Open(path);
+			if (file == null)
 			{
-				List<byte> line = new List<byte>();
-				for (int b; (b = reader.BaseStream.ReadByte()) >= 0 && b != '\n';)
-				{
-					line.Add((byte)b);
-				}
-				foreach (Match m in Format.Matches(Encoding.UTF8.GetString(line.ToArray())))
-				{
-					Streams.Add(m.Groups[1].Success
-						? new MediaType { Video = true, Width = int.Parse(m.Groups[1].Value), Height = int.Parse(m.Groups[2].Value), Subtype = m.Groups[3].Value, FramesPerSecond = double.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture) }
-						: new MediaType { Channels = int.Parse(m.Groups[5].Value), SamplesPerSec = int.Parse(m.Groups[6].Value), BitsPerSample = int.Parse(m.Groups[7].Value) });
-				}
-				Stream stream = reader.BaseStream;
-				while (stream.Position + 24 <= stream.Length)
-				{
-					offsets.Add(stream.Position);
-					stream.Seek(20, SeekOrigin.Current);
-					stream.Seek(reader.ReadInt32(), SeekOrigin.Current);
-				}
+				return;
+			}
+			foreach (SampleFile.Stream s in file.Streams)
+			{
+				Streams.Add(new MediaType { Video = s.Video, Width = s.Width, Height = s.Height, Subtype = s.Format, FramesPerSecond = s.FramesPerSecond, Channels = s.Channels, SamplesPerSec = s.SamplesPerSec, BitsPerSample = s.BitsPerSample });
 			}
 		}
 
-		public int Count { get { return offsets.Count; } }
+		public int Count { get { return file == null ? 0 : file.Order.Count; } }
 
 		public Sample Read(int index)
 		{
-			using (BinaryReader reader = new BinaryReader(File.OpenRead(path)))
-			{
-				reader.BaseStream.Position = offsets[index];
-				Sample sample = new Sample { Stream = reader.ReadInt32(), Start = reader.ReadInt64(), Stop = reader.ReadInt64() };
-				sample.Data = reader.ReadBytes(reader.ReadInt32());
-				return sample;
-			}
+			KeyValuePair<int, SampleFile.Entry> e = file.Order[index];
+			return new Sample { Stream = e.Key, Start = e.Value.Start, Stop = e.Value.Stop, Data = file.Read(e.Value) };
+		}
+
+		/// <summary>The end of the last sample, 100 ns.</summary>
+		public long Duration { get { return file == null ? 0 : file.Duration; } }
+
+		public int CountOf(int stream)
+		{
+			return file.Streams[stream].Entries.Count;
+		}
+
+		/// <summary>The index-th sample of the stream.</summary>
+		public Sample ReadOf(int stream, int index)
+		{
+			SampleFile.Entry e = file.Streams[stream].Entries[index];
+			return new Sample { Stream = stream, Start = e.Start, Stop = e.Stop, Data = file.Read(e) };
+		}
+
+		/// <summary>The index of the stream's first sample that ends after time (100 ns).</summary>
+		public int Find(int stream, long time)
+		{
+			return SampleFile.Find(file.Streams[stream], time);
 		}
 	}
 
 	/// <summary>
-	/// Pushes a media file's samples, each to the output of its stream, then ends every output.
+	/// Pushes a media file's samples, each stream's to its output on the output's own streaming
+	/// thread (as a splitter's output queues do), then ends the output.
 	/// </summary>
 	internal sealed class FileSource : Filter
 	{
 		readonly MediaFile file;
-		int next;
+		readonly int[] next;
 
 		public FileSource(string path) : base("File Source")
 		{
 			file = new MediaFile(path);
-			foreach (MediaType type in file.Streams)
+			next = new int[file.Streams.Count];
+			for (int i = 0; i < file.Streams.Count; i++)
 			{
-				AddPin(true, type);
-			}
-			if (Pins.Count > 0)
-			{
-				Pins[0].Fill = Push;
+				int stream = i;
+				AddPin(true, file.Streams[i]).Fill = () => Push(stream);
 			}
 		}
 
-		bool Push()
+		public long Duration { get { return file.Duration; } }
+
+		/// <summary>IMediaSeeking's position: each stream goes on from its sample at time.</summary>
+		public void Seek(long time)
 		{
-			if (next < file.Count)
+			for (int i = 0; i < next.Length; i++)
 			{
-				Sample sample = file.Read(next++);
-				Pin output = Pins.Find(p => p.Index == sample.Stream);
-				if (output != null && output.Peer != null)
-				{
-					output.Peer.Owner.Receive(output.Peer, sample);
-				}
-				return true;
+				next[i] = file.Find(i, time);
 			}
-			for (int i = 1; i < Pins.Count; i++)
+		}
+
+		bool Push(int stream)
+		{
+			if (next[stream] >= file.CountOf(stream))
 			{
-				DeliverEndOfStream(Pins[i].Pointer);
+				return false;
 			}
-			return false;
+			Sample sample = file.ReadOf(stream, next[stream]++);
+			Pin output = Pins[stream];
+			if (output.Peer != null)
+			{
+				output.Peer.Owner.Receive(output.Peer, sample);
+			}
+			return true;
 		}
 	}
 
