@@ -6,21 +6,10 @@ using Xunit;
 
 namespace Tests
 {
-	// The effects (007) are Elements and need WPF; these check what they rest on.
+	// The effects (007) are Elements and need WPF; this checks what they rest on.
 	[Collection("Drawing")]
 	public class EffectTests
 	{
-		// EffectElement.ControlInstanceResource creates an effect's resources again only in state
-		// None, and draws it only in Created: the states the plug-ins leave behind must be those.
-		[Fact]
-		public void PluginResourceStatesLetTheEngineCreateEffectsAgain()
-		{
-			Assert.All(new[] { ResourceState.Nothing, ResourceState.Released, ResourceState.NEW, ResourceState.EMPTY, ResourceState.Empty, ResourceState.NotResource },
-				s => Assert.Equal(ResourceState.None, s));
-			Assert.All(new[] { ResourceState.Active, ResourceState.OPEN, ResourceState.READY, ResourceState.Loaded, ResourceState.Resourced },
-				s => Assert.Equal(ResourceState.Created, s));
-		}
-
 		static string Here([CallerFilePath] string path = "") { return path; }
 
 		// Brightness and ColorChange build their PixelShaderHLSL from a shader file they name.

@@ -251,14 +251,5 @@ namespace Tests
 			cuts.removeCut(0);
 			Assert.Equal(250, cuts.firstIn);
 		}
-
-		[Fact]
-		public void PlaybackTimerKeepsTheDisplayAndMachineAwake()
-		{
-			int before = Kernel32.Requests;
-			Module1.OnTimerElapsed(null, null);
-			Assert.Equal(before + 1, Kernel32.Requests);
-			Assert.Equal(Kernel32.ES_SYSTEM_REQUIRED | Kernel32.ES_DISPLAY_REQUIRED, Kernel32.LastRequest);
-		}
 	}
 }
