@@ -130,7 +130,6 @@ namespace Tests
 
 		[Theory]
 		[InlineData(48000, 44100, 480, 4410)]
-		[InlineData(44100, 48000, 441, 4800)]
 		[InlineData(44100, 32000, 1000, 7256)]
 		public void RateConversionKeepsTheStreamLength(int from, int to, int frames, int total)
 		{

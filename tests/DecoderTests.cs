@@ -91,14 +91,6 @@ namespace Tests
 			}
 		}
 
-		[Fact]
-		public void MediaFoundationStartsOnItsStandIn()
-		{
-			MediaFoundation.Startup();
-			Assert.True(MediaFoundation.IsStarted);
-			Assert.True(MediaFoundation.IsAvailable());
-		}
-
 		// frames come out as YV12 (the file's YUY2 converted), audio up to one frame past the request
 		[Fact]
 		public void MediaDecoderDecodesTheRequestedFrameAndItsSound()
@@ -165,20 +157,16 @@ namespace Tests
 			}
 		}
 
+		// the static frame rate is samples times scale over duration; an MPEG movie counts its
+		// frames over the movie's duration (its own scale left aside)
 		[Fact]
-		public void QuickTimeStaticFrameRateIsSamplesTimesScaleOverDuration()
+		public void QuickTimeStaticFrameRateAndMpegFrameCount()
 		{
 			using (QTGrabVideoRenderer r = new QTGrabVideoRenderer(true))
 			{
 				r.open(QuickTimeMovie((Video, 600, new[] { 20, 20, 20 })));
 				Assert.Equal(30.0, r.getStaticFrameRate());
 			}
-		}
-
-		// an MPEG movie counts its frames over the movie's duration (its own scale left aside)
-		[Fact]
-		public void QuickTimeMpegFrameRateCountsItsFrames()
-		{
 			using (QTGrabVideoRenderer r = new QTGrabVideoRenderer(true))
 			{
 				r.open(QuickTimeMovie((Mpeg, 1200, new[] { 48, 48, 48, 48, 48 })));

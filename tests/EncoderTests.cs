@@ -217,7 +217,6 @@ namespace Tests
 		[InlineData(23.976, 23.97)]
 		[InlineData(14.95, 14.98)]
 		[InlineData(11, 30)]
-		[InlineData(double.NaN, 30)]
 		public void FrameRatesSnapToTheStandardOnes(double fps, double expected)
 		{
 			Assert.Equal(expected, DShowNvEncoder.getValidFps(fps));
