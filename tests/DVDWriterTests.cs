@@ -163,7 +163,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void SelectDeviceRetriesFiveTimesThenFails()
+		public void SelectDeviceRetriesFiveTimesThenFailsAndFindsADriveThatComesUpMeanwhile()
 		{
 			var clock = Stopwatch.StartNew();
 			DeviceHandle device = default(DeviceHandle);
@@ -172,16 +172,11 @@ namespace Tests
 			Assert.True(clock.ElapsedMilliseconds >= 950);
 			Assert.Equal("AuthorScript error 5: no drive at index 3", e.Message);
 			Assert.False(e.IsCancelled);
-		}
 
-		[Fact]
-		public void SelectDeviceFindsADriveThatComesUpWhileRetrying()
-		{
 			Environment.SetEnvironmentVariable("MELVIMEX_DRIVES", "");
 			var later = new Thread(() => { Thread.Sleep(300); Environment.SetEnvironmentVariable("MELVIMEX_DRIVES", drive); });
 			later.Start();
-			DeviceHandle device = default(DeviceHandle);
-			Module1.SelectDevice(&device, 0);
+			Module1.SelectDevice(pointer, 0);
 			later.Join();
 			Assert.Equal((nint)1, device.value);
 		}
