@@ -33,13 +33,8 @@ namespace Tests
 		public void BurnWritesTheAuthoredDiscIntoTheDriveFolder()
 		{
 			Directory.CreateDirectory(drive);
-			var output = new StringWriter();
-			var saved = Console.Out;
-			Console.SetOut(output);
-			try { Assert.Equal(0, melvimex.Program.Main(new[] { "burn", "bd", drive, Movie("a.mp4"), Movie("b.m2ts"), "--label", "TRIP" })); }
-			finally { Console.SetOut(saved); }
-
-			var progress = output.ToString().Split('\n').Where(l => l.StartsWith("progress ")).Select(l => double.Parse(l.Substring(9))).ToList();
+			string output = StartTests.Run(0, "burn", "bd", drive, Movie("a.mp4"), Movie("b.m2ts"), "--label", "TRIP");
+			var progress = output.Split('\n').Where(l => l.StartsWith("progress ")).Select(l => double.Parse(l.Substring(9))).ToList();
 			Assert.Equal(0.0, progress.First());
 			Assert.Equal(1.0, progress.Last());
 			Assert.Equal(progress.OrderBy(p => p), progress);

@@ -43,14 +43,7 @@ namespace Tests
 		public void StartCommandsReportTheWpfLoadFailure()
 		{
 			foreach (string[] args in new[] { new[] { "plugins" }, new[] { "render", "clip.mp4" }, new[] { "play", "1", "clip.mp4" } })
-			{
-				var output = new StringWriter();
-				var saved = Console.Out;
-				Console.SetOut(output);
-				try { Assert.Equal(1, melvimex.Program.Main(args)); }
-				finally { Console.SetOut(saved); }
-				Assert.StartsWith(args[0] + ": the engine needs WPF, which does not load here: ", output.ToString());
-			}
+				Assert.StartsWith(args[0] + ": the engine needs WPF, which does not load here: ", StartTests.Run(1, args));
 			Assert.Equal(IntPtr.Zero, Drawing.D3D9_GetDeviceIntPtr());
 		}
 
