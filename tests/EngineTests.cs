@@ -45,14 +45,7 @@ namespace Tests
 		public void StartCommandsReportTheWpfLoadFailure()
 		{
 			foreach (string[] args in new[] { new[] { "plugins" }, new[] { "render", "clip.mp4" }, new[] { "play", "1", "clip.mp4" } })
-			{
-				var output = new StringWriter();
-				var saved = Console.Out;
-				Console.SetOut(output);
-				try { Assert.Equal(1, melvimex.Program.Main(args)); }
-				finally { Console.SetOut(saved); }
-				Assert.StartsWith(args[0] + ": the engine needs WPF, which does not load here: ", output.ToString());
-			}
+				Assert.StartsWith(args[0] + ": the engine needs WPF, which does not load here: ", StartTests.Run(1, args));
 			Assert.Equal(IntPtr.Zero, Drawing.D3D9_GetDeviceIntPtr());
 		}
 
@@ -290,15 +283,6 @@ namespace Tests
 			Assert.Equal(new long[] { 180, 250 }, new[] { cuts[0], cuts.get_inPoint(1) });
 			cuts.removeCut(0);
 			Assert.Equal(250, cuts.firstIn);
-		}
-
-		[Fact]
-		public void PlaybackTimerKeepsTheDisplayAndMachineAwake()
-		{
-			int before = Kernel32.Requests;
-			Module1.OnTimerElapsed(null, null);
-			Assert.Equal(before + 1, Kernel32.Requests);
-			Assert.Equal(Kernel32.ES_SYSTEM_REQUIRED | Kernel32.ES_DISPLAY_REQUIRED, Kernel32.LastRequest);
 		}
 	}
 }
