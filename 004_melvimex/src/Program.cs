@@ -15,7 +15,7 @@ namespace melvimex
 			Save.Usage + "\n" +
 			Open.Usage + "\n" +
 			Capture.Usage + "\n" +
-			Plugins.Usage + Render.Usage + Export.Usage +
+			Plugins.Usage + Render.Usage + Export.Usage + QuickTimeWMV.Usage() + "\n" +
 			Play.Usage;
 
 		public static int Main(string[] args)
@@ -45,7 +45,7 @@ namespace melvimex
 					case "play":
 						return Play.Run(args);
 					default:
-						Console.WriteLine(Usage + QuickTimeWMV.Usage());
+						Console.WriteLine(Usage);
 						return command == null ? 0 : 2;
 				}
 			}
