@@ -54,20 +54,6 @@ internal static unsafe class D3DX
 		}
 	}
 
-	static bool Get(string name, Dictionary<string, float[]> values, float* out_values, int count)
-	{
-		float[] kept;
-		if (!values.TryGetValue(name, out kept) || kept.Length < count)
-		{
-			return false;
-		}
-		for (int i = 0; i < count; i++)
-		{
-			out_values[i] = kept[i];
-		}
-		return true;
-	}
-
 	#region shaders
 	/// <summary>Keeps the shader's assembly text as its function.</summary>
 	public static int AssembleShader(string source, out byte[] function)
@@ -114,11 +100,6 @@ internal static unsafe class D3DX
 		D3D9.Get<Constants>(constant_table).Set(name, &value, 1);
 		return D3D9.S_OK;
 	}
-
-	public static int GetFloat(NativeHlslShader* constant_table, string name, float* value)
-	{
-		return Get(name, D3D9.Get<Constants>(constant_table).Values, value, 1) ? D3D9.S_OK : D3DERR_NOTFOUND;
-	}
 	#endregion
 
 	#region effects
@@ -143,11 +124,6 @@ internal static unsafe class D3DX
 		return D3D9.S_OK;
 	}
 
-	public static string GetTechnique(NativeEffect* effect)
-	{
-		return Fx(effect).Technique;
-	}
-
 	public static int SetFloatArray(NativeEffect* effect, string name, float* values, int count)
 	{
 		Fx(effect).Set(name, values, count);
@@ -158,12 +134,6 @@ internal static unsafe class D3DX
 	{
 		Fx(effect).Set(name, (float*)matrix, 16);
 		return D3D9.S_OK;
-	}
-
-	/// <summary>Hands back count floats of a constant (a matrix is 16); fails if it was never set.</summary>
-	public static int GetFloatArray(NativeEffect* effect, string name, float* values, int count)
-	{
-		return Get(name, Fx(effect).Values, values, count) ? D3D9.S_OK : D3DERR_NOTFOUND;
 	}
 
 	public static int Begin(NativeEffect* effect, int* passes)

@@ -4,7 +4,7 @@
  * Nothing is rasterised: the device keeps the state it is given (render targets, textures, sampler
  * and render states, transforms, stream source, FVF, shaders and their constants) and hands it
  * back, and counts the primitive draws, keeping the last with the state it was made in. Surfaces keep their pixels
- * in memory, so Clear, ColorFill, GetRenderTargetData, UpdateSurface and LockRect move real bytes.
+ * in memory, so Clear, ColorFill, GetRenderTargetData and LockRect move real bytes.
  * The adapter describes this stand-in itself: it reports the capabilities DrawingCaps tests as
  * present, shader model 3.0, and no vendor or device id. Calls answer an HRESULT, 0 for success;
  * objects are reference counted and handed out as pointers to GC handles of the objects that keep
@@ -17,8 +17,6 @@ using System.Runtime.InteropServices;
 internal static unsafe class D3D9
 {
 	public const int S_OK = 0;
-	public const int E_FAIL = unchecked((int)0x80004005);
-	public const int E_OUTOFMEMORY = unchecked((int)0x8007000E);
 	public const int D3DERR_INVALIDCALL = unchecked((int)0x8876086C);
 	public const int D3DERR_NOTAVAILABLE = unchecked((int)0x8876086A);
 	public const int D3DERR_DEVICELOST = unchecked((int)0x88760868);
@@ -75,7 +73,6 @@ internal static unsafe class D3D9
 		public uint VendorId;
 		public uint DeviceId;
 		public uint SubSysId;
-		public uint Revision;
 		public Guid DeviceIdentifier;
 		public uint WHQLLevel;
 	}
@@ -96,7 +93,6 @@ internal static unsafe class D3D9
 		public VertexBuffer StreamSource;
 		public int StreamStride;
 		public uint FVF;
-		public VertexDeclaration Declaration;
 		public Shader VertexShader;
 		public Shader PixelShader;
 		public readonly float[] VertexShaderConstants = new float[256 * 4];
@@ -105,7 +101,6 @@ internal static unsafe class D3D9
 		public DrawCall LastDraw;
 		public int DrawCount;
 		public bool Lost;
-		public int Presented;
 
 		public Device(WindowHandle* window, int width, int height)
 		{
@@ -294,11 +289,6 @@ internal static unsafe class D3D9
 		return (Direct3D9*)new Direct3DObject().Pointer;
 	}
 
-	public static int GetAdapterCount(Direct3D9* d3d)
-	{
-		return 1;
-	}
-
 	/// <summary>Every format this stand-in names can be a texture here.</summary>
 	public static int CheckTextureFormat(Direct3D9* d3d, uint adapter, D3DFormat format)
 	{
@@ -370,25 +360,6 @@ internal static unsafe class D3D9
 		return S_OK;
 	}
 
-	public static int GetBackBuffer(Direct3DDevice* device, NativeHandle** surface)
-	{
-		Surface back_buffer = Dev(device).BackBuffer;
-		back_buffer.AddRef();
-		*surface = (NativeHandle*)back_buffer.Pointer;
-		return S_OK;
-	}
-
-	public static int Present(Direct3DDevice* device)
-	{
-		Device dev = Dev(device);
-		if (dev.Lost)
-		{
-			return D3DERR_DEVICELOST;
-		}
-		dev.Presented++;
-		return S_OK;
-	}
-
 	public static int CreateTexture(Direct3DDevice* device, int width, int height, uint levels, uint usage, D3DFormat format, Direct3DPool pool, NativeTexture** texture)
 	{
 		if (width <= 0 || height <= 0)
@@ -437,15 +408,6 @@ internal static unsafe class D3D9
 			return D3DERR_INVALIDCALL;
 		}
 		*surface = (NativeHandle*)new Surface(width, height, format, pool, false).Pointer;
-		return S_OK;
-	}
-
-	public static int GetSurfaceDesc(NativeHandle* surface, int* width, int* height, D3DFormat* format)
-	{
-		Surface s = Get<Surface>(surface);
-		*width = s.Width;
-		*height = s.Height;
-		*format = s.Format;
 		return S_OK;
 	}
 
@@ -510,18 +472,6 @@ internal static unsafe class D3D9
 		return CopyPixels(source, target);
 	}
 
-	/// <summary>Copies a system-memory surface's pixels into a device surface of the same size and format.</summary>
-	public static int UpdateSurface(Direct3DDevice* device, NativeHandle* source, NativeHandle* destination)
-	{
-		Surface from = Get<Surface>(source);
-		Surface to = Get<Surface>(destination);
-		if (from.Pool != Direct3DPool.m_systemmem || to.Pool != Direct3DPool.m_default)
-		{
-			return D3DERR_INVALIDCALL;
-		}
-		return CopyPixels(from, to);
-	}
-
 	static void Fill(Surface surface, uint color)
 	{
 		int pixel_size = BytesPerPixel(surface.Format);
@@ -555,19 +505,6 @@ internal static unsafe class D3D9
 			return D3DERR_INVALIDCALL;
 		}
 		Dev(device).SetRenderTarget(index, Get<Surface>(surface));
-		return S_OK;
-	}
-
-	public static int GetRenderTarget(Direct3DDevice* device, int index, NativeHandle** surface)
-	{
-		Surface target = Dev(device).RenderTargets[index];
-		if (target == null)
-		{
-			*surface = null;
-			return E_FAIL;
-		}
-		target.AddRef();
-		*surface = (NativeHandle*)target.Pointer;
 		return S_OK;
 	}
 
@@ -625,17 +562,6 @@ internal static unsafe class D3D9
 		return S_OK;
 	}
 
-	public static int GetTransform(Direct3DDevice* device, TransformType type, NativeMatrix* matrix)
-	{
-		NativeMatrix value;
-		if (!Dev(device).Transforms.TryGetValue(type, out value))
-		{
-			return E_FAIL;
-		}
-		*matrix = value;
-		return S_OK;
-	}
-
 	public static int CreateVertexBuffer(Direct3DDevice* device, int length, NativeVertexBuffer** buffer)
 	{
 		if (length <= 0)
@@ -658,20 +584,9 @@ internal static unsafe class D3D9
 		return S_OK;
 	}
 
-	public static byte[] GetVertexBufferData(NativeVertexBuffer* buffer)
-	{
-		return Get<VertexBuffer>(buffer).Data;
-	}
-
 	public static int CreateVertexDeclaration(Direct3DDevice* device, uint fvf, NativeVertexDeclaration** declaration)
 	{
 		*declaration = (NativeVertexDeclaration*)new VertexDeclaration(fvf).Pointer;
-		return S_OK;
-	}
-
-	public static int SetVertexDeclaration(Direct3DDevice* device, NativeVertexDeclaration* declaration)
-	{
-		Dev(device).Declaration = Get<VertexDeclaration>(declaration);
 		return S_OK;
 	}
 
