@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Win32 call SetThreadExecutionState (kernel32.dll), which tells the system that
  * the display or the machine is in use so that neither sleeps. There is no idle timer here: it
- * keeps the flags of each request, counts the requests, and answers the state held before, as the
+ * keeps the continuous flags and answers the state held before, as the
  * call does (ES_CONTINUOUS flags stay until replaced; without it a request only resets the timers).
  */
 internal static class Kernel32
@@ -12,9 +12,6 @@ internal static class Kernel32
 
 	static uint state = ES_CONTINUOUS;
 
-	public static uint LastRequest { get; private set; }
-	public static int Requests { get; private set; }
-
 	public static uint SetThreadExecutionState(uint flags)
 	{
 		uint previous = state;
@@ -22,8 +19,6 @@ internal static class Kernel32
 		{
 			state = flags;
 		}
-		LastRequest = flags;
-		Requests++;
 		return previous;
 	}
 }
