@@ -1,8 +1,9 @@
 /*
  * The render command: starts the engine, builds a timeline from the clips named (each file made a
  * simple graph by the plug-in the engine picks for it, its media information read, the clips laid
- * end to end, each later one above the one before), and renders its first frames through Graph in
- * strict mode at the timeline's size, printing each frame as the render loop hands it on.
+ * end to end, overlapping where a transition joins two, each later one above the one before), and
+ * renders its first frames through Graph in strict mode at the timeline's size, printing each frame
+ * as the render loop hands it on.
  *
  * Options are one table: each entry names an option and what it does with its argument to the
  * timeline being built. An option that makes a clip adds it (Add); one that sets up a clip applies
@@ -218,6 +219,8 @@ namespace melvimex
 			for (int i = 0; i < t.Clips.Count; i++)
 			{
 				Graph clip = t.Clips[i];
+				if (i > 0 && (clip.inTransition.Value != null || t.Clips[i - 1].outTransition.Value != null))
+					start -= Math.Min(Graph.DefaultTransitionDuration, Math.Min(t.Clips[i - 1].ActualDuration, clip.ActualDuration) / 2);
 				timeline.AddInput(clip, start, t.Clips.Count - i);
 				timeline.hasVisual |= clip.hasVisual;
 				timeline.hasAudio |= clip.hasAudio;

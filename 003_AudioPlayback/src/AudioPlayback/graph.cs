@@ -222,7 +222,7 @@ public sealed partial class Graph : MixElement
 	private int syncCounter;
 	private long lastCheckedTime;
 	private bool isSyncAdjusted;
-	private static readonly long DefaultTransitionDuration = 667000000L;
+	public static readonly long DefaultTransitionDuration = 667000000L;
 	private int resultWidth;
 	private int resultHeight;
 	private long strictFrameIndex;
