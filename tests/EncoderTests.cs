@@ -141,9 +141,9 @@ namespace Tests
 		public void MainConceptEncoderUsesTheProfile()
 		{
 			var encoder = new DShowMCEncoder();
-			encoder.setProfileMPEG2(3, 0, DShowMCEncoder.Quality.Best, W, H, 29.97);
+			encoder.setProfileMPEG2(3, 2, DShowMCEncoder.Quality.Best, W, H, 29.97, true);
 			string header = Read(Encode(encoder, "out.m2p"), out var streams);
-			Assert.Contains("MainConcept MPEG-2 Video Encoder (preset=3, quality=Best)", header);
+			Assert.Contains("MainConcept MPEG-2 Video Encoder (preset=3, quality=Best, aspect ratio=2, increase audio fps=True)", header);
 			Assert.Contains("MainConcept AAC Encoder", header);
 			Assert.Contains("MainConcept MPEG Multiplexer (container=MPEG_PS)", header);
 			CheckStreams(streams, 4);

@@ -72,7 +72,8 @@ namespace Tests
 			File.WriteAllText(Path.Combine(temp, "PSP_Std.rtm"), "std");
 			IEncoder encoder = QuickTimeWMV.Create("psp", new[] { "--preset", "standard" });
 			encoder.begin(output, W, H, 30, 2, 48000);
-			using (TargetSurface target = new TargetSurface(W, H, ColorFmt.X8R8G8B8))
+			// the render's A8R8G8B8 target, read back for the encoder's X8R8G8B8
+			using (TargetTexture target = new TargetTexture(W, H, W, H))
 			{
 				D3D9.ColorFill(Drawing.D3D9_GetDevice(), target.D3D9_GetSurface(), 0xFF336699);
 				using (SystemMemorySurface frame = target.GetResultSysSurface(null, encoder.getInputVideoColorFormat()))
@@ -135,14 +136,16 @@ namespace Tests
 			string output = Path.Combine(temp, "out.wmv");
 			IEncoder encoder = QuickTimeWMV.Create("wmv", new[] { "--video-codec", "Windows Media Video V8", "--audio-codec", "Windows Media Audio 9" });
 			Assert.Equal(ColorFmt.YV12, encoder.getInputVideoColorFormat());
-			encoder.begin(output, W, H, 29.97, 2, 48000);
-			using (Yv12Frame frame = new Yv12Frame())
-				encoder.writeVideo(frame, 33366667);
-			using (AudioPacket packet = Packet())
-				Assert.Equal(200, encoder.writeAudio(packet, 1000, 0));
-			encoder.end();
-
-			Assert.Equal("index created", QuickTimeWMV.Finished(encoder));
+			// begin, end, the result and the encoder's Dispose, as export asks them
+			EncoderFeed feed;
+			using (feed = new EncoderFeed(encoder, output, W, H, 29.97, 2, 48000))
+			{
+				using (Yv12Frame frame = new Yv12Frame())
+					encoder.writeVideo(frame, 33366667);
+				using (AudioPacket packet = Packet())
+					Assert.Equal(200, encoder.writeAudio(packet, 1000, 0));
+			}
+			Assert.Equal("index created", feed.Finished);
 			var chunks = Chunks(output);
 			Assert.Equal(new[] { "vids", "auds", "aspc", "smpl", "smpl", "indx" }, chunks.Select(c => c.Key));
 			Assert.Equal(new[] { 1, W, H, 29970 }, Ints(chunks[0].Value, 4));
@@ -152,7 +155,6 @@ namespace Tests
 			Assert.Equal(yvu, chunks[3].Value.Skip(16));
 			Assert.Equal(new[] { 2, 0, 0, 400 }, Ints(chunks[4].Value, 4));
 			Assert.Equal(new[] { 1, 333666, 0, 76, 2, 0, 0, 76 + 16 + 8 + W * H * 3 / 2 }, Ints(chunks[5].Value, 8));
-			((IDisposable)encoder).Dispose();
 		}
 	}
 }

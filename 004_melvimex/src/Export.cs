@@ -157,19 +157,20 @@ namespace melvimex
 					Func<Job, IEncoder> create;
 					IEncoder encoder = QuickTimeWMV.Create(args[1], job.Options) ?? (Encoders.TryGetValue(args[1], out create) ? create(job) : null);
 					if (encoder == null) { Console.WriteLine("export: no format {0}", args[1]); return 2; }
-					ConsoleCancelEventHandler cancel = (sender, e) => { e.Cancel = true; QuickTimeWMV.Cancel(encoder); };
+					ConsoleCancelEventHandler cancel = (sender, e) => { e.Cancel = encoder is QTEncoder; QuickTimeWMV.Cancel(encoder); };
 					Console.CancelKeyPress += cancel;
 					try
 					{
 						int result;
 						Render.Timeline t = job.Timeline;
-						using (var feed = new EncoderFeed(encoder, job.Output, job.Video ? t.Width : 0, job.Video ? t.Height : 0, t.FrameRate,
+						EncoderFeed feed;
+						using (feed = new EncoderFeed(encoder, job.Output, job.Video ? t.Width : 0, job.Video ? t.Height : 0, t.FrameRate,
 							job.Audio ? Engine.NumChannels : 0, Engine.SamplesPerSec))
 						{
 							timeline.onRendered += feed.Write;
 							result = Render.RenderFrames(timeline, t);
 						}
-						Console.WriteLine("exported to {0} {1}", job.Output, QuickTimeWMV.Finished(encoder));
+						Console.WriteLine(result == 0 ? "exported to {0} {1}" : "export to {0} failed", job.Output, feed.Finished);
 						return result;
 					}
 					finally { Console.CancelKeyPress -= cancel; }
@@ -181,7 +182,7 @@ namespace melvimex
 	/// <summary>
 	/// The encoder's side of an export (it names no WPF type): begin, then per rendered frame the
 	/// picture read back in the encoder's input format and the audio packet written until it is
-	/// drained, and on Dispose end and the encoder's Dispose.
+	/// drained, and on Dispose end, the encoder's result (Finished) and the encoder's Dispose.
 	/// </summary>
 	public sealed class EncoderFeed : IDisposable
 	{
@@ -189,6 +190,7 @@ namespace melvimex
 		readonly long frameTime;
 		SystemMemorySurface surface;
 		int frames;
+		public string Finished { get; private set; }
 
 		public EncoderFeed(IEncoder encoder, string path, int width, int height, double fps, int channels, int rate)
 		{
@@ -219,6 +221,7 @@ namespace melvimex
 			try
 			{
 				encoder.end();
+				Finished = QuickTimeWMV.Finished(encoder);
 			}
 			finally
 			{

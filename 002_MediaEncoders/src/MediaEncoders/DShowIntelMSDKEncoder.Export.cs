@@ -201,12 +201,12 @@ namespace MediaEncoders
 
         /// <summary>
         /// The full-HD presets are interlaced; the sequence headers come back in a buffer of their
-        /// own.
+        /// own, whose address the parameter block keeps, so it is freed with the encoder's Dispose.
         /// </summary>
         protected override unsafe void buildGraph(NativePlayerContext* graph, rd* source)
         {
             ConfigBlock* config = Module1.CreateConfigBlock();
-            byte* headers = (byte*)Module1.AllocateNative(256u);
+            byte* headers = aac_encoder_profile_path = (byte*)Module1.AllocateNative(256u);
 
             try
             {
@@ -216,7 +216,6 @@ namespace MediaEncoders
             finally
             {
                 Module1.FreeArray(config);
-                Module1.FreeArray(headers);
             }
         }
     }

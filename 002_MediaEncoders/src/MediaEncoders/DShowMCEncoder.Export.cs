@@ -13,6 +13,8 @@ namespace MediaEncoders
     {
         static readonly string[] videoEncoderNames = { "MPEG-2 Video Encoder", "H.264 Video Encoder", "H.263 Video Encoder", "MPEG-4 Video Encoder" };
         static readonly string[] audioEncoderNames = { "AAC Encoder", "AC-3 Encoder", "PCM Encoder", "MPEG Audio Encoder" };
+        private int aspect_ratio_ = 0;
+        private bool? increase_audio_fps_ = null;
 
         /// <summary>
         /// MPEG-2 video at the preset and quality given; the frame size and rate are the source's.
@@ -28,6 +30,8 @@ namespace MediaEncoders
             video_codec = VideoCodecKind.MPEG2;
             preset_ = preset;
             quality_ = (int)quality;
+            aspect_ratio_ = aspect_ratio;
+            increase_audio_fps_ = increase_audio_fps;
         }
 
         /// <summary>
@@ -63,6 +67,14 @@ namespace MediaEncoders
                 video_encoder = Module1.AddMainConceptFilter(fileSinkPtr_, videoEncoderNames[(int)video_codec]);
                 Module1.SetFilterSetting(video_encoder, "preset", preset_);
                 Module1.SetFilterSetting(video_encoder, "quality", (Quality)quality_);
+                if (video_codec == VideoCodecKind.MPEG2)
+                {
+                    Module1.SetFilterSetting(video_encoder, "aspect ratio", aspect_ratio_);
+                    if (increase_audio_fps_.HasValue)
+                    {
+                        Module1.SetFilterSetting(video_encoder, "increase audio fps", increase_audio_fps_.Value);
+                    }
+                }
                 Module1.ConnectStream(Module1.VideoPin(avmux_ptr_), video_encoder, mux_mpeg2);
             }
 

@@ -145,11 +145,14 @@ namespace AudioPlayback
 
         /// <summary>
         /// Reads the render target's pixels into cached_surface when it has the target's actual
-        /// size and the format asked for, else into a new surface, and returns it. The target's
-        /// pixels are RGB; the surface must have the target's own format.
+        /// size and the format asked for, else into a new surface, and returns it. A 4-byte RGB
+        /// format asked of a 4-byte RGB target is read in the target's own, the one format
+        /// GetRenderTargetData copies to.
         /// </summary>
         internal static unsafe SystemMemorySurface readRenderTarget(IRenderTarget target, SystemMemorySurface cached_surface, ColorFmt format)
         {
+            ColorFmt own = ((Surface)target).Format;
+            format = (format == ColorFmt.A8R8G8B8 || format == ColorFmt.X8R8G8B8) && (own == ColorFmt.A8R8G8B8 || own == ColorFmt.X8R8G8B8) ? own : format;
             SystemMemorySurface result = cached_surface;
             if (result == null || result.Width != target.actualWidth || result.Height != target.actualHeight || result.Format != format)
             {
