@@ -108,6 +108,63 @@ namespace Tests
 			}
 		}
 
+		// The pen hands a stroke point (x, y) on the 640x360 frame to the stamp's system as
+		// (x, 360 - y); the sprite drawn on the Direct3D stand-in (its vertices through the device's
+		// world, view and projection, to target pixels) is centred at (x, y), the texture's top row up.
+		[Fact]
+		public unsafe void StrokePointDrawsTheStampSpriteCentredThereAndUpright()
+		{
+			Drawing.initialize(IntPtr.Zero, 640, 360);
+			try
+			{
+				var res = new ParticleEffectElementResource { Factory = new C_Factory() };
+				res.AddTexture("ParticleEffectElement\\EffectPen_Star_Point.png");
+				res.AddSpriteSequences("SEQ", "ParticleEffectElement\\EffectPen_Star_Point.png", 1, 256);
+				var emitted = new C_Particle();
+				emitted.Commands.Add(new FlipCom("SEQ", 0));
+				emitted.Commands.Add(new AttachRefPosCom());
+				res.Factory.AddParticle("EMT", emitted);
+				var generator = new C_Particle();
+				generator.Commands.Add(new GenerateCom("EMT", 0));
+				res.Factory.AddParticle("GEN", generator);
+				res.Factory.AddStamp("1_Stamps", "Star", "GEN", "star.png", false, 0.5);
+				var system = new Particles(res.Factory);
+				system.InstanceInfo.RefPos.x = 100;
+				system.InstanceInfo.RefPos.y = 360 - 50;
+				system.AddStamp("Star", 0);
+				Step(system, new DrawSchedule(), 0, 2 * Frame);
+				system.Draw(new DrawArg { RenderingTarget = new TargetTexture(640, 360, 640, 360, ColorFmt.A8R8G8B8) }, false);
+
+				D3D9.Device device = D3D9.Dev(Drawing.D3D9_GetDevice());
+				var top = new List<float[]>();
+				var bottom = new List<float[]>();
+				fixed (byte* data = device.StreamSource.Data)
+				{
+					for (int i = 0; i < 4; i++)
+					{
+						float* v = (float*)(data + i * device.StreamStride);
+						float[] p = { v[0], v[1], v[2], 1 };
+						foreach (D3D9.TransformType t in new[] { D3D9.TransformType.World, D3D9.TransformType.View, D3D9.TransformType.Projection })
+						{
+							NativeMatrix m = device.Transforms[t];
+							var q = new float[4];
+							for (int c = 0; c < 4; c++)
+								q[c] = p[0] * m.m[c] + p[1] * m.m[4 + c] + p[2] * m.m[8 + c] + p[3] * m.m[12 + c];
+							p = q;
+						}
+						(v[4] == 0 ? top : bottom).Add(new[] { (p[0] / p[3] + 1) * 320, (1 - p[1] / p[3]) * 180 });
+					}
+				}
+				Assert.Equal(100f, (top[0][0] + top[1][0] + bottom[0][0] + bottom[1][0]) / 4, 2);
+				Assert.Equal(50f, (top[0][1] + top[1][1] + bottom[0][1] + bottom[1][1]) / 4, 2);
+				Assert.True(top[0][1] < bottom[0][1]);
+			}
+			finally
+			{
+				Drawing.uninitialize();
+			}
+		}
+
 		[Fact]
 		public void EasingCurves()
 		{

@@ -43,7 +43,7 @@ namespace AudioPlayback
 			view_mtx = new Matrix44();
 			proj_mtx = new Matrix44();
 
-			using ( Vector3 eye = new Vector3( 0.0f, 0.0f, -10.0f ), at = new Vector3( 0.0f, 0.0f, 0.0f ), up = new Vector3( 0.0f, 1.0f, 0.0f ) )
+			using ( Vector3 eye = new Vector3( w_ * 0.5f, h_ * 0.5f, -10.0f ), at = new Vector3( w_ * 0.5f, h_ * 0.5f, 0.0f ), up = new Vector3( 0.0f, 1.0f, 0.0f ) )
 				view_mtx.SetLookAt( eye, at, up );
 
 			proj_mtx.SetOrtho( w_ * -0.5f, w_ * 0.5f, h_ * 0.5f, h_ * -0.5f, 0.1f, 100.0f );
@@ -66,9 +66,12 @@ namespace AudioPlayback
 
 		public void Draw( ValueType arg_, bool is_customColorOp )
 		{
+			DrawArg arg = (DrawArg)arg_;
+			arg.ViewMatrix = view_mtx;
+			arg.ProjectionMatrix = proj_mtx;
 			foreach ( C_Particle p in particles )
 			{
-				p.Draw( arg_, is_customColorOp );
+				p.Draw( arg, is_customColorOp );
 			}
 		}
 

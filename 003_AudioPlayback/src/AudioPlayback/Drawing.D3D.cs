@@ -219,12 +219,13 @@ namespace AudioPlayback
 
         /// <summary>
         /// A size x size rectangle showing the size x size cell at pixel (u_px, v_px) of a
-        /// tex_w x tex_h texture (one cell of a sprite sheet).
+        /// tex_w x tex_h texture (one cell of a sprite sheet), its top row at y = size: upright in the
+        /// particle systems' y-up view.
         /// </summary>
         public static Vertex CreateRectVertexUVShift(int tex_w, int tex_h, int u_px, int v_px, int size, [MarshalAs(UnmanagedType.U1)] bool is_point_offset)
         {
             return createRect(1, false, 0, size, size, is_point_offset, 0.0f,
-                (float)u_px / tex_w, (float)v_px / tex_h, (float)(u_px + size) / tex_w, (float)(v_px + size) / tex_h);
+                (float)u_px / tex_w, (float)(v_px + size) / tex_h, (float)(u_px + size) / tex_w, (float)v_px / tex_h);
         }
         #endregion
 

@@ -856,6 +856,8 @@ namespace AudioPlayback {
 						if(record.strokeState != ParamStrokeCollection.RecordInfo.StrokeState.Aging) {
 							if(record.particleInfo.isContinuum) {
 								procStroke(sys_, record, schedule);
+							}else {
+								procLastPoint(sys_, record, schedule);
 							}
 						}else {
 							paramInfo = record.particleInfo;
