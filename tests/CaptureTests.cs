@@ -139,5 +139,33 @@ namespace Tests
 				Assert.Equal(CaptureOutputFormat.unknown, capture.GetOutputFormat());
 			}
 		}
+
+		[Fact]
+		public void AWriteBackThatCannotBeDoneFailsAndThePreviewComesBack()
+		{
+			string tape = Path.Combine(temp, "tape");
+			byte[] before = File.ReadAllBytes(tape);
+			using (DShowCapture capture = Open())
+			{
+				int errors = 0;
+				capture.OnRenderingErrorEvt += e => Interlocked.Increment(ref errors);
+				Action<CaptureDeviceMode> send = mode => Wait(() => { capture.TransferDeviceCommand(mode); return capture.GetCaptureDeviceMode() == mode; });
+
+				// a missing file is not written: the tape is as it was and the deck plays it again
+				Assert.True(capture.ChooseDevice("Cam", null));
+				Wait(() => frames == Frames);
+				capture.WriteFileToDevice(Path.Combine(temp, "missing.avi"));
+				Wait(() => errors == 1);
+				Assert.Equal(before, File.ReadAllBytes(tape));
+				send(CaptureDeviceMode.FastRewind);
+				send(CaptureDeviceMode.Play);
+				Wait(() => frames == 2 * Frames);
+
+				// a sound input has no deck to write to
+				Assert.True(capture.ChooseDevice(null, "Mic"));
+				capture.WriteFileToDevice(tape);
+				Wait(() => errors == 2);
+			}
+		}
 	}
 }

@@ -180,7 +180,7 @@ internal unsafe partial class Module1
 			}
 			void* grabber = AddCaptureFilter(graph, "Sample Grabber");
 			ThrowIfFailed(DShow.ConnectToFilter(preview, grabber), "connect the preview stream");
-			DShow.SetCallback(grabber, sample => OnCaptureSample((NativeCaptureDevice*)owner, type, sample));
+			DShow.SetCallback(grabber, sample => { try { OnCaptureSample((NativeCaptureDevice*)owner, type, sample); } catch (Exception ex) { NotifyRenderingError((NativeCaptureDevice*)owner, ex); } });
 		}
 		if (lastVideo != null && state.Video != null && (lastVideo.Width != state.Video.Width || lastVideo.Height != state.Video.Height))
 		{
@@ -220,7 +220,8 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// A grabbed sample: the first of each stream completes the analysis of the grab information
 	/// (a video device without sound has nothing more to analyse); a frame goes to the output
-	/// texture, sound to the output packet, and the owner is told.
+	/// texture, sound to the output packet, and the owner is told. Its callback reports a failure
+	/// to the owner's rendering error.
 	/// </summary>
 	static void OnCaptureSample(NativeCaptureDevice* device, DShow.MediaType type, DShow.Sample sample)
 	{
@@ -337,14 +338,15 @@ internal unsafe partial class Module1
 
 	/// <summary>
 	/// Plays the file into the chosen video device while its transport records, waits until all
-	/// of it is in, stops the transport and goes back to the preview.
+	/// of it is in, stops the transport and goes back to the preview. A sound input has no deck to
+	/// write to.
 	/// </summary>
 	internal static void WriteFileToCaptureDevice(NativeCaptureDevice* device, string path)
 	{
 		CaptureState state = GetCaptureState(device);
 		if (state.VideoDevice == null)
 		{
-			return;
+			throw new InvalidOperationException("no deck to write to: " + state.AudioDevice);
 		}
 		StopCaptureGraph(state);
 		state.OutputPath = null;

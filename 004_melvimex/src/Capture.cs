@@ -5,6 +5,7 @@
  * command, or writes a file back to it (to tape). It prints the capture graph's events.
  */
 using System;
+using System.Linq;
 using System.Threading;
 using AudioPlayback;
 
@@ -41,6 +42,12 @@ namespace melvimex
 				Console.WriteLine("usage: melvimex\n" + Usage);
 				return 2;
 			}
+			string[] modes = Enum.GetNames(typeof(CaptureDeviceMode)).Where(m => m != "Indetermination").ToArray();
+			if (job == "command" && !modes.Contains(args[first + 2], StringComparer.OrdinalIgnoreCase))
+			{
+				Console.WriteLine("no transport mode {0}: one of {1}", args[first + 2], String.Join(", ", modes));
+				return 2;
+			}
 
 			return Plugins.WithEngine("capture", () => Run(args, first, job));
 		}
@@ -56,12 +63,11 @@ namespace melvimex
 			using (graph)
 			{
 				int frames = 0;
-				ManualResetEventSlim analyzed = new ManualResetEventSlim();
-				graph.OnAnalyzed += (video, audio) => analyzed.Set();
+				ManualResetEventSlim analyzed = new ManualResetEventSlim(), failed = new ManualResetEventSlim();
+				graph.OnAnalyzed += (video, audio) => { if (!analyzed.IsSet) Console.WriteLine("device {0}: controller {1}, output {2}", args[first + 1], graph.HasDeviceController(), graph.GetOutputFormat()); analyzed.Set(); };
 				graph.onStartRendering += (g, has_visual, back_buffer, has_audio) => Console.WriteLine("rendering: video {0}, audio {1}", has_visual, has_audio);
 				graph.onRendered += (visual, surface, audio, packet) => { if (visual) Interlocked.Increment(ref frames); };
-				graph.OnResolutionChangedEvt += (width, height) => Console.WriteLine("resolution {0}x{1}", width, height);
-				graph.onRenderingError += (g, exc) => Console.WriteLine("error: {0}", exc.Message);
+				graph.onRenderingError += (g, exc) => { Console.WriteLine("error: {0}", exc.Message); failed.Set(); };
 				graph.SetUpInterfaceToDevices();
 				var videoDevices = graph.GetConnectedVideoDevicesNameList();
 				var audioDevices = graph.GetConnectedAudioDevicesNameList();
@@ -81,7 +87,11 @@ namespace melvimex
 				}
 				if (isVideo)
 					WaitFor(() => graph.GetCaptureDeviceMode() == CaptureDeviceMode.Play, "play");
-				Console.WriteLine("device {0}: controller {1}, output {2}", device, graph.HasDeviceController(), graph.GetOutputFormat());
+				else if (job != "record")
+				{
+					Console.WriteLine("device {0} has no deck", device);
+					return 1;
+				}
 
 				switch (job)
 				{
@@ -108,7 +118,9 @@ namespace melvimex
 						return 0;
 					case "write":
 						graph.WriteFileToDevice(args[first + 2]);
-						SpinWait.SpinUntil(() => { Thread.Sleep(10); return graph.GetCaptureDeviceMode() == CaptureDeviceMode.Stop; });
+						SpinWait.SpinUntil(() => { Thread.Sleep(10); return failed.IsSet || graph.GetCaptureDeviceMode() == CaptureDeviceMode.Stop; });
+						if (failed.IsSet)
+							return 1;
 						Console.WriteLine("wrote {0} to {1}", args[first + 2], device);
 						return 0;
 				}

@@ -169,11 +169,16 @@ internal static unsafe partial class DShow
 
 	/// <summary>
 	/// IGraphBuilder::AddSourceFilter: a File Source for the file, added to the graph; the caller
-	/// holds a reference.
+	/// holds a reference. A file that does not exist or is not a media file is not found.
 	/// </summary>
 	public static int AddSourceFilter(void* graph, string fileName, void** filter)
 	{
 		FileSource source = new FileSource(fileName);
+		if (source.Pins.Count == 0)
+		{
+			source.Release();
+			return E_FILE_NOT_FOUND;
+		}
 		int hr = AddFilter(graph, source.Pointer, null);
 		*filter = source.Pointer;
 		return hr;

@@ -29,6 +29,7 @@ internal static unsafe partial class DShow
 	public const int E_FAIL = unchecked((int)0x80004005);
 	public const int E_POINTER = unchecked((int)0x80004003);
 	public const int E_ABORT = unchecked((int)0x80004004);
+	public const int E_FILE_NOT_FOUND = unchecked((int)0x80070002);
 	public const int VFW_E_ALREADY_CONNECTED = unchecked((int)0x80040204);
 	public const int VFW_E_NOT_CONNECTED = unchecked((int)0x80040209);
 	public const int VFW_E_WRONG_STATE = unchecked((int)0x80040227);

@@ -45,7 +45,8 @@ namespace MediaEncoders
 
         /// <summary>
         /// The write-back worker queued by WriteFileToDevice: under syncRoot the native side plays
-        /// outputFilePath into the chosen device until all of it is written, then isBusy clears.
+        /// outputFilePath into the chosen device until all of it is written, then isBusy clears. A
+        /// failed write goes back to the preview (as StartDeviceWork does) and to OnRenderingError.
         /// </summary>
         static unsafe void WriteFileWork(object h)
         {
@@ -61,6 +62,8 @@ namespace MediaEncoders
             }
             catch (Exception ex)
             {
+                dshowCapture.outputFilePath = null;
+                StartDeviceWork(h);
                 dshowCapture.OnRenderingError(ex);
             }
             finally
