@@ -9,6 +9,7 @@ using Xunit;
 namespace Tests
 {
 	// Parameters, keyframes, easing and the project writer: what of them names no WPF type.
+	[Collection("Drawing")]
 	public class ProjectTests
 	{
 		static string Write(Action<ProjectWriter> body)
@@ -46,6 +47,47 @@ namespace Tests
 			Assert.Equal("2.0.0", doc.DocumentElement.GetAttribute("Version"));
 			Assert.Equal("tests", doc.DocumentElement.GetAttribute("Release"));
 			Assert.NotNull(doc.SelectSingleNode("/Project/Graph[@Name='t']/Layer"));
+		}
+
+		// a graph node's attributes as Graph.saveImpl writes them
+		static void BeginGraph(ProjectWriter w, bool simple, int width, int height, long inPoint, long outPoint)
+		{
+			w.beginNode("Graph");
+			w.writeAttribute("IsSimpleGraph", simple.ToString());
+			w.writeAttribute("Width", width.ToString());
+			w.writeAttribute("Height", height.ToString());
+			w.writeAttribute("FrameRate", "25");
+			w.writeAttribute("InPoint", inPoint.ToString());
+			w.writeAttribute("OutPoint", outPoint.ToString());
+		}
+
+		[Fact]
+		public void OpenReadsBackTheTimelinesFrameRateAndItsClipsInAndOutPoints()
+		{
+			string path = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllText(path, Write(w =>
+				{
+					BeginGraph(w, false, 1280, 720, 0, 2960000000);
+					foreach (long[] clip in new[] { new long[] { 0, 640, 480, 0, 1999999999 }, new long[] { 2000000000, 320, 240, 500000000, 1499999999 } })
+					{
+						w.beginNode("Layer");
+						w.writeAttribute("StartPoint", clip[0].ToString());
+						BeginGraph(w, true, (int)clip[1], (int)clip[2], clip[3], clip[4]);
+						w.beginNode("Layer");
+						w.beginNode("File");
+						w.writeAttribute("Uri", "clip.mp4");
+						w.writeAttribute("InPoint", clip[3].ToString());
+						w.writeAttribute("OutPoint", clip[4].ToString());
+						w.endNode(); w.endNode(); w.endNode(); w.endNode();
+					}
+					w.endNode();
+				}));
+				Assert.StartsWith(String.Join(Environment.NewLine, "timeline: 1280x720 at 25 fps", "clip 0: 640x480, 2.000 s from 0.000 s",
+					"clip 1: 320x240, 1.000 s from 2.000 s", "open: the engine needs WPF"), StartTests.Run(1, "open", path));
+			}
+			finally { File.Delete(path); }
 		}
 
 		[Fact]

@@ -2,11 +2,14 @@
  * The open command: the host's part of opening a project file. It reads <Project> and, graph by
  * graph and layer by layer, calls the engine's load helpers (parameter lists with their keyframes,
  * effect lists, layer transform, optional data, sub-elements, the file's URIs) and hands what they
- * return to the graphs and sources it creates; then it renders the timeline as the render command
- * does. The engine is started first.
+ * return to the graphs and sources it creates (each file opened as the render command opens it),
+ * and gives the timeline its frame rate, size, kinds of content and length from what it holds;
+ * then it renders the timeline as the render command does. The file is read through first, before
+ * the engine starts: a missing or malformed one is told in one line.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Windows.Media;
 using System.Xml;
@@ -89,7 +92,11 @@ namespace melvimex
 				graph = Graph.createTimelineGraph();
 				graph.Width = int.Parse(reader.GetAttribute("Width"));
 				graph.Height = int.Parse(reader.GetAttribute("Height"));
+				graph.pixelWidth = graph.Width;
+				graph.pixelHeight = graph.Height;
+				graph.FrameRate = double.Parse(reader.GetAttribute("FrameRate"), CultureInfo.InvariantCulture);
 			}
+			long end = 0;
 			var parts = new Parts();
 			Children(reader, r =>
 			{
@@ -100,11 +107,23 @@ namespace melvimex
 				{
 					Graph loaded = LoadSource(source, folder);
 					if (simple) graph = loaded;
-					else if (loaded != null) graph.AddInput(loaded, start, priority);
+					else if (loaded != null)
+					{
+						graph.AddInput(loaded, start, priority);
+						graph.hasVisual |= loaded.hasVisual;
+						graph.hasAudio |= loaded.hasAudio;
+						end = Math.Max(end, start + loaded.ActualDuration);
+					}
 				});
 			});
 			if (graph == null) return null; // its file was missing when it was saved
 			parts.ApplyTo(graph);
+			if (!simple)
+			{
+				// a timeline lasts to the end of its last clip, as the render command builds it
+				graph.StartTime = 0;
+				graph.Duration = end;
+			}
 			graph.setInOutPoint(inPoint, outPoint);
 			return graph;
 		}
@@ -117,14 +136,13 @@ namespace melvimex
 			{
 				string uri = FileSourceElement.loadFileUri(reader);
 				string relative = FileSourceElement.loadFileRelativeUri(reader);
-				string proxy = FileSourceElement.loadProxyFileUri(reader);
 				if (!File.Exists(uri) && relative != null && File.Exists(Path.Combine(folder, relative)))
 					uri = Path.GetFullPath(Path.Combine(folder, relative));
 				long inPoint = long.Parse(reader.GetAttribute("InPoint"));
 				long outPoint = long.Parse(reader.GetAttribute("OutPoint"));
 				var parts = new Parts();
 				Children(reader, parts.Read);
-				Graph graph = Graph.createSimpleFileSourceGraph(uri, proxy, false);
+				Graph graph = Render.OpenClip(uri);
 				SourceElement source = graph.GetInput(0);
 				source.setInOutPoint(inPoint, outPoint);
 				parts.ApplyTo(source);
@@ -143,7 +161,9 @@ namespace melvimex
 				info.BuildVersion = uint.Parse(version[2]);
 				property[TextSourceElement.IDInfo] = info;
 				Children(reader, r => { if (r.Name == "ParamList") property["ParamList"] = Element.loadParameterList(r); });
-				return Graph.createSimpleTextSourceGraph(property);
+				Graph text = Graph.createSimpleTextSourceGraph(property);
+				text.initMediaInfo(true);
+				return text;
 			}
 			throw new InvalidDataException("unknown layer source " + reader.Name);
 		}
@@ -167,10 +187,33 @@ namespace melvimex
 			}
 		}
 
+		// Reads the whole file before the engine starts and prints its timeline as save built it: its
+		// size and frame rate, and each clip's size and length (its in to its out point) from its start.
+		static void Check(string path)
+		{
+			var doc = new XmlDocument();
+			doc.Load(path);
+			XmlElement timeline = doc.DocumentElement.Name == "Project" ? doc.DocumentElement["Graph"] : null;
+			if (timeline == null) throw new InvalidDataException(path + " is not a project file with a graph");
+			Console.WriteLine("timeline: {0}x{1} at {2:0.###} fps", timeline.GetAttribute("Width"), timeline.GetAttribute("Height"),
+				double.Parse(timeline.GetAttribute("FrameRate"), CultureInfo.InvariantCulture));
+			int i = 0;
+			foreach (XmlElement clip in timeline.SelectNodes("Layer/Graph"))
+				Console.WriteLine("clip {0}: {1}x{2}, {3:0.000} s from {4:0.000} s", i++, clip.GetAttribute("Width"), clip.GetAttribute("Height"),
+					(long.Parse(clip.GetAttribute("OutPoint")) + 1 - long.Parse(clip.GetAttribute("InPoint"))) / 1e9,
+					long.Parse(((XmlElement)clip.ParentNode).GetAttribute("StartPoint")) / 1e9);
+		}
+
 		public static int Run(string[] args)
 		{
 			if (args.Length < 2) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
 			string path = Path.GetFullPath(args[1]);
+			try { Check(path); }
+			catch (Exception exc) when (exc is IOException || exc is XmlException || exc is InvalidDataException || exc is FormatException)
+			{
+				Console.WriteLine("open: {0}", exc.Message);
+				return 1;
+			}
 			return Plugins.WithEngine("open", () => Save.OnWpfThread(() =>
 			{
 				Graph timeline = Load(path);
@@ -179,10 +222,8 @@ namespace melvimex
 					GraphLayer layer = timeline.GetInputLayer(i);
 					Console.WriteLine("layer {0}: start {1}, {2} parameter(s), {3} effect(s)", i, layer.StartPoint, layer.source.ParamList.Count, layer.source.EffectList.Count);
 				}
-				// the project keeps no frame rate or duration: render's rate, up to the out point
-				var t = new Render.Timeline { Width = timeline.Width, Height = timeline.Height, Frames = int.MaxValue };
-				timeline.FrameRate = t.FrameRate;
-				timeline.Duration = timeline.OutPoint;
+				// the whole timeline, at its own size and frame rate
+				var t = new Render.Timeline { Width = timeline.Width, Height = timeline.Height, FrameRate = timeline.FrameRate, Frames = int.MaxValue };
 				return Render.RenderFrames(timeline, t);
 			}));
 		}

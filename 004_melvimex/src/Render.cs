@@ -91,7 +91,7 @@ namespace melvimex
 		/// The file as a simple graph made by the first plug-in (in the engine's order) that reads
 		/// it: one that cannot gives way to the next.
 		/// </summary>
-		static Graph OpenClip(string path)
+		internal static Graph OpenClip(string path)
 		{
 			for (int level = 0; ; level++)
 			{

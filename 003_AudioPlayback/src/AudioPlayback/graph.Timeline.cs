@@ -656,6 +656,7 @@ public sealed partial class Graph
 		writer.writeAttribute("IsSimpleGraph", this.isSimpleGraph.ToString());
 		writer.writeAttribute("Width", this.Width.ToString());
 		writer.writeAttribute("Height", this.Height.ToString());
+		writer.writeAttribute("FrameRate", this.FrameRate.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
 		writer.writeAttribute("InPoint", this.InPoint.ToString());
 		writer.writeAttribute("OutPoint", this.OutPoint.ToString());
 		this.writeParamList(writer);
