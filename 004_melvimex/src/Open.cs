@@ -209,7 +209,7 @@ namespace melvimex
 			if (args.Length < 2) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
 			string path = Path.GetFullPath(args[1]);
 			try { Check(path); }
-			catch (Exception exc) when (exc is IOException || exc is XmlException || exc is InvalidDataException || exc is FormatException)
+			catch (Exception exc) when (exc is IOException || exc is XmlException || exc is InvalidDataException || exc is FormatException || exc is ArgumentException)
 			{
 				Console.WriteLine("open: {0}", exc.Message);
 				return 1;
