@@ -27,7 +27,7 @@ namespace Tests
 			Directory.CreateDirectory(temp);
 			movie = Path.Combine(temp, "clip.avi");
 			CaptureTests.Write(movie, "input 0: (stream 0: video 8x4 YUY2 30 fps; stream 1: audio 1 ch 3000 Hz 16 bit) > AVI Mux > File Writer", 0, 1);
-			Drawing.initialize(IntPtr.Zero, 8, 4);
+			Drawing.initialize(EngineTests.Window, 8, 4);
 		}
 
 		public void Dispose()

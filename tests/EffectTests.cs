@@ -17,7 +17,7 @@ namespace Tests
 		public void HlslShaderIsReadFromTheFileTheEffectNames()
 		{
 			string plugins = Path.Combine(Path.GetDirectoryName(Here()), "..", "007_BlindEffects", "plugins");
-			Drawing.initialize(IntPtr.Zero, 64, 48);
+			Drawing.initialize(EngineTests.Window, 64, 48);
 			try
 			{
 				using (PixelShaderHLSL shader = new PixelShaderHLSL(Path.Combine(plugins, "Brightness.fx")))

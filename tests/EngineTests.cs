@@ -14,10 +14,13 @@ namespace Tests
 	[Collection("Drawing")]
 	public class EngineTests
 	{
+		// the device's and the sound output's window, as the host gives one: hidden, the tests' own
+		internal static readonly IntPtr Window = new System.Windows.Forms.Form().Handle;
+
 		// starts the engine as far as Mono goes (its plug-in scan meets the engine's WPF types)
 		internal static void WithEngine(Action test)
 		{
-			try { Engine.initialize(IntPtr.Zero); }
+			try { Engine.initialize(Window); }
 			catch (ReflectionTypeLoadException) { }
 			try { test(); }
 			finally { Engine.uninitialize(); }
@@ -25,7 +28,7 @@ namespace Tests
 
 		static void OnDevice(Action test)
 		{
-			Drawing.initialize(IntPtr.Zero, 64, 48);
+			Drawing.initialize(Window, 64, 48);
 			try { test(); }
 			finally { Drawing.uninitialize(); }
 		}
@@ -66,6 +69,23 @@ namespace Tests
 				Assert.False(Engine.isForceFallBackFileType("clip.mov"));
 			});
 			Assert.Equal(IntPtr.Zero, Drawing.D3D9_GetDeviceIntPtr());
+		}
+
+		// The start loads FXFile/AlphaMode.fxo and the logos; the transitions (as the start command
+		// picks them) and the graph's level correction (Graph needs WPF, so its path is named here)
+		// load theirs by relative path from the program's folder.
+		[Fact]
+		public void StartFindsEveryEffectFileItLoads()
+		{
+			WithEngine(() =>
+			{
+				Engine.resetCurrentDir();
+				foreach (TransitionData data in TransitionData.In)
+					Assert.NotNull(TransitionHelper.getInTransition(data.CharCode).Transition);
+				foreach (TransitionData data in TransitionData.Out)
+					Assert.NotNull(TransitionHelper.getOutTransition(data.CharCode).Transition);
+				new DrawingEffect("FXFile\\LevelCorrection.fxo").Dispose();
+			});
 		}
 
 		[Fact]
@@ -113,6 +133,10 @@ namespace Tests
 			string bitmap = Path.Combine(dir, "a.bmp");
 			File.WriteAllText(bitmap, "abc");
 			Assert.EndsWith(".dravonia.png", Engine.getCashFilePath(bitmap));
+			// two pictures of one size named in letters outside ASCII
+			string[] named = { Path.Combine(dir, "写真.png"), Path.Combine(dir, "画像.png") };
+			foreach (string picture in named) File.WriteAllText(picture, "abc");
+			Assert.NotEqual(Engine.getCashFilePath(named[0]), Engine.getCashFilePath(named[1]));
 		}
 
 		[Fact]

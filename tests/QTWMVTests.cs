@@ -19,7 +19,7 @@ namespace Tests
 		public QTWMVTests()
 		{
 			Directory.CreateDirectory(temp);
-			Drawing.initialize(IntPtr.Zero, W, H);
+			Drawing.initialize(EngineTests.Window, W, H);
 		}
 
 		public void Dispose()

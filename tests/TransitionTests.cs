@@ -32,7 +32,7 @@ namespace Tests
 
 		static void OnDevice(Action test)
 		{
-			Drawing.initialize(IntPtr.Zero, 64, 48);
+			Drawing.initialize(EngineTests.Window, 64, 48);
 			try { test(); }
 			finally { Drawing.uninitialize(); }
 		}

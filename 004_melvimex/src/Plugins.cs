@@ -1,9 +1,11 @@
 /*
- * The plugins command: starts the engine on no window (Engine.initialize), which finds the
+ * The plugins command: starts the engine (Engine.initialize) on a hidden window of the host's
+ * own (the device's and the sound output's), which finds the
  * plug-ins in its own assembly and in the plugins folder beside it, and lists them: file sources
  * with the extensions they open, text sources, effects with their CharCode and category, and
  * captors. WithEngine runs a job between the engine's start and stop (with the host's cache
- * folder set, in the temporary folder); the engine's classes name WPF types, so where WPF does
+ * folder set, in the temporary folder; once the engine has started it checks the integrated
+ * codec's registry entries, as a host does); the engine's classes name WPF types, so where WPF does
  * not load (Mono) the start fails and that is what it prints.
  */
 using System;
@@ -41,11 +43,13 @@ namespace melvimex
 		/// </summary>
 		internal static int WithEngine(string command, Func<int> job)
 		{
+			System.Windows.Forms.Form window = new System.Windows.Forms.Form();	// never shown
 			try
 			{
 				// the host's cache folder (resized stills)
 				Engine.setCashDir(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melvimex-cache")).FullName);
-				Engine.initialize(IntPtr.Zero);
+				Engine.initialize(window.Handle);
+				CheckRegistry();
 				return job();
 			}
 			catch (Exception exc) when (MissingWpf(exc) != null)
@@ -56,7 +60,14 @@ namespace melvimex
 			finally
 			{
 				Engine.uninitialize();
+				window.Dispose();
 			}
+		}
+
+		// its own method: checkRegistry names a WPF Window, which must fail inside WithEngine's try
+		static void CheckRegistry()
+		{
+			IntegratedCodecManager.checkRegistry(null);
 		}
 
 		static Exception MissingWpf(Exception exc)

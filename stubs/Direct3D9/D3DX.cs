@@ -3,8 +3,8 @@
  * compiling, the constant table of a compiled shader, effects (.fxo files) and textures made from
  * image files or from the module's resources. Nothing is compiled or run: an assembled or compiled
  * shader keeps its source text as its function; a constant table and an effect keep the technique
- * and constants they are given and hand them back; an effect's file is the renderer's, so it is
- * kept by name and not read, and it runs in one pass, in which
+ * and constants they are given and hand them back; an effect is made only from a file that is
+ * there (D3DERR_NOTFOUND otherwise), kept by name and not compiled, and it runs in one pass, in which
  * the device's draws record it. Image files are decoded with System.Drawing
  * into A8R8G8B8 textures; resources are looked up among the module's manifest resources by id.
  * Calls answer an HRESULT, 0 for success.
@@ -113,6 +113,10 @@ internal static unsafe class D3DX
 		if (device == null || string.IsNullOrEmpty(file))
 		{
 			return D3D9.D3DERR_INVALIDCALL;
+		}
+		if (!System.IO.File.Exists(file.Replace('\\', System.IO.Path.DirectorySeparatorChar)))
+		{
+			return D3DERR_NOTFOUND;
 		}
 		*effect = (NativeEffect*)new Effect(D3D9.Dev(device), file).Pointer;
 		return D3D9.S_OK;

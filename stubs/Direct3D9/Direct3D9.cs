@@ -5,6 +5,7 @@
  * and render states, transforms, stream source, FVF, shaders and their constants) and hands it
  * back, and counts the primitive draws, keeping the last with the state it was made in. Surfaces keep their pixels
  * in memory, so Clear, ColorFill, GetRenderTargetData and LockRect move real bytes.
+ * A device needs a window (CreateDevice refuses a null one, as a windowed device does).
  * The adapter describes this stand-in itself: it reports the capabilities DrawingCaps tests as
  * present, shader model 3.0, and no vendor or device id. Calls answer an HRESULT, 0 for success;
  * objects are reference counted and handed out as pointers to GC handles of the objects that keep
@@ -322,7 +323,7 @@ internal static unsafe class D3D9
 
 	public static int CreateDevice(Direct3D9* d3d, uint adapter, WindowHandle* window, int back_buffer_width, int back_buffer_height, Direct3DDevice** device)
 	{
-		if (adapter != 0 || back_buffer_width <= 0 || back_buffer_height <= 0)
+		if (adapter != 0 || window == null || back_buffer_width <= 0 || back_buffer_height <= 0)
 		{
 			return D3DERR_INVALIDCALL;
 		}

@@ -4,7 +4,8 @@
  * keeps the bytes written into it. Once playing, its play cursor advances with the clock at the
  * format's byte rate, whole sample frames at a time, wrapping at the buffer's end; the bytes it
  * passes are handed to the device (SoundEndpoint). The write cursor runs a little ahead of the
- * play cursor, as on a device. Calls answer 0 (success).
+ * play cursor, as on a device. Calls answer 0 (success); the device needs the window it
+ * cooperates with, and a null one is refused (DSERR_INVALIDPARAM), as SetCooperativeLevel does.
  */
 using System;
 using System.Diagnostics;
@@ -51,6 +52,8 @@ internal static unsafe class NDirectSound
 
 	public static int Create(DirectSoundDevice** device, WindowHandle* hwnd)
 	{
+		if (hwnd == null)
+			return unchecked((int)0x80070057);
 		*device = (DirectSoundDevice*)SoundEndpoint.NewHandle(new Device());
 		return 0;
 	}

@@ -430,8 +430,7 @@ namespace AudioPlayback {
 
         public static string getStringHash(string src_path) {
             string dest = null;
-            src_path.ToLower();
-            byte[] src =Encoding.ASCII.GetBytes(src_path);
+            byte[] src =Encoding.UTF8.GetBytes(src_path.ToLower());
             byte[] filesize = BitConverter.GetBytes(new FileInfo(src_path).Length);
             byte[] buff = new byte[filesize.Length + src.Length];
             src.CopyTo(buff, 0);

@@ -221,18 +221,13 @@ namespace AudioPlayback
     public sealed partial class TextureFromResource
     {
         /// <summary>
-        /// Reads the image this module keeps under the resource id. A module without that image
-        /// gives no texture (D3D9_GetTexture returns null, and a draw samples nothing).
+        /// Reads the image this module keeps under the resource id.
         /// </summary>
         public unsafe TextureFromResource(int resource_id)
         {
             ResourceId = resource_id;
             NativeTexture* texture = null;
             int hr = D3DX.CreateTextureFromResource(Drawing.D3D9_GetDevice(), typeof(TextureFromResource).Assembly, resource_id, &texture);
-            if (hr == D3DX.D3DERR_NOTFOUND)
-            {
-                return;
-            }
             Drawing.check(hr, "CreateTextureFromResource " + resource_id);
             pTexture = texture;
             D3DFormat format;
