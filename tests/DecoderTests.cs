@@ -134,10 +134,12 @@ namespace Tests
 					bool sound = tracks[id - 1].type == 0x736F756E;
 					chunk("trak", new[] { id, sound ? 0 : 2, sound ? 0 : 2 }, new byte[0]);
 					chunk("mdia", new[] { id, (int)tracks[id - 1].type, tracks[id - 1].scale }, new byte[0]);
+					int frame = 0;
 					foreach (int d in tracks[id - 1].durations)
 					{
 						byte[] data = new byte[sound ? d * 4 : 16];
 						for (int i = 0; i < data.Length; i += 2) data[i + 1] = 1;
+						if (!sound) data[0] = (byte)frame++;	// a video sample's first byte is its index
 						chunk("smpl", new[] { id, d, data.Length }, data);
 					}
 				}
@@ -172,6 +174,36 @@ namespace Tests
 				r.open(QuickTimeMovie((Mpeg, 1200, new[] { 48, 48, 48, 48, 48 })));
 				Assert.Equal(5, QTUtility.GetMPEGFrameCount(r.pQTMovie));
 				Assert.Equal(25.0, r.getStaticFrameRate());
+			}
+		}
+
+		// frame k asked for is frame k read: from DirectShow opened at frame k, its texture handed
+		// over after its graph has run (as DirectShowDecoder does), and from QuickTime at the
+		// timeline's frame times (k x 33333333 ns at 30 fps)
+		[Fact]
+		public void TheFrameAskedForIsTheFrameRead()
+		{
+			using (DShowPlayer player = new DShowPlayer(true, false, null))
+			using (DynamicTexture texture = new DynamicTexture(8, 4, ColorFmt.YUY2))
+			{
+				player.setSource(DShowPlayer.getMediaInfo(movie), true, true);
+				player.createInstanceResource(4 * Frame + 1, null);
+				Thread.Sleep(200);	// the graph reaches frame 4 meanwhile
+				player.setOutputTexture(texture);
+				player.schedule(false, true, TimeRemapState.NoTimeRemap, 4 * Frame + 1);
+				Wait(() => !player.isVideoBusy);
+				Assert.Equal(4, FirstByte(texture));
+			}
+			using (QTPlayer player = new QTPlayer(QTPlayer.getMediaInfo(QuickTimeMovie((Video, 600, new[] { 20, 20, 20, 20 }))), false, true))
+			using (DynamicTexture texture = new DynamicTexture(2, 2, ColorFmt.A8R8G8B8))
+			{
+				for (int k = 0; k < 4; k++)
+				{
+					player.fetch(false, true, true, TimeRemapState.NoTimeRemap, k * 33333333L);
+					Wait(() => player.canGetGrabData);
+					player.getImage(texture);
+					Assert.Equal(k, FirstByte(texture));
+				}
 			}
 		}
 

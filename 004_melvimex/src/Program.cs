@@ -49,6 +49,11 @@ namespace melvimex
 						return command == null ? 0 : 2;
 				}
 			}
+			catch (AudioPlayback.NotSupportedFileException exc)
+			{
+				Console.WriteLine("{0}: {1}", command, exc.Message);
+				return 1;
+			}
 			catch (Exception exc)
 			{
 				Console.WriteLine("{0} failed: {1}", command, exc);

@@ -89,20 +89,24 @@ namespace melvimex
 
 		/// <summary>
 		/// The file as a simple graph made by the first plug-in (in the engine's order) that reads
-		/// it: one that cannot gives way to the next.
+		/// it: one that cannot gives way to the next. A missing file, or one no plug-in reads, is a
+		/// NotSupportedFileException naming it (the start prints it in one line).
 		/// </summary>
 		static Graph OpenClip(string path)
 		{
+			if (!File.Exists(path)) throw new NotSupportedFileException(path + ": no such file");
 			for (int level = 0; ; level++)
 			{
-				Graph clip = Graph.createSimpleFileSourceGraph(path, null, false, level);
+				Graph clip = null;
 				try
 				{
+					clip = Graph.createSimpleFileSourceGraph(path, null, false, level);
 					clip.initMediaInfo(true);
 					return clip;
 				}
 				catch (NotSupportedFileException exc)
 				{
+					if (clip == null) throw new NotSupportedFileException(path + ": no plug-in reads it");
 					Console.WriteLine("{0}: {1}; the next plug-in tries", path, exc.Message);
 					clip.Dispose();
 				}

@@ -331,10 +331,13 @@ namespace MediaEncoders
       }
     }
 
-    // copies the frame into the output texture set for its format
+    // copies the frame into the output texture set for its format; with none set yet the frame
+    // is not shown (a later request shows it once the texture is handed over)
     unsafe void showFrame(DShow.Sample sample)
     {
       byte* pipeline = (byte*) videoPipeline;
+      if (GCHandle.FromIntPtr(*(IntPtr*) (pipeline + (mediaFormat == ColorFmt.NV12 ? 616 : mediaFormat == ColorFmt.YV12 || mediaFormat == ColorFmt.I420 ? 608 : 600))).Target == null)
+        return;
       shownStart = sample.Start * 100;
       shownStop = sample.Stop * 100;
       int w = Width, h = *(int*) (pipeline + 376);

@@ -280,9 +280,10 @@ public sealed partial class Graph
 	}
 	// One frame: the device is made usable again if it was lost; the next frame is prepared
 	// unless the last one still waits for its resources; the resources are made or released for
-	// its time; and once every element is ready it is drawn, its sound rendered, and both handed
-	// on (onRendered, then the sound output). Resources not ready are waited for: in strict mode
-	// as long as they take, in preview for renderRetryLimit rounds, after which the frame is
+	// its time; once they are ready the elements are told the frame (PreDrawFrame, once a frame,
+	// picture or not); and once every element is ready it is drawn, its sound rendered, and both
+	// handed on (onRendered, then the sound output). What is not ready is waited for: in strict mode
+	// as long as it takes, in preview for renderRetryLimit rounds, after which the frame is
 	// dropped. In preview a frame already shown (same time, nothing seeked) is not drawn again.
 	// True when a frame was rendered.
 	private bool RenderFrame(ref long last_time)
@@ -303,10 +304,16 @@ public sealed partial class Graph
 				return false;
 			}
 			this.isRenderPending = true;
+			this.isPreDrawn = false;
 			this.renderRetryCount = 0;
 		}
 		this.ControlResources();
-		if (!this.IsFrameResourceReady() || !this.IsReadyToDrawFrame())
+		if (!this.isPreDrawn && this.IsFrameResourceReady())
+		{
+			this.PreDrawFrame();
+			this.isPreDrawn = true;
+		}
+		if (!this.isPreDrawn || !this.IsReadyToDrawFrame())
 		{
 			if (this.isStrictMode || ++this.renderRetryCount < renderRetryLimit)
 			{
@@ -322,7 +329,6 @@ public sealed partial class Graph
 		bool visual = this.hasVisual && this.renderTarget != null;
 		if (visual)
 		{
-			this.PreDrawFrame();
 			this.DrawFrame();
 		}
 		AudioPacket packet = this.RenderAudioFrame();

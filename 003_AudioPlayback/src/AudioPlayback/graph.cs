@@ -209,6 +209,7 @@ public sealed partial class Graph : MixElement
 	private bool loopedBack;
 	private Graph.RenderThreadState renderThreadState;
 	private bool isRenderPending;
+	private bool isPreDrawn;
 	private bool isRenderDelayed;
 	private static int renderRetryLimit = 5;
 	private int renderRetryCount;

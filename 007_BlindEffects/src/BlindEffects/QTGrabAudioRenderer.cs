@@ -1005,8 +1005,9 @@ namespace BlindEffects
 		public unsafe void videoRenderingThreadFuncCore(Rect* p_rect, long request_renderTime)
 		{
 			// Converts nanoseconds to movie units. For example, at a time scale of 600, a request
-			// of 2.5e9 ns gives 1500. The int cast truncates fractions.
-			var num = timeScale * (request_renderTime / 1e9);
+			// of 2.5e9 ns gives 1500. It is rounded, so a frame's time (1/30 s as 33333333 ns)
+			// gives that frame's unit, not the one before.
+			var num = Math.Round(timeScale * (request_renderTime / 1e9));
 			CurrentTime = (int)(num);
 
 			Module1.DShowPlayer_SetMovieTimeValue(pQTMovie, (int)(num));

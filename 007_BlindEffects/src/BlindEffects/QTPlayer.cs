@@ -292,7 +292,7 @@ namespace BlindEffects
 
 		internal int movieTime(long time)
 		{
-			return (int)(timeScale * (time / 1e9));
+			return (int)Math.Round(timeScale * (time / 1e9));
 		}
 	}
 
@@ -563,7 +563,7 @@ namespace BlindEffects
 		/// <summary>
 		/// The queued request's work, on a pool thread: opens the player with a texture and vertex
 		/// of the movie's size and takes them over as READY; a request stopped meanwhile, or one
-		/// that failed, hands them back and leaves the instance EMPTY.
+		/// that failed, hands them back (a failed one is reported by isResourceReady).
 		/// </summary>
 		private void onThreadFinished(object o)
 		{
@@ -601,6 +601,18 @@ namespace BlindEffects
 			if (request.Player != null) { request.Player.Dispose(); }
 			if (request.Vertex != null) { request.Vertex.Dispose(); }
 			if (request.Texture != null) { request.Texture.Dispose(); }
+		}
+
+		/// <summary>A request that failed clears the instance and throws CouldNotPlayException.</summary>
+		public sealed override bool isResourceReady(DrawSchedule schd)
+		{
+			DecodeRequest request = mWorker;
+			if (InstanceResourceState == ResourceState.PREPARING && request != null && request.HasError)
+			{
+				OnClearInstanceResource();
+				throw new CouldNotPlayException("QuickTime decoder failed: " + request.Error.Message);
+			}
+			return base.isResourceReady(schd);
 		}
 	}
 }

@@ -104,7 +104,9 @@ namespace melvimex
 			int curbing = (int)prop.curbingType;
 			double inside = curbing > 0 ? s_curbingWidth[ ( curbing - 1 ) % 3 + 1 ] : 0.0;
 			double outside = curbing > 0 ? s_curbingWidth[ ( curbing - 1 ) / 3 ] : 0.0;
-			Brush fill = prop.document != null ? prop.document.Foreground : Brushes.White;
+			// the document is read on the thread that made it; elsewhere (the render thread) its saved copy
+			Brush fill = prop.document == null ? Brushes.White
+				: ( prop.document.CheckAccess() ? prop.document : FlowDocumentHelper.ParseXamlReaderFormat( prop.serializedDocument ) ).Foreground;
 
 			List<GeometryStyle> styles = new List<GeometryStyle>();
 			int count = Math.Min( disp_count, geometries.Count );

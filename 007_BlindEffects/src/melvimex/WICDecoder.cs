@@ -295,7 +295,7 @@ public sealed partial class WICDecoder : LocalFileSourceElement
 			tex.Dispose();
 			throw new TooBigSizeException( "above 2048 image", width, height );
 		}
-		catch( NotSupportedFileException e )
+		catch( NormalError )
 		{
 		}
 
