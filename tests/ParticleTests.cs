@@ -114,7 +114,7 @@ namespace Tests
 		[Fact]
 		public unsafe void StrokePointDrawsTheStampSpriteCentredThereAndUpright()
 		{
-			Drawing.initialize(IntPtr.Zero, 640, 360);
+			Drawing.initialize(EngineTests.Window, 640, 360);
 			try
 			{
 				var res = new ParticleEffectElementResource { Factory = new C_Factory() };
