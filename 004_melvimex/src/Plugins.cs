@@ -12,6 +12,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using AudioPlayback;
 
 namespace melvimex
@@ -50,6 +51,7 @@ namespace melvimex
 				Engine.setCashDir(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melvimex-cache")).FullName);
 				Engine.initialize(window.Handle);
 				CheckRegistry();
+				LoadEngineEffects();
 				return job();
 			}
 			catch (Exception exc) when (MissingWpf(exc) != null)
@@ -68,6 +70,18 @@ namespace melvimex
 		static void CheckRegistry()
 		{
 			IntegratedCodecManager.checkRegistry(null);
+		}
+
+		// the engine's own statics load their effect files by relative path (Graph's level correction,
+		// TransitionHelper's transform): made once, from the program's folder
+		static void LoadEngineEffects()
+		{
+			Render.FromProgramFolder(() =>
+			{
+				RuntimeHelpers.RunClassConstructor(typeof(Graph).TypeHandle);
+				RuntimeHelpers.RunClassConstructor(typeof(TransitionHelper).TypeHandle);
+				return 0;
+			});
 		}
 
 		static Exception MissingWpf(Exception exc)

@@ -75,8 +75,8 @@ namespace melvimex
 			{ "--text", (t, v) => t.Add(Graph.createSimpleTextSourceGraph(new Dictionary<string, object> {
 				{ "ResolutionWidth", t.Width }, { "ResolutionHeight", t.Height }, { "Width", t.Width }, { "Height", t.Height },
 				{ "Document", new FlowDocument(new Paragraph(new Run(v))) } })) },
-			{ "--in", (t, v) => t.Last.inTransition.Value = Known(TransitionHelper.getInTransition(v), "in transition " + v) },
-			{ "--out", (t, v) => t.Last.outTransition.Value = Known(TransitionHelper.getOutTransition(v), "out transition " + v) },
+			{ "--in", (t, v) => t.Last.inTransition.Value = FromProgramFolder(() => Known(TransitionHelper.getInTransition(v), "in transition " + v)) },
+			{ "--out", (t, v) => t.Last.outTransition.Value = FromProgramFolder(() => Known(TransitionHelper.getOutTransition(v), "out transition " + v)) },
 			{ "--preset", (t, v) => t.Last.presetAnimation.Animation = Known(PresetAnimationHelper.getPresetAnimation(v), "preset animation " + v) },
 			{ "--effect", (t, v) => AddEffect(t.Last, v) },
 			{ "--pen", (t, v) =>
@@ -121,20 +121,28 @@ namespace melvimex
 		}
 
 		/// <summary>
+		/// Makes what loads its files by relative path (plug-in resources, the engine's transitions and
+		/// effects) from the program's folder, then goes back to the user's.
+		/// </summary>
+		internal static T FromProgramFolder<T>(Func<T> make)
+		{
+			string folder = Environment.CurrentDirectory;
+			try
+			{
+				Engine.resetCurrentDir();
+				return make();
+			}
+			finally { Environment.CurrentDirectory = folder; }
+		}
+
+		/// <summary>
 		/// Makes the effect CharCode[:Code=value,...] from the program's folder (plug-in resources load
 		/// their files by relative path), sets its parameters and adds it to the clip.
 		/// </summary>
 		static EffectElement AddEffect(Graph clip, string spec)
 		{
 			string[] parts = spec.Split(new[] { ':' }, 2);
-			string folder = Environment.CurrentDirectory;
-			EffectElement effect;
-			try
-			{
-				Engine.resetCurrentDir();
-				effect = Known(Engine.CreateEffectElement(parts[0]), "effect " + parts[0]);
-			}
-			finally { Environment.CurrentDirectory = folder; }
+			EffectElement effect = FromProgramFolder(() => Known(Engine.CreateEffectElement(parts[0]), "effect " + parts[0]));
 			foreach (string setting in parts.Length > 1 ? parts[1].Split(',') : new string[0])
 			{
 				string[] kv = setting.Split(new[] { '=' }, 2);
