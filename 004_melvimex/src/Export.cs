@@ -29,7 +29,7 @@ namespace melvimex
 			"           [--aspect 4:3|16:9] [--bitrate bps], msdk-bd-mpeg2 [--preset FullHD_NTSC|HD_NTSC|FULLHD_PAL|HD_PAL]\n" +
 			"           [--audio-bitrate n], msdk-bd-h264 (audio beside the output as .aac),\n" +
 			"           msdk-device-mp4 [--device iPod|iPhone3G|iPhone4|iPad|iPad3|PS3|PSP|PSVita|Mobile3G|AppleTV|OldAppleTV]\n" +
-			"           [--bitrate avg:max]; Ctrl+C cancels a QuickTime conversion\n";
+			"           [--bitrate avg:max]; Ctrl+C cancels a QuickTime conversion, ends any other\n";
 
 		/// <summary>What an encoder's profile is set up from.</summary>
 		sealed class Job
