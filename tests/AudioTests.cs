@@ -25,28 +25,23 @@ namespace Tests
 			return d;
 		}
 
-		[Theory]
-		[InlineData("CoreAudio", 4)]
-		[InlineData("DirectSound", 2)]
-		public void PacketsPlayThroughTheEngineToTheDevice(string api, int bytes)
+		// Hands the packets to the engine's sound output at once and returns the data the device
+		// played after the silence before them (16-bit data shifted up to 32 bits).
+		static int[] Played(string api, int data_count, params AudioPacket[] packets)
 		{
 			Environment.SetEnvironmentVariable("MELVIMEX_SOUND_API", api);
 			try
 			{
+				byte[] got = null;
+				int bytes = 0;
 				EngineTests.WithEngine(() =>
 				{
 					SoundEndpoint.Clear();
 					var graph = new object();
 					Engine.soundStart(graph);
-					// three 50 ms stereo packets of a ramp that is never silent
-					int[] all = Enumerable.Range(0, 3 * 2205 * 2).Select(i => (i % 20000 + 1) << 16).ToArray();
-					for (int k = 0; k < 3; k++)
-					{
-						AudioPacket p = Packet(44100, 2, all.Skip(k * 4410).Take(4410).ToArray());
-						p.bufferableTime = 1000000000L;
+					foreach (AudioPacket p in packets)
 						Engine.soundOut(graph, p);
-					}
-					byte[] got = null;
+					bytes = Engine.getSoundOutAudioSetting().bitPerSample / 8;
 					for (int wait = 0; wait < 300; wait++)
 					{
 						Thread.Sleep(10);
@@ -54,18 +49,58 @@ namespace Tests
 						int start = 0;
 						while (start < got.Length && got[start] == 0) start++;
 						got = got.Skip(start / bytes * bytes).ToArray();          // after the silence played before them
-						if (got.Length >= all.Length * bytes) break;
+						if (got.Length >= data_count * bytes) break;
 					}
 					Engine.soundStop(graph);
-					Assert.Equal(bytes * 8, SoundEndpoint.Format.bitPerSample);
-					int[] played = Enumerable.Range(0, all.Length).Select(i => bytes == 4 ? BitConverter.ToInt32(got, i * 4) : BitConverter.ToInt16(got, i * 2) << 16).ToArray();
-					Assert.Equal(all, played);
 				});
+				return Enumerable.Range(0, got.Length / bytes).Select(i => bytes == 4 ? BitConverter.ToInt32(got, i * 4) : BitConverter.ToInt16(got, i * 2) << 16).ToArray();
 			}
 			finally
 			{
 				Environment.SetEnvironmentVariable("MELVIMEX_SOUND_API", null);
 			}
+		}
+
+		[Theory]
+		[InlineData("CoreAudio", 4)]
+		[InlineData("DirectSound", 2)]
+		public void PacketsPlayThroughTheEngineToTheDevice(string api, int bytes)
+		{
+			// a burst of six 50 ms stereo packets of a ramp that is never silent, handed over at once
+			int[] all = Enumerable.Range(0, 6 * 2205 * 2).Select(i => (i % 20000 + 1) << 16).ToArray();
+			int[] played = Played(api, all.Length, Enumerable.Range(0, 6).Select(k => Packet(44100, 2, all.Skip(k * 4410).Take(4410).ToArray())).ToArray());
+			Assert.Equal(bytes * 8, SoundEndpoint.Format.bitPerSample);
+			Assert.Equal(all, played.Take(all.Length));
+		}
+
+		[Fact]
+		public void MonoClipComesOutOnBothChannelsAtItsOwnLength()
+		{
+			// 100 ms of a mono clip in 10 ms packets, brought to the output's channels where the graph converts a clip's rate
+			int[] mono = Enumerable.Range(0, 4410).Select(i => (i % 20000 + 1) << 16).ToArray();
+			var packets = new AudioPacket[10];
+			double remain = 0, offset = 0;
+			for (int k = 0; k < packets.Length; k++)
+				using (AudioPacket p = Packet(44100, 1, mono.Skip(k * 441).Take(441).ToArray()))
+					packets[k] = p.convertSamplingRate(44100, &remain, &offset, true, 2);
+			int[] played = Played("CoreAudio", mono.Length * 2, packets);
+			Assert.Equal(mono.SelectMany(v => new[] { v, v }), played.Take(mono.Length * 2));
+		}
+
+		[Theory]
+		[InlineData("CoreAudio", 48000)]       // down to the device's 44.1 kHz: a packet's first samples lie before it
+		[InlineData("DirectSound", 32000)]     // up: its last ones lie between it and the next
+		public void SineThroughRateConversionInPacketsHasNoEdgeError(string api, int rate)
+		{
+			// a 997 Hz sine from its peak at half full scale, stereo, played in one piece and in packets of 500 frames
+			const int frames = 500, count = 20;
+			int[] sine = Enumerable.Range(0, frames * count * 2).Select(j => (int)(Math.Cos(2 * Math.PI * 997 / rate * (j / 2)) * 0x40000000)).ToArray();
+			int data_count = frames * count * 44100 / rate * 2;
+			int[] whole = Played(api, data_count, Packet(rate, 2, sine));
+			int[] packets = Played(api, data_count, Enumerable.Range(0, count).Select(k => Packet(rate, 2, sine.Skip(k * frames * 2).Take(frames * 2).ToArray())).ToArray());
+			Assert.Equal(sine.Take(2), whole.Take(2));              // from its start: none of it was cut
+			double worst = Enumerable.Range(0, data_count).Max(j => Math.Abs((double)packets[j] - whole[j])) / int.MaxValue;
+			Assert.InRange(worst, 0, 1e-4);                         // 16-bit rounding at most; the edges were off by up to 0.14
 		}
 
 		[Fact]

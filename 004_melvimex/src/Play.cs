@@ -21,25 +21,29 @@ namespace melvimex
 			"           play the sound of the render command's timeline through the sound device (needs WPF);\n" +
 			"           --api sets MELVIMEX_SOUND_API, --wav MELVIMEX_SOUND_OUT (the device's WAV file)\n";
 
+		// a number as the seconds are read (invariant culture, no thousands separator); NaN if it is none
+		static double Number(string text)
+		{
+			double value;
+			return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : double.NaN;
+		}
+
 		public static int Run(string[] args)
 		{
-			double seconds;
-			if (args.Length < 3 || !double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
-			{
-				Console.WriteLine("usage: melvimex\n" + Usage);
-				return 2;
-			}
+			double seconds = args.Length < 3 ? double.NaN : Number(args[1]);
 			double volume = 1.0, speed = 1.0;
 			var clips = new List<string>();
 			for (int i = 2; i < args.Length; i++)
 			{
-				if (i + 1 < args.Length && args[i] == "--volume") volume = double.Parse(args[++i], CultureInfo.InvariantCulture);
-				else if (i + 1 < args.Length && args[i] == "--speed") speed = double.Parse(args[++i], CultureInfo.InvariantCulture);
+				if (i + 1 < args.Length && args[i] == "--volume") volume = Number(args[++i]);
+				else if (i + 1 < args.Length && args[i] == "--speed") speed = Number(args[++i]);
 				else if (i + 1 < args.Length && args[i] == "--api") Environment.SetEnvironmentVariable("MELVIMEX_SOUND_API", args[++i]);
 				else if (i + 1 < args.Length && args[i] == "--wav") Environment.SetEnvironmentVariable("MELVIMEX_SOUND_OUT", Path.GetFullPath(args[++i]));
 				else clips.Add(args[i]);
 			}
-			return Plugins.WithEngine("play", () =>
+			if (!(seconds >= 0) || double.IsNaN(volume) || !(speed > 0)) { Console.WriteLine("usage: melvimex\n" + Usage); return 2; }
+			// the job on the host's WPF thread, as render's: a text clip takes its text property there
+			return Plugins.WithEngine("play", () => Save.OnWpfThread(() =>
 			{
 				Render.Timeline t = Render.Parse(clips.ToArray(), 0, new Render.Timeline());
 				if (t.Clips.Count == 0) { Console.WriteLine("play: no clips"); return 2; }
@@ -60,7 +64,7 @@ namespace melvimex
 						seconds, volume, speed, packets, samples);
 					return packets > 0 ? 0 : 1;
 				}
-			});
+			}));
 		}
 	}
 }

@@ -12,10 +12,11 @@ namespace AudioPlayback
         /// 入力上の位置（サンプル単位、前のパケットの末尾からはみ出した分）。
         /// interpolate が true なら隣り合うサンプルを線形補間し、false なら手前のサンプルを使う。
         /// 前後のパケット (prePacket / nextPacket) があれば、端の補間に使う。
+        /// num_channels が 0 でなければその数のチャンネルにする（増えるチャンネルには元の最後のチャンネルを写し、余るチャンネルは捨てる）。
         /// </summary>
-        public unsafe AudioPacket convertSamplingRate(double samples_per_sec, double* remain_value, double* src_offset, bool interpolate)
+        public unsafe AudioPacket convertSamplingRate(double samples_per_sec, double* remain_value, double* src_offset, bool interpolate, int num_channels = 0)
         {
-            int channels = _numChannels;
+            int channels = num_channels > 0 ? num_channels : _numChannels;
             int src_count = _sampleCount;
             double step = (double)_samplesPerSec / samples_per_sec;     // 出力 1 サンプルあたりの入力の進み
 
@@ -26,6 +27,7 @@ namespace AudioPlayback
             AudioPacket packet = settingCopy();
             packet._samplesPerSec = (int)Math.Round(samples_per_sec);
             packet._sampleCount = out_count;
+            packet._numChannels = channels;
             packet._soundedDataCount = 0;
             try {
                 packet._samples = (int*)Module1.MemAlloc((uint)(out_count * channels * sizeof(int)));
@@ -38,8 +40,8 @@ namespace AudioPlayback
                 int i0 = (int)Math.Floor(pos);
                 double frac = interpolate ? pos - i0 : 0.0;
                 for (int c = 0; c < channels; ++c) {
-                    double v0 = sampleAt(i0, c);
-                    double v = frac == 0.0 ? v0 : v0 + (sampleAt(i0 + 1, c) - v0) * frac;
+                    double v0 = sampleAt(i0, Math.Min(c, _numChannels - 1));
+                    double v = frac == 0.0 ? v0 : v0 + (sampleAt(i0 + 1, Math.Min(c, _numChannels - 1)) - v0) * frac;
                     packet._samples[i * channels + c] = (int)Math.Round(v);
                 }
                 pos += step;

@@ -115,6 +115,7 @@ namespace AudioPlayback
 				{
 					double remain = convSamplingRateRemainValue;
 					double offset = convSamplingRateSrcOffset;
+					packet.prePacket = Interlocked.Exchange(ref convSamplingRatePrePacket, (AudioPacket)packet.deepCopy());
 					AudioPacket converted = packet.convertSamplingRate(setting.samplesPerSec, &remain, &offset);
 					convSamplingRateRemainValue = remain;
 					convSamplingRateSrcOffset = offset;

@@ -35,6 +35,7 @@ namespace AudioPlayback
 		
 		protected double convSamplingRateRemainValue;
 		protected double convSamplingRateSrcOffset;
+		protected AudioPacket convSamplingRatePrePacket;
 
 		object sourceGraphValue; //パケットを作ったやつ
 
@@ -233,7 +234,7 @@ namespace AudioPlayback
 			coreAudioReadyWriteStream();
 
 			convSamplingRateRemainValue = 0;
-			convSamplingRateSrcOffset = 0;	
+			convSamplingRateSrcOffset = -1;	// 入力の 1 サンプル後ろから: 補間の隣はこのパケットか前のパケットにある
 		}
 
         	// 終了時はリソースを解放する。

@@ -35,7 +35,7 @@ namespace AudioPlayback
 			lastPlayCursor = 0;
 			playStartTime = 0;
 			convSamplingRateRemainValue = 0;
-			convSamplingRateSrcOffset = 0;
+			convSamplingRateSrcOffset = -1;	// 入力の 1 サンプル後ろから: 補間の隣はこのパケットか前のパケットにある
 			soundDeviceSettingChanged = false;
 
 			fillSilence(0, (uint)dsBufferSize);
@@ -75,6 +75,7 @@ namespace AudioPlayback
 				{
 					double remain = convSamplingRateRemainValue;
 					double offset = convSamplingRateSrcOffset;
+					packet.prePacket = System.Threading.Interlocked.Exchange(ref convSamplingRatePrePacket, (AudioPacket)packet.deepCopy());
 					AudioPacket converted = packet.convertSamplingRate(setting.samplesPerSec, &remain, &offset);
 					convSamplingRateRemainValue = remain;
 					convSamplingRateSrcOffset = offset;
@@ -131,7 +132,8 @@ namespace AudioPlayback
 			nextWritePos = writablePos;
 			lastWrotePos = nextWritePos;
 			convSamplingRateRemainValue = 0;
-			convSamplingRateSrcOffset = 0;
+			convSamplingRateSrcOffset = -1;
+			convSamplingRatePrePacket = null;
 
 			// 書き込み可能位置から再生位置の手前までを無音に
 			uint ahead = (write_cursor >= play_cursor) ? write_cursor - play_cursor : write_cursor + (uint)dsBufferSize - play_cursor;

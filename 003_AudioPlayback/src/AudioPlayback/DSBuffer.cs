@@ -39,6 +39,8 @@ namespace AudioPlayback
 		protected double convSamplingRateRemainValue;
 		// 次の値から変換を始める部分のオフセット。
 		protected double convSamplingRateSrcOffset;
+		// 一個前のパケット (変換の prePacket)
+		protected AudioPacket convSamplingRatePrePacket;
 
 		object sourceGraphValue;
 

@@ -283,6 +283,7 @@ namespace AudioPlayback {
             if(packet != null
                 && s_soundout_ex != null)
             {
+                packet.bufferableTime = 1000000000L;   // the output may hold a second ahead: a burst of packets is kept whole
                 s_soundout_ex.soundOut(graph, packet);
             }
         }

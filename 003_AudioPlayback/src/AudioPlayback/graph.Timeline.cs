@@ -596,19 +596,24 @@ public sealed partial class Graph
 		}
 		return mixed;
 	}
-	// speed and rate conversion carried from packet to packet
+	// speed and rate conversion carried from packet to packet, one input sample behind, so that an
+	// output sample's neighbours are in its packet or in the packet before it (handed as prePacket)
 	private double speedRemainValue;
-	private double speedSrcOffset;
+	private double speedSrcOffset = -1.0;
 	private double rateRemainValue;
-	private double rateSrcOffset;
+	private double rateSrcOffset = -1.0;
+	private AudioPacket speedPrePacket;
+	private AudioPacket ratePrePacket;
 	// The graph's sound at its speed (the clip's, and the play speed at the root), at the output
-	// rate, with its volume: the Volume parameter ramped over the packet, and the user's volume at
-	// the root.
+	// rate and channel count, with its volume: the Volume parameter ramped over the packet, and the
+	// user's volume at the root.
 	private unsafe AudioPacket ProcessAudio(AudioPacket packet, DrawSchedule info)
 	{
 		if (packet.needReset)
 		{
-			this.speedRemainValue = this.speedSrcOffset = this.rateRemainValue = this.rateSrcOffset = 0.0;
+			this.speedRemainValue = this.rateRemainValue = 0.0;
+			this.speedSrcOffset = this.rateSrcOffset = -1.0;
+			this.speedPrePacket = this.ratePrePacket = null;
 		}
 		if (packet.sampleCount <= 0)
 		{
@@ -616,15 +621,20 @@ public sealed partial class Graph
 		}
 		double speed = this.srcSpeed * (info.isRootElement ? this.playSpeedValue : 1.0);
 		double remain = this.speedRemainValue, offset = this.speedSrcOffset;
+		if (speed > 0.0 && speed != 1.0)
+		{
+			packet.prePacket = Interlocked.Exchange(ref this.speedPrePacket, (AudioPacket)packet.deepCopy());
+		}
 		AudioPacket result = packet.convertSpeed(speed, &remain, &offset);
 		this.speedRemainValue = remain;
 		this.speedSrcOffset = offset;
-		int rate = this.lastAudioSetting.samplesPerSec;
-		if (rate > 0 && rate != result.samplesPerSec)
+		int rate = this.lastAudioSetting.samplesPerSec, channels = this.lastAudioSetting.numChannels;
+		if (rate > 0 && (rate != result.samplesPerSec || channels != result.numChannels))
 		{
 			remain = this.rateRemainValue;
 			offset = this.rateSrcOffset;
-			AudioPacket converted = result.convertSamplingRate(rate, &remain, &offset);
+			result.prePacket = Interlocked.Exchange(ref this.ratePrePacket, (AudioPacket)result.deepCopy());
+			AudioPacket converted = result.convertSamplingRate(rate, &remain, &offset, true, channels);
 			this.rateRemainValue = remain;
 			this.rateSrcOffset = offset;
 			if (result != packet)
