@@ -71,20 +71,32 @@ namespace Tests
 			Assert.Equal(IntPtr.Zero, Drawing.D3D9_GetDeviceIntPtr());
 		}
 
-		// The start loads FXFile/AlphaMode.fxo and the logos; the transitions (as the start command
-		// picks them) and the graph's level correction (Graph needs WPF, so its path is named here)
-		// load theirs by relative path from the program's folder.
+		// The start loads FXFile/AlphaMode.fxo and the logos; it makes the transitions (each kept once
+		// made; the ones made before are forgotten here) from the program's folder, where their relative
+		// paths lead, whatever the user's, and goes back to the user's. The graph's level correction
+		// (Graph needs WPF, so its path is named here) loads its file from there too.
 		[Fact]
-		public void StartFindsEveryEffectFileItLoads()
+		public void StartMakesEveryTransitionFromTheProgramFolder()
 		{
 			WithEngine(() =>
 			{
-				Engine.resetCurrentDir();
-				foreach (TransitionData data in TransitionData.In)
-					Assert.NotNull(TransitionHelper.getInTransition(data.CharCode).Transition);
-				foreach (TransitionData data in TransitionData.Out)
-					Assert.NotNull(TransitionHelper.getOutTransition(data.CharCode).Transition);
-				new DrawingEffect("FXFile\\LevelCorrection.fxo").Dispose();
+				string user = Environment.CurrentDirectory, elsewhere = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melvimex-user")).FullName;
+				Environment.CurrentDirectory = elsewhere;
+				try
+				{
+					foreach (TransitionData data in TransitionData.In.Concat(TransitionData.Out))
+					{
+						object provider = ((Func<ITransition>)typeof(TransitionData).GetField("_transition", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(data)).Target;
+						foreach (FieldInfo kept in provider.GetType().BaseType.GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(ITransition)))
+							kept.SetValue(provider, null);
+					}
+					melvimex.Plugins.LoadEngineEffects();
+					Assert.Equal(elsewhere, Environment.CurrentDirectory);
+					foreach (TransitionData data in TransitionData.In.Concat(TransitionData.Out))
+						Assert.NotNull(data.Transition);
+				}
+				finally { Environment.CurrentDirectory = user; }
+				new DrawingEffect(Path.Combine(Engine.getExeDirPath(), "FXFile", "LevelCorrection.fxo")).Dispose();
 			});
 		}
 

@@ -216,7 +216,7 @@ namespace melvimex
 			}
 			return Plugins.WithEngine("open", () => Save.OnWpfThread(() =>
 			{
-				Graph timeline = Render.FromProgramFolder(() => Load(path));	// its effects and transitions load their files from there
+				Graph timeline = Render.FromProgramFolder(() => Load(path));	// its effects load their files from there
 				for (int i = 0; i < timeline.GetInputCount(); i++)
 				{
 					GraphLayer layer = timeline.GetInputLayer(i);

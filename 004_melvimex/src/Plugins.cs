@@ -17,7 +17,7 @@ using AudioPlayback;
 
 namespace melvimex
 {
-	static class Plugins
+	public static class Plugins
 	{
 		public const string Usage =
 			"  plugins  start the engine and list the plug-ins it found (needs WPF)\n";
@@ -49,7 +49,7 @@ namespace melvimex
 			{
 				// the host's cache folder (resized stills)
 				Engine.setCashDir(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melvimex-cache")).FullName);
-				Engine.initialize(window.Handle);
+				Render.FromProgramFolder(() => { Engine.initialize(window.Handle); return 0; });	// its first graph loads Graph's level correction by relative path
 				CheckRegistry();
 				LoadEngineEffects();
 				return job();
@@ -72,14 +72,15 @@ namespace melvimex
 			IntegratedCodecManager.checkRegistry(null);
 		}
 
-		// the engine's own statics load their effect files by relative path (Graph's level correction,
-		// TransitionHelper's transform): made once, from the program's folder
-		static void LoadEngineEffects()
+		// TransitionHelper's transform and every transition (each kept once made) load their effect
+		// files by relative path: made once, from the program's folder, so a render makes none
+		public static void LoadEngineEffects()
 		{
 			Render.FromProgramFolder(() =>
 			{
-				RuntimeHelpers.RunClassConstructor(typeof(Graph).TypeHandle);
 				RuntimeHelpers.RunClassConstructor(typeof(TransitionHelper).TypeHandle);
+				foreach (TransitionData data in TransitionData.In.Concat(TransitionData.Out))
+					_ = data.Transition;
 				return 0;
 			});
 		}

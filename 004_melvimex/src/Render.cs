@@ -1,9 +1,9 @@
 /*
  * The render command: starts the engine, builds a timeline from the clips named (each file made a
  * simple graph by the plug-in the engine picks for it, its media information read, the clips laid
- * end to end, overlapping where a transition joins two, each later one above the one before), and
- * renders its first frames through Graph in strict mode at the timeline's size, printing each frame
- * as the render loop hands it on.
+ * end to end, overlapping where a transition joins two, the clip whose transition it is above the
+ * other), and renders its first frames through Graph in strict mode at the timeline's size,
+ * printing each frame as the render loop hands it on.
  *
  * Options are one table: each entry names an option and what it does with its argument to the
  * timeline being built. An option that makes a clip adds it (Add); one that sets up a clip applies
@@ -75,8 +75,8 @@ namespace melvimex
 			{ "--text", (t, v) => t.Add(Graph.createSimpleTextSourceGraph(new Dictionary<string, object> {
 				{ "ResolutionWidth", t.Width }, { "ResolutionHeight", t.Height }, { "Width", t.Width }, { "Height", t.Height },
 				{ "Document", new FlowDocument(new Paragraph(new Run(v))) } })) },
-			{ "--in", (t, v) => t.Last.inTransition.Value = FromProgramFolder(() => Known(TransitionHelper.getInTransition(v), "in transition " + v)) },
-			{ "--out", (t, v) => t.Last.outTransition.Value = FromProgramFolder(() => Known(TransitionHelper.getOutTransition(v), "out transition " + v)) },
+			{ "--in", (t, v) => t.Last.inTransition.Value = Known(TransitionHelper.getInTransition(v), "in transition " + v) },
+			{ "--out", (t, v) => t.Last.outTransition.Value = Known(TransitionHelper.getOutTransition(v), "out transition " + v) },
 			{ "--preset", (t, v) => t.Last.presetAnimation.Animation = Known(PresetAnimationHelper.getPresetAnimation(v), "preset animation " + v) },
 			{ "--effect", (t, v) => AddEffect(t.Last, v) },
 			{ "--pen", (t, v) =>
@@ -121,8 +121,8 @@ namespace melvimex
 		}
 
 		/// <summary>
-		/// Makes what loads its files by relative path (plug-in resources, the engine's transitions and
-		/// effects) from the program's folder, then goes back to the user's.
+		/// Makes what loads its files by relative path (plug-in resources, the engine and its transitions
+		/// and effects) from the program's folder, then goes back to the user's.
 		/// </summary>
 		internal static T FromProgramFolder<T>(Func<T> make)
 		{
@@ -228,12 +228,15 @@ namespace melvimex
 			timeline.pixelHeight = t.Height;
 			timeline.FrameRate = t.FrameRate;
 			long start = 0;
+			double priority = t.Clips.Count;
 			for (int i = 0; i < t.Clips.Count; i++)
 			{
 				Graph clip = t.Clips[i];
 				if (i > 0 && (clip.inTransition.Value != null || t.Clips[i - 1].outTransition.Value != null))
 					start -= Math.Min(Graph.DefaultTransitionDuration, Math.Min(t.Clips[i - 1].ActualDuration, clip.ActualDuration) / 2);
-				timeline.AddInput(clip, start, t.Clips.Count - i);
+				// at a joint the clip that carries its transition lies above (a lower priority): the earlier one only when it alone has one
+				if (i > 0) priority += clip.inTransition.Value == null && t.Clips[i - 1].outTransition.Value != null ? 1 : -1;
+				timeline.AddInput(clip, start, priority);
 				timeline.hasVisual |= clip.hasVisual;
 				timeline.hasAudio |= clip.hasAudio;
 				Console.WriteLine("clip {0}: {1}x{2}, {3:0.000} s from {4:0.000} s", i, clip.Width, clip.Height, clip.ActualDuration / 1e9, start / 1e9);
