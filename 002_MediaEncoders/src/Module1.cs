@@ -501,6 +501,10 @@ internal partial class Module1
 	internal unsafe static void PopFrontCopy(DequeNative* deque, int* data, int fillCount)
 	{
 		CopyFrontData(deque, data, fillCount);
+		if (fillCount > *(int*)((nint)deque + 20))
+		{
+			return;
+		}
 		*(int*)((nint)deque + 12) = (*(int*)((nint)deque + 12) + fillCount) % *(int*)((nint)deque + 8);
 		*(int*)((nint)deque + 20) = *(int*)((nint)deque + 20) - fillCount;
 	}
