@@ -369,7 +369,7 @@ namespace AudioPlayback
                 // カウントダウン時は表示単位に合わせて切り上げる
                 if (StopwatchTextType.Colon2 <= type)
                 {
-                    time = time + 999000L;
+                    time = time + 9999999L;
                 }
                 else if (StopwatchTextType.DayHourMinuteSecond <= type)
                 {
