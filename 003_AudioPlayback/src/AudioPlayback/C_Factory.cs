@@ -100,6 +100,10 @@ namespace AudioPlayback
     /// </summary>
     private void del_all()
     {
+      if (particles == null)
+      {
+        return;
+      }
       foreach (C_Particle p in particles.Values)
       {
         if (p != null)
@@ -275,7 +279,7 @@ namespace AudioPlayback
     public virtual C_Particle GenStamp(string name_,long start_,
       C_Particle parent_,C_InstanceInfo info_)
     {
-      int stamp_number = 0;
+      int stamp_number = -1;
       if (stamp_order.ContainsValue(name_))
       {
         foreach (var s in stamp_order)
