@@ -118,6 +118,7 @@ namespace AudioPlayback
 			particles.Clear();
 
 			time_to_die = Int64.MaxValue;
+			start_time = Int64.MaxValue;
 		}
 
 		public bool IsReadyToDie()
@@ -169,6 +170,8 @@ namespace AudioPlayback
 			if ( disposing )
 			{
 				Reset();
+				view_mtx.Dispose();
+				proj_mtx.Dispose();
 			}
 			else
 			{ Reset(); }
