@@ -585,20 +585,17 @@ namespace AudioPlayback
 		
 		public void SetVolume( float value )
 		{
-			if( this.audioPacket != null )
+			if( (double)value < (double)CaptureGraph.MinVolume )
 			{
-				if( (double)value < (double)CaptureGraph.MinVolume )
-				{
-					CaptureGraph.volume = CaptureGraph.MinVolume;
-				}
-				else if( (double)CaptureGraph.MaxVolume < (double)value )
-				{
-					CaptureGraph.volume = CaptureGraph.MaxVolume;
-				}
-				else
-				{
-					CaptureGraph.volume = value;
-				}
+				CaptureGraph.volume = CaptureGraph.MinVolume;
+			}
+			else if( (double)CaptureGraph.MaxVolume < (double)value )
+			{
+				CaptureGraph.volume = CaptureGraph.MaxVolume;
+			}
+			else
+			{
+				CaptureGraph.volume = value;
 			}
 		}
 
