@@ -134,9 +134,15 @@ namespace AudioPlayback
 				int dataCount = packet.dataCount - packet.soundedDataCount;
 					uint size = checked ((uint)(sizeof (int)* dataCount));
 					int* dataInBuffer = (int*)Module1.yd(size);
-				packet.soundData((void*)dataInBuffer, dataCount * sizeof(int), dataCount, setting.bitPerSample);
-				coreAudioPacketBuffer.writeBuffer(dataInBuffer, dataCount);
+				try
+				{
+					packet.soundData((void*)dataInBuffer, dataCount * sizeof(int), dataCount, setting.bitPerSample);
+					coreAudioPacketBuffer.writeBuffer(dataInBuffer, dataCount);
+				}
+				finally
+				{
 					checked { Module1.ya(dataInBuffer); }
+				}
 
 				// 次の最初に後の余分なサウンドデータを消去
 				int removeDataCount; 
