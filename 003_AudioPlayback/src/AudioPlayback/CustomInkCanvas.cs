@@ -59,6 +59,7 @@ public class CustomInkCanvas : InkCanvas
             if (guid_stroke.Guid == guid) {
                 Stroke stroke = guid_stroke.ConvertToStroke();
                 if (Strokes.Contains(stroke)) Strokes.Remove(stroke);
+                GUIDStrokes.Remove(guid_stroke);
                 return guid_stroke;
             }
         }
