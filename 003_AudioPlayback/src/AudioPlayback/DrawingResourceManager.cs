@@ -44,9 +44,10 @@ namespace AudioPlayback
         /// </summary>
         public static void uninitialize()
         {
-            if (syncRoot != null)
+            object sync = syncRoot;
+            if (sync != null)
             {
-                System.Threading.Monitor.Enter(syncRoot);
+                System.Threading.Monitor.Enter(sync);
             }
             IDisposable a = resources as IDisposable;
             if (a != null)
@@ -54,18 +55,19 @@ namespace AudioPlayback
                 a.Dispose();
              }
             resources = null;
-            if (syncRoot != null)
+            if (sync != null)
             {
-                System.Threading.Monitor.Exit(syncRoot);
+                System.Threading.Monitor.Exit(sync);
             }
             syncRoot = null;
         }
 
         public static void regList(DrawingResource pres)
         {
-            if (syncRoot != null)
+            object sync = syncRoot;
+            if (sync != null)
             {
-                System.Threading.Monitor.Enter(syncRoot);
+                System.Threading.Monitor.Enter(sync);
             }
             if (resources != null)
             {
@@ -77,17 +79,17 @@ namespace AudioPlayback
                 }
                 finally
                 {
-                    if (syncRoot != null)
+                    if (sync != null)
                     {
-                        System.Threading.Monitor.Exit(syncRoot);
+                        System.Threading.Monitor.Exit(sync);
                     }
                 }
             }
             else
             {
-                if (syncRoot != null)
+                if (sync != null)
                 {
-                    System.Threading.Monitor.Exit(syncRoot);
+                    System.Threading.Monitor.Exit(sync);
                 }
             }
         }
@@ -99,9 +101,10 @@ namespace AudioPlayback
         /// </summary>
         public static void unregList(DrawingResource pres)
         {
-            if (syncRoot != null)
+            object sync = syncRoot;
+            if (sync != null)
             {
-                System.Threading.Monitor.Enter(syncRoot);
+                System.Threading.Monitor.Enter(sync);
             }
             if (resources != null)
             {
@@ -131,17 +134,17 @@ namespace AudioPlayback
                 }
                 finally
                 {
-                    if (syncRoot != null)
+                    if (sync != null)
                     {
-                        System.Threading.Monitor.Exit(syncRoot);
+                        System.Threading.Monitor.Exit(sync);
                     }
                 }
             }
             else
             {
-                if (syncRoot != null)
+                if (sync != null)
                 {
-                    System.Threading.Monitor.Exit(syncRoot);
+                    System.Threading.Monitor.Exit(sync);
                 }
             }
         }
@@ -153,9 +156,10 @@ namespace AudioPlayback
         /// </summary>
         public static void onLostDevice()
         {
-            if (syncRoot != null)
+            object sync = syncRoot;
+            if (sync != null)
             {
-                System.Threading.Monitor.Enter(syncRoot);
+                System.Threading.Monitor.Enter(sync);
             }
             try
             {
@@ -179,18 +183,19 @@ namespace AudioPlayback
             }
             finally
             {
-                if (syncRoot != null)
+                if (sync != null)
                 {
-                    System.Threading.Monitor.Exit(syncRoot);
+                    System.Threading.Monitor.Exit(sync);
                 }
             }
         }
 
         public static void onResetDevice()
         {
-            if (syncRoot != null)
+            object sync = syncRoot;
+            if (sync != null)
             {
-                System.Threading.Monitor.Enter(syncRoot);
+                System.Threading.Monitor.Enter(sync);
             }
             try
             {
@@ -215,9 +220,9 @@ namespace AudioPlayback
             }
             finally
             {
-                if (syncRoot != null)
+                if (sync != null)
                 {
-                    System.Threading.Monitor.Exit(syncRoot);
+                    System.Threading.Monitor.Exit(sync);
                 }
             }
         }
