@@ -87,7 +87,7 @@ namespace AudioPlayback{
 			    }
 			
 			    //何かの影響を受けるソースImageの大きさを計算するのよ。
-			    float rate = ParticleElementDefines.STANDARD_PARTICLE_SIZE/(float)sprSeqSizeMax;
+			    float rate = sprSeqSizeMax > 0 ? ParticleElementDefines.STANDARD_PARTICLE_SIZE/(float)sprSeqSizeMax : 1f;
 						
 			    gen.SclGen = rate;
 			
