@@ -100,7 +100,7 @@ namespace AudioPlayback
 		}
 		~GraphLayer()
 		{
-			Dispose();
+			Dispose(false);
 		}
 
 		#region LayersAudioBuffer prop methods
