@@ -120,6 +120,8 @@ namespace AudioPlayback
                     {
                         result_flg = false;
                     }
+                    if (proc != null)
+                        proc.Dispose();
                     if (result_flg)
                         SimpleMessageBox.ShowMessage(main_wnd, MessageTable.get("mesRegRepairSuccess"));
                     else
