@@ -154,7 +154,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void RecordingReadsTheTakeAndKeepsItsLastKeyframe()
+		public void RecordingReadsTheTakeAndMergesIt()
 		{
 			var p = new ParamString("p", "P", "") { Animated = true };
 			p.AddKeyframe(new StringKeyframe { Time = 0, Value = "a" });
@@ -163,7 +163,7 @@ namespace Tests
 			Assert.NotNull(p.Record(new StringKeyframe { Time = 15, Value = "x" }));
 			Assert.Equal(new object[] { true, "c", "a" }, new object[] { p.IsRecording, p.GetValue(25), p.KeyframeList[0].Value });
 			p.FinishRecord(null);
-			Assert.Equal(new long[] { 0, 20 }, Times(p));
+			Assert.Equal(new long[] { 0, 10, 20 }, Times(p));
 			Assert.Equal(new object[] { false, KeyframeRoleID.GroupStart, "c", 0 }, new object[] { p.IsRecording, p.KeyframeList[1].RoleID, p.GetValue(25), p.TempKeyframeList.Count });
 		}
 
@@ -177,6 +177,7 @@ namespace Tests
 			Assert.True(p.ShiftKeyframe(new List<long> { 10 }, 5));
 			Assert.False(p.ShiftKeyframe(99, 1));
 			Assert.False(p.ShiftKeyframe(new List<long> { 15 }, 5));
+			Assert.False(p.ShiftKeyframe(new List<long> { 0, 99 }, 1));
 			Assert.Equal(new long[] { 0, 20, 30 }, Times(p));
 			Assert.True(p.KeyframeList[1].Value);
 		}

@@ -721,7 +721,10 @@ namespace AudioPlayback
 
 					last.RoleID = KeyframeRoleID.GroupStart;
 
-					ParamBase<Type>.addKeyframeCore(this.PrivateKeyframeList, last);
+					foreach (IParamKeyframe<Type> item in this.tempKeyframeList)
+					{
+						ParamBase<Type>.addKeyframeCore(this.PrivateKeyframeList, item);
+					}
 
 
 					this.tempKeyframeList.Clear();
@@ -895,6 +898,14 @@ namespace AudioPlayback
 						}
 					}
 
+				}
+				else
+				{
+					//  見つかったキーフレームを元に戻す
+					foreach (IParamKeyframe<Type> key in list)
+					{
+						ParamBase<Type>.addKeyframeCore(this.PrivateKeyframeList, key);
+					}
 				}
 
 			}
