@@ -849,7 +849,7 @@ namespace AudioPlayback
                 foreach(RecordInfo item in record_info_list)
                 {
                     //どちらもない＝ペン筆圧0が最後まで描かれた後に消された場合も除外
-                    if(item.particleInfo == null && item.drawStartTime == item.eraseEndTime)
+                    if(item.particleInfo.durationOfLife <= 0 && item.drawStartTime == item.eraseEndTime)
                     {
                         removeRecordInfo.Add(item);
                     }
@@ -1251,6 +1251,8 @@ namespace AudioPlayback
         public override Object deepCopy()
         {
             ParamStrokeCollection p = (ParamStrokeCollection)this.MemberwiseClone();
+            p.syncronized_object = new object();
+            p.procRecordInfoGuidWhenPause = new List<Guid>(this.procRecordInfoGuidWhenPause);
             p.ValueNotAnimated = this.ValueNotAnimated.Clone();
 
             p.record_info_list = new List<RecordInfo>();
