@@ -916,7 +916,7 @@ namespace AudioPlayback
                         stroke.drawingAttributesWidth = newValue;
                     }
 
-                    newValue = stroke.drawingAttributes.Height * x_rate;
+                    newValue = stroke.drawingAttributes.Height * y_rate;
                     if (newValue < DrawingAttributes.MinHeight)
                     {
                         stroke.drawingAttributesHeight = DrawingAttributes.MinHeight;
@@ -1000,7 +1000,7 @@ namespace AudioPlayback
                         stroke.DrawingAttributes.Width = newValue;
                     }
 
-                    newValue = stroke.DrawingAttributes.Height * x_rate;
+                    newValue = stroke.DrawingAttributes.Height * y_rate;
                     if (newValue < DrawingAttributes.MinHeight)
                     {
                         stroke.DrawingAttributes.Height = DrawingAttributes.MinHeight;
