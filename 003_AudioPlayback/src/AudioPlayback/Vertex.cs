@@ -35,12 +35,16 @@ namespace AudioPlayback
             switch (this.Type)
             {
                 case PrimType.LINELIST:
+                    return this.VertexCount / 2;
+
                 case PrimType.TRIANGLELIST:
                     return this.VertexCount / 3;
                    
                 case PrimType.LINESTRIP:
+                    return Math.Max(this.VertexCount - 1, 0);
+
                 case PrimType.TRIANGLESTRIP:
-                    return (this.VertexCount / 2);
+                    return Math.Max(this.VertexCount - 2, 0);
                      
                 case PrimType.POINTLIST:
                     return this.VertexCount;
