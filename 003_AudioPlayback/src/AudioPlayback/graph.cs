@@ -854,7 +854,7 @@ public sealed partial class Graph : MixElement
 			result.progress = (float)this.inPointProgress;
 			result.progressGradient = 0f;
 		}
-		if (time < this.fadeInEndTime)
+		else if (time < this.fadeInEndTime)
 		{
 			float gradient = (float)((1.0 - this.inPointProgress) / (this.fadeInEndTime - this.InPoint));
 			result.progressGradient = gradient;
@@ -1874,16 +1874,16 @@ public sealed partial class Graph : MixElement
 	}
 	public void Start(bool logo, double play_speed)
 	{
+		if (this.playSpeedValue != play_speed)
+		{
+			this.playSpeedValue = play_speed;
+			if (!this.isSeekRequested)
+			{
+				this.SeekWithTime(this.Time);
+			}
+		}
 		lock (this.stateLock)
 		{
-			if (this.playSpeedValue != play_speed)
-			{
-				this.playSpeedValue = play_speed;
-				if (!this.isSeekRequested)
-				{
-					this.SeekWithTime(this.Time);
-				}
-			}
 			this.isStateChangeRequested = false;
 			if (this.State == PlayState.PLAY_FORWARD)
 			{
@@ -2021,7 +2021,9 @@ public sealed partial class Graph : MixElement
 	}
 	public void StartStrictMode(long start_time, long end_time, int result_width, int result_height, long result_one_frame_time, double result_speed, bool ignore_aspect_ratio, bool logo)
 	{
+		bool snapShot = this.isSnapShotMode;
 		this.Stop();
+		this.isSnapShotMode = snapShot;
 		RefCountedTimer.StartTimer();
 		try
 		{
@@ -2096,8 +2098,12 @@ public sealed partial class Graph : MixElement
 				target = endFrame;
 			}
 		}
-		this.isSeekRequested = true;
-		this.requestedSeekTime = this.OneFrameTime * target;
+		lock (this.seekLock)
+		{
+			this.isSeekRequested = true;
+			this.requestedSeekTime = this.OneFrameTime * target;
+			this.requestedSeekMode = SeekMode.FLUSH;
+		}
 	}
 	public void SeekWithFrame(long frame, SeekMode mode)
 	{
