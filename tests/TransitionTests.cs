@@ -54,6 +54,7 @@ namespace Tests
 				Assert.Equal(0.75f, In("normal_overlap", 0.75f, "alpha")[0]);
 				Assert.Equal(new[] { 0.1f, 0.3f }, new[] { In("wipe_left", 0.25f, "visible")[0], In("wipe_left", 0.25f, "invisible")[0] }, new Near());
 				Assert.Equal(new[] { 0.7f, 0.9f }, new[] { In("wipe_left", 0.75f, "visible")[0], In("wipe_left", 0.75f, "invisible")[0] }, new Near());
+				Assert.Equal(new[] { 0.1f, 0.3f }, new[] { In("wipe_top", 0.25f, "visible")[0], In("wipe_top", 0.25f, "invisible")[0] }, new Near());
 				Assert.Equal(new[] { 0f, -0.5625f }, In("move_top", 0.25f, "offset"));
 				Assert.Equal(new[] { 0f, -0.0625f }, In("move_top", 0.75f, "offset"));
 				Assert.Equal(0.775f, In("zoom_in", 0.25f, "zoomParam")[0], 5);

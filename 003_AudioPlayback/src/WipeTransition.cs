@@ -31,7 +31,7 @@ internal sealed class WipeTransition : TransitionBase
 		switch (this.type) {
 			case WipeDirection.Top:
 				visible = (float)( a - (double)0.2f );
-				invisible = (float)param.progress;
+				invisible = (float)a;
 				technique = "WipeY";
 				break;
 			case WipeDirection.Left:
