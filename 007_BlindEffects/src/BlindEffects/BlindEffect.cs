@@ -553,12 +553,19 @@ namespace BlindEffects
 			try
 			{
 				Assembly selfAssembly = Assembly.GetExecutingAssembly();
-				System.Windows.UIElement returnElement = (System.Windows.UIElement)System.Windows.Markup.XamlReader.Load(new System.IO.StreamReader(selfAssembly.GetManifestResourceStream("Blind.xaml"), System.Text.Encoding.UTF8).BaseStream);
+				System.Windows.UIElement returnElement;
+				using (System.IO.StreamReader reader = new System.IO.StreamReader(selfAssembly.GetManifestResourceStream("Blind.xaml"), System.Text.Encoding.UTF8))
+				{
+					returnElement = (System.Windows.UIElement)System.Windows.Markup.XamlReader.Load(reader.BaseStream);
+				}
 				System.Windows.Controls.Image image = (System.Windows.Controls.Image)((System.Windows.FrameworkElement)returnElement).FindName("image");
 				if(image!=null)
 				{
-					System.Windows.Media.Imaging.BitmapFrame frame = System.Windows.Media.Imaging.BitmapFrame.Create(selfAssembly.GetManifestResourceStream("blind.png"));
-					image.Source = frame;
+					using (System.IO.Stream pngStream = selfAssembly.GetManifestResourceStream("blind.png"))
+					{
+						System.Windows.Media.Imaging.BitmapFrame frame = System.Windows.Media.Imaging.BitmapFrame.Create(pngStream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+						image.Source = frame;
+					}
 				}
 				returnIcon = returnElement;
 
