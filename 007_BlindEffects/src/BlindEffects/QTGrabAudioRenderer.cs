@@ -334,9 +334,12 @@ namespace BlindEffects
 		    try
 		    {
 				@lock();
-		        // Always copies size bytes from the start of m_buffer, then takes size/4 elements
-		        // off m_filledCount.
-		        Module1.DShowPlayer_memcpy_s( (void*)@out, (uint)size, (void*)m_buffer, (uint)size);
+		        // Copies up to size bytes of buffered data from the start of m_buffer, zeroes any
+		        // rest of out, then takes size/4 elements off m_filledCount.
+		        int avail = m_filledCount << 2;
+		        int copy = size < avail ? size : avail;
+		        Module1.DShowPlayer_memcpy_s( (void*)@out, (uint)size, (void*)m_buffer, (uint)copy);
+		        for(int i = copy; i < size; i++) ((byte*)@out)[i] = 0;
 				// Draining more than is held only asserts in debug builds; the count is then
 				// clamped to zero. For example, filled 1000 with size 4096 gives -24, which
 				// becomes 0.
@@ -346,6 +349,8 @@ namespace BlindEffects
 					Debug.Assert(false);
 								
 				if(m_filledCount < 0) m_filledCount =0;
+				if(m_filledCount > 0)
+					Buffer.MemoryCopy((void*)(m_buffer + ((uint)size >> 2)), (void*)m_buffer, (long)m_bufferSize, (long)m_filledCount << 2);
 			}
 			finally
 			{
