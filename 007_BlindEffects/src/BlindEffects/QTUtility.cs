@@ -119,7 +119,7 @@ namespace BlindEffects {
 		/// </summary>
 		unsafe public static double GetMovieExtractionDuration(MovieRecord** theMovie)
 		{
-			byte i;
+			int i;
 			int eachDurationUnits;
 			int outMax = 0;
 			int nbTracks=Module1.GetMovieTrackCount(theMovie);
