@@ -317,10 +317,11 @@ namespace melvimex
 			try
 			{
 				System.Reflection.Assembly myAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-				System.IO.StreamReader myIOS = new System.IO.StreamReader(myAssembly.GetManifestResourceStream("Threshold.xaml"), System.Text.Encoding.UTF8);
-
+				using(System.IO.StreamReader myIOS = new System.IO.StreamReader(myAssembly.GetManifestResourceStream("Threshold.xaml"), System.Text.Encoding.UTF8))
+				{
 				System.Windows.UIElement myUIElement = (System.Windows.UIElement)System.Windows.Markup.XamlReader.Load(myIOS.BaseStream);
 				return myUIElement;
+				}
 
 			}
 			catch(Exception ex)
