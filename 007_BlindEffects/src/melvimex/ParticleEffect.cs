@@ -65,13 +65,19 @@ namespace melvimex
 			try
 			{
 				System.Reflection.Assembly myAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-				System.IO.StreamReader myIOS = new System.IO.StreamReader(myAssembly.GetManifestResourceStream("Particle.xaml"), System.Text.Encoding.UTF8);
-				System.Windows.FrameworkElement myFrameworkElement = (System.Windows.FrameworkElement)System.Windows.Markup.XamlReader.Load(myIOS.BaseStream);
+				System.Windows.FrameworkElement myFrameworkElement;
+				using(System.IO.StreamReader myIOS = new System.IO.StreamReader(myAssembly.GetManifestResourceStream("Particle.xaml"), System.Text.Encoding.UTF8))
+				{
+					myFrameworkElement = (System.Windows.FrameworkElement)System.Windows.Markup.XamlReader.Load(myIOS.BaseStream);
+				}
 				System.Windows.Controls.Image image = (System.Windows.Controls.Image)myFrameworkElement.FindName("image");
 				if(image != null)
 				{
-					System.Windows.Media.Imaging.BitmapFrame imageSource = System.Windows.Media.Imaging.BitmapFrame.Create(myAssembly.GetManifestResourceStream("decosta.png"));
-					image.Source = imageSource;
+					using(System.IO.Stream pngStream = myAssembly.GetManifestResourceStream("decosta.png"))
+					{
+						System.Windows.Media.Imaging.BitmapFrame imageSource = System.Windows.Media.Imaging.BitmapFrame.Create(pngStream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+						image.Source = imageSource;
+					}
 				}
 				return myFrameworkElement;
 
