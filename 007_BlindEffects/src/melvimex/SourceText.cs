@@ -210,6 +210,16 @@ namespace melvimex
 				ResourceRequest arg = m_createResourceInfo;
 				if ( arg != null ) {
 					arg.IsCanceled	= true;
+					if ( !arg.IsPending && arg.Succeeded ) {
+						if ( arg.Texture != null ) {
+							arg.Texture.Dispose();
+							arg.Texture = null;
+						}
+						if ( arg.Vertex != null ) {
+							arg.Vertex.Dispose();
+							arg.Vertex = null;
+						}
+					}
 				}
 			}
 
@@ -339,6 +349,10 @@ namespace melvimex
 							lockRendering();
 							try {
 								DynamicTexture tex = new DynamicTexture( prop.width, prop.height, ColorFmt.ARGB32 );
+								m_contentsTexture.Dispose();
+								if( m_contentsVertex != null ) {
+									m_contentsVertex.Dispose();
+								}
 								m_contentsTexture = tex;
 								m_contentsVertex = Drawing.CreateRectVertex( Draw3DResourceReplaceVertexMode.UV_TYPE_0|Draw3DResourceReplaceVertexMode.Z_NEAR_FLAG,
 																			m_contentsTexture.Width,
@@ -356,6 +370,10 @@ namespace melvimex
 						lockRendering();
 						try {
 							DynamicTexture tex = new DynamicTexture( surfaceWidth, surfaceHeight, ColorFmt.ARGB32 );
+							m_contentsTexture.Dispose();
+							if( m_contentsVertex != null ) {
+								m_contentsVertex.Dispose();
+							}
 							m_contentsTexture = tex;
 							m_contentsVertex = Drawing.CreateRectVertex( Draw3DResourceReplaceVertexMode.UV_TYPE_0|Draw3DResourceReplaceVertexMode.Z_NEAR_FLAG,
 																		m_contentsTexture.Width,
@@ -368,6 +386,7 @@ namespace melvimex
 
 					int stride = m_contentsTexture.Width << 2;
 					int bufferSize = m_contentsTexture.Height * stride;
+					transferHeight = m_contentsTexture.Height;
 					sbyte* buffer = null;
 					try {
 						buffer = (sbyte*)Marshal.AllocHGlobal( bufferSize ).ToPointer();
