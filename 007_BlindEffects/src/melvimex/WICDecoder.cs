@@ -250,10 +250,10 @@ public sealed partial class WICDecoder : LocalFileSourceElement
 						*matchSufix = true;
 					}
 
+					return true;
 				}
 			}
 
-			return true;
 
 		}catch( TooBigSizeException ) {
 
@@ -425,7 +425,18 @@ public sealed partial class WICDecoder : LocalFileSourceElement
 		{
 			Debug.Print( "(dispose)create resource thread exception : " + e.Message );
 
+			foreach( Texture tex in param.textures )
+			{
+				if( tex != null )
+				{
+					tex.Dispose();
+				}
+			}
 			param.textures.Clear();
+			if( param.vertex != null )
+			{
+				param.vertex.Dispose();
+			}
 			param.vertex = null;
 			param.error = e;
 			param.succeeded = false;
