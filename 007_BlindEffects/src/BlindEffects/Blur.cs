@@ -357,7 +357,10 @@ namespace BlindEffects
 			try
 			{
 				System.Reflection.Assembly selfAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-				returnIcon = (System.Windows.UIElement)System.Windows.Markup.XamlReader.Load(new System.IO.StreamReader(selfAssembly.GetManifestResourceStream("Blur.xaml"), System.Text.Encoding.UTF8).BaseStream);
+				using (System.IO.StreamReader reader = new System.IO.StreamReader(selfAssembly.GetManifestResourceStream("Blur.xaml"), System.Text.Encoding.UTF8))
+				{
+					returnIcon = (System.Windows.UIElement)System.Windows.Markup.XamlReader.Load(reader.BaseStream);
+				}
 
 			}
 			catch(Exception ex)

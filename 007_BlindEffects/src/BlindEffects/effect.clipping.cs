@@ -305,14 +305,19 @@ namespace BlindEffects
 				FrameworkElement elm;
 				
 				assembly = Assembly.GetExecutingAssembly();
-				sr = new StreamReader(assembly.GetManifestResourceStream("Clipping.xaml"), Encoding.UTF8);
-				elm = (FrameworkElement) XamlReader.Load( sr.BaseStream );
+				using (sr = new StreamReader(assembly.GetManifestResourceStream("Clipping.xaml"), Encoding.UTF8))
+				{
+					elm = (FrameworkElement) XamlReader.Load( sr.BaseStream );
+				}
 				
 				Image image = (Image) elm.FindName("image");
 				if(image != null)
 				{
-					BitmapFrame mFrame = BitmapFrame.Create(assembly.GetManifestResourceStream("Clipping.png"));
-					image.Source = (ImageSource)mFrame;
+					using (Stream pngStream = assembly.GetManifestResourceStream("Clipping.png"))
+					{
+						BitmapFrame mFrame = BitmapFrame.Create(pngStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+						image.Source = (ImageSource)mFrame;
+					}
 				}
 
 				return (UIElement) elm;
