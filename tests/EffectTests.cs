@@ -16,7 +16,7 @@ namespace Tests
 		[Fact]
 		public void HlslShaderIsReadFromTheFileTheEffectNames()
 		{
-			string plugins = Path.Combine(Path.GetDirectoryName(Here()), "..", "007_BlindEffects", "plugins");
+			string plugins = Path.Combine(Path.GetDirectoryName(Here()), "..", "BlindEffects", "plugins");
 			Drawing.initialize(EngineTests.Window, 64, 48);
 			try
 			{

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the DVD-Video authoring and burning engine (the native vbc_dvdwriter library that
- * 005_DVDWriter's Module1 imports): its start and shutdown, its devices (the drive folders of
+ * DVDWriter's Module1 imports): its start and shutdown, its devices (the drive folders of
  * stubs/DiscDrives), and its project: titles imported from movie files, menu pages with their
  * background movie and overlay image, buttons with their colours and links, where each title goes
  * when it ends, and the burn. It keeps what it is given; the burn copies the movies, backgrounds
