@@ -48,7 +48,7 @@ namespace Tests
 		[Fact]
 		public unsafe void ProgressIsSmoothedAcrossStagesAndRestarts()
 		{
-			bd::qz state;
+			bd::ProgressState state;
 			bd::Module1.InitializeProgressState(&state);
 			Assert.Equal(0.0, bd::Module1.ComputeOverallProgress(&state, 0.0, 1, 2), 9);
 			Assert.Equal(0.6 / 3 / 2, bd::Module1.ComputeOverallProgress(&state, 0.6, 1, 2), 9);

@@ -36,14 +36,14 @@ internal class Module1
 		};
 	}
 
-	internal unsafe static mi* InitializeValue(mi* value, double number)
+	internal unsafe static TypedValue* InitializeValue(TypedValue* value, double number)
 	{
 		*(int*)value = 1;
 		*(double*)((byte*)value + 8) = number;
 		return value;
 	}
 
-	internal unsafe static qz* InitializeProgressState(qz* state)
+	internal unsafe static ProgressState* InitializeProgressState(ProgressState* state)
 	{
 		*(int*)state = 0;
 		*(int*)((byte*)state + 4) = 0;
@@ -51,7 +51,7 @@ internal class Module1
 		return state;
 	}
 
-	internal unsafe static double ComputeOverallProgress(qz* state, double stageProgress, uint stage, uint stageCount)
+	internal unsafe static double ComputeOverallProgress(ProgressState* state, double stageProgress, uint stage, uint stageCount)
 	{
 		if (*(int*)state != (int)stage)
 		{

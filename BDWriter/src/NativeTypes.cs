@@ -31,7 +31,7 @@ public struct cs_media_writer
 
 /// <summary>A typed value: kind (1 = number) and the number.</summary>
 [StructLayout(LayoutKind.Explicit, Size = 16)]
-internal struct mi
+internal struct TypedValue
 {
 	[FieldOffset(0)] public int kind;
 	[FieldOffset(8)] public double number;
@@ -39,7 +39,7 @@ internal struct mi
 
 /// <summary>Progress smoothing state: the current stage, its restarts and its last progress.</summary>
 [StructLayout(LayoutKind.Explicit, Size = 16)]
-internal struct qz
+internal struct ProgressState
 {
 	[FieldOffset(0)] public int stage;
 	[FieldOffset(4)] public int restarts;

@@ -12,7 +12,7 @@ namespace melvimex.BDWriter
         List<ChapterMenuData> m_chapters;
         int m_topMenu;
         List<int> m_chapterMenus;
-        qz m_progressState;
+        ProgressState m_progressState;
 
         public unsafe Writer()
         {
@@ -120,14 +120,14 @@ namespace melvimex.BDWriter
         /// </summary>
         public unsafe void write(DriveLock drive_lock)
         {
-            fixed (qz* state = &m_progressState) Module1.InitializeProgressState(state);
+            fixed (ProgressState* state = &m_progressState) Module1.InitializeProgressState(state);
             Module1.ThrowIfFailed(engine.write(m_writer, drive_lock.GetHandle(), VolumeLabel, Eject, onEngineProgress, onMessage), ErrorInfo);
             onProgress(1.0);
         }
 
         unsafe bool onEngineProgress(double stage_progress, uint stage, uint stage_count)
         {
-            fixed (qz* state = &m_progressState) onProgress(Module1.ComputeOverallProgress(state, stage_progress, stage, stage_count));
+            fixed (ProgressState* state = &m_progressState) onProgress(Module1.ComputeOverallProgress(state, stage_progress, stage, stage_count));
             return !(IsCancelled != null && IsCancelled());
         }
 
