@@ -1,6 +1,6 @@
 /*
  * The engine's own native audio helpers: the audio heap (MemAlloc / MemFree / MemCopy, also reached
- * as CrtMemory and yd), conversion of the internal 32-bit samples to 8/16/32-bit PCM, and the
+ * as CrtMemory and AudioHeapAlloc), conversion of the internal 32-bit samples to 8/16/32-bit PCM, and the
  * low-pass filter that AudioPacket.execLPF runs.
  *
  * Internal samples are signed 32-bit, full scale, interleaved by channel (no offset, no swap).
@@ -38,7 +38,7 @@ unsafe partial class Module1 {
 	}
 
 	/// <summary>Allocates from the audio heap (CoreAudioBuffer's scratch buffers).</summary>
-	internal static void* yd(uint size)
+	internal static void* AudioHeapAlloc(uint size)
 	{
 		return MemAlloc(size);
 	}

@@ -8,9 +8,9 @@ using System.Runtime.InteropServices;
 
 // the slot the module-load messages go through: a GCHandle's value in its first four bytes
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-struct e { }
+struct ModuleLoadState { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-struct f { }
+struct GCHandleSlot { }
 
 struct p
 {
@@ -18,30 +18,30 @@ struct p
 }
 
 // any type of this module (its Module resolves method tokens)
-struct bi { }
+struct ModuleTypeAnchor { }
 
 // a counted string: its characters start at 4 and its length is at 20, its capacity at 24
 [StructLayout(LayoutKind.Sequential, Size = 28)]
-struct aj { }
-// a block holding an aj at 12
+struct CountedString { }
+// a block holding a CountedString at 12
 [StructLayout(LayoutKind.Sequential, Size = 40)]
-struct ai { }
-// the string kind the trees are keyed by (same layout as aj)
+struct CountedStringBlock { }
+// the string kind the trees are keyed by (same layout as CountedString)
 [StructLayout(LayoutKind.Sequential, Size = 28)]
-struct dg { }
+struct KeyString { }
 [StructLayout(LayoutKind.Sequential, Size = 28)]
-struct je { }
+struct KeyTreeValue { }
 [StructLayout(LayoutKind.Sequential, Size = 28)]
-struct jg { }
+struct CompactKeyTreeValue { }
 
 // index callback status and state
-enum gj { }
+enum IndexCallbackStatus { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-struct gk { }
+struct IndexCallbackState { }
 
 // 16 bytes compared for equality
 [StructLayout(LayoutKind.Sequential, Size = 16)]
-struct d { }
+struct SixteenByteBlock { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 struct ih { }
@@ -50,9 +50,9 @@ struct ii { }
 
 // holders of one address at 0
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-struct ij { }
+struct HGlobalBufferHolder { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-struct ik { }
+struct HGlobalBlockHolder { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 struct jd { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
@@ -62,64 +62,64 @@ struct jh { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 struct jl { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-struct ml { }
+struct TrackedIteratorHolder { }
 // holder of an im at 4
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 struct jy { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 struct im { }
 
-// tree kinds: node payload at 12, colour and nil bytes at 48 and 49 (jn, jp) or 44 and 45 (jr)
-struct jm
+// tree kinds: node payload at 12, colour and nil bytes at 48 and 49 (EntryNode, KeyNode) or 44 and 45 (CompactKeyNode)
+struct EntryTreeKind
 {
 	[StructLayout(LayoutKind.Sequential, Size = 52)]
-	internal struct jn { }
+	internal struct EntryNode { }
 }
-struct jo
+struct KeyTreeKind
 {
 	[StructLayout(LayoutKind.Sequential, Size = 52)]
-	internal struct jp { }
+	internal struct KeyNode { }
 }
-struct jq
+struct CompactKeyTreeKind
 {
 	[StructLayout(LayoutKind.Sequential, Size = 48)]
-	internal struct jr { }
+	internal struct CompactKeyNode { }
 }
-// a jn's payload
+// an EntryNode's payload
 [StructLayout(LayoutKind.Sequential, Size = 36)]
-struct jc { }
+struct EntryPayload { }
 
-// trees: head node address at 24; hx/ia iterators (owner at 0, node at 4); hy/ib copies of
+// trees: head node address at 24; KeyIterator/CompactKeyIterator iterators (owner at 0, node at 4); KeyHeader/CompactKeyHeader copies of
 // a tree's first word and head
 [StructLayout(LayoutKind.Sequential, Size = 32)]
-struct ht { }
+struct EntryTree { }
 [StructLayout(LayoutKind.Sequential, Size = 32)]
-struct hw
+struct KeyTree
 {
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
-	internal struct hx { }
+	internal struct KeyIterator { }
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
-	internal struct hy { }
+	internal struct KeyHeader { }
 }
 [StructLayout(LayoutKind.Sequential, Size = 32)]
-struct hz
+struct CompactKeyTree
 {
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
-	internal struct ia { }
+	internal struct CompactKeyIterator { }
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
-	internal struct ib { }
+	internal struct CompactKeyHeader { }
 }
 
 // allocators and comparers (no state read)
-struct jt { }
-struct jv { }
-struct jx { }
-struct ig { }
+struct EntryNodeAllocator { }
+struct KeyNodeAllocator { }
+struct CompactKeyNodeAllocator { }
+struct KeyComparer { }
 struct iz { }
 struct js { }
 
 // a float buffer: allocator at 8, first, last and end addresses at 12, 16 and 20
 [StructLayout(LayoutKind.Sequential, Size = 24)]
-struct jb { }
+struct FloatBuffer { }
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 struct NativeValue { }

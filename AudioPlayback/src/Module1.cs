@@ -4,7 +4,7 @@
  * through a GCHandle slot inside the native state block. Each load stage writes its own message
  * into that slot before it does any work, so a failure reports the message of the stage that
  * failed. Unloading and failure cleanup share the counter oo, and only the caller that brings it
- * to zero runs yf. The rest are helpers for export progress, aligned memory, tree nodes read by
+ * to zero runs CleanupNativePart. The rest are helpers for export progress, aligned memory, tree nodes read by
  * byte offset, float buffers and a byte decoder.
  */
 using System;
@@ -63,8 +63,8 @@ unsafe partial class Module1 {
 
 	static bool NeedsReset()
 	{
-		// && binds tighter than ||, so this reads as (xn() && !ok) || (xo() && !om && xd == 0).
-		return xn() && !ok || xo() && !om && xd == 0;
+		// && binds tighter than ||, so this reads as (IsDefaultDomain() && !ok) || (IsNativePartStarted() && !om && xd == 0).
+		return IsDefaultDomain() && !ok || IsNativePartStarted() && !om && xd == 0;
 	}
 
 	static void ResetActiveCount()
@@ -102,36 +102,36 @@ unsafe partial class Module1 {
 		ConvertSettings = 0;
 	}
 
-	static void OnInitFailed(e* state)
+	static void OnInitFailed(ModuleLoadState* state)
 	{
-		// The message is stored first, so it is the one reported if xq fails.
-		SetGCHandleTarget((f*)state, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		xq();
+		// The message is stored first, so it is the one reported if InitializeDefaultDomain fails.
+		SetGCHandleTarget((GCHandleSlot*)state, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		InitializeDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
-	static void RegisterUnloadEvents(e* state)
+	static void RegisterUnloadEvents(ModuleLoadState* state)
 	{
-		SetGCHandleTarget((f*)state, "The C++ module failed to load during registration for the unload events.\n");
-		yg(new EventHandler(OnUnloadEvent));
+		SetGCHandleTarget((GCHandleSlot*)state, "The C++ module failed to load during registration for the unload events.\n");
+		RegisterUnloadHandler(new EventHandler(OnUnloadEvent));
 	}
 
 	static void ReleaseAll()
 	{
-		yv();
+		RunExitProcedures();
 	}
 
 	/// <summary>
-	/// Clears ok and om in every case, but runs zh and resets xd only when os is set; os is cleared
+	/// Clears ok and om in every case, but runs CleanupNativeDomain and resets xd only when os is set; os is cleared
 	/// with them so that work is not repeated.
 	/// </summary>
 	static int OnAppDomainUnload(void* context)
 	{
-		ys();
+		ExitCurrentDomain();
 		ok = false;
 		if (os)
 		{
-			zh();
+			CleanupNativeDomain();
 			xd = 0;
 			os = false;
 		}
@@ -147,47 +147,47 @@ unsafe partial class Module1 {
 		// nonzero. Later events find ExitGate already 1 and do nothing.
 		if (ActiveCount != 0 && Interlocked.Exchange(ref ExitGate, 1) == 0)
 		{
-			// The counter is decremented before yv runs, but the result is kept so that yf runs
+			// The counter is decremented before RunExitProcedures runs, but the result is kept so that CleanupNativePart runs
 			// afterwards only for the caller that brought the count to zero.
 			bool isLast = Interlocked.Decrement(ref oo) == 0;
-			yv();
+			RunExitProcedures();
 			if (isLast)
 			{
-				yf();
+				CleanupNativePart();
 			}
 		}
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	static void OnFinalizeError(e* state, Exception error)
+	static void OnFinalizeError(ModuleLoadState* state, Exception error)
 	{
 		// Undoes the increment made in InitializeNativeModule. If the cleanup throws, both the
-		// original error and the cleanup error go to yg, so neither is lost.
+		// original error and the cleanup error go to ThrowModuleLoadCleanupError, so neither is lost.
 		try
 		{
 			bool isLast = Interlocked.Decrement(ref oo) == 0;
 			ReleaseAll();
 			if (isLast)
 			{
-				yf();
+				CleanupNativePart();
 			}
 		}
 		catch (Exception cleanupError)
 		{
-			yg(error, cleanupError);
+			ThrowModuleLoadCleanupError(error, cleanupError);
 		}
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	static void InitializeNativeModule(e* state)
+	static void InitializeNativeModule(ModuleLoadState* state)
 	{
 		bool incremented = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetGCHandleTarget((f*)state, "The C++ module failed to load.\n");
+			SetGCHandleTarget((GCHandleSlot*)state, "The C++ module failed to load.\n");
 
 			// Incrementing inside a finally block means a thread abort cannot land between the
 			// increment and setting the flag. The catch then knows exactly whether the count must
@@ -200,7 +200,7 @@ unsafe partial class Module1 {
 				Interlocked.Increment(ref oo);
 				incremented = true;
 			}
-			yd(state);
+			StartNativePart(state);
 		}
 		catch (Exception error)
 		{
@@ -210,23 +210,23 @@ unsafe partial class Module1 {
 			}
 			// The handle still holds the most recent stage message, so the reported text names the
 			// stage that failed.
-			yg(GetGCHandleTarget((f*)state), error);
+			ThrowModuleLoadError(GetGCHandleTarget((GCHandleSlot*)state), error);
 		}
 	}
 
-	static e* PassThroughHandle(e* state)
+	static ModuleLoadState* PassThroughHandle(ModuleLoadState* state)
 	{
-		AllocGCHandle((f*)state);
+		AllocGCHandle((GCHandleSlot*)state);
 		return state;
 	}
 
-	static void FreeHandle(e* state)
+	static void FreeHandle(ModuleLoadState* state)
 	{
-		FreeGCHandle((f*)state);
+		FreeGCHandle((GCHandleSlot*)state);
 	}
 
 	[DebuggerStepThrough]
-	static f* AllocGCHandle(f* slot)
+	static GCHandleSlot* AllocGCHandle(GCHandleSlot* slot)
 	{
 		// The handle's value is stored in the first four bytes of the slot. SetGCHandleTarget,
 		// GetGCHandleTarget and FreeGCHandle all read it back from there, so this must run before
@@ -237,7 +237,7 @@ unsafe partial class Module1 {
 	}
 
 	[DebuggerStepThrough]
-	static void FreeGCHandle(f* slot)
+	static void FreeGCHandle(GCHandleSlot* slot)
 	{
 		IntPtr pointer = new IntPtr(*(int*)slot);
 		GCHandle handle = (GCHandle)pointer;
@@ -246,7 +246,7 @@ unsafe partial class Module1 {
 	}
 
 	[DebuggerStepThrough]
-	static f* SetGCHandleTarget(f* slot, string message)
+	static GCHandleSlot* SetGCHandleTarget(GCHandleSlot* slot, string message)
 	{
 		IntPtr pointer = new IntPtr(*(int*)slot);
 		GCHandle handle = (GCHandle)pointer;
@@ -254,17 +254,17 @@ unsafe partial class Module1 {
 		return slot;
 	}
 
-	static string GetGCHandleTarget(f* slot)
+	static string GetGCHandleTarget(GCHandleSlot* slot)
 	{
 		IntPtr pointer = new IntPtr(*(int*)slot);
 		GCHandle handle = (GCHandle)pointer;
 		return (string)handle.Target;
 	}
 
-	static sbyte* GetStringChars(ai* source)
+	static sbyte* GetStringChars(CountedStringBlock* source)
 	{
-		// Passes the address 12 bytes past the start of source to bgs.
-		return bgs((aj*)((byte*)source + 12));
+		// Passes the address 12 bytes past the start of source to GetCountedStringChars.
+		return GetCountedStringChars((CountedString*)((byte*)source + 12));
 	}
 
 	[DebuggerStepThrough]
@@ -283,19 +283,19 @@ unsafe partial class Module1 {
 	[DebuggerStepThrough]
 	static bool HasQcObject()
 	{
-		return yk() != null;
+		return GetLockObject() != null;
 	}
 
 	[DebuggerStepThrough]
 	static void EnsureQcObject()
 	{
-		// On first use the handle pointer is cleared, a fresh lock object goes to yg and the count
+		// On first use the handle pointer is cleared, a fresh lock object goes to StoreLockObject and the count
 		// restarts at 0. The increment below then makes the first holder count 1.
 		if (!HasQcObject())
 		{
 			object lockObject = new object();
 			HandlePointer = null;
-			yg(lockObject);
+			StoreLockObject(lockObject);
 			ReferenceCount = 0;
 		}
 		ReferenceCount = ReferenceCount + 1;
@@ -309,7 +309,7 @@ unsafe partial class Module1 {
 		bool entered = false;
 		if (HasQcObject())
 		{
-			Monitor.Enter(yk());
+			Monitor.Enter(GetLockObject());
 			entered = true;
 		}
 		return entered;
@@ -321,7 +321,7 @@ unsafe partial class Module1 {
 		bool exited = false;
 		if (HasQcObject())
 		{
-			Monitor.Exit(yk());
+			Monitor.Exit(GetLockObject());
 			exited = true;
 		}
 		return exited;
@@ -338,10 +338,10 @@ unsafe partial class Module1 {
 	static void DecrementReferenceCount()
 	{
 		ReferenceCount = ReferenceCount - 1;
-		// yl runs only when the last reference is released.
+		// FreeLockObject runs only when the last reference is released.
 		if (ReferenceCount == 0)
 		{
-			yl();
+			FreeLockObject();
 		}
 	}
 
@@ -355,7 +355,7 @@ unsafe partial class Module1 {
 			// 128 bytes hold 32 four-byte entries, which is the count stored in py. Both pointers
 			// start at the same address.
 			IntPtr memory = Marshal.AllocHGlobal(128);
-			qa = (delegate*<void>*)yc(memory.ToPointer());
+			qa = (delegate*<void>*)EncodePointer(memory.ToPointer());
 			qb = qa;
 			py = 32u;
 			result = 1;
@@ -372,7 +372,7 @@ unsafe partial class Module1 {
 		if (EnsureAndCheck() == expected)
 		{
 			IntPtr memory = Marshal.AllocHGlobal(128);
-			ProcPointer = (delegate*<void>*)yc(memory.ToPointer());
+			ProcPointer = (delegate*<void>*)EncodePointer(memory.ToPointer());
 			ProcPointerCopy = ProcPointer;
 			BufferSize = 32u;
 		}
@@ -382,14 +382,14 @@ unsafe partial class Module1 {
 	[DebuggerStepThrough]
 	static ModuleHandle GetOwnModuleHandle()
 	{
-		return typeof(bi).Module.ModuleHandle;
+		return typeof(ModuleTypeAnchor).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]
 	static delegate*<void*> ResolveFunctionPointer(delegate*<void*> token)
 	{
 		// The pointer's value is used as a metadata token and resolved in the module that holds
-		// type bi, giving that method's native entry point.
+		// type ModuleTypeAnchor, giving that method's native entry point.
 		IntPtr pointer = GetOwnModuleHandle().ResolveMethodHandle((int)(void*)token).GetFunctionPointer();
 		return (delegate*<void*>)pointer.ToPointer();
 	}
@@ -400,8 +400,8 @@ unsafe partial class Module1 {
 		{
 			// The byte just before an aligned block holds its distance from the start of the real
 			// allocation. For example, a stored 8 steps back 8 bytes, and that base address is
-			// what goes to ya. Null is ignored.
-			ya((void*)((byte*)memory - *((byte*)memory - 1)));
+			// what goes to Free. Null is ignored.
+			Free((void*)((byte*)memory - *((byte*)memory - 1)));
 		}
 	}
 
@@ -481,7 +481,7 @@ unsafe partial class Module1 {
 		} else {
 			size = 256u;
 		}
-		byte* result = (byte*)yi(size);
+		byte* result = (byte*)Malloc(size);
 		short length = 0;
 		if (*text != 0)
 		{
@@ -542,7 +542,7 @@ unsafe partial class Module1 {
 		} else {
 			if (stage == 1)
 			{
-				yg(FormatElapsed(CheckNanoTimeout(QTEncoder.gConvertStartTimeRecord, QTEncoder.gConvertProgress)));
+				ReportTimeLeft(FormatElapsed(CheckNanoTimeout(QTEncoder.gConvertStartTimeRecord, QTEncoder.gConvertProgress)));
 				if (QTEncoder.gUserCancelled)
 				{
 					result = -128;
@@ -552,13 +552,13 @@ unsafe partial class Module1 {
 		return result;
 	}
 
-	internal static int OnIndexCallback(IndexHandle* index, gj status, int error, gk state, byte* data, void* context)
+	internal static int OnIndexCallback(IndexHandle* index, IndexCallbackStatus status, int error, IndexCallbackState state, byte* data, void* context)
 	{
 		// The lock stored 8 bytes into the index is held while the two flag bytes are written, so
 		// readers see both change together.
 		IndexHandle* lockPointer = (IndexHandle*)((byte*)index + 8);
-		yh((LockHandle*)lockPointer);
-		if (status == 0 || status == (gj)13)
+		EnterNativeLock((LockHandle*)lockPointer);
+		if (status == 0 || status == (IndexCallbackStatus)13)
 		{
 			// Status 0 or 13 sets the flag at offset 4. The flag at offset 5 is set to 1 only for
 			// status 13 with a non-negative error.
@@ -570,7 +570,7 @@ unsafe partial class Module1 {
 			}
 			*((sbyte*)index + 4) = 1;
 		}
-		yd((LockHandle*)lockPointer);
+		LeaveNativeLock((LockHandle*)lockPointer);
 		return 0;
 	}
 
@@ -580,12 +580,12 @@ unsafe partial class Module1 {
 		return (uint)*(int*)((byte*)index + 32);
 	}
 
-	static int CompareBytes(d* first, d* second)
+	static int CompareBytes(SixteenByteBlock* first, SixteenByteBlock* second)
 	{
 		return CompareBytesCore(first, second);
 	}
 
-	static int CompareBytesCore(d* first, d* second)
+	static int CompareBytesCore(SixteenByteBlock* first, SixteenByteBlock* second)
 	{
 		byte* left = (byte*)first;
 		byte* right = (byte*)second;
@@ -610,13 +610,13 @@ unsafe partial class Module1 {
 		return null;
 	}
 
-	static void FreeHGlobalBuffer(ij* buffer)
+	static void FreeHGlobalBuffer(HGlobalBufferHolder* buffer)
 	{
 		IntPtr pointer = new IntPtr(*(int*)buffer);
 		Marshal.FreeHGlobal(pointer);
 	}
 
-	static void FreeHGlobalBlock(ik* block)
+	static void FreeHGlobalBlock(HGlobalBlockHolder* block)
 	{
 		IntPtr pointer = new IntPtr(*(int*)block);
 		Marshal.FreeHGlobal(pointer);
@@ -624,209 +624,209 @@ unsafe partial class Module1 {
 
 	static void FreeOwnedPointer(jd* owner)
 	{
-		ya((void*)*(int*)owner);
+		Free((void*)*(int*)owner);
 	}
 
 	static void FreeOwnedPointer(jf* owner)
 	{
-		ya((void*)*(int*)owner);
+		Free((void*)*(int*)owner);
 	}
 
 	static void FreeOwnedPointer(jh* owner)
 	{
-		ya((void*)*(int*)owner);
+		Free((void*)*(int*)owner);
 	}
 
 	static void FreeOwnedPointer(jl* owner)
 	{
-		ya((void*)*(int*)owner);
+		Free((void*)*(int*)owner);
 	}
 
-	static dg* GetJpPayload(jo.jp* node)
+	static KeyString* GetJpPayload(KeyTreeKind.KeyNode* node)
 	{
-		return (dg*)((byte*)node + 12);
+		return (KeyString*)((byte*)node + 12);
 	}
 
-	static hw.hy* CopyHwHeader(hw* source, hw.hy* destination)
+	static KeyTree.KeyHeader* CopyHwHeader(KeyTree* source, KeyTree.KeyHeader* destination)
 	{
 		*(int*)((byte*)destination + 4) = *(int*)((byte*)source + 24);
 		*(int*)destination = *(int*)source;
 		return destination;
 	}
 
-	static bool CompareDgPair(ig* comparer, dg* first, dg* second)
+	static bool CompareDgPair(KeyComparer* comparer, KeyString* first, KeyString* second)
 	{
-		return bgz(first, second);
+		return IsKeyLess(first, second);
 	}
 
 	static void ReleaseIz(iz* item)
 	{
-		yg((js*)item);
+		DestroyItem((js*)item);
 	}
 
-	static dg* GetJrPayload(jq.jr* node)
+	static KeyString* GetJrPayload(CompactKeyTreeKind.CompactKeyNode* node)
 	{
-		return (dg*)((byte*)node + 12);
+		return (KeyString*)((byte*)node + 12);
 	}
 
-	static hz.ib* CopyHzHeader(hz* source, hz.ib* destination)
+	static CompactKeyTree.CompactKeyHeader* CopyHzHeader(CompactKeyTree* source, CompactKeyTree.CompactKeyHeader* destination)
 	{
 		*(int*)((byte*)destination + 4) = *(int*)((byte*)source + 24);
 		*(int*)destination = *(int*)source;
 		return destination;
 	}
 
-	static void FreeFloatBuffer(jb* buffer)
+	static void FreeFloatBuffer(FloatBuffer* buffer)
 	{
 		// The buffer keeps three addresses, at offsets 12, 16 and 20. Only the one at 12 goes to
-		// ya, and all three are zeroed afterwards so the buffer reads as empty.
+		// Free, and all three are zeroed afterwards so the buffer reads as empty.
 		uint first = (uint)*(int*)((byte*)buffer + 12);
 		if (first != 0u)
 		{
-			ya((void*)first);
+			Free((void*)first);
 		}
 		*(int*)((byte*)buffer + 12) = 0;
 		*(int*)((byte*)buffer + 16) = 0;
 		*(int*)((byte*)buffer + 20) = 0;
 	}
 
-	static bool HxEquals(hw.hx* first, hw.hx* second)
+	static bool HxEquals(KeyTree.KeyIterator* first, KeyTree.KeyIterator* second)
 	{
 		uint owner = (uint)*(int*)first;
-		// Calls yg() when the first iterator has no owner or the two iterators have different
+		// Calls ThrowIteratorsIncompatible() when the first iterator has no owner or the two iterators have different
 		// owners. Equality then depends only on the node pointer at offset 4.
 		if (owner == 0u || (int)owner != *(int*)second)
 		{
-			yg();
+			ThrowIteratorsIncompatible();
 		}
 		return *(int*)((byte*)first + 4) == *(int*)((byte*)second + 4);
 	}
 
-	static jo.jp* GetHxNode(hw.hx* iterator)
+	static KeyTreeKind.KeyNode* GetHxNode(KeyTree.KeyIterator* iterator)
 	{
-		return (jo.jp*)*(int*)((byte*)iterator + 4);
+		return (KeyTreeKind.KeyNode*)*(int*)((byte*)iterator + 4);
 	}
 
-	static bool IaEquals(hz.ia* first, hz.ia* second)
+	static bool IaEquals(CompactKeyTree.CompactKeyIterator* first, CompactKeyTree.CompactKeyIterator* second)
 	{
 		uint owner = (uint)*(int*)first;
 		if (owner == 0u || (int)owner != *(int*)second)
 		{
-			yg();
+			ThrowIteratorsIncompatible();
 		}
 		return *(int*)((byte*)first + 4) == *(int*)((byte*)second + 4);
 	}
 
-	static jq.jr* GetIaNode(hz.ia* iterator)
+	static CompactKeyTreeKind.CompactKeyNode* GetIaNode(CompactKeyTree.CompactKeyIterator* iterator)
 	{
-		return (jq.jr*)*(int*)((byte*)iterator + 4);
+		return (CompactKeyTreeKind.CompactKeyNode*)*(int*)((byte*)iterator + 4);
 	}
 
 	/// <summary>
 	/// Nodes of this kind keep left, parent and right links at offsets 0, 4 and 8, their payload at
 	/// 12, a color byte at 48 and the nil flag at 49.
 	/// </summary>
-	static sbyte* JnIsNil(jm.jn* node)
+	static sbyte* JnIsNil(EntryTreeKind.EntryNode* node)
 	{
 		return (sbyte*)((byte*)node + 49);
 	}
 
-	static jm.jn** JnLeft(jm.jn* node)
+	static EntryTreeKind.EntryNode** JnLeft(EntryTreeKind.EntryNode* node)
 	{
-		return (jm.jn**)node;
+		return (EntryTreeKind.EntryNode**)node;
 	}
 
-	static jm.jn** JnParent(jm.jn* node)
+	static EntryTreeKind.EntryNode** JnParent(EntryTreeKind.EntryNode* node)
 	{
-		return (jm.jn**)((byte*)node + 4);
+		return (EntryTreeKind.EntryNode**)((byte*)node + 4);
 	}
 
-	static jm.jn** JnRight(jm.jn* node)
+	static EntryTreeKind.EntryNode** JnRight(EntryTreeKind.EntryNode* node)
 	{
-		return (jm.jn**)((byte*)node + 8);
+		return (EntryTreeKind.EntryNode**)((byte*)node + 8);
 	}
 
-	static void DeallocateJn(jt* allocator, jm.jn* node, uint count)
+	static void DeallocateJn(EntryNodeAllocator* allocator, EntryTreeKind.EntryNode* node, uint count)
 	{
-		ya((void*)node);
+		Free((void*)node);
 	}
 
-	static sbyte* JpIsNil(jo.jp* node)
+	static sbyte* JpIsNil(KeyTreeKind.KeyNode* node)
 	{
 		return (sbyte*)((byte*)node + 49);
 	}
 
-	static jo.jp** JpLeft(jo.jp* node)
+	static KeyTreeKind.KeyNode** JpLeft(KeyTreeKind.KeyNode* node)
 	{
-		return (jo.jp**)node;
+		return (KeyTreeKind.KeyNode**)node;
 	}
 
-	static jo.jp** JpParent(jo.jp* node)
+	static KeyTreeKind.KeyNode** JpParent(KeyTreeKind.KeyNode* node)
 	{
-		return (jo.jp**)((byte*)node + 4);
+		return (KeyTreeKind.KeyNode**)((byte*)node + 4);
 	}
 
-	static jo.jp** JpRight(jo.jp* node)
+	static KeyTreeKind.KeyNode** JpRight(KeyTreeKind.KeyNode* node)
 	{
-		return (jo.jp**)((byte*)node + 8);
+		return (KeyTreeKind.KeyNode**)((byte*)node + 8);
 	}
 
-	static jo.jp** GetHwRightmost(hw* tree)
+	static KeyTreeKind.KeyNode** GetHwRightmost(KeyTree* tree)
 	{
 		// Offset 24 of the tree points to its head node, and this returns the address of that
 		// node's link at offset 8.
-		return (jo.jp**)(*(int*)((byte*)tree + 24) + 8);
+		return (KeyTreeKind.KeyNode**)(*(int*)((byte*)tree + 24) + 8);
 	}
 
-	static dg* JeAsString(je* value)
+	static KeyString* JeAsString(KeyTreeValue* value)
 	{
-		return (dg*)value;
+		return (KeyString*)value;
 	}
 
-	static void DeallocateJp(jv* allocator, jo.jp* node, uint count)
+	static void DeallocateJp(KeyNodeAllocator* allocator, KeyTreeKind.KeyNode* node, uint count)
 	{
-		ya((void*)node);
+		Free((void*)node);
 	}
 
 	/// <summary>
-	/// jr nodes use the same links, but their color and nil bytes sit at 44 and 45.
+	/// CompactKeyNode nodes use the same links, but their color and nil bytes sit at 44 and 45.
 	/// </summary>
-	static sbyte* JrIsNil(jq.jr* node)
+	static sbyte* JrIsNil(CompactKeyTreeKind.CompactKeyNode* node)
 	{
 		return (sbyte*)((byte*)node + 45);
 	}
 
-	static jq.jr** JrLeft(jq.jr* node)
+	static CompactKeyTreeKind.CompactKeyNode** JrLeft(CompactKeyTreeKind.CompactKeyNode* node)
 	{
-		return (jq.jr**)node;
+		return (CompactKeyTreeKind.CompactKeyNode**)node;
 	}
 
-	static jq.jr** JrParent(jq.jr* node)
+	static CompactKeyTreeKind.CompactKeyNode** JrParent(CompactKeyTreeKind.CompactKeyNode* node)
 	{
-		return (jq.jr**)((byte*)node + 4);
+		return (CompactKeyTreeKind.CompactKeyNode**)((byte*)node + 4);
 	}
 
-	static jq.jr** JrRight(jq.jr* node)
+	static CompactKeyTreeKind.CompactKeyNode** JrRight(CompactKeyTreeKind.CompactKeyNode* node)
 	{
-		return (jq.jr**)((byte*)node + 8);
+		return (CompactKeyTreeKind.CompactKeyNode**)((byte*)node + 8);
 	}
 
-	static jq.jr** GetHzRightmost(hz* tree)
+	static CompactKeyTreeKind.CompactKeyNode** GetHzRightmost(CompactKeyTree* tree)
 	{
-		return (jq.jr**)(*(int*)((byte*)tree + 24) + 8);
+		return (CompactKeyTreeKind.CompactKeyNode**)(*(int*)((byte*)tree + 24) + 8);
 	}
 
-	static dg* JgAsString(jg* value)
+	static KeyString* JgAsString(CompactKeyTreeValue* value)
 	{
-		return (dg*)value;
+		return (KeyString*)value;
 	}
 
-	static void DeallocateJr(jx* allocator, jq.jr* node, uint count)
+	static void DeallocateJr(CompactKeyNodeAllocator* allocator, CompactKeyTreeKind.CompactKeyNode* node, uint count)
 	{
-		ya((void*)node);
+		Free((void*)node);
 	}
 
-	static bool AllocateFloatBuffer(jb* buffer, uint count)
+	static bool AllocateFloatBuffer(FloatBuffer* buffer, uint count)
 	{
 		*(int*)((byte*)buffer + 12) = 0;
 		*(int*)((byte*)buffer + 16) = 0;
@@ -839,16 +839,16 @@ unsafe partial class Module1 {
 		// would overflow the end address computed below.
 		if (count > 1073741823u)
 		{
-			zb();
+			ThrowVectorTooLong();
 		}
-		float* memory = yg((NativeValue*)((byte*)buffer + 8), count);
+		float* memory = AllocateFloats((NativeValue*)((byte*)buffer + 8), count);
 		*(int*)((byte*)buffer + 12) = (int)memory;
 		*(int*)((byte*)buffer + 16) = (int)memory;
 		*(int*)((byte*)buffer + 20) = (int)((byte*)memory + (int)count * 4);
 		return true;
 	}
 
-	static float* FillFloats(jb* buffer, float* start, uint count, float* value)
+	static float* FillFloats(FloatBuffer* buffer, float* start, uint count, float* value)
 	{
 		float* current = start;
 		for (uint remaining = count; remaining > 0u; remaining--)
@@ -860,82 +860,82 @@ unsafe partial class Module1 {
 		return (float*)((byte*)start + (int)(count * 4u));
 	}
 
-	static hw.hx* InitHx(hw.hx* iterator)
+	static KeyTree.KeyIterator* InitHx(KeyTree.KeyIterator* iterator)
 	{
-		bgh(iterator);
+		ClearKeyIterator(iterator);
 		return iterator;
 	}
 
-	static hw.hx* ReleaseHx(hw.hx* iterator)
+	static KeyTree.KeyIterator* ReleaseHx(KeyTree.KeyIterator* iterator)
 	{
-		yi((void*)iterator);
+		ReleaseTrackedIterator((void*)iterator);
 		return iterator;
 	}
 
-	static hz.ia* InitIa(hz.ia* iterator)
+	static CompactKeyTree.CompactKeyIterator* InitIa(CompactKeyTree.CompactKeyIterator* iterator)
 	{
-		bgi(iterator);
+		ClearCompactKeyIterator(iterator);
 		return iterator;
 	}
 
-	static hz.ia* ReleaseIa(hz.ia* iterator)
+	static CompactKeyTree.CompactKeyIterator* ReleaseIa(CompactKeyTree.CompactKeyIterator* iterator)
 	{
-		yi((void*)iterator);
+		ReleaseTrackedIterator((void*)iterator);
 		return iterator;
 	}
 
-	static sbyte* JnColor(jm.jn* node)
+	static sbyte* JnColor(EntryTreeKind.EntryNode* node)
 	{
 		return (sbyte*)((byte*)node + 48);
 	}
 
-	static jm.jn** GetHtRoot(ht* tree)
+	static EntryTreeKind.EntryNode** GetHtRoot(EntryTree* tree)
 	{
-		return (jm.jn**)(*(int*)((byte*)tree + 24) + 4);
+		return (EntryTreeKind.EntryNode**)(*(int*)((byte*)tree + 24) + 4);
 	}
 
-	static sbyte* JpColor(jo.jp* node)
+	static sbyte* JpColor(KeyTreeKind.KeyNode* node)
 	{
 		return (sbyte*)((byte*)node + 48);
 	}
 
-	static jo.jp** GetHwRoot(hw* tree)
+	static KeyTreeKind.KeyNode** GetHwRoot(KeyTree* tree)
 	{
-		return (jo.jp**)(*(int*)((byte*)tree + 24) + 4);
+		return (KeyTreeKind.KeyNode**)(*(int*)((byte*)tree + 24) + 4);
 	}
 
-	static sbyte* JrColor(jq.jr* node)
+	static sbyte* JrColor(CompactKeyTreeKind.CompactKeyNode* node)
 	{
 		return (sbyte*)((byte*)node + 44);
 	}
 
-	static jq.jr** GetHzRoot(hz* tree)
+	static CompactKeyTreeKind.CompactKeyNode** GetHzRoot(CompactKeyTree* tree)
 	{
-		return (jq.jr**)(*(int*)((byte*)tree + 24) + 4);
+		return (CompactKeyTreeKind.CompactKeyNode**)(*(int*)((byte*)tree + 24) + 4);
 	}
 
-	static void EraseJnSubtree(ht* tree, jm.jn* node)
+	static void EraseJnSubtree(EntryTree* tree, EntryTreeKind.EntryNode* node)
 	{
-		jm.jn* next = node;
+		EntryTreeKind.EntryNode* next = node;
 		// Recursion handles only the right subtree while the loop walks down left links, so the
-		// stack grows only with right-branch depth. Each node's payload at offset 12 goes to yg
-		// before the node goes to ya, and the walk stops at a node whose nil byte is set.
+		// stack grows only with right-branch depth. Each node's payload at offset 12 goes to DestroyEntryPayload
+		// before the node goes to Free, and the walk stops at a node whose nil byte is set.
 		if (*((sbyte*)node + 49) == 0)
 		{
 			do {
-				EraseJnSubtree(tree, (jm.jn*)*(int*)((byte*)next + 8));
-				next = (jm.jn*)*(int*)next;
-				yg((jc*)((byte*)node + 12));
-				ya((void*)node);
+				EraseJnSubtree(tree, (EntryTreeKind.EntryNode*)*(int*)((byte*)next + 8));
+				next = (EntryTreeKind.EntryNode*)*(int*)next;
+				DestroyEntryPayload((EntryPayload*)((byte*)node + 12));
+				Free((void*)node);
 				node = next;
 			}
 			while (*((sbyte*)next + 49) == 0);
 		}
 	}
 
-	static void DestroyJnValue(jt* allocator, jm.jn* node)
+	static void DestroyJnValue(EntryNodeAllocator* allocator, EntryTreeKind.EntryNode* node)
 	{
-		yg((jc*)((byte*)node + 12));
+		DestroyEntryPayload((EntryPayload*)((byte*)node + 12));
 	}
 
 	static void SwapBytes(sbyte* first, sbyte* second)
@@ -950,11 +950,11 @@ unsafe partial class Module1 {
 
 	static void* DestroyIm(im* item, uint flags)
 	{
-		yg(item);
-		// Bit 1 of flags decides whether the item also goes to ya after yg has run on it.
+		DestroyItem(item);
+		// Bit 1 of flags decides whether the item also goes to Free after DestroyItem has run on it.
 		if ((flags & 1u) != 0u)
 		{
-			ya((void*)item);
+			Free((void*)item);
 		}
 		return (void*)item;
 	}
@@ -965,14 +965,14 @@ unsafe partial class Module1 {
 		im* item = (im*)*(int*)((byte*)owner + 4);
 		if (item != null)
 		{
-			yg(item);
-			ya((void*)item);
+			DestroyItem(item);
+			Free((void*)item);
 		}
 	}
 
-	static void ReleaseMl(ml* owner)
+	static void ReleaseMl(TrackedIteratorHolder* owner)
 	{
-		yi((void*)*(int*)owner);
+		ReleaseTrackedIterator((void*)*(int*)owner);
 	}
 
 	static void XorDecodeBuffer(byte* source, byte* destination, int length)
@@ -1002,33 +1002,33 @@ unsafe partial class Module1 {
 	/// Each transition helper builds a provider from its arguments and returns that provider's
 	/// factory delegate, so a new transition can be created on every call.
 	/// </summary>
-	internal static Func<ITransition> CreateNbTransition(int mode, float first, float second)
+	internal static Func<ITransition> CreateOverlapTransition(int mode, float first, float second)
 	{
 		return new OverlapTransitionFactory(mode, first, second).CreateFactory();
 	}
 
-	internal static Func<ITransition> CreateNdTransition()
+	internal static Func<ITransition> CreateWhiteTransition()
 	{
 		return new WhiteTransitionFactory().CreateFactory();
 	}
 
-	internal static Func<ITransition> CreateNfTransition(MoveTransition.MoveDirection direction, bool flag)
+	internal static Func<ITransition> CreateMoveTransition(MoveTransition.MoveDirection direction, bool flag)
 	{
-		return new TransitionProvider(direction, flag).TransitionFactory();
+		return new MoveTransitionProvider(direction, flag).TransitionFactory();
 	}
 
-	internal static Func<ITransition> CreateNhTransition(WipeTransition.WipeDirection direction)
+	internal static Func<ITransition> CreateWipeTransition(WipeTransition.WipeDirection direction)
 	{
-		return new ShaderTransitionProvider(direction).TransitionFactory();
+		return new WipeTransitionProvider(direction).TransitionFactory();
 	}
 
-	internal static Func<ITransition> CreateNjTransition(float value)
+	internal static Func<ITransition> CreateZoomTransition(float value)
 	{
-		return new AlphaTransitionProvider(value).TransitionFactory();
+		return new ZoomTransitionProvider(value).TransitionFactory();
 	}
 
-	internal static Func<ITransition> CreateNlTransition()
+	internal static Func<ITransition> CreateEmphasizeTransition()
 	{
-		return new NullTransitionProvider().TransitionFactory();
+		return new EmphasizeTransitionProvider().TransitionFactory();
 	}
 }

@@ -26,44 +26,44 @@ unsafe partial class Module1 {
 	internal static uint py;
 
 	// whether this is the process's default domain
-	static bool xn()
+	static bool IsDefaultDomain()
 	{
 		return AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
 
 	// whether the native part has been started
-	static bool xo()
+	static bool IsNativePartStarted()
 	{
 		return os;
 	}
 
 	// initialises the default domain's part
-	static void xq()
+	static void InitializeDefaultDomain()
 	{
 		ok = true;
 	}
 
 	// starts the native part
-	static void yd(e* state)
+	static void StartNativePart(ModuleLoadState* state)
 	{
 		os = true;
 		xd = xd + 1;
 	}
 
 	// the native part's domain cleanup
-	static void zh()
+	static void CleanupNativeDomain()
 	{
 		xd = 0;
 	}
 
 	// the native part's last cleanup
-	static void yf()
+	static void CleanupNativePart()
 	{
 		os = false;
 	}
 
 	// runs the exit procedures registered in the table, last first, and empties it
-	static void yv()
+	static void RunExitProcedures()
 	{
 		delegate*<void>* entry = qb;
 		while (qa != null && entry > qa)
@@ -79,45 +79,45 @@ unsafe partial class Module1 {
 	}
 
 	// the current domain's part goes away
-	static void ys()
+	static void ExitCurrentDomain()
 	{
 		om = false;
 	}
 
 	// registers the handler for the domain's unload and the process's exit
-	static void yg(EventHandler handler)
+	static void RegisterUnloadHandler(EventHandler handler)
 	{
 		AppDomain.CurrentDomain.DomainUnload += handler;
 		AppDomain.CurrentDomain.ProcessExit += handler;
 	}
 
 	// a module-load error with the message of the stage that failed
-	static void yg(string message, Exception inner)
+	static void ThrowModuleLoadError(string message, Exception inner)
 	{
 		throw new InvalidOperationException(message, inner);
 	}
 
 	// a module-load error raised while cleaning up after another
-	static void yg(Exception error, Exception cleanupError)
+	static void ThrowModuleLoadCleanupError(Exception error, Exception cleanupError)
 	{
 		throw new AggregateException(error, cleanupError);
 	}
 
 	// keeps the module's lock object behind HandlePointer
-	static void yg(object lockObject)
+	static void StoreLockObject(object lockObject)
 	{
 		HandlePointer = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToPointer();
 	}
 
 	// the module's lock object, or null
-	static object yk()
+	static object GetLockObject()
 	{
 		ValueType handle = GetQcObject();
 		return handle != null ? ((GCHandle)handle).Target : null;
 	}
 
 	// lets the module's lock object go
-	static void yl()
+	static void FreeLockObject()
 	{
 		ValueType handle = GetQcObject();
 		if (handle != null)
@@ -128,56 +128,56 @@ unsafe partial class Module1 {
 	}
 
 	// pointer encoding of the exit table: addresses are kept as they are
-	static void* yc(void* pointer)
+	static void* EncodePointer(void* pointer)
 	{
 		return pointer;
 	}
 
 	// the time left of a QuickTime export, as text
-	static void yg(string timeLeft)
+	static void ReportTimeLeft(string timeLeft)
 	{
 		AudioPlayback.Debug.Print(timeLeft);
 	}
 
 	// malloc / free
-	internal static void* yi(uint size)
+	internal static void* Malloc(uint size)
 	{
 		return Marshal.AllocHGlobal((IntPtr)size).ToPointer();
 	}
 
-	internal static void ya(void* memory)
+	internal static void Free(void* memory)
 	{
 		Marshal.FreeHGlobal((IntPtr)memory);
 	}
 
 	// releases an iterator or holder from the library's iterator bookkeeping (none kept here)
-	static void yi(void* item)
+	static void ReleaseTrackedIterator(void* item)
 	{
 	}
 
 	// the lock kept in native memory
-	static void yh(LockHandle* lockHandle)
+	static void EnterNativeLock(LockHandle* lockHandle)
 	{
 		NativeLock.Enter(lockHandle);
 	}
 
-	static void yd(LockHandle* lockHandle)
+	static void LeaveNativeLock(LockHandle* lockHandle)
 	{
 		NativeLock.Leave(lockHandle);
 	}
 
 	// a counted string's characters: inline below 16 of capacity, else behind the address at 4
-	static sbyte* bgs(aj* text)
+	static sbyte* GetCountedStringChars(CountedString* text)
 	{
 		byte* s = (byte*)text;
 		return *(uint*)(s + 24) >= 16u ? (sbyte*)*(int*)(s + 4) : (sbyte*)(s + 4);
 	}
 
 	// string ordering of two keys
-	static bool bgz(dg* first, dg* second)
+	static bool IsKeyLess(KeyString* first, KeyString* second)
 	{
-		sbyte* a = bgs((aj*)first);
-		sbyte* b = bgs((aj*)second);
+		sbyte* a = GetCountedStringChars((CountedString*)first);
+		sbyte* b = GetCountedStringChars((CountedString*)second);
 		uint na = *(uint*)((byte*)first + 20);
 		uint nb = *(uint*)((byte*)second + 20);
 		uint n = na < nb ? na : nb;
@@ -192,41 +192,41 @@ unsafe partial class Module1 {
 	}
 
 	// an iterator starts with no owner and no node
-	static void bgh(hw.hx* iterator)
+	static void ClearKeyIterator(KeyTree.KeyIterator* iterator)
 	{
 		*(long*)iterator = 0L;
 	}
 
-	static void bgi(hz.ia* iterator)
+	static void ClearCompactKeyIterator(CompactKeyTree.CompactKeyIterator* iterator)
 	{
 		*(long*)iterator = 0L;
 	}
 
 	// iterators of different containers, or of none
-	static void yg()
+	static void ThrowIteratorsIncompatible()
 	{
 		throw new InvalidOperationException("iterators incompatible");
 	}
 
 	// a buffer asked to hold more than fits
-	static void zb()
+	static void ThrowVectorTooLong()
 	{
 		throw new InvalidOperationException("vector<T> too long");
 	}
 
 	// the buffer allocator: room for count floats
-	static float* yg(NativeValue* allocator, uint count)
+	static float* AllocateFloats(NativeValue* allocator, uint count)
 	{
-		return (float*)yi(count * 4u);
+		return (float*)Malloc(count * 4u);
 	}
 
 	// destroys a node's payload: its key string gives back its characters' block
-	static void yg(jc* payload)
+	static void DestroyEntryPayload(EntryPayload* payload)
 	{
 		byte* s = (byte*)payload;
 		if (*(uint*)(s + 24) >= 16u)
 		{
-			ya((void*)*(int*)(s + 4));
+			Free((void*)*(int*)(s + 4));
 		}
 		*(uint*)(s + 24) = 15u;
 		*(uint*)(s + 20) = 0u;
@@ -234,11 +234,11 @@ unsafe partial class Module1 {
 	}
 
 	// destructors of items that own nothing
-	static void yg(js* item)
+	static void DestroyItem(js* item)
 	{
 	}
 
-	static void yg(im* item)
+	static void DestroyItem(im* item)
 	{
 	}
 }

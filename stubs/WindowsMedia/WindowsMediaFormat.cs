@@ -176,7 +176,7 @@ internal static unsafe class NWMFormat
 	/// read or written.
 	/// </summary>
 	public static int StartIndexing(string path, IndexHandle* callback, delegate*<IndexHandle*, uint> add_ref,
-		delegate*<IndexHandle*, gj, int, gk, byte*, void*, int> on_status, void* context)
+		delegate*<IndexHandle*, IndexCallbackStatus, int, IndexCallbackState, byte*, void*, int> on_status, void* context)
 	{
 		add_ref(callback);
 		List<int> entries = new List<int>();
@@ -190,10 +190,10 @@ internal static unsafe class NWMFormat
 			using (FileStream file = new FileStream(path, FileMode.Append, FileAccess.Write))
 				file.Write(index, 0, index.Length);
 		} catch (IOException) {
-			on_status(callback, 0, E_FAIL, default(gk), null, context);
+			on_status(callback, 0, E_FAIL, default(IndexCallbackState), null, context);
 			return 0;
 		}
-		on_status(callback, (gj)13, 0, default(gk), null, context);
+		on_status(callback, (IndexCallbackStatus)13, 0, default(IndexCallbackState), null, context);
 		return 0;
 	}
 

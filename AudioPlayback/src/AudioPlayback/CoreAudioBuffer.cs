@@ -133,7 +133,7 @@ namespace AudioPlayback
 				// バッファ情報を格納
 				int dataCount = packet.dataCount - packet.soundedDataCount;
 					uint size = checked ((uint)(sizeof (int)* dataCount));
-					int* dataInBuffer = (int*)Module1.yd(size);
+					int* dataInBuffer = (int*)Module1.AudioHeapAlloc(size);
 				try
 				{
 					packet.soundData((void*)dataInBuffer, dataCount * sizeof(int), dataCount, setting.bitPerSample);
@@ -141,7 +141,7 @@ namespace AudioPlayback
 				}
 				finally
 				{
-					checked { Module1.ya(dataInBuffer); }
+					checked { Module1.Free(dataInBuffer); }
 				}
 
 				// 次の最初に後の余分なサウンドデータを消去
@@ -159,9 +159,9 @@ namespace AudioPlayback
 					//32bit
 					int* removeData;
 						size = checked ((uint)(sizeof(int)* removeDataCount));
-						removeData = (int*)Module1.yd(size);
+						removeData = (int*)Module1.AudioHeapAlloc(size);
 					coreAudioPacketBuffer.readBuffer(removeData, removeDataCount);
-						checked { Module1.ya(removeData); }
+						checked { Module1.Free(removeData); }
 				}
 			}
 			catch (Exception e)

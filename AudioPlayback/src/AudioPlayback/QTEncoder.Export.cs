@@ -155,7 +155,7 @@ namespace AudioPlayback
 			gAudioMedia = null;
 			gAudioTrack = null;
 			gMovie = null;
-			Module1.ya(gOutputFileName);
+			Module1.Free(gOutputFileName);
 			gOutputFileName = null;
 			File.Delete(gMovieFileName);
 		}

@@ -24,15 +24,15 @@ namespace AudioPlayback
 			try
 			{
 				// Overlap,Blur,White、互換性があるものは両設定に追加
-				Init("textTransitionNameOverlap", TransitionCharCodes.Overlap, Module1.CreateNbTransition(0, 0f, 0f));
-                Init("textTransitionNameBlur", TransitionCharCodes.Blur, Module1.CreateNbTransition(7, 10f, 10f));
-                Init("textTransitionNameWhite", TransitionCharCodes.White, Module1.CreateNdTransition());
+				Init("textTransitionNameOverlap", TransitionCharCodes.Overlap, Module1.CreateOverlapTransition(0, 0f, 0f));
+                Init("textTransitionNameBlur", TransitionCharCodes.Blur, Module1.CreateOverlapTransition(7, 10f, 10f));
+                Init("textTransitionNameWhite", TransitionCharCodes.White, Module1.CreateWhiteTransition());
 
                 // IN,move
-                var dirLeftIn = Module1.CreateNfTransition(MoveTransition.MoveDirection.Left, false);
-                var dirRightIn = Module1.CreateNfTransition(MoveTransition.MoveDirection.Right, false);
-                var dirTopIn = Module1.CreateNfTransition(MoveTransition.MoveDirection.Top, false);
-                var dirBottomIn = Module1.CreateNfTransition(MoveTransition.MoveDirection.Bottom, false);
+                var dirLeftIn = Module1.CreateMoveTransition(MoveTransition.MoveDirection.Left, false);
+                var dirRightIn = Module1.CreateMoveTransition(MoveTransition.MoveDirection.Right, false);
+                var dirTopIn = Module1.CreateMoveTransition(MoveTransition.MoveDirection.Top, false);
+                var dirBottomIn = Module1.CreateMoveTransition(MoveTransition.MoveDirection.Bottom, false);
                 InitIn("textTransitionNameMoveLeftIn", TransitionCharCodes.MoveLeft, dirLeftIn);
                 InitIn("textTransitionNameMoveRightIn", TransitionCharCodes.MoveRight, dirRightIn);
                 InitIn("textTransitionNameMoveTopIn", TransitionCharCodes.MoveTop, dirTopIn);
@@ -43,10 +43,10 @@ namespace AudioPlayback
                 InitOut("textTransitionNameMoveTopOut", TransitionCharCodes.MoveTop, dirTopIn);
                 InitOut("textTransitionNameMoveBottomOut", TransitionCharCodes.MoveBottom, dirBottomIn);
                 // IN,move,alpha
-                var dirLeftInAlpha = Module1.CreateNfTransition(MoveTransition.MoveDirection.Left, true);
-                var dirRightInAlpha = Module1.CreateNfTransition(MoveTransition.MoveDirection.Right, true);
-                var dirTopInAlpha = Module1.CreateNfTransition(MoveTransition.MoveDirection.Top, true);
-                var dirBottomInAlpha = Module1.CreateNfTransition(MoveTransition.MoveDirection.Bottom, true);
+                var dirLeftInAlpha = Module1.CreateMoveTransition(MoveTransition.MoveDirection.Left, true);
+                var dirRightInAlpha = Module1.CreateMoveTransition(MoveTransition.MoveDirection.Right, true);
+                var dirTopInAlpha = Module1.CreateMoveTransition(MoveTransition.MoveDirection.Top, true);
+                var dirBottomInAlpha = Module1.CreateMoveTransition(MoveTransition.MoveDirection.Bottom, true);
                 InitIn("textTransitionNameMoveLeftIn", TransitionCharCodes.MoveLeftAlpha, dirLeftInAlpha);
                 InitIn("textTransitionNameMoveRightIn", TransitionCharCodes.MoveRightAlpha, dirRightInAlpha);
                 InitIn("textTransitionNameMoveTopIn", TransitionCharCodes.MoveTopAlpha, dirTopInAlpha);
@@ -57,10 +57,10 @@ namespace AudioPlayback
                 InitOut("textTransitionNameMoveTopOut", TransitionCharCodes.MoveTopAlpha, dirTopInAlpha);
                 InitOut("textTransitionNameMoveBottomOut", TransitionCharCodes.MoveBottomAlpha, dirBottomInAlpha);
                 // wipe
-                var wipeLeft = Module1.CreateNhTransition(WipeTransition.WipeDirection.Left);
-                var wipeRight = Module1.CreateNhTransition(WipeTransition.WipeDirection.Right);
-                var wipeTop = Module1.CreateNhTransition(WipeTransition.WipeDirection.Top);
-                var wipeBottom = Module1.CreateNhTransition(WipeTransition.WipeDirection.Bottom);
+                var wipeLeft = Module1.CreateWipeTransition(WipeTransition.WipeDirection.Left);
+                var wipeRight = Module1.CreateWipeTransition(WipeTransition.WipeDirection.Right);
+                var wipeTop = Module1.CreateWipeTransition(WipeTransition.WipeDirection.Top);
+                var wipeBottom = Module1.CreateWipeTransition(WipeTransition.WipeDirection.Bottom);
                 InitIn("textTransitionWipeLeftIn", TransitionCharCodes.WipeLeft, wipeLeft);
                 InitIn("textTransitionWipeRightIn", TransitionCharCodes.WipeRight, wipeRight);
                 InitIn("textTransitionWipeTopIn", TransitionCharCodes.WipeTop, wipeTop);
@@ -70,25 +70,25 @@ namespace AudioPlayback
                 InitOut("textTransitionWipeTopOut", TransitionCharCodes.WipeTop, wipeTop);
                 InitOut("textTransitionWipeBottomOut", TransitionCharCodes.WipeBottom, wipeBottom);
                 // Zoom
-                var zoomIn = Module1.CreateNjTransition(0.7f);
-                var zoomOut = Module1.CreateNjTransition(1.4f);
-                var zoomReversIn = Module1.CreateNjTransition(1.5f);
+                var zoomIn = Module1.CreateZoomTransition(0.7f);
+                var zoomOut = Module1.CreateZoomTransition(1.4f);
+                var zoomReversIn = Module1.CreateZoomTransition(1.5f);
                 InitIn("textTransitionNameZoomIn", TransitionCharCodes.ZoomIn, zoomIn);
                 InitIn("textTransitionNameZoomOut", TransitionCharCodes.ZoomOut, zoomOut);
                 InitOut("textTransitionNameZoomIn", TransitionCharCodes.ZoomIn, zoomReversIn);
                 InitOut("textTransitionNameZoomOut", TransitionCharCodes.ZoomOut, zoomIn);
                 // ZoomSmall
-                var zoomInSmall = Module1.CreateNjTransition(0.85f);
-                var zoomOutSmall = Module1.CreateNjTransition(1.2f);
-                var zoomReversInSmall = Module1.CreateNjTransition(1.29f);
+                var zoomInSmall = Module1.CreateZoomTransition(0.85f);
+                var zoomOutSmall = Module1.CreateZoomTransition(1.2f);
+                var zoomReversInSmall = Module1.CreateZoomTransition(1.29f);
                 InitIn("textTransitionNameZoomIn", TransitionCharCodes.ZoomInSmall, zoomInSmall);
                 InitIn("textTransitionNameZoomOut", TransitionCharCodes.ZoomOutSmall, zoomOutSmall);
                 InitOut("textTransitionNameZoomIn", TransitionCharCodes.ZoomInSmall, zoomReversInSmall);
                 InitOut("textTransitionNameZoomOut", TransitionCharCodes.ZoomOutSmall, zoomInSmall);
                 // blur x,y
-                Init("textTransitionNameBlurX", TransitionCharCodes.XBlur, Module1.CreateNbTransition(7, 10f, 0f));
-                Init("textTransitionNameBlurY", TransitionCharCodes.YBlur, Module1.CreateNbTransition(7, 0f, 10f));
-                Init("textTransitionNameGlow", TransitionCharCodes.Glow, Module1.CreateNlTransition());
+                Init("textTransitionNameBlurX", TransitionCharCodes.XBlur, Module1.CreateOverlapTransition(7, 10f, 0f));
+                Init("textTransitionNameBlurY", TransitionCharCodes.YBlur, Module1.CreateOverlapTransition(7, 0f, 10f));
+                Init("textTransitionNameGlow", TransitionCharCodes.Glow, Module1.CreateEmphasizeTransition());
 			}
 			catch (NormalError ex)
 			{

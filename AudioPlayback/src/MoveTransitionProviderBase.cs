@@ -1,10 +1,10 @@
 /*
- * Hands out a Func that returns one transition. The first call casts this to
- * ShaderTransitionProvider and uses its CreateTransition, and later calls reuse that instance.
+ * Hands out a Func that returns one transition. The first call casts this to MoveTransitionProvider
+ * and uses its CreateTransition, and later calls return that cached instance.
  */
 using AudioPlayback;
 
-internal class TransitionProviderBase2 {
+internal class MoveTransitionProviderBase {
 	private ITransition cachedTransition;
 
 	[global::System.Runtime.CompilerServices.SpecialName]
@@ -14,7 +14,7 @@ internal class TransitionProviderBase2 {
 
 	private ITransition GetOrCreateTransition() {
 		if (cachedTransition == null) {
-			cachedTransition = ((ShaderTransitionProvider)this).CreateTransition();
+			cachedTransition = ((MoveTransitionProvider)this).CreateTransition();
 		}
 		return cachedTransition;
 	}

@@ -3,10 +3,10 @@
  */
 using AudioPlayback;
 
-internal class ShaderTransitionProvider : TransitionProviderBase2 {
+internal class WipeTransitionProvider : WipeTransitionProviderBase {
 	private WipeTransition.WipeDirection direction;
 
-	internal ShaderTransitionProvider(WipeTransition.WipeDirection direction) {
+	internal WipeTransitionProvider(WipeTransition.WipeDirection direction) {
 		this.direction = direction;
 	}
 

@@ -1,10 +1,10 @@
 /*
- * Hands out a Func that returns one transition. The first call casts this to TransitionProvider
- * and uses its CreateTransition, and later calls return that cached instance.
+ * Hands out a Func that returns one transition. The first call casts this to
+ * ZoomTransitionProvider and uses its CreateTransition, and later calls reuse that instance.
  */
 using AudioPlayback;
 
-internal class TransitionProviderBase {
+internal class ZoomTransitionProviderBase {
 	private ITransition cachedTransition;
 
 	[global::System.Runtime.CompilerServices.SpecialName]
@@ -14,7 +14,7 @@ internal class TransitionProviderBase {
 
 	private ITransition GetOrCreateTransition() {
 		if (cachedTransition == null) {
-			cachedTransition = ((TransitionProvider)this).CreateTransition();
+			cachedTransition = ((ZoomTransitionProvider)this).CreateTransition();
 		}
 		return cachedTransition;
 	}

@@ -3,10 +3,10 @@
  */
 using AudioPlayback;
 
-internal class AlphaTransitionProvider : AlphaTransitionProviderBase {
+internal class ZoomTransitionProvider : ZoomTransitionProviderBase {
 	private float scale;
 
-	internal AlphaTransitionProvider(float scale) {
+	internal ZoomTransitionProvider(float scale) {
 		this.scale = scale;
 	}
 

@@ -3,11 +3,11 @@
  */
 using AudioPlayback;
 
-internal class TransitionProvider : TransitionProviderBase {
+internal class MoveTransitionProvider : MoveTransitionProviderBase {
 	private MoveTransition.MoveDirection direction;
 	private bool option;
 
-	internal TransitionProvider(MoveTransition.MoveDirection direction, bool option) {
+	internal MoveTransitionProvider(MoveTransition.MoveDirection direction, bool option) {
 		this.direction = direction;
 		this.option = option;
 	}

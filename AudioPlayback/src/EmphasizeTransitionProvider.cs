@@ -3,7 +3,7 @@
  */
 using AudioPlayback;
 
-internal class NullTransitionProvider : NullTransitionProviderBase {
+internal class EmphasizeTransitionProvider : EmphasizeTransitionProviderBase {
 	public ITransition CreateTransition() {
 		return new EmphasizeTransition();
 	}

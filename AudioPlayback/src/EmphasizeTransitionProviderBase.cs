@@ -4,7 +4,7 @@
  */
 using AudioPlayback;
 
-internal class NullTransitionProviderBase {
+internal class EmphasizeTransitionProviderBase {
 	private ITransition cachedTransition;
 
 	[global::System.Runtime.CompilerServices.SpecialName]

@@ -1,10 +1,10 @@
 /*
  * Hands out a Func that returns one transition. The first call casts this to
- * AlphaTransitionProvider and uses its CreateTransition, and later calls reuse that instance.
+ * WipeTransitionProvider and uses its CreateTransition, and later calls reuse that instance.
  */
 using AudioPlayback;
 
-internal class AlphaTransitionProviderBase {
+internal class WipeTransitionProviderBase {
 	private ITransition cachedTransition;
 
 	[global::System.Runtime.CompilerServices.SpecialName]
@@ -14,7 +14,7 @@ internal class AlphaTransitionProviderBase {
 
 	private ITransition GetOrCreateTransition() {
 		if (cachedTransition == null) {
-			cachedTransition = ((AlphaTransitionProvider)this).CreateTransition();
+			cachedTransition = ((WipeTransitionProvider)this).CreateTransition();
 		}
 		return cachedTransition;
 	}
