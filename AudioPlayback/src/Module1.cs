@@ -642,19 +642,19 @@ unsafe partial class Module1 {
 		Free((void*)*(int*)owner);
 	}
 
-	static KeyString* GetJpPayload(KeyTreeKind.KeyNode* node)
+	static KeyString* GetKeyNodePayload(KeyTreeKind.KeyNode* node)
 	{
 		return (KeyString*)((byte*)node + 12);
 	}
 
-	static KeyTree.KeyHeader* CopyHwHeader(KeyTree* source, KeyTree.KeyHeader* destination)
+	static KeyTree.KeyHeader* CopyKeyTreeHeader(KeyTree* source, KeyTree.KeyHeader* destination)
 	{
 		*(int*)((byte*)destination + 4) = *(int*)((byte*)source + 24);
 		*(int*)destination = *(int*)source;
 		return destination;
 	}
 
-	static bool CompareDgPair(KeyComparer* comparer, KeyString* first, KeyString* second)
+	static bool CompareKeyStringPair(KeyComparer* comparer, KeyString* first, KeyString* second)
 	{
 		return IsKeyLess(first, second);
 	}
@@ -664,12 +664,12 @@ unsafe partial class Module1 {
 		DestroyItem((js*)item);
 	}
 
-	static KeyString* GetJrPayload(CompactKeyTreeKind.CompactKeyNode* node)
+	static KeyString* GetCompactKeyNodePayload(CompactKeyTreeKind.CompactKeyNode* node)
 	{
 		return (KeyString*)((byte*)node + 12);
 	}
 
-	static CompactKeyTree.CompactKeyHeader* CopyHzHeader(CompactKeyTree* source, CompactKeyTree.CompactKeyHeader* destination)
+	static CompactKeyTree.CompactKeyHeader* CopyCompactKeyTreeHeader(CompactKeyTree* source, CompactKeyTree.CompactKeyHeader* destination)
 	{
 		*(int*)((byte*)destination + 4) = *(int*)((byte*)source + 24);
 		*(int*)destination = *(int*)source;
@@ -690,7 +690,7 @@ unsafe partial class Module1 {
 		*(int*)((byte*)buffer + 20) = 0;
 	}
 
-	static bool HxEquals(KeyTree.KeyIterator* first, KeyTree.KeyIterator* second)
+	static bool KeyIteratorEquals(KeyTree.KeyIterator* first, KeyTree.KeyIterator* second)
 	{
 		uint owner = (uint)*(int*)first;
 		// Calls ThrowIteratorsIncompatible() when the first iterator has no owner or the two iterators have different
@@ -702,12 +702,12 @@ unsafe partial class Module1 {
 		return *(int*)((byte*)first + 4) == *(int*)((byte*)second + 4);
 	}
 
-	static KeyTreeKind.KeyNode* GetHxNode(KeyTree.KeyIterator* iterator)
+	static KeyTreeKind.KeyNode* GetKeyIteratorNode(KeyTree.KeyIterator* iterator)
 	{
 		return (KeyTreeKind.KeyNode*)*(int*)((byte*)iterator + 4);
 	}
 
-	static bool IaEquals(CompactKeyTree.CompactKeyIterator* first, CompactKeyTree.CompactKeyIterator* second)
+	static bool CompactKeyIteratorEquals(CompactKeyTree.CompactKeyIterator* first, CompactKeyTree.CompactKeyIterator* second)
 	{
 		uint owner = (uint)*(int*)first;
 		if (owner == 0u || (int)owner != *(int*)second)
@@ -717,7 +717,7 @@ unsafe partial class Module1 {
 		return *(int*)((byte*)first + 4) == *(int*)((byte*)second + 4);
 	}
 
-	static CompactKeyTreeKind.CompactKeyNode* GetIaNode(CompactKeyTree.CompactKeyIterator* iterator)
+	static CompactKeyTreeKind.CompactKeyNode* GetCompactKeyIteratorNode(CompactKeyTree.CompactKeyIterator* iterator)
 	{
 		return (CompactKeyTreeKind.CompactKeyNode*)*(int*)((byte*)iterator + 4);
 	}
@@ -726,64 +726,64 @@ unsafe partial class Module1 {
 	/// Nodes of this kind keep left, parent and right links at offsets 0, 4 and 8, their payload at
 	/// 12, a color byte at 48 and the nil flag at 49.
 	/// </summary>
-	static sbyte* JnIsNil(EntryTreeKind.EntryNode* node)
+	static sbyte* EntryNodeIsNil(EntryTreeKind.EntryNode* node)
 	{
 		return (sbyte*)((byte*)node + 49);
 	}
 
-	static EntryTreeKind.EntryNode** JnLeft(EntryTreeKind.EntryNode* node)
+	static EntryTreeKind.EntryNode** EntryNodeLeft(EntryTreeKind.EntryNode* node)
 	{
 		return (EntryTreeKind.EntryNode**)node;
 	}
 
-	static EntryTreeKind.EntryNode** JnParent(EntryTreeKind.EntryNode* node)
+	static EntryTreeKind.EntryNode** EntryNodeParent(EntryTreeKind.EntryNode* node)
 	{
 		return (EntryTreeKind.EntryNode**)((byte*)node + 4);
 	}
 
-	static EntryTreeKind.EntryNode** JnRight(EntryTreeKind.EntryNode* node)
+	static EntryTreeKind.EntryNode** EntryNodeRight(EntryTreeKind.EntryNode* node)
 	{
 		return (EntryTreeKind.EntryNode**)((byte*)node + 8);
 	}
 
-	static void DeallocateJn(EntryNodeAllocator* allocator, EntryTreeKind.EntryNode* node, uint count)
+	static void DeallocateEntryNode(EntryNodeAllocator* allocator, EntryTreeKind.EntryNode* node, uint count)
 	{
 		Free((void*)node);
 	}
 
-	static sbyte* JpIsNil(KeyTreeKind.KeyNode* node)
+	static sbyte* KeyNodeIsNil(KeyTreeKind.KeyNode* node)
 	{
 		return (sbyte*)((byte*)node + 49);
 	}
 
-	static KeyTreeKind.KeyNode** JpLeft(KeyTreeKind.KeyNode* node)
+	static KeyTreeKind.KeyNode** KeyNodeLeft(KeyTreeKind.KeyNode* node)
 	{
 		return (KeyTreeKind.KeyNode**)node;
 	}
 
-	static KeyTreeKind.KeyNode** JpParent(KeyTreeKind.KeyNode* node)
+	static KeyTreeKind.KeyNode** KeyNodeParent(KeyTreeKind.KeyNode* node)
 	{
 		return (KeyTreeKind.KeyNode**)((byte*)node + 4);
 	}
 
-	static KeyTreeKind.KeyNode** JpRight(KeyTreeKind.KeyNode* node)
+	static KeyTreeKind.KeyNode** KeyNodeRight(KeyTreeKind.KeyNode* node)
 	{
 		return (KeyTreeKind.KeyNode**)((byte*)node + 8);
 	}
 
-	static KeyTreeKind.KeyNode** GetHwRightmost(KeyTree* tree)
+	static KeyTreeKind.KeyNode** GetKeyTreeRightmost(KeyTree* tree)
 	{
 		// Offset 24 of the tree points to its head node, and this returns the address of that
 		// node's link at offset 8.
 		return (KeyTreeKind.KeyNode**)(*(int*)((byte*)tree + 24) + 8);
 	}
 
-	static KeyString* JeAsString(KeyTreeValue* value)
+	static KeyString* KeyTreeValueAsString(KeyTreeValue* value)
 	{
 		return (KeyString*)value;
 	}
 
-	static void DeallocateJp(KeyNodeAllocator* allocator, KeyTreeKind.KeyNode* node, uint count)
+	static void DeallocateKeyNode(KeyNodeAllocator* allocator, KeyTreeKind.KeyNode* node, uint count)
 	{
 		Free((void*)node);
 	}
@@ -791,37 +791,37 @@ unsafe partial class Module1 {
 	/// <summary>
 	/// CompactKeyNode nodes use the same links, but their color and nil bytes sit at 44 and 45.
 	/// </summary>
-	static sbyte* JrIsNil(CompactKeyTreeKind.CompactKeyNode* node)
+	static sbyte* CompactKeyNodeIsNil(CompactKeyTreeKind.CompactKeyNode* node)
 	{
 		return (sbyte*)((byte*)node + 45);
 	}
 
-	static CompactKeyTreeKind.CompactKeyNode** JrLeft(CompactKeyTreeKind.CompactKeyNode* node)
+	static CompactKeyTreeKind.CompactKeyNode** CompactKeyNodeLeft(CompactKeyTreeKind.CompactKeyNode* node)
 	{
 		return (CompactKeyTreeKind.CompactKeyNode**)node;
 	}
 
-	static CompactKeyTreeKind.CompactKeyNode** JrParent(CompactKeyTreeKind.CompactKeyNode* node)
+	static CompactKeyTreeKind.CompactKeyNode** CompactKeyNodeParent(CompactKeyTreeKind.CompactKeyNode* node)
 	{
 		return (CompactKeyTreeKind.CompactKeyNode**)((byte*)node + 4);
 	}
 
-	static CompactKeyTreeKind.CompactKeyNode** JrRight(CompactKeyTreeKind.CompactKeyNode* node)
+	static CompactKeyTreeKind.CompactKeyNode** CompactKeyNodeRight(CompactKeyTreeKind.CompactKeyNode* node)
 	{
 		return (CompactKeyTreeKind.CompactKeyNode**)((byte*)node + 8);
 	}
 
-	static CompactKeyTreeKind.CompactKeyNode** GetHzRightmost(CompactKeyTree* tree)
+	static CompactKeyTreeKind.CompactKeyNode** GetCompactKeyTreeRightmost(CompactKeyTree* tree)
 	{
 		return (CompactKeyTreeKind.CompactKeyNode**)(*(int*)((byte*)tree + 24) + 8);
 	}
 
-	static KeyString* JgAsString(CompactKeyTreeValue* value)
+	static KeyString* CompactKeyTreeValueAsString(CompactKeyTreeValue* value)
 	{
 		return (KeyString*)value;
 	}
 
-	static void DeallocateJr(CompactKeyNodeAllocator* allocator, CompactKeyTreeKind.CompactKeyNode* node, uint count)
+	static void DeallocateCompactKeyNode(CompactKeyNodeAllocator* allocator, CompactKeyTreeKind.CompactKeyNode* node, uint count)
 	{
 		Free((void*)node);
 	}
@@ -860,61 +860,61 @@ unsafe partial class Module1 {
 		return (float*)((byte*)start + (int)(count * 4u));
 	}
 
-	static KeyTree.KeyIterator* InitHx(KeyTree.KeyIterator* iterator)
+	static KeyTree.KeyIterator* InitKeyIterator(KeyTree.KeyIterator* iterator)
 	{
 		ClearKeyIterator(iterator);
 		return iterator;
 	}
 
-	static KeyTree.KeyIterator* ReleaseHx(KeyTree.KeyIterator* iterator)
+	static KeyTree.KeyIterator* ReleaseKeyIterator(KeyTree.KeyIterator* iterator)
 	{
 		ReleaseTrackedIterator((void*)iterator);
 		return iterator;
 	}
 
-	static CompactKeyTree.CompactKeyIterator* InitIa(CompactKeyTree.CompactKeyIterator* iterator)
+	static CompactKeyTree.CompactKeyIterator* InitCompactKeyIterator(CompactKeyTree.CompactKeyIterator* iterator)
 	{
 		ClearCompactKeyIterator(iterator);
 		return iterator;
 	}
 
-	static CompactKeyTree.CompactKeyIterator* ReleaseIa(CompactKeyTree.CompactKeyIterator* iterator)
+	static CompactKeyTree.CompactKeyIterator* ReleaseCompactKeyIterator(CompactKeyTree.CompactKeyIterator* iterator)
 	{
 		ReleaseTrackedIterator((void*)iterator);
 		return iterator;
 	}
 
-	static sbyte* JnColor(EntryTreeKind.EntryNode* node)
+	static sbyte* EntryNodeColor(EntryTreeKind.EntryNode* node)
 	{
 		return (sbyte*)((byte*)node + 48);
 	}
 
-	static EntryTreeKind.EntryNode** GetHtRoot(EntryTree* tree)
+	static EntryTreeKind.EntryNode** GetEntryTreeRoot(EntryTree* tree)
 	{
 		return (EntryTreeKind.EntryNode**)(*(int*)((byte*)tree + 24) + 4);
 	}
 
-	static sbyte* JpColor(KeyTreeKind.KeyNode* node)
+	static sbyte* KeyNodeColor(KeyTreeKind.KeyNode* node)
 	{
 		return (sbyte*)((byte*)node + 48);
 	}
 
-	static KeyTreeKind.KeyNode** GetHwRoot(KeyTree* tree)
+	static KeyTreeKind.KeyNode** GetKeyTreeRoot(KeyTree* tree)
 	{
 		return (KeyTreeKind.KeyNode**)(*(int*)((byte*)tree + 24) + 4);
 	}
 
-	static sbyte* JrColor(CompactKeyTreeKind.CompactKeyNode* node)
+	static sbyte* CompactKeyNodeColor(CompactKeyTreeKind.CompactKeyNode* node)
 	{
 		return (sbyte*)((byte*)node + 44);
 	}
 
-	static CompactKeyTreeKind.CompactKeyNode** GetHzRoot(CompactKeyTree* tree)
+	static CompactKeyTreeKind.CompactKeyNode** GetCompactKeyTreeRoot(CompactKeyTree* tree)
 	{
 		return (CompactKeyTreeKind.CompactKeyNode**)(*(int*)((byte*)tree + 24) + 4);
 	}
 
-	static void EraseJnSubtree(EntryTree* tree, EntryTreeKind.EntryNode* node)
+	static void EraseEntryNodeSubtree(EntryTree* tree, EntryTreeKind.EntryNode* node)
 	{
 		EntryTreeKind.EntryNode* next = node;
 		// Recursion handles only the right subtree while the loop walks down left links, so the
@@ -923,7 +923,7 @@ unsafe partial class Module1 {
 		if (*((sbyte*)node + 49) == 0)
 		{
 			do {
-				EraseJnSubtree(tree, (EntryTreeKind.EntryNode*)*(int*)((byte*)next + 8));
+				EraseEntryNodeSubtree(tree, (EntryTreeKind.EntryNode*)*(int*)((byte*)next + 8));
 				next = (EntryTreeKind.EntryNode*)*(int*)next;
 				DestroyEntryPayload((EntryPayload*)((byte*)node + 12));
 				Free((void*)node);
@@ -933,7 +933,7 @@ unsafe partial class Module1 {
 		}
 	}
 
-	static void DestroyJnValue(EntryNodeAllocator* allocator, EntryTreeKind.EntryNode* node)
+	static void DestroyEntryNodeValue(EntryNodeAllocator* allocator, EntryTreeKind.EntryNode* node)
 	{
 		DestroyEntryPayload((EntryPayload*)((byte*)node + 12));
 	}
@@ -970,7 +970,7 @@ unsafe partial class Module1 {
 		}
 	}
 
-	static void ReleaseMl(TrackedIteratorHolder* owner)
+	static void ReleaseTrackedIteratorHolder(TrackedIteratorHolder* owner)
 	{
 		ReleaseTrackedIterator((void*)*(int*)owner);
 	}
