@@ -3,7 +3,7 @@
  * failures, and it builds plugin factories and slide transitions. Load failures are reported
  * through a GCHandle slot inside the native state block. Each load stage writes its own message
  * into that slot before it does any work, so a failure reports the message of the stage that
- * failed. Unloading and failure cleanup share the counter oo, and only the caller that brings it
+ * failed. Unloading and failure cleanup share the counter userCount, and only the caller that brings it
  * to zero runs CleanupNativePart. The rest are helpers for export progress, aligned memory, tree nodes read by
  * byte offset, float buffers and a byte decoder.
  */
@@ -63,8 +63,8 @@ unsafe partial class Module1 {
 
 	static bool NeedsReset()
 	{
-		// && binds tighter than ||, so this reads as (IsDefaultDomain() && !ok) || (IsNativePartStarted() && !om && xd == 0).
-		return IsDefaultDomain() && !ok || IsNativePartStarted() && !om && xd == 0;
+		// && binds tighter than ||, so this reads as (IsDefaultDomain() && !defaultDomainInitialized) || (IsNativePartStarted() && !currentDomainInitialized && nativeDomainCount == 0).
+		return IsDefaultDomain() && !defaultDomainInitialized || IsNativePartStarted() && !currentDomainInitialized && nativeDomainCount == 0;
 	}
 
 	static void ResetActiveCount()
@@ -122,20 +122,20 @@ unsafe partial class Module1 {
 	}
 
 	/// <summary>
-	/// Clears ok and om in every case, but runs CleanupNativeDomain and resets xd only when os is set; os is cleared
+	/// Clears defaultDomainInitialized and currentDomainInitialized in every case, but runs CleanupNativeDomain and resets nativeDomainCount only when nativePartStarted is set; nativePartStarted is cleared
 	/// with them so that work is not repeated.
 	/// </summary>
 	static int OnAppDomainUnload(void* context)
 	{
 		ExitCurrentDomain();
-		ok = false;
-		if (os)
+		defaultDomainInitialized = false;
+		if (nativePartStarted)
 		{
 			CleanupNativeDomain();
-			xd = 0;
-			os = false;
+			nativeDomainCount = 0;
+			nativePartStarted = false;
 		}
-		om = false;
+		currentDomainInitialized = false;
 		return 0;
 	}
 
@@ -149,7 +149,7 @@ unsafe partial class Module1 {
 		{
 			// The counter is decremented before RunExitProcedures runs, but the result is kept so that CleanupNativePart runs
 			// afterwards only for the caller that brought the count to zero.
-			bool isLast = Interlocked.Decrement(ref oo) == 0;
+			bool isLast = Interlocked.Decrement(ref userCount) == 0;
 			RunExitProcedures();
 			if (isLast)
 			{
@@ -166,7 +166,7 @@ unsafe partial class Module1 {
 		// original error and the cleanup error go to ThrowModuleLoadCleanupError, so neither is lost.
 		try
 		{
-			bool isLast = Interlocked.Decrement(ref oo) == 0;
+			bool isLast = Interlocked.Decrement(ref userCount) == 0;
 			ReleaseAll();
 			if (isLast)
 			{
@@ -197,7 +197,7 @@ unsafe partial class Module1 {
 			{}
 			finally
 			{
-				Interlocked.Increment(ref oo);
+				Interlocked.Increment(ref userCount);
 				incremented = true;
 			}
 			StartNativePart(state);
@@ -352,12 +352,12 @@ unsafe partial class Module1 {
 		int result = 0;
 		if (EnsureAndCheck() == expected)
 		{
-			// 128 bytes hold 32 four-byte entries, which is the count stored in py. Both pointers
+			// 128 bytes hold 32 four-byte entries, which is the count stored in exitTableCapacity. Both pointers
 			// start at the same address.
 			IntPtr memory = Marshal.AllocHGlobal(128);
-			qa = (delegate*<void>*)EncodePointer(memory.ToPointer());
-			qb = qa;
-			py = 32u;
+			exitTableFirst = (delegate*<void>*)EncodePointer(memory.ToPointer());
+			exitTableEnd = exitTableFirst;
+			exitTableCapacity = 32u;
 			result = 1;
 		}
 		// Returns 1 only when the lock object exists. InitSecondaryBuffer always returns 1, even

@@ -11,19 +11,18 @@ using System.Runtime.InteropServices;
 using AudioPlayback;
 
 unsafe partial class Module1 {
-	// module state: xg/xa the start-up stage markers, ok/om the initialised flags of the default
-	// and the current domain, os the native part's flag, xd its domain count, oo the users' count
+	// module state: xg/xa the start-up stage markers, then the domains' and the native part's state
 	internal static uint xg;
 	internal static uint xa;
-	internal static bool ok;
-	internal static bool om;
-	internal static bool os;
-	internal static int xd;
-	internal static int oo;
+	internal static bool defaultDomainInitialized;
+	internal static bool currentDomainInitialized;
+	internal static bool nativePartStarted;
+	internal static int nativeDomainCount;
+	internal static int userCount;
 	// the exit-procedure table: first entry, end of the used entries, capacity
-	internal static delegate*<void>* qa;
-	internal static delegate*<void>* qb;
-	internal static uint py;
+	internal static delegate*<void>* exitTableFirst;
+	internal static delegate*<void>* exitTableEnd;
+	internal static uint exitTableCapacity;
 
 	// whether this is the process's default domain
 	static bool IsDefaultDomain()
@@ -34,39 +33,39 @@ unsafe partial class Module1 {
 	// whether the native part has been started
 	static bool IsNativePartStarted()
 	{
-		return os;
+		return nativePartStarted;
 	}
 
 	// initialises the default domain's part
 	static void InitializeDefaultDomain()
 	{
-		ok = true;
+		defaultDomainInitialized = true;
 	}
 
 	// starts the native part
 	static void StartNativePart(ModuleLoadState* state)
 	{
-		os = true;
-		xd = xd + 1;
+		nativePartStarted = true;
+		nativeDomainCount = nativeDomainCount + 1;
 	}
 
 	// the native part's domain cleanup
 	static void CleanupNativeDomain()
 	{
-		xd = 0;
+		nativeDomainCount = 0;
 	}
 
 	// the native part's last cleanup
 	static void CleanupNativePart()
 	{
-		os = false;
+		nativePartStarted = false;
 	}
 
 	// runs the exit procedures registered in the table, last first, and empties it
 	static void RunExitProcedures()
 	{
-		delegate*<void>* entry = qb;
-		while (qa != null && entry > qa)
+		delegate*<void>* entry = exitTableEnd;
+		while (exitTableFirst != null && entry > exitTableFirst)
 		{
 			entry = entry - 1;
 			if (*entry != null)
@@ -75,13 +74,13 @@ unsafe partial class Module1 {
 				*entry = null;
 			}
 		}
-		qb = qa;
+		exitTableEnd = exitTableFirst;
 	}
 
 	// the current domain's part goes away
 	static void ExitCurrentDomain()
 	{
-		om = false;
+		currentDomainInitialized = false;
 	}
 
 	// registers the handler for the domain's unload and the process's exit
