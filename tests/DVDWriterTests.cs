@@ -202,7 +202,7 @@ namespace Tests
 		public void TitleMapKeepsKeysFindsLowerBoundsAndStaysBalanced()
 		{
 			RhHandle map;
-			Module1.adh(&map);
+			Module1.InitRhHandle(&map);
 			var tree = (QfTree*)&map;
 			for (int key = 0; key < 256; key += 2) Assert.True(Module1.InsertQfPair(tree, key, key * 10));
 			Assert.False(Module1.InsertQfPair(tree, 8, 0));
@@ -217,7 +217,7 @@ namespace Tests
 			Assert.Equal(0, (*Module1.GetQfTail(tree))->pair.key);
 			Assert.Equal(254, (*Module1.GetQfHead(tree))->pair.key);
 			Assert.True(Height(*Module1.GetQfRoot(tree)) <= 2 * 8);
-			Module1.adc(tree);
+			Module1.DestroyQf(tree);
 		}
 
 		[Fact]

@@ -26,15 +26,15 @@ internal struct QeHandle
     public int topMenu;
 }
 
-/// <summary>An engine project; hq is its video standard, hr the callbacks it reports through.</summary>
+/// <summary>An engine project; VideoStandard is its video standard, Callbacks the callbacks it reports through.</summary>
 public struct HpHandle
 {
     public nint value;
-    public enum hq { NTSC = 0, PAL = 1 }
+    public enum VideoStandard { NTSC = 0, PAL = 1 }
     /// <summary>progress: int(void* context, uint step, uint stepCount, double progress), nonzero
     /// to cancel; message: void(void* context, char* text). Kept as void* (Mono cannot load
     /// function-pointer fields).</summary>
-    public unsafe struct hr { public void* context; public void* progress; public void* message; }
+    public unsafe struct Callbacks { public void* context; public void* progress; public void* message; }
 }
 internal struct DeviceHandle { public nint value; }
 public struct DeviceContext { public nint value; public struct HsTable { } public struct HsValue { } }
@@ -198,12 +198,12 @@ internal unsafe partial class Module1
     static readonly Dictionary<int, object> CrtLocks = new Dictionary<int, object>();
     static readonly sbyte* EmptyText = (sbyte*)Marshal.AllocHGlobal(sizeof(char));
 
-    internal static bool acm() => AppDomain.CurrentDomain.IsDefaultAppDomain();
-    internal static bool acn() => !AppDomain.CurrentDomain.IsDefaultAppDomain();
-    internal static void acq() { }
+    internal static bool IsDefaultDomain() => AppDomain.CurrentDomain.IsDefaultAppDomain();
+    internal static bool IsNonDefaultDomain() => !AppDomain.CurrentDomain.IsDefaultAppDomain();
+    internal static void InitializeDefaultDomain() { }
     internal static void adx() { }
     internal static void aea() { }
-    internal static void adg() => DrainFreeList();
+    internal static void DrainFreeListOnLastUnload() => DrainFreeList();
 
     internal static object CrtLock(int lockId)
     {
@@ -254,51 +254,51 @@ internal unsafe partial class Module1
     }
 
     // The lock object of the module (a GCHandle kept in managedObjectHandle).
-    internal static void adh(object value) => managedObjectHandle = (void*)GCHandle.ToIntPtr(GCHandle.Alloc(value));
-    internal static object adm() => managedObjectHandle == null ? null : GCHandle.FromIntPtr((IntPtr)managedObjectHandle).Target;
-    internal static void adn()
+    internal static void StoreLockObject(object value) => managedObjectHandle = (void*)GCHandle.ToIntPtr(GCHandle.Alloc(value));
+    internal static object GetLockObject() => managedObjectHandle == null ? null : GCHandle.FromIntPtr((IntPtr)managedObjectHandle).Target;
+    internal static void FreeLockObject()
     {
         if (managedObjectHandle != null) GCHandle.FromIntPtr((IntPtr)managedObjectHandle).Free();
         managedObjectHandle = null;
     }
 
-    internal static void adh(FreeNode* node) { }
-    internal static void adh(DeviceContext* target, DeviceContext* source) => target->value = source->value;
-    internal static void adh(sp* handle) { }
-    internal static void adh(sr* handle) { }
-    internal static void adh(su* handle) { }
+    internal static void DestroyFreeNode(FreeNode* node) { }
+    internal static void CopyDeviceContext(DeviceContext* target, DeviceContext* source) => target->value = source->value;
+    internal static void DestroyItem(sp* handle) { }
+    internal static void DestroyItem(sr* handle) { }
+    internal static void DestroyItem(su* handle) { }
 
     /// <summary>std::allocator::allocate: count items of T, or bad_alloc (OutOfMemoryException) past 4 GB.</summary>
-    internal static T* adh<T>(uint count, T* hint) where T : unmanaged
+    internal static T* AllocateItems<T>(uint count, T* hint) where T : unmanaged
     {
         if ((ulong)count * (ulong)sizeof(T) > uint.MaxValue) throw new OutOfMemoryException();
         return (T*)NativeAlloc((uint)(count * sizeof(T)));
     }
 
     /// <summary>uninitialized_fill_n of RrItem and of shared_ptr items.</summary>
-    internal static void adh(RrItem* first, uint count, RrItem* value, NativeCopyHelperThree* helper)
+    internal static void FillRrItems(RrItem* first, uint count, RrItem* value, NativeCopyHelperThree* helper)
     {
         for (uint i = 0; i < count; i++) first[i] = *value;
     }
-    internal static void adh(RsItem* first, uint count, RsItem* value, NativeCopyHelperFour* helper)
+    internal static void FillRsItems(RsItem* first, uint count, RsItem* value, NativeCopyHelperFour* helper)
     {
         for (uint i = 0; i < count; i++) CopyConstructRsItem((RsItem*)((nint)first + (int)(i * 8u)), value);
     }
 
     // Destroying ranges.
-    internal static void adh(RrItem* first, RrItem* last) => MoveRrLoop(first, last, null, default(QpResult));
-    internal static void ahz(RsItem* first, RsItem* last) => MoveRsLoop(first, last, null, default(QpResult));
-    internal static void adh(RrItem* first, RrItem* last, NativeCopyHelperThree* helper) => MoveRrLoop(first, last, helper, default(QpResult));
-    internal static void adh(RsItem* first, RsItem* last, NativeCopyHelperFour* helper) => MoveRsLoop(first, last, helper, default(QpResult));
+    internal static void DestroyRrRange(RrItem* first, RrItem* last) => MoveRrLoop(first, last, null, default(QpResult));
+    internal static void DestroyRsRange(RsItem* first, RsItem* last) => MoveRsLoop(first, last, null, default(QpResult));
+    internal static void DestroyRrRange(RrItem* first, RrItem* last, NativeCopyHelperThree* helper) => MoveRrLoop(first, last, helper, default(QpResult));
+    internal static void DestroyRsRange(RsItem* first, RsItem* last, NativeCopyHelperFour* helper) => MoveRsLoop(first, last, helper, default(QpResult));
 
     // uninitialized_copy, returning the end of the copy.
-    internal static RrItem* adj(RrItem* first, RrItem* last, RrItem* destination, NativeCopyHelperThree* helper)
+    internal static RrItem* CopyRrLoop(RrItem* first, RrItem* last, RrItem* destination, NativeCopyHelperThree* helper)
     {
         for (; first != last; first++, destination++) *destination = *first;
         return destination;
     }
-    internal static RrItem* adh(RrItem* first, RrItem* last, RrItem* destination, NativeCopyHelperThree* helper) => adj(first, last, destination, helper);
-    internal static RsItem* adh(RsItem* first, RsItem* last, RsItem* destination, NativeCopyHelperFour* helper)
+    internal static RrItem* CopyRrRange(RrItem* first, RrItem* last, RrItem* destination, NativeCopyHelperThree* helper) => CopyRrLoop(first, last, destination, helper);
+    internal static RsItem* CopyRsRange(RsItem* first, RsItem* last, RsItem* destination, NativeCopyHelperFour* helper)
     {
         for (; first != last; first = (RsItem*)((nint)first + 8), destination = (RsItem*)((nint)destination + 8))
             CopyConstructRsItem(destination, first);
@@ -306,33 +306,33 @@ internal unsafe partial class Module1
     }
 
     // shared_ptr: the control block counts its owners and deletes the object with the last one.
-    internal static void adh(RsItem* item, QwHandle* value)
+    internal static void CreateRsOwner(RsItem* item, QwHandle* value)
     {
         NrHandle* owner = (NrHandle*)NativeAlloc((uint)sizeof(NrHandle));
         owner->uses = 0;
         owner->pointer = (int)value;
         SetSsOwner((SsHandle*)item, value, owner);
     }
-    internal static void adi(NrHandle* owner) => owner->uses++;
-    internal static void adj(NrHandle* owner)
+    internal static void AddNrUse(NrHandle* owner) => owner->uses++;
+    internal static void ReleaseNrUse(NrHandle* owner)
     {
-        if (--owner->uses == 0) ade(owner);
+        if (--owner->uses == 0) DeleteNrOwner(owner);
     }
-    internal static void ade(NrHandle* owner)
+    internal static void DeleteNrOwner(NrHandle* owner)
     {
         InitTfHandle((TfHandle*)owner);
         NativeFree(owner);
     }
 
     /// <summary>The container an iterator belongs to, through the proxy its owner field names.</summary>
-    internal static void* adj(FzHandle* iter) => (void*)*(int*)(nint)iter->owner;
+    internal static void* GetFzContainer(FzHandle* iter) => (void*)*(int*)(nint)iter->owner;
 
-    internal static void aed() => throw new OverflowException("vector<T> too long");
-    internal static void aee() => throw new OverflowException("vector<T> too long");
+    internal static void ThrowRqTooLong() => throw new OverflowException("vector<T> too long");
+    internal static void ThrowRuTooLong() => throw new OverflowException("vector<T> too long");
 
     /// <summary>The native writer's destructor: releases the project, the title table, the button
     /// records and the callbacks it holds.</summary>
-    internal static void adh(QeHandle* writer)
+    internal static void DestroyWriter(QeHandle* writer)
     {
         if (writer->project.value != 0) ReleaseQx((QxHandle*)&writer->project);
         DisposeReHandle(&writer->titles);
@@ -343,14 +343,14 @@ internal unsafe partial class Module1
     }
 
     /// <summary>std::map constructor: head node, no proxy.</summary>
-    internal static void adh(RhHandle* map)
+    internal static void InitRhHandle(RhHandle* map)
     {
         *(QfTree*)map = default(QfTree);
         InitQf((QfTree*)map);
     }
 
     /// <summary>std::map destructor: frees every node and then the head node.</summary>
-    internal static void adc(QfTree* tree)
+    internal static void DestroyQf(QfTree* tree)
     {
         if (tree->head == 0) return;
         ClearQf(tree);
@@ -359,7 +359,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>The head node of a new map: black, all links to itself.</summary>
-    internal static SfTree.SfNode* ahy(QfTree* tree)
+    internal static SfTree.SfNode* CreateQfSentinel(QfTree* tree)
     {
         SfTree.SfNode* node = AllocSgBlock((SxHandle*)((nint)tree + 12), 1u);
         node->left = node->parent = node->right = (nint)node;

@@ -57,14 +57,14 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// GetManagedHandleObject turns a non-null value here back into a GCHandle with FromIntPtr.
-    /// SetManagedHandle and EnsureLockObject set it to null before calling adh.
+    /// SetManagedHandle and EnsureLockObject set it to null before calling StoreLockObject.
     /// </summary>
     [System.Runtime.CompilerServices.FixedAddressValueType]
     internal static void* managedObjectHandle;
 
     /// <summary>
     /// Nesting count for the lock object. EnsureLockObject raises it, and ReleaseLockDepth or
-    /// ReleaseLockDepthOnly lowers it, calling adn when it reaches 0. It restarts at 0 whenever a
+    /// ReleaseLockDepthOnly lowers it, calling FreeLockObject when it reaches 0. It restarts at 0 whenever a
     /// new lock object is created.
     /// </summary>
     [System.Runtime.CompilerServices.FixedAddressValueType]
@@ -527,7 +527,7 @@ internal unsafe partial class Module1
     public static int SetHpFlag(HpHandle* project, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool flag) => DVDAuthoring.SetHpFlag(project, flag);
 
     [System.Security.SuppressUnmanagedCodeSecurity()]
-    public static int CreateHp(PwHandle* path, HpHandle.hq first, HpHandle.hr second, HpHandle* project) => DVDAuthoring.CreateHp(path, first, second, project);
+    public static int CreateHp(PwHandle* path, HpHandle.VideoStandard first, HpHandle.Callbacks second, HpHandle* project) => DVDAuthoring.CreateHp(path, first, second, project);
 
     /// <summary>
     /// The bounds and iterator checks further down report violations through this call.
@@ -601,14 +601,14 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// True in two cases: acm() holds while vc is false, or acn() holds while ve is false and acb
+    /// True in two cases: IsDefaultDomain() holds while vc is false, or IsNonDefaultDomain() holds while ve is false and acb
     /// is 0. CleanupRuntime clears vc and ve, and clears acb only when vn was set, so afterwards
-    /// the result rests on acm, acn and possibly a leftover acb.
+    /// the result rests on IsDefaultDomain, IsNonDefaultDomain and possibly a leftover acb.
     /// </summary>
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool NeedsReinit()
     {
-        return (acm() && !vc) || (acn() && !ve && 0 == acb);
+        return (IsDefaultDomain() && !vc) || (IsNonDefaultDomain() && !ve && 0 == acb);
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -657,13 +657,13 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Stores the app-domain stage message in the context's GC handle before calling acq. Any
+    /// Stores the app-domain stage message in the context's GC handle before calling InitializeDefaultDomain. Any
     /// handler that later reads that slot, as InitializeModule's does, then reports this stage.
     /// </summary>
     internal static void FailInitAppDomain(ModuleContext* context)
     {
         SetGcHandleTarget((GcHandleSlot*)context, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        acq();
+        InitializeDefaultDomain();
     }
 
     /// <summary>
@@ -709,7 +709,7 @@ internal unsafe partial class Module1
     /// Proceeds only when registrationCount is nonzero and unloadGuard was 0. Interlocked.Exchange
     /// makes that test and the claim one atomic step, so concurrent unload notifications cannot
     /// both run the body. It then decrements vf atomically and calls aea. Only the call that brings
-    /// vf to exactly 0 goes on to adg.
+    /// vf to exactly 0 goes on to DrainFreeListOnLastUnload.
     /// </summary>
     [System.Runtime.ConstrainedExecution.PrePrepareMethod, System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     internal static void OnDomainUnload(object sender, System.EventArgs e)
@@ -721,7 +721,7 @@ internal unsafe partial class Module1
             Module1.aea();
             if (flag)
             {
-                Module1.adg();
+                Module1.DrainFreeListOnLastUnload();
             }
         }
     }
@@ -742,7 +742,7 @@ internal unsafe partial class Module1
             Module1.ReleaseLoaderState();
             if (flag)
             {
-                Module1.adg();
+                Module1.DrainFreeListOnLastUnload();
             }
         }
         catch (System.Exception ex)
@@ -951,13 +951,13 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Runs adh on the node, then frees its memory only when bit 0 of flags is set; other bits are
+    /// Runs DestroyFreeNode on the node, then frees its memory only when bit 0 of flags is set; other bits are
     /// ignored. The returned address is the same pointer, so after a free it must not be
     /// dereferenced.
     /// </summary>
     internal static void* FreeNode(FreeNode* node, uint flags)
     {
-        Module1.adh(node);
+        Module1.DestroyFreeNode(node);
         if ((flags & 1u) != 0)
         {
             Module1.NativeFree((void*)node);
@@ -1029,30 +1029,30 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Sets managedObjectHandle to null first and then passes value to adh.
+    /// Sets managedObjectHandle to null first and then passes value to StoreLockObject.
     /// </summary>
     [System.Diagnostics.DebuggerStepThrough()]
     internal static void SetManagedHandle(object value)
     {
         managedObjectHandle = null;
-        Module1.adh(value);
+        Module1.StoreLockObject(value);
     }
 
     /// <summary>
-    /// The lock object is whatever adm returns; null means no lock object exists yet.
+    /// The lock object is whatever GetLockObject returns; null means no lock object exists yet.
     /// </summary>
     [System.Diagnostics.DebuggerStepThrough()]
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool HasLockObject()
     {
-        return null != Module1.adm();
+        return null != Module1.GetLockObject();
     }
 
     /// <summary>
     /// Creates the lock object on first use and starts the nesting count at 0, then counts this
-    /// caller. Every call must be matched by ReleaseLockDepth or ReleaseLockDepthOnly, and adn runs
+    /// caller. Every call must be matched by ReleaseLockDepth or ReleaseLockDepthOnly, and FreeLockObject runs
     /// when the count returns to 0. For example, two nested calls leave lockDepth at 2; the first
-    /// release brings it to 1, and only the second runs adn.
+    /// release brings it to 1, and only the second runs FreeLockObject.
     /// </summary>
     [System.Diagnostics.DebuggerStepThrough()]
     internal static void EnsureLockObject()
@@ -1061,15 +1061,15 @@ internal unsafe partial class Module1
         {
             object lockObject = new object();
             managedObjectHandle = null;
-            Module1.adh(lockObject);
+            Module1.StoreLockObject(lockObject);
             lockDepth = 0;
         }
         lockDepth++;
     }
 
     /// <summary>
-    /// Decrements the nesting count and runs adn once it reaches 0. An extra release with no
-    /// matching EnsureLockObject drives the count below 0, and adn then does not run at the next 0
+    /// Decrements the nesting count and runs FreeLockObject once it reaches 0. An extra release with no
+    /// matching EnsureLockObject drives the count below 0, and FreeLockObject then does not run at the next 0
     /// crossing until the count climbs back.
     /// </summary>
     [System.Diagnostics.DebuggerStepThrough()]
@@ -1078,24 +1078,24 @@ internal unsafe partial class Module1
         lockDepth--;
         if (0 == lockDepth)
         {
-            Module1.adn();
+            Module1.FreeLockObject();
         }
     }
 
     /// <summary>
     /// Enter and Exit assume the lock object exists. Monitor.Enter and Monitor.Exit throw
-    /// ArgumentNullException when adm returns null, so use TryEnterLock when that is not certain.
+    /// ArgumentNullException when GetLockObject returns null, so use TryEnterLock when that is not certain.
     /// </summary>
     [System.Diagnostics.DebuggerStepThrough()]
     internal static void EnterLock()
     {
-        System.Threading.Monitor.Enter(Module1.adm());
+        System.Threading.Monitor.Enter(Module1.GetLockObject());
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
     internal static void ExitLock()
     {
-        System.Threading.Monitor.Exit(Module1.adm());
+        System.Threading.Monitor.Exit(Module1.GetLockObject());
     }
 
     /// <summary>
@@ -1109,7 +1109,7 @@ internal unsafe partial class Module1
         bool result = false;
         if (Module1.HasLockObject())
         {
-            System.Threading.Monitor.Enter(Module1.adm());
+            System.Threading.Monitor.Enter(Module1.GetLockObject());
             result = true;
         }
         return result;
@@ -1126,7 +1126,7 @@ internal unsafe partial class Module1
         bool result = false;
         if (Module1.HasLockObject())
         {
-            System.Threading.Monitor.Exit(Module1.adm());
+            System.Threading.Monitor.Exit(Module1.GetLockObject());
             result = true;
         }
         return result;
@@ -1145,7 +1145,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Performs the same decrement-and-adn step as ReleaseLockDepth.
+    /// Performs the same decrement-and-FreeLockObject step as ReleaseLockDepth.
     /// </summary>
     [System.Diagnostics.DebuggerStepThrough()]
     internal static void ReleaseLockDepthOnly()
@@ -1153,7 +1153,7 @@ internal unsafe partial class Module1
         lockDepth--;
         if (0 == lockDepth)
         {
-            Module1.adn();
+            Module1.FreeLockObject();
         }
     }
 
@@ -1273,11 +1273,11 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Copies through adh with both sides viewed as DeviceContext.
+    /// Copies through CopyDeviceContext with both sides viewed as DeviceContext.
     /// </summary>
     internal static void CopyDevice(DeviceHandle* target, DeviceHandle* source)
     {
-        Module1.adh((DeviceContext*)target, (DeviceContext*)source);
+        Module1.CopyDeviceContext((DeviceContext*)target, (DeviceContext*)source);
     }
 
     /// <summary>
@@ -1774,14 +1774,14 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Lays out a ReHandle: the source pointer at 0, a 0 at 8, and an RhHandle at 16 that adh sets
+    /// Lays out a ReHandle: the source pointer at 0, a 0 at 8, and an RhHandle at 16 that InitRhHandle sets
     /// up. DisposeReHandle releases that RhHandle again.
     /// </summary>
     internal static ReHandle* InitReHandle(ReHandle* handle, RfHandle* source)
     {
         *(nint*)handle = (nint)source;
         *(int*)((nint)handle + 8) = 0;
-        Module1.adh((RhHandle*)((nint)handle + 16));
+        Module1.InitRhHandle((RhHandle*)((nint)handle + 16));
         return handle;
     }
 
@@ -1796,20 +1796,20 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Releases through adc, treating the handle's memory as a QfTree.
+    /// Releases through DestroyQf, treating the handle's memory as a QfTree.
     /// </summary>
     internal static void ReleaseRhHandle(RhHandle* handle)
     {
-        Module1.adc((QfTree*)handle);
+        Module1.DestroyQf((QfTree*)handle);
     }
 
     /// <summary>
-    /// Follows the same delete pattern as FreeNode: adh runs on the block, then NativeFree runs
+    /// Follows the same delete pattern as FreeNode: DestroyWriter runs on the block, then NativeFree runs
     /// only when bit 0 of flags is set.
     /// </summary>
     internal static void* FreeQeBlock(QeHandle* handle, uint flags)
     {
-        Module1.adh(handle);
+        Module1.DestroyWriter(handle);
         if ((flags & 1u) != 0)
         {
             Module1.NativeFree((void*)handle);
@@ -2017,9 +2017,9 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Zeroes both fields before ClearSs runs, so ClearSs finds no previous owner to pass to adj.
+    /// Zeroes both fields before ClearSs runs, so ClearSs finds no previous owner to pass to ReleaseNrUse.
     /// Use it only on fresh memory, since an owner held before is overwritten rather than passed to
-    /// adj.
+    /// ReleaseNrUse.
     /// </summary>
     internal static RsItem* ClearRsItem(RsItem* item)
     {
@@ -2029,7 +2029,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Passes the item's owner, if there is one, to adj. Both fields keep their values.
+    /// Passes the item's owner, if there is one, to ReleaseNrUse. Both fields keep their values.
     /// </summary>
     internal static void DisposeRsItem(RsItem* item)
     {
@@ -2037,7 +2037,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Assigns through SetSsOwner, which applies adi to the incoming owner before adj to the
+    /// Assigns through SetSsOwner, which applies AddNrUse to the incoming owner before ReleaseNrUse to the
     /// current one.
     /// </summary>
     internal static RsItem* AssignRsItem(RsItem* target, RsItem* source)
@@ -2084,7 +2084,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// The chain Rv to Se to Sf to Sh ends in adh on the handle viewed as sp; every step only
+    /// The chain Rv to Se to Sf to Sh ends in DestroyItem on the handle viewed as sp; every step only
     /// recasts the pointer.
     /// </summary>
     internal static void DisposeRvHandle(RvHandle* handle)
@@ -2094,12 +2094,12 @@ internal unsafe partial class Module1
 
     internal static void DisposeRzHandle(RzHandle* handle)
     {
-        Module1.adh((sr*)handle);
+        Module1.DestroyItem((sr*)handle);
     }
 
     internal static void DisposeSdHandle(SdHandle* handle)
     {
-        Module1.adh((su*)handle);
+        Module1.DestroyItem((su*)handle);
     }
 
     internal static void DisposeSeHandle(SeHandle* handle)
@@ -2114,7 +2114,7 @@ internal unsafe partial class Module1
 
     internal static void DisposeShHandle(ShHandle* handle)
     {
-        Module1.adh((sp*)handle);
+        Module1.DestroyItem((sp*)handle);
     }
 
     /// <summary>
@@ -2153,7 +2153,7 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// The handle must have an owner and must not sit on the sentinel, which is the byte-24 field
-    /// of the object adj returns for it. Both violations go to InvalidParameter. Otherwise it
+    /// of the object GetFzContainer returns for it. Both violations go to InvalidParameter. Otherwise it
     /// returns the key/value pair at byte 24 of the node.
     /// </summary>
     internal static RpHandle* GetQhRp(QfTree.QfHandle* handle)
@@ -2162,7 +2162,7 @@ internal unsafe partial class Module1
         {
             Module1.InvalidParameter();
         }
-        if (*(int*)((nint)handle + 4) == *(int*)((nint)Module1.adj((FzHandle*)handle) + 24))
+        if (*(int*)((nint)handle + 4) == *(int*)((nint)Module1.GetFzContainer((FzHandle*)handle) + 24))
         {
             Module1.InvalidParameter();
         }
@@ -2268,7 +2268,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// Allocates fresh storage for count items. The three pointers are zeroed first without freeing
     /// anything, so the vector must hold no storage, as after ClearRq. A zero count allocates
-    /// nothing and returns false. When count exceeds GetRqCapacity, aed is called and no storage is
+    /// nothing and returns false. When count exceeds GetRqCapacity, ThrowRqTooLong is called and no storage is
     /// set up. Otherwise first and last point at the new block and end lies 36·count bytes past it,
     /// so count 4 puts end 144 bytes past first.
     /// </summary>
@@ -2287,7 +2287,7 @@ internal unsafe partial class Module1
         {
             if (Module1.GetRqCapacity(vector) < count)
             {
-                Module1.aed();
+                Module1.ThrowRqTooLong();
             }
             else
             {
@@ -2318,12 +2318,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Hands count items starting at first, along with value and the allocator helper, to adh. It
+    /// Hands count items starting at first, along with value and the allocator helper, to FillRrItems. It
     /// returns the position just past them, first plus 36·count.
     /// </summary>
     internal static RrItem* MoveRr(RqVector* vector, RrItem* first, uint count, RrItem* value)
     {
-        Module1.adh(first, count, value, (NativeCopyHelperThree*)((nint)vector + 16));
+        Module1.FillRrItems(first, count, value, (NativeCopyHelperThree*)((nint)vector + 16));
         RrItem* result = (RrItem*)((nint)first + (int)(count * 36u));
         return result;
     }
@@ -2345,7 +2345,7 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// Zeroes the Qw pointer at offset 0 and the owner at offset 4 without passing the owner to
-    /// adj.
+    /// ReleaseNrUse.
     /// </summary>
     internal static SsHandle* ResetSs(SsHandle* handle)
     {
@@ -2361,18 +2361,18 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Both fields keep their values after adj runs on the owner.
+    /// Both fields keep their values after ReleaseNrUse runs on the owner.
     /// </summary>
     internal static void ReleaseSs(SsHandle* handle)
     {
         if (*(int*)((nint)handle + 4) != 0)
         {
-            Module1.adj((NrHandle*)*(int*)((nint)handle + 4));
+            Module1.ReleaseNrUse((NrHandle*)*(int*)((nint)handle + 4));
         }
     }
 
     /// <summary>
-    /// Routing through SetSsOwner with null arguments passes the current owner, if any, to adj and
+    /// Routing through SetSsOwner with null arguments passes the current owner, if any, to ReleaseNrUse and
     /// leaves both fields null.
     /// </summary>
     internal static void ClearSs(SsHandle* handle)
@@ -2418,7 +2418,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Same steps as ResizeRq, but for 8-byte items, with GetRuCapacity as the cap and aee on
+    /// Same steps as ResizeRq, but for 8-byte items, with GetRuCapacity as the cap and ThrowRuTooLong on
     /// overflow. For example, count 4 puts end 32 bytes past first.
     /// </summary>
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -2436,7 +2436,7 @@ internal unsafe partial class Module1
         {
             if (Module1.GetRuCapacity(vector) < count)
             {
-                Module1.aee();
+                Module1.ThrowRuTooLong();
             }
             else
             {
@@ -2471,7 +2471,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static RsItem* MoveRs(RuVector* vector, RsItem* first, uint count, RsItem* value)
     {
-        Module1.adh(first, count, value, (NativeCopyHelperFour*)((nint)vector + 8));
+        Module1.FillRsItems(first, count, value, (NativeCopyHelperFour*)((nint)vector + 8));
         RsItem* result = (RsItem*)((nint)first + (int)(count * 8u));
         return result;
     }
@@ -2501,7 +2501,7 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// The iterator must have an owner, and its position must lie below the offset-16 field of the
-    /// object adj returns for it. A position equal to that field, the end position, is rejected.
+    /// object GetFzContainer returns for it. A position equal to that field, the end position, is rejected.
     /// </summary>
     internal static RrItem* GetQjCurrent(QjHandle* iter)
     {
@@ -2509,7 +2509,7 @@ internal unsafe partial class Module1
         {
             Module1.InvalidParameter();
         }
-        if ((uint)(*(int*)((nint)iter + 4)) >= (uint)(*(int*)((nint)Module1.adj((FzHandle*)iter) + 16)))
+        if ((uint)(*(int*)((nint)iter + 4)) >= (uint)(*(int*)((nint)Module1.GetFzContainer((FzHandle*)iter) + 16)))
         {
             Module1.InvalidParameter();
         }
@@ -2586,13 +2586,13 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Builds an empty tree around a sentinel obtained from ahy. The sentinel is flagged, and the
+    /// Builds an empty tree around a sentinel obtained from CreateQfSentinel. The sentinel is flagged, and the
     /// root (its parent slot), tail (left slot) and head (right slot) all point back at it. An
     /// empty tree is therefore one whose root is the sentinel.
     /// </summary>
     internal static void InitQf(QfTree* tree)
     {
-        *(nint*)((nint)tree + 24) = (nint)Module1.ahy(tree);
+        *(nint*)((nint)tree + 24) = (nint)Module1.CreateQfSentinel(tree);
         *Module1.GetSgBytes((SfTree.SfNode*)*(nint*)((nint)tree + 24)) = 1;
         *(nint*)Module1.GetQfRoot(tree) = *(nint*)((nint)tree + 24);
         *(nint*)Module1.GetQfTail(tree) = *(nint*)((nint)tree + 24);
@@ -2727,7 +2727,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Returns the fixed cap from GetRwMaxSize; ResizeRq sends larger counts to aed.
+    /// Returns the fixed cap from GetRwMaxSize; ResizeRq sends larger counts to ThrowRqTooLong.
     /// </summary>
     internal static uint GetRqCapacity(RqVector* vector)
     {
@@ -2737,7 +2737,7 @@ internal unsafe partial class Module1
 
     internal static void InitRrRange(RqVector* vector, RrItem* first, RrItem* last)
     {
-        Module1.adh(first, last, (NativeCopyHelperThree*)((nint)vector + 16));
+        Module1.DestroyRrRange(first, last, (NativeCopyHelperThree*)((nint)vector + 16));
     }
 
     internal static void ReleaseRwBlock(NativeCopyHelperThree* helper, RrItem* block, uint count)
@@ -2746,29 +2746,29 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// The block comes from adh with count; the helper argument is unused.
+    /// The block comes from AllocateItems with count; the helper argument is unused.
     /// </summary>
     internal static RrItem* AllocRrBlock(NativeCopyHelperThree* helper, uint count)
     {
-        RrItem* result = Module1.adh(count, (RrItem*)null);
+        RrItem* result = Module1.AllocateItems(count, (RrItem*)null);
         return result;
     }
 
     /// <summary>
-    /// Applies adi to the incoming owner first, then adj to the current one, and only then stores
-    /// both fields. Because adi comes first, assigning an item's own owner back to it reaches that
-    /// object with adi before adj. A null incoming owner skips adi, and a zero current owner skips
-    /// adj.
+    /// Applies AddNrUse to the incoming owner first, then ReleaseNrUse to the current one, and only then stores
+    /// both fields. Because AddNrUse comes first, assigning an item's own owner back to it reaches that
+    /// object with AddNrUse before ReleaseNrUse. A null incoming owner skips AddNrUse, and a zero current owner skips
+    /// ReleaseNrUse.
     /// </summary>
     internal static void SetSsOwner(SsHandle* handle, QwHandle* value, NrHandle* owner)
     {
         if (owner != null)
         {
-            Module1.adi(owner);
+            Module1.AddNrUse(owner);
         }
         if (*(int*)((nint)handle + 4) != 0)
         {
-            Module1.adj((NrHandle*)*(int*)((nint)handle + 4));
+            Module1.ReleaseNrUse((NrHandle*)*(int*)((nint)handle + 4));
         }
         *(int*)((nint)handle + 4) = (int)owner;
         *(int*)handle = (int)value;
@@ -2782,7 +2782,7 @@ internal unsafe partial class Module1
 
     internal static void InitRsRange(RuVector* vector, RsItem* first, RsItem* last)
     {
-        Module1.adh(first, last, (NativeCopyHelperFour*)((nint)vector + 8));
+        Module1.DestroyRsRange(first, last, (NativeCopyHelperFour*)((nint)vector + 8));
     }
 
     internal static void ReleaseSaBlock(NativeCopyHelperFour* helper, RsItem* block, uint count)
@@ -2792,7 +2792,7 @@ internal unsafe partial class Module1
 
     internal static RsItem* AllocRsBlock(NativeCopyHelperFour* helper, uint count)
     {
-        RsItem* result = Module1.adh(count, (RsItem*)null);
+        RsItem* result = Module1.AllocateItems(count, (RsItem*)null);
         return result;
     }
 
@@ -2858,7 +2858,7 @@ internal unsafe partial class Module1
         {
             Module1.InvalidParameter();
         }
-        if ((uint)(*(int*)((nint)iter + 4)) >= (uint)(*(int*)((nint)Module1.adj((FzHandle*)iter) + 16)))
+        if ((uint)(*(int*)((nint)iter + 4)) >= (uint)(*(int*)((nint)Module1.GetFzContainer((FzHandle*)iter) + 16)))
         {
             Module1.InvalidParameter();
         }
@@ -3014,11 +3014,11 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// The block comes from adh with count; the helper argument is unused.
+    /// The block comes from AllocateItems with count; the helper argument is unused.
     /// </summary>
     internal static CuHandle* AllocCuBlock(SwHandle* helper, uint count)
     {
-        CuHandle* result = Module1.adh(count, (CuHandle*)null);
+        CuHandle* result = Module1.AllocateItems(count, (CuHandle*)null);
         return result;
     }
 
@@ -3128,7 +3128,7 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// Zeroes the target first so that SetSsOwner does not pass leftover bytes in fresh memory to
-    /// adj as an old owner.
+    /// ReleaseNrUse as an old owner.
     /// </summary>
     [System.Runtime.CompilerServices.SpecialName]
     internal static RsItem* CopyConstructRsItem(RsItem* target, RsItem* source)
@@ -3149,7 +3149,7 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// Moves by offset items of 36 bytes in either direction. The new position must stay between
-    /// the offset-12 and offset-16 fields of the object adj returns, both ends included. For
+    /// the offset-12 and offset-16 fields of the object GetFzContainer returns, both ends included. For
     /// example, offset -2 moves 72 bytes back.
     /// </summary>
     internal static QjHandle* AdvanceQj(QjHandle* iter, int offset)
@@ -3158,7 +3158,7 @@ internal unsafe partial class Module1
         {
             Module1.InvalidParameter();
         }
-        if ((uint)(*(int*)((nint)iter + 4) + offset * 36) > (uint)(*(int*)((nint)Module1.adj((FzHandle*)iter) + 16)) || (uint)(*(int*)((nint)iter + 4) + offset * 36) < (uint)(*(int*)((nint)Module1.adj((FzHandle*)iter) + 12)))
+        if ((uint)(*(int*)((nint)iter + 4) + offset * 36) > (uint)(*(int*)((nint)Module1.GetFzContainer((FzHandle*)iter) + 16)) || (uint)(*(int*)((nint)iter + 4) + offset * 36) < (uint)(*(int*)((nint)Module1.GetFzContainer((FzHandle*)iter) + 12)))
         {
             Module1.InvalidParameter();
         }
@@ -3258,11 +3258,11 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// The node block comes from adh with count; the helper argument is unused.
+    /// The node block comes from AllocateItems with count; the helper argument is unused.
     /// </summary>
     internal static SfTree.SfNode* AllocSgBlock(SxHandle* helper, uint count)
     {
-        SfTree.SfNode* result = Module1.adh(count, (SfTree.SfNode*)null);
+        SfTree.SfNode* result = Module1.AllocateItems(count, (SfTree.SfNode*)null);
         return result;
     }
 
@@ -3292,7 +3292,7 @@ internal unsafe partial class Module1
         {
             Module1.InvalidParameter();
         }
-        if ((uint)(*(int*)((nint)iter + 4) + offset * 8) > (uint)(*(int*)((nint)Module1.adj((FzHandle*)iter) + 16)) || (uint)(*(int*)((nint)iter + 4) + offset * 8) < (uint)(*(int*)((nint)Module1.adj((FzHandle*)iter) + 12)))
+        if ((uint)(*(int*)((nint)iter + 4) + offset * 8) > (uint)(*(int*)((nint)Module1.GetFzContainer((FzHandle*)iter) + 16)) || (uint)(*(int*)((nint)iter + 4) + offset * 8) < (uint)(*(int*)((nint)Module1.GetFzContainer((FzHandle*)iter) + 12)))
         {
             Module1.InvalidParameter();
         }
@@ -3333,7 +3333,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Copies the source's Qw pointer and owner into target through SetSsOwner, so the adi-then-adj
+    /// Copies the source's Qw pointer and owner into target through SetSsOwner, so the AddNrUse-then-ReleaseNrUse
     /// order applies.
     /// </summary>
     internal static void AssignSsFromSs(SsHandle* target, SsHandle* source)
@@ -3346,12 +3346,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Moves the range through adj with the vector's allocator helper at byte 16, and returns what
-    /// adj returns.
+    /// Moves the range through CopyRrLoop with the vector's allocator helper at byte 16, and returns what
+    /// CopyRrLoop returns.
     /// </summary>
     internal static RrItem* MoveRrRange(RqVector* vector, RrItem* first, RrItem* last, RrItem* destination)
     {
-        RrItem* result = Module1.adj(first, last, destination, (NativeCopyHelperThree*)((nint)vector + 16));
+        RrItem* result = Module1.CopyRrLoop(first, last, destination, (NativeCopyHelperThree*)((nint)vector + 16));
         return result;
     }
 
@@ -3361,12 +3361,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Moves the range through adh with the vector's allocator helper at byte 8, and returns what
-    /// adh returns.
+    /// Moves the range through CopyRsRange with the vector's allocator helper at byte 8, and returns what
+    /// CopyRsRange returns.
     /// </summary>
     internal static RsItem* MoveRsRange(RuVector* vector, RsItem* first, RsItem* last, RsItem* destination)
     {
-        RsItem* result = Module1.adh(first, last, destination, (NativeCopyHelperFour*)((nint)vector + 8));
+        RsItem* result = Module1.CopyRsRange(first, last, destination, (NativeCopyHelperFour*)((nint)vector + 8));
         return result;
     }
 
@@ -3429,12 +3429,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Resets the item, then hands it and value to adh.
+    /// Resets the item, then hands it and value to CreateRsOwner.
     /// </summary>
     internal static RsItem* SetRsQw(RsItem* item, QwHandle* value)
     {
         Module1.ResetSs((SsHandle*)item);
-        Module1.adh(item, value);
+        Module1.CreateRsOwner(item, value);
         return item;
     }
 
@@ -3494,7 +3494,7 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// Walks [first, last) in 8-byte steps. ReleaseSaItem leads to DisposeRsItem, which passes each
-    /// owner to adj without freeing item memory, because flags is 0.
+    /// owner to ReleaseNrUse without freeing item memory, because flags is 0.
     /// </summary>
     internal static void MoveRsLoop(RsItem* first, RsItem* last, NativeCopyHelperFour* helper, QpResult tag)
     {
@@ -3516,7 +3516,7 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// Assigns source to every item in [first, last). Each assignment goes through SetSsOwner, so
-    /// source's owner receives one adi per item.
+    /// source's owner receives one AddNrUse per item.
     /// </summary>
     internal static void MoveRsBetween(RsItem* first, RsItem* last, RsItem* source)
     {
@@ -3540,11 +3540,11 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Forwards the range to adh; the helper is unused.
+    /// Forwards the range to DestroyRrRange; the helper is unused.
     /// </summary>
     internal static void ReleaseRwRange(NativeCopyHelperThree* helper, RrItem* first, RrItem* last)
     {
-        Module1.adh(first, last);
+        Module1.DestroyRrRange(first, last);
     }
 
     internal static void ReleaseRwItem(NativeCopyHelperThree* helper, RrItem* item)
@@ -3553,11 +3553,11 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Forwards the range to ahz; the helper is unused.
+    /// Forwards the range to DestroyRsRange; the helper is unused.
     /// </summary>
     internal static void ReleaseSaRange(NativeCopyHelperFour* helper, RsItem* first, RsItem* last)
     {
-        Module1.ahz(first, last);
+        Module1.DestroyRsRange(first, last);
     }
 
     internal static void ReleaseSaItem(NativeCopyHelperFour* helper, RsItem* item)
@@ -3566,11 +3566,11 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Forwards to adh; the category and tag arguments are unused.
+    /// Forwards to CopyRrRange; the category and tag arguments are unused.
     /// </summary>
     internal static RrItem* MoveRrFull(RrItem* first, RrItem* last, RrItem* destination, NativeCopyHelperThree* helper, QqResult category, HaTag tag)
     {
-        RrItem* result = Module1.adh(first, last, destination, helper);
+        RrItem* result = Module1.CopyRrRange(first, last, destination, helper);
         return result;
     }
 
@@ -3655,7 +3655,7 @@ internal unsafe partial class Module1
 
     internal static void DisposeTfHandle(TfHandle* handle)
     {
-        Module1.ade((NrHandle*)handle);
+        Module1.DeleteNrOwner((NrHandle*)handle);
     }
 
     /// <summary>
@@ -3686,7 +3686,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Swaps the owner fields and then the Qw pointers. Neither adi nor adj runs, so owners move
+    /// Swaps the owner fields and then the Qw pointers. Neither AddNrUse nor ReleaseNrUse runs, so owners move
     /// with their items unchanged.
     /// </summary>
     internal static void SwapSsPointers(SsHandle* first, SsHandle* second)

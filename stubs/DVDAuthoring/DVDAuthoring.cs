@@ -28,8 +28,8 @@ static unsafe class DVDAuthoring
     sealed class Project
     {
         public string Work;
-        public HpHandle.hq Standard;
-        public HpHandle.hr Callbacks;
+        public HpHandle.VideoStandard Standard;
+        public HpHandle.Callbacks Callbacks;
         public List<Title> Titles = new List<Title>();
         public List<Menu> Menus = new List<Menu>();
         public List<RrItem> Buttons = new List<RrItem>();
@@ -159,7 +159,7 @@ static unsafe class DVDAuthoring
 
     // The project.
 
-    public static int CreateHp(PwHandle* path, HpHandle.hq first, HpHandle.hr second, HpHandle* project)
+    public static int CreateHp(PwHandle* path, HpHandle.VideoStandard first, HpHandle.Callbacks second, HpHandle* project)
     {
         var x = new Project { Work = Text(path), Standard = first, Callbacks = second };
         project->value = GCHandle.ToIntPtr(GCHandle.Alloc(x));

@@ -94,7 +94,7 @@ namespace melvimex.DVDWriter
                 Module1.SetRnCallback(Module1.AllocRnHandle(&h->progress), this.raise_Progress_sender);
                 Module1.SetRoPredicate(Module1.AllocRoHandle(&h->cancelled), isCancelled);
                 Module1.ResetRdState(&h->smoothing);
-                HpHandle.hr callbacks;
+                HpHandle.Callbacks callbacks;
                 callbacks.context = h;
                 callbacks.progress = (delegate*<void*, uint, uint, double, int>)&onEngineProgress;
                 callbacks.message = (delegate*<void*, char*, void>)&onEngineMessage;
@@ -102,7 +102,7 @@ namespace melvimex.DVDWriter
                 Module1.AllocUnicodeString(&work, Path.GetTempPath());
                 try
                 {
-                    Module1.ThrowIfFailed(Module1.CreateHp((PwHandle*)&work, (HpHandle.hq)videoType, callbacks, &h->project));
+                    Module1.ThrowIfFailed(Module1.CreateHp((PwHandle*)&work, (HpHandle.VideoStandard)videoType, callbacks, &h->project));
                 }
                 finally
                 {
