@@ -277,9 +277,9 @@ namespace Tests
 			try
 			{
 				*(IntPtr*)(parser + 266792) = (IntPtr)(stream + 12);
-				Assert.Equal((IntPtr)(stream + 6), (IntPtr)Native.FindStartCode((enc::lp*)parser, stream));
-				Assert.Equal((IntPtr)(stream + 10), (IntPtr)Native.FindStartCode((enc::lp*)parser, stream + 6));
-				Assert.Equal(IntPtr.Zero, (IntPtr)Native.FindStartCode((enc::lp*)parser, stream + 10));
+				Assert.Equal((IntPtr)(stream + 6), (IntPtr)Native.FindStartCode((enc::H264Parser*)parser, stream));
+				Assert.Equal((IntPtr)(stream + 10), (IntPtr)Native.FindStartCode((enc::H264Parser*)parser, stream + 6));
+				Assert.Equal(IntPtr.Zero, (IntPtr)Native.FindStartCode((enc::H264Parser*)parser, stream + 10));
 			}
 			finally
 			{
@@ -290,7 +290,7 @@ namespace Tests
 			int* state = stackalloc int[6];
 			byte* slice = stackalloc byte[4] { 0, 1, 0, 0 };
 			state[0] = 0; state[1] = 14;
-			Native.UpdateMotionPrediction((enc::od*)state, (enc::od.oe*)slice, 2, 1, 0);
+			Native.UpdateMotionPrediction((enc::PocState*)state, (enc::PocState.SliceFlags*)slice, 2, 1, 0);
 			Assert.Equal((18, 19, 16, 2), (state[4], state[5], state[0], state[1]));
 		}
 
@@ -306,7 +306,7 @@ namespace Tests
 				Assert.Equal((8, 0, 12), (deque.getCount(), deque.getEmptyCount(), deque.getTotalCount()));
 			}
 
-			var ring = Native.cqe((enc::DequeNative*)Native.cqf(32u), 4);
+			var ring = Native.ConstructDeque((enc::DequeNative*)Native.AllocateHeap(32u), 4);
 			short* input = stackalloc short[] { 1, -2, 3, 4, 5 };
 			int* output = stackalloc int[4];
 			Native.PushBackShorts(ring, input, 3, 2);

@@ -12,9 +12,9 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Builds the ring in the 32 bytes at memory with room for count slots, all counters zero.
 	/// </summary>
-	internal static DequeNative* cqe(DequeNative* memory, int count)
+	internal static DequeNative* ConstructDeque(DequeNative* memory, int count)
 	{
-		*(nint*)memory = (nint)cqf((uint)count * 4u);
+		*(nint*)memory = (nint)AllocateHeap((uint)count * 4u);
 		*(int*)((nint)memory + 8) = count;
 		ResetDequeIndices(memory);
 		*(byte*)((nint)memory + 28) = 0;
@@ -23,14 +23,14 @@ internal unsafe partial class Module1
 
 	internal static void DestroyDeque(DequeNative* deque)
 	{
-		cqw((void*)*(nint*)deque);
-		cqw(deque);
+		FreeHeap((void*)*(nint*)deque);
+		FreeHeap(deque);
 	}
 
 	/// <summary>
 	/// Pushes count zero slots with the same clamping and wrapping as the PushBack methods.
 	/// </summary>
-	internal static void cyt(DequeNative* deque, int count)
+	internal static void PushSilence(DequeNative* deque, int count)
 	{
 		int freeCount = *(int*)((nint)deque + 8) - *(int*)((nint)deque + 20);
 		int pushCount = Math.Min(count, freeCount);

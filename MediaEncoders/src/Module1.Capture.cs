@@ -40,7 +40,7 @@ internal unsafe partial class Module1
 		return (CaptureState)GCHandle.FromIntPtr(*(IntPtr*)device).Target;
 	}
 
-	internal static NativeCaptureDevice* cqe(NativeCaptureDevice* memory, DShowCapture owner)
+	internal static NativeCaptureDevice* ConstructCaptureDevice(NativeCaptureDevice* memory, DShowCapture owner)
 	{
 		ClearBytes(memory, 112);
 		*(IntPtr*)memory = GCHandle.ToIntPtr(GCHandle.Alloc(new CaptureState()));
@@ -64,7 +64,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The devices of a category, friendly name to itself.
 	/// </summary>
-	internal static SortedList<string, string> cqe(NativeCaptureDevice* device, CaptureCategory category)
+	internal static SortedList<string, string> EnumerateCaptureDevices(NativeCaptureDevice* device, CaptureCategory category)
 	{
 		SortedList<string, string> devices = new SortedList<string, string>();
 		foreach (string name in DShow.EnumCaptureDevices(category == CaptureCategory.Video))
@@ -75,13 +75,13 @@ internal unsafe partial class Module1
 	}
 
 	// the output file of a video device's recording (null: preview only)
-	internal static void cqe(NativeCaptureDevice* device, string outputPath)
+	internal static void SetCaptureOutputPath(NativeCaptureDevice* device, string outputPath)
 	{
 		GetCaptureState(device).OutputPath = outputPath;
 	}
 
 	// a command to the device's transport
-	internal static void cqe(NativeCaptureDevice* device, int command)
+	internal static void SetCaptureTransportMode(NativeCaptureDevice* device, int command)
 	{
 		CaptureState state = GetCaptureState(device);
 		if (state.Source != null && *(int*)((nint)device + 52) != 0)
@@ -91,7 +91,7 @@ internal unsafe partial class Module1
 	}
 
 	// the output file of a sound recording and its bitrate index
-	internal static void cqe(NativeCaptureDevice* device, string outputPath, uint bitrateIndex)
+	internal static void SetCaptureAudioOutput(NativeCaptureDevice* device, string outputPath, uint bitrateIndex)
 	{
 		CaptureState state = GetCaptureState(device);
 		state.OutputPath = outputPath;
@@ -99,7 +99,7 @@ internal unsafe partial class Module1
 	}
 
 	// a new choice of devices: the running graph ends (a recording closes)
-	internal static void cqe(NativeCaptureDevice* device, string videoDevice, string audioDevice)
+	internal static void SelectCaptureDevices(NativeCaptureDevice* device, string videoDevice, string audioDevice)
 	{
 		CaptureState state = GetCaptureState(device);
 		StopCaptureGraph(state);
@@ -107,12 +107,12 @@ internal unsafe partial class Module1
 		state.AudioDevice = audioDevice;
 	}
 
-	internal static void cqe(NativeCaptureDevice* device, Texture texture)
+	internal static void SetCaptureOutputTexture(NativeCaptureDevice* device, Texture texture)
 	{
 		GetCaptureState(device).Texture = texture;
 	}
 
-	internal static void cqe(NativeCaptureDevice* device, AudioPacket packet)
+	internal static void SetCaptureOutputPacket(NativeCaptureDevice* device, AudioPacket packet)
 	{
 		GetCaptureState(device).Packet = packet;
 	}
@@ -121,7 +121,7 @@ internal unsafe partial class Module1
 	/// Builds and runs the graph for the chosen device: preview of every stream, and the
 	/// recording when there is an output file. A video size other than the last one is reported.
 	/// </summary>
-	internal static void cpw(NativeCaptureDevice* device)
+	internal static void RunCaptureGraph(NativeCaptureDevice* device)
 	{
 		CaptureState state = GetCaptureState(device);
 		DShow.MediaType lastVideo = state.Video;
@@ -249,8 +249,8 @@ internal unsafe partial class Module1
 			if (packet != null)
 			{
 				int count = sample.Data.Length / (type.BitsPerSample / 8);
-				cqw(packet.samples);
-				packet.samples = (int*)cqf((uint)count * 4u);
+				FreeHeap(packet.samples);
+				packet.samples = (int*)AllocateHeap((uint)count * 4u);
 				packet.sampleCount = count / type.Channels;
 				packet.timeStamp = sample.Start * 100;
 				if (type.BitsPerSample == 8)
@@ -284,7 +284,7 @@ internal unsafe partial class Module1
 	/// The grab information: the formats of the chosen device's streams, boxed; null before a
 	/// graph has been built.
 	/// </summary>
-	internal static ValueType cqf(NativeCaptureDevice* device)
+	internal static ValueType GetCaptureGrabInfo(NativeCaptureDevice* device)
 	{
 		CaptureState state = GetCaptureState(device);
 		if (state.Video == null && state.Audio == null)
@@ -305,7 +305,7 @@ internal unsafe partial class Module1
 		return info;
 	}
 
-	internal static ColorFmt cqg(NativeCaptureDevice* device)
+	internal static ColorFmt GetCaptureVideoFormat(NativeCaptureDevice* device)
 	{
 		CaptureState state = GetCaptureState(device);
 		ColorFmt format;
@@ -375,6 +375,6 @@ internal unsafe partial class Module1
 			DShow.WaitForCompletion(control, -1, &eventCode);
 		}
 		DShow.SetTransportMode(deck, TransportStop);
-		cpw(device);
+		RunCaptureGraph(device);
 	}
 }

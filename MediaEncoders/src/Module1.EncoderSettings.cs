@@ -26,9 +26,9 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static DeviceState.yk* GetSubState(DeviceState* state)
+	internal unsafe static DeviceState.SubState* GetSubState(DeviceState* state)
 	{
-		return (DeviceState.yk*)((nint)state + 224);
+		return (DeviceState.SubState*)((nint)state + 224);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -57,12 +57,12 @@ internal partial class Module1
 
 	internal unsafe static void FreeHandle(NativeHandle* handle)
 	{
-		cqw(*(int*)handle);
+		FreeHeap(*(int*)handle);
 	}
 
 	internal unsafe static NativeHandle* AllocateHandle(NativeHandle* handle, NativeTag* tag)
 	{
-		void* memory = cqf(4u);
+		void* memory = AllocateHeap(4u);
 		Item* item;
 		Item* allocated = (Item*)memory;
 		bool constructed = false;
@@ -83,7 +83,7 @@ internal partial class Module1
 		{
 			if (!constructed)
 			{
-				cpz((void*)allocated, memory);
+				PlacementDelete((void*)allocated, memory);
 			}
 		}
 		*(int*)handle = (int)item;
@@ -92,17 +92,17 @@ internal partial class Module1
 
 	internal unsafe static void ReleaseResourceBlock(ResourceHolder* holder, ResourceOwner.ResourceEntry* entry, uint count)
 	{
-		cqw((void*)entry);
+		FreeHeap((void*)entry);
 	}
 
 	internal unsafe static ResultCode ForwardChannelStatus(ChannelHandle* channel, ChannelArgs* args)
 	{
-		return cqg(*(int*)((nint)channel + 4), args);
+		return GetChannelStatus(*(int*)((nint)channel + 4), args);
 	}
 
 	internal unsafe static ResultCode ApplyEncoderSetting(Encoder* encoder, int* value)
 	{
-		cqe(*(int*)((nint)encoder + 432), value);
+		SetEncoderValue(*(int*)((nint)encoder + 432), value);
 		return (ResultCode)0;
 	}
 
@@ -120,34 +120,34 @@ internal partial class Module1
 		}
 		guard = (LockGuard*)((nint)encoder + 552);
 		EnterLock(guard);
-		cqe(encoder);
+		ResetEncoderCore(encoder);
 		LeaveLock(guard);
 		return (ResultCode)0;
 	}
 
 	internal unsafe static void FreeNodeHandle(NodeHandle* handle)
 	{
-		cqw(*(int*)handle);
+		FreeHeap(*(int*)handle);
 	}
 
 	internal unsafe static void FreeListHandle(ListHandle* handle)
 	{
-		cqw(*(int*)handle);
+		FreeHeap(*(int*)handle);
 	}
 
-	internal unsafe static void FreeListView(aav* view)
+	internal unsafe static void FreeListView(ListViewHandle* view)
 	{
-		cqw(*(int*)view);
+		FreeHeap(*(int*)view);
 	}
 
-	internal unsafe static void FreeNodeView(aaz* view)
+	internal unsafe static void FreeNodeView(NodeViewHandle* view)
 	{
-		cqw(*(int*)view);
+		FreeHeap(*(int*)view);
 	}
 
 	internal unsafe static NodeHandle* AllocateNode(NodeHandle* handle, NativeItem* item)
 	{
-		void* memory = cqf(4u);
+		void* memory = AllocateHeap(4u);
 		Item* node;
 		Item* allocated = (Item*)memory;
 		bool constructed = false;
@@ -168,7 +168,7 @@ internal partial class Module1
 		{
 			if (!constructed)
 			{
-				cpz((void*)allocated, memory);
+				PlacementDelete((void*)allocated, memory);
 			}
 		}
 		*(int*)handle = (int)node;
@@ -177,12 +177,12 @@ internal partial class Module1
 
 	internal unsafe static void ReleaseNodeBlock(NodeBlockHolder* holder, ListBlockOwner.BlockEntry* entry, uint count)
 	{
-		cqw((void*)entry);
+		FreeHeap((void*)entry);
 	}
 
 	internal unsafe static ListHandle* AllocateList(ListHandle* handle, NativeNode* node)
 	{
-		void* memory = cqf(4u);
+		void* memory = AllocateHeap(4u);
 		Item* list;
 		Item* allocated = (Item*)memory;
 		bool constructed = false;
@@ -203,7 +203,7 @@ internal partial class Module1
 		{
 			if (!constructed)
 			{
-				cpz((void*)allocated, memory);
+				PlacementDelete((void*)allocated, memory);
 			}
 		}
 		*(int*)handle = (int)list;
@@ -212,7 +212,7 @@ internal partial class Module1
 
 	internal unsafe static void ReleaseListBlock(ListBlockHolder* holder, ListOwner.ListEntry* entry, uint count)
 	{
-		cqw((void*)entry);
+		FreeHeap((void*)entry);
 	}
 
 	internal unsafe static void ClearElementBuffer(ElementBuffer* buffer)
@@ -221,8 +221,8 @@ internal partial class Module1
 		if (first != 0u)
 		{
 			ItemRef tag = default(ItemRef);
-			cqe(first, *(int*)((nint)buffer + 16), (NativeValue*)((nint)buffer + 8), tag);
-			cqw(*(int*)((nint)buffer + 12));
+			DestroyRange(first, *(int*)((nint)buffer + 16), (NativeValue*)((nint)buffer + 8), tag);
+			FreeHeap(*(int*)((nint)buffer + 12));
 		}
 		*(int*)((nint)buffer + 12) = 0;
 		*(int*)((nint)buffer + 16) = 0;
@@ -231,18 +231,18 @@ internal partial class Module1
 
 	internal unsafe static void ReleaseItemArray(NativeRef* owner, ItemPointer** items, uint count)
 	{
-		cqw((void*)items);
+		FreeHeap((void*)items);
 	}
 
 	internal unsafe static void AppendElementRange(ElementBuffer* buffer, NativeBlock* first, NativeBlock* last)
 	{
 		ItemRef tag = default(ItemRef);
-		cqe(first, last, (NativeValue*)((nint)buffer + 8), tag);
+		DestroyRange(first, last, (NativeValue*)((nint)buffer + 8), tag);
 	}
 
 	internal unsafe static void ReleaseElements(NativeValue* owner, NativeBlock* elements, uint count)
 	{
-		cqw((void*)elements);
+		FreeHeap((void*)elements);
 	}
 
 	internal unsafe static ItemPointer** CopyItemPointers(ArrayCopier* copier, ItemPointer** dest, uint count, ItemPointer** value)
@@ -271,7 +271,7 @@ internal partial class Module1
 		nint end = byteCount + (nint)dest;
 		if (itemCount > 0u)
 		{
-			cqe((void*)dest, (uint)byteCount, (void*)first, (uint)byteCount);
+			MoveMemoryBlock((void*)dest, (uint)byteCount, (void*)first, (uint)byteCount);
 		}
 		return (ItemPointer**)end;
 	}
@@ -285,7 +285,7 @@ internal partial class Module1
 		destBegin = (ItemPointer**)((nint)destEnd - byteCount);
 		if (itemCount > 0)
 		{
-			cqe((void*)destBegin, (uint)byteCount, (void*)first, (uint)byteCount);
+			MoveMemoryBlock((void*)destBegin, (uint)byteCount, (void*)first, (uint)byteCount);
 		}
 		return destBegin;
 	}
@@ -338,7 +338,7 @@ internal partial class Module1
 		{
 			if (target != null)
 			{
-				cqg(target, source);
+				CopyConstructByteVector(target, source);
 			}
 			constructed = true;
 		}
@@ -346,7 +346,7 @@ internal partial class Module1
 		{
 			if (!constructed)
 			{
-				cpz((void*)allocated, memory);
+				PlacementDelete((void*)allocated, memory);
 			}
 		}
 	}
@@ -367,7 +367,7 @@ internal partial class Module1
 			newSize = sourceEnd - sourceBegin;
 			if (newSize == 0u)
 			{
-				dah(target);
+				ClearByteVector(target);
 			}
 			else
 			{
@@ -399,7 +399,7 @@ internal partial class Module1
 					{
 						if (first != 0u)
 						{
-							cqw(first);
+							FreeHeap(first);
 						}
 						uint required = (uint)(*(int*)((nint)source + 16) - *(int*)((nint)source + 12));
 						if (TryAllocate(target, required))
@@ -419,7 +419,7 @@ internal partial class Module1
 		nint end = (int)count + (nint)dest;
 		if (count > 0u)
 		{
-			cqe((void*)dest, count, (void*)first, count);
+			MoveMemoryBlock((void*)dest, count, (void*)first, count);
 		}
 		return (byte*)end;
 	}
@@ -429,7 +429,7 @@ internal partial class Module1
 		uint value = (uint)(*(int*)segment);
 		if (value != 0u)
 		{
-			cqx(value);
+			FreeHeapAddress(value);
 		}
 		*(int*)segment = 0;
 	}
@@ -730,17 +730,17 @@ internal partial class Module1
 
 	internal unsafe static void ReleaseRef(RefHandle* handle)
 	{
-		cqe(*(int*)handle);
+		ReleaseComReference(*(int*)handle);
 	}
 
 	internal unsafe static void ReleaseSegmentRef(SegmentRef* segment)
 	{
-		cqe((DataSource*)segment);
+		ReleaseDataSource((DataSource*)segment);
 	}
 
 	internal unsafe static ResultCode SetReferenceClock(Channel* channel, ClockRef* clock)
 	{
-		cqg((Channel*)((nint)channel - 156), clock);
+		SetChannelClock((Channel*)((nint)channel - 156), clock);
 		return (ResultCode)0;
 	}
 
@@ -835,7 +835,7 @@ internal partial class Module1
 
 	internal unsafe static void ReleaseDr(DrHandle* handle)
 	{
-		cqa((SegmentStorage*)handle);
+		DestroySegmentStorage((SegmentStorage*)handle);
 	}
 
 	internal unsafe static int QueryValue(Query* query, uint index, ValueArg* value)
@@ -954,13 +954,13 @@ internal partial class Module1
 		if (*(int*)((nint)session + 200) == 0)
 		{
 			HeaderBlock* header;
-			HeaderBlock* memory = (HeaderBlock*)cqf(40u);
+			HeaderBlock* memory = (HeaderBlock*)AllocateHeap(40u);
 			bool constructed = false;
 			try
 			{
 				if (memory != null)
 				{
-					header = (HeaderBlock*)cqg(memory);
+					header = (HeaderBlock*)ConstructHeaderBlock(memory);
 				}
 				else
 				{
@@ -972,7 +972,7 @@ internal partial class Module1
 			{
 				if (!constructed)
 				{
-					cqw((void*)memory);
+					FreeHeap((void*)memory);
 				}
 			}
 			*(int*)((nint)session + 200) = (int)header;
@@ -1029,7 +1029,7 @@ internal partial class Module1
 		{
 			return (ResultCode)(-3);
 		}
-		byte* data = (byte*)cqe(size + 32u, 1u);
+		byte* data = (byte*)AllocateZeroed(size + 32u, 1u);
 		if (data == null)
 		{
 			return (ResultCode)(-4);
@@ -1072,7 +1072,7 @@ internal partial class Module1
 	{
 		if (header != null && 1179014466 == *(int*)header)
 		{
-			cqe(header);
+			FreeHeapBlock(header);
 			return (ResultCode)0;
 		}
 		return (ResultCode)(-6);

@@ -1,7 +1,7 @@
 /*
  * The part's own DirectShow source for export, and the graph steps the encoders share, over the
- * DirectShow and codec stand-ins. The push source (rd) keeps the stand-in's source filter at 0
- * and its pins at 112 (video, rf) and 120 (audio, rg). A video pin keeps its stand-in pin at 0,
+ * DirectShow and codec stand-ins. The push source (ExportSource) keeps the stand-in's source filter at 0
+ * and its pins at 112 (video, ExportVideoPin) and 120 (audio, rg). A video pin keeps its stand-in pin at 0,
  * the frame rate (double) at 8 and the frames delivered at 16 (the time source that
  * GetNextTimestamps reads), and a frame buffer at 24 of the size at 32: WriteVideoData copies
  * each surface into it and delivers it with the frame's start and stop. An audio pin (the sink
@@ -41,30 +41,30 @@ internal unsafe partial class Module1
 	/// The push source with a video pin for frames of the given size, rate and format when video
 	/// is wanted, and an audio pin for 16-bit PCM of the given channels and rate when audio is.
 	/// </summary>
-	internal static rd* CreateExportSource(NativePlayerContext* graph, bool video, int width, int height, double fps, ColorFmt format, bool audio, int channels, int freq)
+	internal static ExportSource* CreateExportSource(NativePlayerContext* graph, bool video, int width, int height, double fps, ColorFmt format, bool audio, int channels, int freq)
 	{
-		rd* source = (rd*)cqe(128u, 1u);
+		ExportSource* source = (ExportSource*)AllocateZeroed(128u, 1u);
 		void* filter = DShow.CreateSource("Export Source");
 		*(void**)source = filter;
 		ThrowIfFailed(DShow.AddFilter(graph, filter, null), "add the export source");
 
 		if (video)
 		{
-			rf* pin = (rf*)cqe(40u, 1u);
+			ExportVideoPin* pin = (ExportVideoPin*)AllocateZeroed(40u, 1u);
 			*(void**)pin = DShow.CreateSourcePin(filter, new DShow.MediaType { Video = true, Width = width, Height = height, Subtype = format.ToString(), FramesPerSecond = fps }, null);
 			*(double*)((byte*)pin + 8) = fps;
-			*(rf**)((byte*)source + 112) = pin;
+			*(ExportVideoPin**)((byte*)source + 112) = pin;
 		}
 
 		if (audio)
 		{
-			AudioSink* pin = (AudioSink*)cqe(352u, 1u);
+			AudioSink* pin = (AudioSink*)AllocateZeroed(352u, 1u);
 			int capacity = channels * freq * 2 * AudioBufferSeconds;
 			nint sink = (nint)pin;
 			*(int*)((byte*)pin + 8) = channels;
 			*(int*)((byte*)pin + 12) = freq;
 			*(int*)((byte*)pin + 316) = CreateNativeHandle(0, 0, 0);
-			*(nint*)((byte*)pin + 320) = (nint)cqf((uint)capacity);
+			*(nint*)((byte*)pin + 320) = (nint)AllocateHeap((uint)capacity);
 			*(int*)((byte*)pin + 328) = capacity;
 			*(void**)pin = DShow.CreateSourcePin(filter, new DShow.MediaType { Channels = channels, SamplesPerSec = freq, BitsPerSample = 16 }, () => DeliverSoundData((AudioSink*)sink));
 			*(AudioSink**)((byte*)source + 120) = pin;
@@ -72,13 +72,13 @@ internal unsafe partial class Module1
 		return source;
 	}
 
-	internal static void* VideoPin(rd* source)
+	internal static void* VideoPin(ExportSource* source)
 	{
-		rf* pin = *(rf**)((byte*)source + 112);
+		ExportVideoPin* pin = *(ExportVideoPin**)((byte*)source + 112);
 		return null == pin ? null : *(void**)pin;
 	}
 
-	internal static void* AudioPin(rd* source)
+	internal static void* AudioPin(ExportSource* source)
 	{
 		AudioSink* pin = *(AudioSink**)((byte*)source + 120);
 		return null == pin ? null : *(void**)pin;
@@ -88,7 +88,7 @@ internal unsafe partial class Module1
 	/// The end of both streams: the video pin passes it on at once, the audio pin once its
 	/// streaming thread has handed on what is left in its buffer.
 	/// </summary>
-	static void EndOfStreamSource(rd* source)
+	static void EndOfStreamSource(ExportSource* source)
 	{
 		void* video = VideoPin(source);
 		if (null != video)
@@ -105,14 +105,14 @@ internal unsafe partial class Module1
 		}
 	}
 
-	static void DestroyExportSource(rd* source)
+	static void DestroyExportSource(ExportSource* source)
 	{
-		rf* video = *(rf**)((byte*)source + 112);
+		ExportVideoPin* video = *(ExportVideoPin**)((byte*)source + 112);
 		if (null != video)
 		{
 			DShow.Release(*(void**)video);
-			cqw((void*)*(nint*)((byte*)video + 24));
-			cqw(video);
+			FreeHeap((void*)*(nint*)((byte*)video + 24));
+			FreeHeap(video);
 		}
 		AudioSink* audio = *(AudioSink**)((byte*)source + 120);
 		if (null != audio)
@@ -120,25 +120,25 @@ internal unsafe partial class Module1
 			DShow.Release(*(void**)audio);
 			ReleaseLock((LockGuard*)((byte*)audio + 268));
 			CloseNativeHandle(*(int*)((byte*)audio + 316));
-			cqw((void*)*(nint*)((byte*)audio + 320));
-			cqw(audio);
+			FreeHeap((void*)*(nint*)((byte*)audio + 320));
+			FreeHeap(audio);
 		}
 		DShow.Release(*(void**)source);
-		cqw(source);
+		FreeHeap(source);
 	}
 
 	/// <summary>
 	/// Copies the surface (in the format the encoder asked for) into the pin's frame buffer and
 	/// delivers it stamped with the next frame's start and stop.
 	/// </summary>
-	internal static void WriteVideoData(rf* pin, SystemMemorySurface surface)
+	internal static void WriteVideoData(ExportVideoPin* pin, SystemMemorySurface surface)
 	{
 		int size = surface.GetPixelSize() * surface.Width * surface.Height;
 		byte** buffer = (byte**)((byte*)pin + 24);
 		if (*(int*)((byte*)pin + 32) < size)
 		{
-			cqw(*buffer);
-			*buffer = (byte*)cqf((uint)size);
+			FreeHeap(*buffer);
+			*buffer = (byte*)AllocateHeap((uint)size);
 			*(int*)((byte*)pin + 32) = size;
 		}
 		surface.copySurface(*buffer, size);
@@ -318,7 +318,7 @@ internal unsafe partial class Module1
 	/// Ends both streams, waits until the writers have everything, then stops and releases the
 	/// graph and the source; a second call finds nothing to do.
 	/// </summary>
-	internal static void EndExportGraph(ref NativePlayerContext* graph, ref rd* source, ref HandleValue* control, ref NativeAudioRenderer* events)
+	internal static void EndExportGraph(ref NativePlayerContext* graph, ref ExportSource* source, ref HandleValue* control, ref NativeAudioRenderer* events)
 	{
 		if (null == graph)
 		{
@@ -342,7 +342,7 @@ internal unsafe partial class Module1
 		}
 	}
 
-	static void ReleaseExportGraph(ref NativePlayerContext* graph, ref rd* source, ref HandleValue* control, ref NativeAudioRenderer* events)
+	static void ReleaseExportGraph(ref NativePlayerContext* graph, ref ExportSource* source, ref HandleValue* control, ref NativeAudioRenderer* events)
 	{
 		if (null != control)
 		{
@@ -369,32 +369,32 @@ internal unsafe partial class Module1
 	#endregion
 
 	#region Intel Media SDK
-	internal static rq* CreateSink()
+	internal static IntelExportSink* CreateSink()
 	{
-		return (rq*)cqe(32u, 1u);
+		return (IntelExportSink*)AllocateZeroed(32u, 1u);
 	}
 
-	internal static void RunSink(rq* sink)
+	internal static void RunSink(IntelExportSink* sink)
 	{
 		RunExportGraph(*(NativePlayerContext**)sink, ref *(HandleValue**)((byte*)sink + 16), ref *(NativeAudioRenderer**)((byte*)sink + 24));
 	}
 
-	internal static void EndSink(rq* sink)
+	internal static void EndSink(IntelExportSink* sink)
 	{
-		EndExportGraph(ref *(NativePlayerContext**)sink, ref *(rd**)((byte*)sink + 8), ref *(HandleValue**)((byte*)sink + 16), ref *(NativeAudioRenderer**)((byte*)sink + 24));
+		EndExportGraph(ref *(NativePlayerContext**)sink, ref *(ExportSource**)((byte*)sink + 8), ref *(HandleValue**)((byte*)sink + 16), ref *(NativeAudioRenderer**)((byte*)sink + 24));
 	}
 
 	/// <summary>
 	/// Stops and lets go of whatever the sink still holds, without waiting for the writers.
 	/// </summary>
-	internal static void DestroySink(rq* sink)
+	internal static void DestroySink(IntelExportSink* sink)
 	{
-		ReleaseExportGraph(ref *(NativePlayerContext**)sink, ref *(rd**)((byte*)sink + 8), ref *(HandleValue**)((byte*)sink + 16), ref *(NativeAudioRenderer**)((byte*)sink + 24));
+		ReleaseExportGraph(ref *(NativePlayerContext**)sink, ref *(ExportSource**)((byte*)sink + 8), ref *(HandleValue**)((byte*)sink + 16), ref *(NativeAudioRenderer**)((byte*)sink + 24));
 	}
 
 	internal static ConfigBlock* CreateConfigBlock()
 	{
-		return (ConfigBlock*)cqe(ConfigBlockSize, 1u);
+		return (ConfigBlock*)AllocateZeroed(ConfigBlockSize, 1u);
 	}
 
 	internal static void SetConfigBlock(NativeErrorInfo* encoder, ConfigBlock* config)
@@ -420,7 +420,7 @@ internal unsafe partial class Module1
 	/// Video through the named Intel encoder (with its parameters) to one file, audio through the
 	/// Intel AAC encoder to another; the audio file is written even when there is no audio.
 	/// </summary>
-	internal static void BuildSeparateFilesGraph(NativePlayerContext* graph, rd* source, string videoEncoder, ConfigBlock* config, string videoPath, string audioPath, int aacBitrate, bool increaseAudioFramerate)
+	internal static void BuildSeparateFilesGraph(NativePlayerContext* graph, ExportSource* source, string videoEncoder, ConfigBlock* config, string videoPath, string audioPath, int aacBitrate, bool increaseAudioFramerate)
 	{
 		NativeErrorInfo* video = null;
 		CreateIntelFilter(videoEncoder, &video);

@@ -41,7 +41,7 @@ internal unsafe partial class Module1
 	{
 	}
 
-	internal static void cqa(SegmentStorage* storage)
+	internal static void DestroySegmentStorage(SegmentStorage* storage)
 	{
 		DisposeStorage(storage);
 	}
@@ -147,33 +147,33 @@ internal unsafe partial class Module1
 	}
 
 	// an encoder setting, the encoder's reset, a COM release, a source's release
-	internal static void cqe(int encoder, int* value)
+	internal static void SetEncoderValue(int encoder, int* value)
 	{
 	}
 
-	internal static void cqe(Encoder* encoder)
+	internal static void ResetEncoderCore(Encoder* encoder)
 	{
 	}
 
-	internal static void cqe(int unknown)
+	internal static void ReleaseComReference(int unknown)
 	{
 	}
 
-	internal static void cqe(DataSource* source)
+	internal static void ReleaseDataSource(DataSource* source)
 	{
 	}
 
 	// destroying ranges of elements that own nothing
-	internal static void cqe(uint first, int last, NativeValue* allocator, ItemRef tag)
+	internal static void DestroyRange(uint first, int last, NativeValue* allocator, ItemRef tag)
 	{
 	}
 
-	internal static void cqe(NativeBlock* first, NativeBlock* last, NativeValue* allocator, ItemRef tag)
+	internal static void DestroyRange(NativeBlock* first, NativeBlock* last, NativeValue* allocator, ItemRef tag)
 	{
 	}
 
 	// copy-constructs a byte vector (begin, end and capacity at 12, 16 and 20)
-	internal static void cqg(NativeBlock* target, NativeBlock* source)
+	internal static void CopyConstructByteVector(NativeBlock* target, NativeBlock* source)
 	{
 		*(int*)((nint)target + 12) = 0;
 		*(int*)((nint)target + 16) = 0;
@@ -182,21 +182,21 @@ internal unsafe partial class Module1
 	}
 
 	// clear: the end goes back to the beginning
-	internal static void dah(NativeBlock* block)
+	internal static void ClearByteVector(NativeBlock* block)
 	{
 		*(int*)((nint)block + 16) = *(int*)((nint)block + 12);
 	}
 
-	internal static ResultCode cqg(int channel, ChannelArgs* args)
+	internal static ResultCode GetChannelStatus(int channel, ChannelArgs* args)
 	{
 		return ResultCode.Success;
 	}
 
-	internal static void cqg(Channel* channel, ClockRef* clock)
+	internal static void SetChannelClock(Channel* channel, ClockRef* clock)
 	{
 	}
 
-	internal static HeaderBlock* cqg(HeaderBlock* memory)
+	internal static HeaderBlock* ConstructHeaderBlock(HeaderBlock* memory)
 	{
 		ClearBytes(memory, 40);
 		return memory;

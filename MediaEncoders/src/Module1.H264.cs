@@ -13,7 +13,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// One bit; past the end of the data it reads 0.
 	/// </summary>
-	internal static bool cqe(BitReader* reader)
+	internal static bool ReadBit(BitReader* reader)
 	{
 		int position = *(int*)((byte*)reader + 12);
 		if (position >= *(int*)((byte*)reader + 8) << 3)
@@ -28,12 +28,12 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// A field of count bits (up to 32), most significant bit first.
 	/// </summary>
-	internal static uint cqe(BitReader* reader, int count)
+	internal static uint ReadFixedBits(BitReader* reader, int count)
 	{
 		uint value = 0u;
 		for (int i = 0; i < count; i++)
 		{
-			value = (value << 1) | (cqe(reader) ? 1u : 0u);
+			value = (value << 1) | (ReadBit(reader) ? 1u : 0u);
 		}
 		return value;
 	}
@@ -45,41 +45,41 @@ internal unsafe partial class Module1
 	static uint ReadExpGolombCode(BitReader* reader)
 	{
 		int zeros = 0;
-		while (!cqe(reader))
+		while (!ReadBit(reader))
 		{
 			if (++zeros > 31 || *(int*)((byte*)reader + 12) >= *(int*)((byte*)reader + 8) << 3)
 			{
 				return uint.MaxValue;
 			}
 		}
-		return (uint)((1ul << zeros) - 1ul + cqe(reader, zeros));
+		return (uint)((1ul << zeros) - 1ul + ReadFixedBits(reader, zeros));
 	}
 
 	/// <summary>
 	/// hrd_parameters(): the CPB count, the two scales, each CPB's bit rate, size and CBR flag
 	/// (ints at 12 and 140, bytes at 268, 32 of each) and the four delay lengths at 300 to 312.
 	/// </summary>
-	internal static void cqe(lp* parser, qx* hrd, BitReader* reader)
+	internal static void ParseHrdParameters(H264Parser* parser, HrdParameters* hrd, BitReader* reader)
 	{
 		byte* h = (byte*)hrd;
 		uint count = ReadBits(reader);
 		*(int*)h = (int)count;
-		*(int*)(h + 4) = (int)cqe(reader, 4);
-		*(int*)(h + 8) = (int)cqe(reader, 4);
+		*(int*)(h + 4) = (int)ReadFixedBits(reader, 4);
+		*(int*)(h + 8) = (int)ReadFixedBits(reader, 4);
 		for (uint i = 0; i <= count && i < 32u; i++)
 		{
 			*(int*)(h + 12 + i * 4) = (int)ReadBits(reader);
 			*(int*)(h + 140 + i * 4) = (int)ReadBits(reader);
-			*(h + 268 + i) = (byte)(cqe(reader) ? 1 : 0);
+			*(h + 268 + i) = (byte)(ReadBit(reader) ? 1 : 0);
 		}
-		*(int*)(h + 300) = (int)cqe(reader, 5);
-		*(int*)(h + 304) = (int)cqe(reader, 5);
-		*(int*)(h + 308) = (int)cqe(reader, 5);
-		*(int*)(h + 312) = (int)cqe(reader, 5);
+		*(int*)(h + 300) = (int)ReadFixedBits(reader, 5);
+		*(int*)(h + 304) = (int)ReadFixedBits(reader, 5);
+		*(int*)(h + 308) = (int)ReadFixedBits(reader, 5);
+		*(int*)(h + 312) = (int)ReadFixedBits(reader, 5);
 	}
 
 	#region picture entries
-	static void SwapEntries(ph* left, ph* right)
+	static void SwapEntries(H264PictureEntry* left, H264PictureEntry* right)
 	{
 		for (int i = 0; i < 16; i++)
 		{
@@ -90,21 +90,21 @@ internal unsafe partial class Module1
 	}
 
 	// the median of three entries in place, under each list's ordering
-	internal static void cqe(ph* first, ph* middle, ph* last, qf comparer)
+	internal static void MedianOfThree(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, PocDistanceComparer comparer)
 	{
 		if (ComparePocDistance(&comparer, middle, first)) SwapEntries(middle, first);
 		if (ComparePocDistance(&comparer, last, middle)) SwapEntries(last, middle);
 		if (ComparePocDistance(&comparer, middle, first)) SwapEntries(middle, first);
 	}
 
-	internal static void cqe(ph* first, ph* middle, ph* last, qg comparer)
+	internal static void MedianOfThree(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, SecondFieldComparer comparer)
 	{
 		if (IsLessThanSecondField(middle, first)) SwapEntries(middle, first);
 		if (IsLessThanSecondField(last, middle)) SwapEntries(last, middle);
 		if (IsLessThanSecondField(middle, first)) SwapEntries(middle, first);
 	}
 
-	internal static void cqe(ph* first, ph* middle, ph* last, qh comparer)
+	internal static void MedianOfThree(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, LowerPocComparer comparer)
 	{
 		if (IsLowerPoc(&comparer, middle, first)) SwapEntries(middle, first);
 		if (IsLowerPoc(&comparer, last, middle)) SwapEntries(last, middle);
@@ -112,7 +112,7 @@ internal unsafe partial class Module1
 	}
 
 	// by the smaller field order count, lowest first
-	internal static void cqe(ph* first, ph* middle, ph* last, qj comparer)
+	internal static void MedianOfThree(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, MinPocAscendingComparer comparer)
 	{
 		if (GetMinimumEntry(middle) < GetMinimumEntry(first)) SwapEntries(middle, first);
 		if (GetMinimumEntry(last) < GetMinimumEntry(middle)) SwapEntries(last, middle);
@@ -120,7 +120,7 @@ internal unsafe partial class Module1
 	}
 
 	// by the smaller field order count, highest first
-	internal static void cqe(ph* first, ph* middle, ph* last, qk comparer)
+	internal static void MedianOfThree(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, MinPocDescendingComparer comparer)
 	{
 		if (GetMinimumEntry(middle) > GetMinimumEntry(first)) SwapEntries(middle, first);
 		if (GetMinimumEntry(last) > GetMinimumEntry(middle)) SwapEntries(last, middle);
@@ -131,7 +131,7 @@ internal unsafe partial class Module1
 	/// Copies the 16-byte entries between two iterators (container at 0, position at 4) to
 	/// destination and answers the end of the copy.
 	/// </summary>
-	internal static ph* cqe(oz first, oz last, ph* destination, pk* allocator)
+	internal static H264PictureEntry* CopyPictureEntries(H264PictureInputIterator first, H264PictureInputIterator last, H264PictureEntry* destination, H264PictureAllocator* allocator)
 	{
 		byte* from = (byte*)*(int*)((byte*)&first + 4);
 		int bytes = *(int*)((byte*)&last + 4) - (int)from;
@@ -139,14 +139,14 @@ internal unsafe partial class Module1
 		{
 			MoveMemory(destination, (uint)bytes, from, (uint)bytes);
 		}
-		return (ph*)((byte*)destination + Math.Max(bytes, 0));
+		return (H264PictureEntry*)((byte*)destination + Math.Max(bytes, 0));
 	}
 
 	/// <summary>
 	/// Inserts the entries between first and last before position, growing the list's storage
 	/// when they do not fit.
 	/// </summary>
-	internal static void cqe(pj* list, pe position, oz first, oz last, mc category)
+	internal static void InsertPictureEntries(H264PictureList* list, H264PictureListPosition position, H264PictureInputIterator first, H264PictureInputIterator last, IteratorCategory category)
 	{
 		byte* l = (byte*)list;
 		int begin = *(int*)(l + 12), end = *(int*)(l + 16), capacity = *(int*)(l + 20);
@@ -159,10 +159,10 @@ internal unsafe partial class Module1
 		if (end + bytes > capacity)
 		{
 			int size = end - begin, grown = Math.Max(size * 2, size + bytes);
-			byte* storage = (byte*)cqf((uint)grown);
+			byte* storage = (byte*)AllocateHeap((uint)grown);
 			MoveMemory(storage, (uint)grown, (void*)begin, (uint)size);
 			at = (int)storage + (at - begin);
-			cqw((void*)begin);
+			FreeHeap((void*)begin);
 			begin = (int)storage;
 			end = begin + size;
 			*(int*)(l + 12) = begin;
@@ -176,30 +176,30 @@ internal unsafe partial class Module1
 
 	#region vectors of 8-byte items
 	// clear: the end goes back to the beginning
-	internal static void cqe(nr* vector)
+	internal static void ClearLinkVector(H264LinkVector* vector)
 	{
 		*(int*)((byte*)vector + 16) = *(int*)((byte*)vector + 12);
 	}
 
-	internal static mo.mp* cqe(mo.mp* first, mo.mp* last, mo.mp* destination)
+	internal static H264Bucket.Link* CopyLinks(H264Bucket.Link* first, H264Bucket.Link* last, H264Bucket.Link* destination)
 	{
 		int bytes = (int)((byte*)last - (byte*)first);
 		if (bytes > 0)
 		{
 			MoveMemory(destination, (uint)bytes, first, (uint)bytes);
 		}
-		return (mo.mp*)((byte*)destination + Math.Max(bytes, 0));
+		return (H264Bucket.Link*)((byte*)destination + Math.Max(bytes, 0));
 	}
 
-	internal static mo.mp* cqe(nr* vector, mo.mp* first, mo.mp* last, mo.mp* destination)
+	internal static H264Bucket.Link* CopyLinks(H264LinkVector* vector, H264Bucket.Link* first, H264Bucket.Link* last, H264Bucket.Link* destination)
 	{
-		return cqe(first, last, destination);
+		return CopyLinks(first, last, destination);
 	}
 
 	/// <summary>
 	/// Fresh storage for count items; false (and an empty vector) for none.
 	/// </summary>
-	internal static bool cqe(nr* vector, uint count)
+	internal static bool ReserveLinks(H264LinkVector* vector, uint count)
 	{
 		*(int*)((byte*)vector + 12) = 0;
 		*(int*)((byte*)vector + 16) = 0;
@@ -212,7 +212,7 @@ internal unsafe partial class Module1
 		{
 			ThrowLengthError();
 		}
-		int storage = (int)cqf(count * 8u);
+		int storage = (int)AllocateHeap(count * 8u);
 		*(int*)((byte*)vector + 12) = storage;
 		*(int*)((byte*)vector + 16) = storage;
 		*(int*)((byte*)vector + 20) = storage + (int)count * 8;
@@ -220,14 +220,14 @@ internal unsafe partial class Module1
 	}
 
 	// front(): the first item
-	internal static mm* cqg(ml* vector)
+	internal static PictureItem* GetFront(PictureItemVector* vector)
 	{
-		return (mm*)*(int*)((byte*)vector + 12);
+		return (PictureItem*)*(int*)((byte*)vector + 12);
 	}
 
-	internal static lu* cqg(mh* vector)
+	internal static LayerItem* GetFront(LayerItemVector* vector)
 	{
-		return (lu*)*(int*)((byte*)vector + 12);
+		return (LayerItem*)*(int*)((byte*)vector + 12);
 	}
 	#endregion
 }

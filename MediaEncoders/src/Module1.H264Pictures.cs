@@ -4,7 +4,7 @@ using System.Windows.Forms;
 internal partial class Module1
 {
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static unsafe bool ComparePocDistance(qf* comparer, ph* left, ph* right)
+    internal static unsafe bool ComparePocDistance(PocDistanceComparer* comparer, H264PictureEntry* left, H264PictureEntry* right)
     {
         ushort rightKey;
         ushort leftKey = *(ushort*)left;
@@ -31,7 +31,7 @@ internal partial class Module1
         return leftDistance > rightDistance;
     }
 
-    internal static unsafe int GetContextIndex(ph* entry, lj structure)
+    internal static unsafe int GetContextIndex(H264PictureEntry* entry, lj structure)
     {
         if (lj.Frame == structure)
         {
@@ -42,7 +42,7 @@ internal partial class Module1
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static unsafe bool IsLowerPoc(qh* comparer, ph* left, ph* right)
+    internal static unsafe bool IsLowerPoc(LowerPocComparer* comparer, H264PictureEntry* left, H264PictureEntry* right)
     {
         int rightIndex;
         int structureValue = *(int*)comparer;
@@ -74,12 +74,12 @@ internal partial class Module1
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static unsafe bool IsLessThanSecondField(ph* left, ph* right)
+    internal static unsafe bool IsLessThanSecondField(H264PictureEntry* left, H264PictureEntry* right)
     {
         return *((byte*)left + 2) < *((byte*)right + 2);
     }
 
-    internal static unsafe int GetMinimumEntry(ph* entry)
+    internal static unsafe int GetMinimumEntry(H264PictureEntry* entry)
     {
         int structure = *((byte*)entry + 3);
         switch (structure)
@@ -117,15 +117,15 @@ internal partial class Module1
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static unsafe bool AreSameHeader(ph* left, ph* right)
+    internal static unsafe bool AreSameHeader(H264PictureEntry* left, H264PictureEntry* right)
     {
         int same = (*(ushort*)left == *(ushort*)right && *((byte*)left + 3) == *((byte*)right + 3)) ? 1 : 0;
         return same != 0;
     }
 
-    internal static unsafe pw* InitializeRange(pj* list, pw* result)
+    internal static unsafe H264PictureIterator* InitializeRange(H264PictureList* list, H264PictureIterator* result)
     {
-        ph* last = (ph*)(*(int*)((byte*)list + 16));
+        H264PictureEntry* last = (H264PictureEntry*)(*(int*)((byte*)list + 16));
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)list + 12)) <= (uint)last))
         {
@@ -136,16 +136,16 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe ph* GetElementAt(pj* list, uint index)
+    internal static unsafe H264PictureEntry* GetElementAt(H264PictureList* list, uint index)
     {
         if (index >= (uint)((*(int*)((byte*)list + 16) - *(int*)((byte*)list + 12)) >> 4))
         {
             ThrowOutOfRange();
         }
-        return (ph*)(*(int*)((byte*)list + 12) + (int)(index * 16u));
+        return (H264PictureEntry*)(*(int*)((byte*)list + 12) + (int)(index * 16u));
     }
 
-    internal static unsafe oz* SliceFromStart(pg* source, oz* result)
+    internal static unsafe H264PictureInputIterator* SliceFromStart(H264PictureRange* source, H264PictureInputIterator* result)
     {
         uint position;
         uint start = (uint)(*(int*)((byte*)source + 24));
@@ -160,7 +160,7 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe oz* SliceFromEnd(pg* source, oz* result)
+    internal static unsafe H264PictureInputIterator* SliceFromEnd(H264PictureRange* source, H264PictureInputIterator* result)
     {
         uint position;
         uint start = (uint)(*(int*)((byte*)source + 24));
@@ -176,7 +176,7 @@ internal partial class Module1
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static unsafe bool CheckAndCompareRefs(pe* left, pe* right)
+    internal static unsafe bool CheckAndCompareRefs(H264PictureListPosition* left, H264PictureListPosition* right)
     {
         uint container = (uint)(*(int*)left);
         int hasContainer;
@@ -195,9 +195,9 @@ internal partial class Module1
         return (byte)(*(int*)((byte*)left + 4) == *(int*)((byte*)right + 4) ? 1 : 0) == 0;
     }
 
-    internal static unsafe qp* GetBeginRange(mn* container, qp* result)
+    internal static unsafe H264BucketIterator* GetBeginRange(H264BucketVector* container, H264BucketIterator* result)
     {
-        mo* position = (mo*)(*(int*)((byte*)container + 16));
+        H264Bucket* position = (H264Bucket*)(*(int*)((byte*)container + 16));
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)container + 12)) <= (uint)position))
         {
@@ -208,9 +208,9 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe qp* GetEndRange(mn* container, qp* result)
+    internal static unsafe H264BucketIterator* GetEndRange(H264BucketVector* container, H264BucketIterator* result)
     {
-        mo* position = (mo*)(*(int*)((byte*)container + 12));
+        H264Bucket* position = (H264Bucket*)(*(int*)((byte*)container + 12));
         *(int*)result = 0;
         if (!((uint)position <= (uint)(*(int*)((byte*)container + 16))))
         {
@@ -221,9 +221,9 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe pz* GetBeginIterator(nr* container, pz* result)
+    internal static unsafe H264LinkIterator* GetBeginIterator(H264LinkVector* container, H264LinkIterator* result)
     {
-        mo.mp* position = (mo.mp*)(*(int*)((byte*)container + 12));
+        H264Bucket.Link* position = (H264Bucket.Link*)(*(int*)((byte*)container + 12));
         *(int*)result = 0;
         if (!((uint)position <= (uint)(*(int*)((byte*)container + 16))))
         {
@@ -234,9 +234,9 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe pz* GetEndIterator(nr* container, pz* result)
+    internal static unsafe H264LinkIterator* GetEndIterator(H264LinkVector* container, H264LinkIterator* result)
     {
-        mo.mp* position = (mo.mp*)(*(int*)((byte*)container + 16));
+        H264Bucket.Link* position = (H264Bucket.Link*)(*(int*)((byte*)container + 16));
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)container + 12)) <= (uint)position))
         {
@@ -247,13 +247,13 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe nr* AssignVector(nr* target, nr* source)
+    internal static unsafe H264LinkVector* AssignVector(H264LinkVector* target, H264LinkVector* source)
     {
         if (target != source)
         {
             int targetFirst;
             int sourceCount;
-            mo.mp* middle;
+            H264Bucket.Link* middle;
             int sourceStart;
             int capacity;
             int targetCount;
@@ -263,7 +263,7 @@ internal partial class Module1
             sourceCount = (sourceLast - sourceFirst) >> 3;
             if (sourceCount == 0)
             {
-                cqe(target);
+                ClearLinkVector(target);
             }
             else
             {
@@ -271,7 +271,7 @@ internal partial class Module1
                 targetCount = (*(int*)((byte*)target + 16) - targetFirst) >> 3;
                 if ((uint)sourceCount <= (uint)targetCount)
                 {
-                    cqe((mo.mp*)sourceFirst, (mo.mp*)sourceLast, (mo.mp*)targetFirst);
+                    CopyLinks((H264Bucket.Link*)sourceFirst, (H264Bucket.Link*)sourceLast, (H264Bucket.Link*)targetFirst);
                     *(int*)((byte*)target + 16) = ((*(int*)((byte*)source + 16) - *(int*)((byte*)source + 12)) >> 3) * 8 + *(int*)((byte*)target + 12);
                 }
                 else
@@ -287,20 +287,20 @@ internal partial class Module1
                     if ((uint)sourceCount <= (uint)capacity)
                     {
                         sourceStart = *(int*)((byte*)source + 12);
-                        middle = (mo.mp*)(targetCount * 8 + sourceStart);
-                        cqe((mo.mp*)sourceStart, middle, (mo.mp*)targetFirst);
-                        *(int*)((byte*)target + 16) = (int)cqe(target, middle, (mo.mp*)(*(int*)((byte*)source + 16)), (mo.mp*)(*(int*)((byte*)target + 16)));
+                        middle = (H264Bucket.Link*)(targetCount * 8 + sourceStart);
+                        CopyLinks((H264Bucket.Link*)sourceStart, middle, (H264Bucket.Link*)targetFirst);
+                        *(int*)((byte*)target + 16) = (int)CopyLinks(target, middle, (H264Bucket.Link*)(*(int*)((byte*)source + 16)), (H264Bucket.Link*)(*(int*)((byte*)target + 16)));
                     }
                     else
                     {
                         if (targetFirst != 0)
                         {
-                            cqw((mo.mp*)targetFirst);
+                            FreeHeap((H264Bucket.Link*)targetFirst);
                         }
                         uint requiredCount = (uint)((*(int*)((byte*)source + 16) - *(int*)((byte*)source + 12)) >> 3);
-                        if (cqe(target, requiredCount))
+                        if (ReserveLinks(target, requiredCount))
                         {
-                            *(int*)((byte*)target + 16) = (int)cqe(target, (mo.mp*)(*(int*)((byte*)source + 12)), (mo.mp*)(*(int*)((byte*)source + 16)), (mo.mp*)(*(int*)((byte*)target + 12)));
+                            *(int*)((byte*)target + 16) = (int)CopyLinks(target, (H264Bucket.Link*)(*(int*)((byte*)source + 12)), (H264Bucket.Link*)(*(int*)((byte*)source + 16)), (H264Bucket.Link*)(*(int*)((byte*)target + 12)));
                         }
                     }
                 }
@@ -309,16 +309,16 @@ internal partial class Module1
         return target;
     }
 
-    internal static unsafe void InsertRange(pj* list, pe position, oz first, oz last)
+    internal static unsafe void InsertRange(H264PictureList* list, H264PictureListPosition position, H264PictureInputIterator first, H264PictureInputIterator last)
     {
-        mc category;
-        cqe(list, position, first, last, category);
+        IteratorCategory category;
+        InsertPictureEntries(list, position, first, last, category);
     }
 
-    internal static unsafe void QuickSortByQf(ph* first, ph* middle, ph* last, qf comparer)
+    internal static unsafe void QuickSortByPocDistanceComparer(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, PocDistanceComparer comparer)
     {
         int step;
-        ph* upperMiddle;
+        H264PictureEntry* upperMiddle;
         int doubleStep;
         uint eighth;
         int count = (int)(((byte*)last - (byte*)first) >> 4);
@@ -327,22 +327,22 @@ internal partial class Module1
             eighth = (uint)((count + 1) / 8);
             doubleStep = (int)eighth * 32;
             step = (int)eighth * 16;
-            cqe(first, (ph*)((byte*)first + step), (ph*)((byte*)first + doubleStep), comparer);
-            cqe((ph*)((byte*)middle - step), middle, (ph*)((byte*)middle + step), comparer);
-            upperMiddle = (ph*)((byte*)last - step);
-            cqe((ph*)((byte*)last - doubleStep), upperMiddle, last, comparer);
-            cqe((ph*)((byte*)first + step), middle, upperMiddle, comparer);
+            MedianOfThree(first, (H264PictureEntry*)((byte*)first + step), (H264PictureEntry*)((byte*)first + doubleStep), comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)middle - step), middle, (H264PictureEntry*)((byte*)middle + step), comparer);
+            upperMiddle = (H264PictureEntry*)((byte*)last - step);
+            MedianOfThree((H264PictureEntry*)((byte*)last - doubleStep), upperMiddle, last, comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)first + step), middle, upperMiddle, comparer);
         }
         else
         {
-            cqe(first, middle, last, comparer);
+            MedianOfThree(first, middle, last, comparer);
         }
     }
 
-    internal static unsafe void QuickSortByQg(ph* first, ph* middle, ph* last, qg comparer)
+    internal static unsafe void QuickSortBySecondFieldComparer(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, SecondFieldComparer comparer)
     {
         int step;
-        ph* upperMiddle;
+        H264PictureEntry* upperMiddle;
         int doubleStep;
         uint eighth;
         int count = (int)(((byte*)last - (byte*)first) >> 4);
@@ -351,22 +351,22 @@ internal partial class Module1
             eighth = (uint)((count + 1) / 8);
             doubleStep = (int)eighth * 32;
             step = (int)eighth * 16;
-            cqe(first, (ph*)((byte*)first + step), (ph*)((byte*)first + doubleStep), comparer);
-            cqe((ph*)((byte*)middle - step), middle, (ph*)((byte*)middle + step), comparer);
-            upperMiddle = (ph*)((byte*)last - step);
-            cqe((ph*)((byte*)last - doubleStep), upperMiddle, last, comparer);
-            cqe((ph*)((byte*)first + step), middle, upperMiddle, comparer);
+            MedianOfThree(first, (H264PictureEntry*)((byte*)first + step), (H264PictureEntry*)((byte*)first + doubleStep), comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)middle - step), middle, (H264PictureEntry*)((byte*)middle + step), comparer);
+            upperMiddle = (H264PictureEntry*)((byte*)last - step);
+            MedianOfThree((H264PictureEntry*)((byte*)last - doubleStep), upperMiddle, last, comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)first + step), middle, upperMiddle, comparer);
         }
         else
         {
-            cqe(first, middle, last, comparer);
+            MedianOfThree(first, middle, last, comparer);
         }
     }
 
-    internal static unsafe void QuickSortByQh(ph* first, ph* middle, ph* last, qh comparer)
+    internal static unsafe void QuickSortByLowerPocComparer(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, LowerPocComparer comparer)
     {
         int step;
-        ph* upperMiddle;
+        H264PictureEntry* upperMiddle;
         int doubleStep;
         uint eighth;
         int count = (int)(((byte*)last - (byte*)first) >> 4);
@@ -375,22 +375,22 @@ internal partial class Module1
             eighth = (uint)((count + 1) / 8);
             doubleStep = (int)eighth * 32;
             step = (int)eighth * 16;
-            cqe(first, (ph*)((byte*)first + step), (ph*)((byte*)first + doubleStep), comparer);
-            cqe((ph*)((byte*)middle - step), middle, (ph*)((byte*)middle + step), comparer);
-            upperMiddle = (ph*)((byte*)last - step);
-            cqe((ph*)((byte*)last - doubleStep), upperMiddle, last, comparer);
-            cqe((ph*)((byte*)first + step), middle, upperMiddle, comparer);
+            MedianOfThree(first, (H264PictureEntry*)((byte*)first + step), (H264PictureEntry*)((byte*)first + doubleStep), comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)middle - step), middle, (H264PictureEntry*)((byte*)middle + step), comparer);
+            upperMiddle = (H264PictureEntry*)((byte*)last - step);
+            MedianOfThree((H264PictureEntry*)((byte*)last - doubleStep), upperMiddle, last, comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)first + step), middle, upperMiddle, comparer);
         }
         else
         {
-            cqe(first, middle, last, comparer);
+            MedianOfThree(first, middle, last, comparer);
         }
     }
 
-    internal static unsafe void QuickSortByQj(ph* first, ph* middle, ph* last, qj comparer)
+    internal static unsafe void QuickSortByMinPocAscendingComparer(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, MinPocAscendingComparer comparer)
     {
         int step;
-        ph* upperMiddle;
+        H264PictureEntry* upperMiddle;
         int doubleStep;
         uint eighth;
         int count = (int)(((byte*)last - (byte*)first) >> 4);
@@ -399,22 +399,22 @@ internal partial class Module1
             eighth = (uint)((count + 1) / 8);
             doubleStep = (int)eighth * 32;
             step = (int)eighth * 16;
-            cqe(first, (ph*)((byte*)first + step), (ph*)((byte*)first + doubleStep), comparer);
-            cqe((ph*)((byte*)middle - step), middle, (ph*)((byte*)middle + step), comparer);
-            upperMiddle = (ph*)((byte*)last - step);
-            cqe((ph*)((byte*)last - doubleStep), upperMiddle, last, comparer);
-            cqe((ph*)((byte*)first + step), middle, upperMiddle, comparer);
+            MedianOfThree(first, (H264PictureEntry*)((byte*)first + step), (H264PictureEntry*)((byte*)first + doubleStep), comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)middle - step), middle, (H264PictureEntry*)((byte*)middle + step), comparer);
+            upperMiddle = (H264PictureEntry*)((byte*)last - step);
+            MedianOfThree((H264PictureEntry*)((byte*)last - doubleStep), upperMiddle, last, comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)first + step), middle, upperMiddle, comparer);
         }
         else
         {
-            cqe(first, middle, last, comparer);
+            MedianOfThree(first, middle, last, comparer);
         }
     }
 
-    internal static unsafe void QuickSortByQk(ph* first, ph* middle, ph* last, qk comparer)
+    internal static unsafe void QuickSortByMinPocDescendingComparer(H264PictureEntry* first, H264PictureEntry* middle, H264PictureEntry* last, MinPocDescendingComparer comparer)
     {
         int step;
-        ph* upperMiddle;
+        H264PictureEntry* upperMiddle;
         int doubleStep;
         uint eighth;
         int count = (int)(((byte*)last - (byte*)first) >> 4);
@@ -423,27 +423,27 @@ internal partial class Module1
             eighth = (uint)((count + 1) / 8);
             doubleStep = (int)eighth * 32;
             step = (int)eighth * 16;
-            cqe(first, (ph*)((byte*)first + step), (ph*)((byte*)first + doubleStep), comparer);
-            cqe((ph*)((byte*)middle - step), middle, (ph*)((byte*)middle + step), comparer);
-            upperMiddle = (ph*)((byte*)last - step);
-            cqe((ph*)((byte*)last - doubleStep), upperMiddle, last, comparer);
-            cqe((ph*)((byte*)first + step), middle, upperMiddle, comparer);
+            MedianOfThree(first, (H264PictureEntry*)((byte*)first + step), (H264PictureEntry*)((byte*)first + doubleStep), comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)middle - step), middle, (H264PictureEntry*)((byte*)middle + step), comparer);
+            upperMiddle = (H264PictureEntry*)((byte*)last - step);
+            MedianOfThree((H264PictureEntry*)((byte*)last - doubleStep), upperMiddle, last, comparer);
+            MedianOfThree((H264PictureEntry*)((byte*)first + step), middle, upperMiddle, comparer);
         }
         else
         {
-            cqe(first, middle, last, comparer);
+            MedianOfThree(first, middle, last, comparer);
         }
     }
 
-    internal static unsafe mo* MoveBackwardRange(mo* first, mo* last, mo* destination, mc category, ItemRef itemRef, bi tag)
+    internal static unsafe H264Bucket* MoveBackwardRange(H264Bucket* first, H264Bucket* last, H264Bucket* destination, IteratorCategory category, ItemRef itemRef, bi tag)
     {
         if (first != last)
         {
             do
             {
-                last = (mo*)((byte*)last - 36);
-                destination = (mo*)((byte*)destination - 36);
-                AssignVector((nr*)destination, (nr*)last);
+                last = (H264Bucket*)((byte*)last - 36);
+                destination = (H264Bucket*)((byte*)destination - 36);
+                AssignVector((H264LinkVector*)destination, (H264LinkVector*)last);
                 *(int*)((byte*)destination + 24) = *(int*)((byte*)last + 24);
                 *(int*)((byte*)destination + 28) = *(int*)((byte*)last + 28);
                 *(int*)((byte*)destination + 32) = *(int*)((byte*)last + 32);
@@ -453,20 +453,20 @@ internal partial class Module1
         return destination;
     }
 
-    internal static unsafe ph* FindInRange(pj* list, oz first, oz last, ph* destination)
+    internal static unsafe H264PictureEntry* FindInRange(H264PictureList* list, H264PictureInputIterator first, H264PictureInputIterator last, H264PictureEntry* destination)
     {
-        return cqe(first, last, destination, (pk*)((byte*)list + 8));
+        return CopyPictureEntries(first, last, destination, (H264PictureAllocator*)((byte*)list + 8));
     }
 
-    internal static unsafe void CopyLayerInfo(lp.ls* layer, ny* info)
+    internal static unsafe void CopyLayerInfo(H264Parser.LayerData* layer, ny* info)
     {
-        lu* front;
-        mh* items;
+        LayerItem* front;
+        LayerItemVector* items;
         int itemsAddress = *(int*)((byte*)layer + 8);
-        items = (mh*)itemsAddress;
+        items = (LayerItemVector*)itemsAddress;
         if ((*(int*)((byte*)items + 16) - *(int*)((byte*)items + 12)) / 48 != 0)
         {
-            front = cqg(items);
+            front = GetFront(items);
             *((byte*)info + 3) = *((byte*)front + 20);
             *((byte*)info + 4) = *((byte*)front + 21);
             *(int*)((byte*)info + 8) = *(int*)((byte*)front + 24);
@@ -476,15 +476,15 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void CopyPictureInfo(lp.lt* picture, ny* info)
+    internal static unsafe void CopyPictureInfo(H264Parser.PictureData* picture, ny* info)
     {
-        mm* front;
-        ml* items;
+        PictureItem* front;
+        PictureItemVector* items;
         int itemsAddress = *(int*)((byte*)picture + 12);
-        items = (ml*)itemsAddress;
+        items = (PictureItemVector*)itemsAddress;
         if ((*(int*)((byte*)items + 16) - *(int*)((byte*)items + 12)) / 2660 != 0)
         {
-            front = cqg(items);
+            front = GetFront(items);
             *((byte*)info + 3) = *((byte*)front + 17);
             *((byte*)info + 4) = *((byte*)front + 18);
             *(int*)((byte*)info + 8) = *(int*)((byte*)front + 20);
@@ -502,7 +502,7 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     // The parser keeps its buffer's start, end, current and next positions as addresses at
     // 266784, 266792, 266800 and 266808; sizes and counts stay ints.
-    internal static unsafe bool FillBitstreamBuffer(lp* parser)
+    internal static unsafe bool FillBitstreamBuffer(H264Parser* parser)
     {
         int* sizeSlot;
         int lengthSize;
@@ -617,7 +617,7 @@ internal partial class Module1
         return false;
     }
 
-    internal static unsafe byte* FindStartCode(lp* parser, byte* start)
+    internal static unsafe byte* FindStartCode(H264Parser* parser, byte* start)
     {
         byte* cursor = start;
         nuint limit = (nuint)(*(nint*)((byte*)parser + 266792) - 3);
@@ -636,7 +636,7 @@ internal partial class Module1
         return null;
     }
 
-    internal static unsafe uint ReadBigEndianBits(lp* parser, byte* data, int byteCount)
+    internal static unsafe uint ReadBigEndianBits(H264Parser* parser, byte* data, int byteCount)
     {
         int remaining;
         uint value;
@@ -656,7 +656,7 @@ internal partial class Module1
         return value;
     }
 
-    internal static unsafe void ReadSequenceExtensionFlags(lp* parser, lw* sps, qb* reader)
+    internal static unsafe void ReadSequenceExtensionFlags(H264Parser* parser, SequenceParameterSet* sps, qb* reader)
     {
         if (*((byte*)sps + 1668) != 0)
         {
@@ -669,76 +669,76 @@ internal partial class Module1
             byte hasSignalType;
             byte hasOverscan;
             uint aspectRatio;
-            byte hasAspectRatio = (byte)(cqe((lf*)reader) ? 1 : 0);
+            byte hasAspectRatio = (byte)(ReadBit((lf*)reader) ? 1 : 0);
             *((byte*)sps + 1672) = hasAspectRatio;
             if (hasAspectRatio != 0)
             {
-                aspectRatio = cqe((lf*)reader, 8);
+                aspectRatio = ReadFixedBits((lf*)reader, 8);
                 *(int*)((byte*)sps + 1676) = (int)aspectRatio;
                 if (255u == aspectRatio)
                 {
-                    *(int*)((byte*)sps + 1680) = (int)cqe((lf*)reader, 16);
-                    *(int*)((byte*)sps + 1684) = (int)cqe((lf*)reader, 16);
+                    *(int*)((byte*)sps + 1680) = (int)ReadFixedBits((lf*)reader, 16);
+                    *(int*)((byte*)sps + 1684) = (int)ReadFixedBits((lf*)reader, 16);
                 }
             }
-            hasOverscan = (byte)(cqe((lf*)reader) ? 1 : 0);
+            hasOverscan = (byte)(ReadBit((lf*)reader) ? 1 : 0);
             *((byte*)sps + 1688) = hasOverscan;
             if (hasOverscan != 0)
             {
-                *(bool*)((byte*)sps + 1689) = cqe((lf*)reader);
+                *(bool*)((byte*)sps + 1689) = ReadBit((lf*)reader);
             }
-            hasSignalType = (byte)(cqe((lf*)reader) ? 1 : 0);
+            hasSignalType = (byte)(ReadBit((lf*)reader) ? 1 : 0);
             *((byte*)sps + 1690) = hasSignalType;
             if (hasSignalType != 0)
             {
-                *(int*)((byte*)sps + 1692) = (int)cqe((lf*)reader, 3);
-                *(bool*)((byte*)sps + 1696) = cqe((lf*)reader);
-                hasColourDescription = (byte)(cqe((lf*)reader) ? 1 : 0);
+                *(int*)((byte*)sps + 1692) = (int)ReadFixedBits((lf*)reader, 3);
+                *(bool*)((byte*)sps + 1696) = ReadBit((lf*)reader);
+                hasColourDescription = (byte)(ReadBit((lf*)reader) ? 1 : 0);
                 *((byte*)sps + 1697) = hasColourDescription;
                 if (hasColourDescription != 0)
                 {
-                    *(int*)((byte*)sps + 1700) = (int)cqe((lf*)reader, 8);
-                    *(int*)((byte*)sps + 1704) = (int)cqe((lf*)reader, 8);
-                    *(int*)((byte*)sps + 1708) = (int)cqe((lf*)reader, 8);
+                    *(int*)((byte*)sps + 1700) = (int)ReadFixedBits((lf*)reader, 8);
+                    *(int*)((byte*)sps + 1704) = (int)ReadFixedBits((lf*)reader, 8);
+                    *(int*)((byte*)sps + 1708) = (int)ReadFixedBits((lf*)reader, 8);
                 }
             }
-            hasChromaLocation = (byte)(cqe((lf*)reader) ? 1 : 0);
+            hasChromaLocation = (byte)(ReadBit((lf*)reader) ? 1 : 0);
             *((byte*)sps + 1712) = hasChromaLocation;
             if (hasChromaLocation != 0)
             {
                 *(int*)((byte*)sps + 1716) = (int)ReadBits(reader);
                 *(int*)((byte*)sps + 1720) = (int)ReadBits(reader);
             }
-            hasTiming = (byte)(cqe((lf*)reader) ? 1 : 0);
+            hasTiming = (byte)(ReadBit((lf*)reader) ? 1 : 0);
             *((byte*)sps + 1724) = hasTiming;
             if (hasTiming != 0)
             {
-                *(int*)((byte*)sps + 1728) = (int)cqe((lf*)reader, 32);
-                *(int*)((byte*)sps + 1732) = (int)cqe((lf*)reader, 32);
-                *(bool*)((byte*)sps + 1736) = cqe((lf*)reader);
+                *(int*)((byte*)sps + 1728) = (int)ReadFixedBits((lf*)reader, 32);
+                *(int*)((byte*)sps + 1732) = (int)ReadFixedBits((lf*)reader, 32);
+                *(bool*)((byte*)sps + 1736) = ReadBit((lf*)reader);
             }
-            hasNalHrd = (byte)(cqe((lf*)reader) ? 1 : 0);
+            hasNalHrd = (byte)(ReadBit((lf*)reader) ? 1 : 0);
             *((byte*)sps + 1737) = hasNalHrd;
             if (hasNalHrd != 0)
             {
-                cqe(parser, (qx*)((byte*)sps + 1740), reader);
+                ParseHrdParameters(parser, (HrdParameters*)((byte*)sps + 1740), reader);
             }
-            hasVclHrd = (byte)(cqe((lf*)reader) ? 1 : 0);
+            hasVclHrd = (byte)(ReadBit((lf*)reader) ? 1 : 0);
             *((byte*)sps + 2152) = hasVclHrd;
             if (hasVclHrd != 0)
             {
-                cqe(parser, (qx*)((byte*)sps + 2156), reader);
+                ParseHrdParameters(parser, (HrdParameters*)((byte*)sps + 2156), reader);
             }
             if (*((byte*)sps + 1737) != 0 || *((byte*)sps + 2152) != 0)
             {
-                *(bool*)((byte*)sps + 2568) = cqe((lf*)reader);
+                *(bool*)((byte*)sps + 2568) = ReadBit((lf*)reader);
             }
-            *(bool*)((byte*)sps + 2569) = cqe((lf*)reader);
-            hasRestriction = (byte)(cqe((lf*)reader) ? 1 : 0);
+            *(bool*)((byte*)sps + 2569) = ReadBit((lf*)reader);
+            hasRestriction = (byte)(ReadBit((lf*)reader) ? 1 : 0);
             *((byte*)sps + 2570) = hasRestriction;
             if (hasRestriction != 0)
             {
-                *(bool*)((byte*)sps + 2571) = cqe((lf*)reader);
+                *(bool*)((byte*)sps + 2571) = ReadBit((lf*)reader);
                 *(int*)((byte*)sps + 2572) = (int)ReadBits(reader);
                 *(int*)((byte*)sps + 2576) = (int)ReadBits(reader);
                 *(int*)((byte*)sps + 2584) = (int)ReadBits(reader);
@@ -749,7 +749,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe int CalculateDpbSize(lp* parser)
+    internal static unsafe int CalculateDpbSize(H264Parser* parser)
     {
         byte hasSps;
         if (*(int*)((byte*)parser + 266776) >= 0)
@@ -761,7 +761,7 @@ internal partial class Module1
             hasSps = 0;
         }
         int maxDpb;
-        lw* sps;
+        SequenceParameterSet* sps;
         int maxDecFrameBuffering;
         int cappedDpb;
         int dpbFrames;
@@ -777,7 +777,7 @@ internal partial class Module1
         {
             return 16;
         }
-        sps = (lw*)((byte*)parser + spsIndex * 2600);
+        sps = (SequenceParameterSet*)((byte*)parser + spsIndex * 2600);
         if (*(byte*)sps == 0)
         {
             AudioPlayback.Debug.Print("cannot calc DPB size, no sps recived.");
@@ -928,23 +928,23 @@ internal partial class Module1
         return dpbFrames;
     }
 
-    internal static unsafe void ComputeCropWindow(lp* parser, uint ppsId, j* crop, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool option)
+    internal static unsafe void ComputeCropWindow(H264Parser* parser, uint ppsId, CropWindow* crop, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool option)
     {
         if (256u > ppsId)
         {
-            lw* sps;
+            SequenceParameterSet* sps;
             int cropUnitY;
             int cropUnitX;
             uint chromaFormat;
             int top;
             uint spsId;
-            lv* pps = (lv*)((byte*)parser + (int)(ppsId * 712u) + 83200);
+            PictureParameterSet* pps = (PictureParameterSet*)((byte*)parser + (int)(ppsId * 712u) + 83200);
             if (*(byte*)pps != 0)
             {
                 spsId = (uint)(*(int*)((byte*)pps + 8));
                 if (32u > spsId)
                 {
-                    sps = (lw*)((byte*)parser + (int)(spsId * 2600u));
+                    sps = (SequenceParameterSet*)((byte*)parser + (int)(spsId * 2600u));
                     if (*(byte*)sps != 0)
                     {
                         *(int*)((byte*)crop + 4) = 0;
@@ -1029,9 +1029,9 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe qv* GetFirstItem(ml* container, qv* result)
+    internal static unsafe PictureItemIterator* GetFirstItem(PictureItemVector* container, PictureItemIterator* result)
     {
-        mm* position = (mm*)(*(int*)((byte*)container + 12));
+        PictureItem* position = (PictureItem*)(*(int*)((byte*)container + 12));
         *(int*)result = 0;
         if (!((uint)position <= (uint)(*(int*)((byte*)container + 16))))
         {
@@ -1042,9 +1042,9 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe qv* GetLastItem(ml* container, qv* result)
+    internal static unsafe PictureItemIterator* GetLastItem(PictureItemVector* container, PictureItemIterator* result)
     {
-        mm* position = (mm*)(*(int*)((byte*)container + 16));
+        PictureItem* position = (PictureItem*)(*(int*)((byte*)container + 16));
         *(int*)result = 0;
         if (!((uint)(*(int*)((byte*)container + 12)) <= (uint)position))
         {
@@ -1055,12 +1055,12 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe ax* GetDataPointer(od* state)
+    internal static unsafe FieldOrderCounts* GetDataPointer(PocState* state)
     {
-        return (ax*)((byte*)state + 16);
+        return (FieldOrderCounts*)((byte*)state + 16);
     }
 
-    internal static unsafe void UpdateMotionPrediction(od* state, od.oe* slice, int orderLsb, int bottomDelta, uint log2MaxLsbMinus4)
+    internal static unsafe void UpdateMotionPrediction(PocState* state, PocState.SliceFlags* slice, int orderLsb, int bottomDelta, uint log2MaxLsbMinus4)
     {
         if (*(byte*)slice != 0)
         {

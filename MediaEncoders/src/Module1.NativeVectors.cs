@@ -1103,7 +1103,7 @@ internal partial class Module1
     /// Copies the pointers from first to last so they start at destination, and returns the address
     /// just past the copy. The tag is not read.
     /// </summary>
-    internal static unsafe PictureEntry** MoveRangeForwardPh(PictureEntry** first, PictureEntry** last, PictureEntry** destination, PointerTag* tag)
+    internal static unsafe PictureEntry** MoveRangeForwardH264PictureEntry(PictureEntry** first, PictureEntry** last, PictureEntry** destination, PointerTag* tag)
     {
         uint num = (uint)((int)((byte*)last - (byte*)first) >> 2);
         int size = (int)num * 4;
@@ -1149,7 +1149,7 @@ internal partial class Module1
     /// <summary>
     /// Same zero-then-check begin sequence as GetBeginIterator, applied to the picture list.
     /// </summary>
-    internal static unsafe PictureIterator* GetBeginIteratorPw(PictureList* list, PictureIterator* iterator)
+    internal static unsafe PictureIterator* GetBeginIteratorH264PictureIterator(PictureList* list, PictureIterator* iterator)
     {
         PictureEntry* pv = (PictureEntry*)(*(int*)((byte*)list + 12));
         *(int*)iterator = 0;

@@ -93,17 +93,17 @@ internal unsafe partial class Module1
 
 	static PictureEntry* AllocatePictures(NativePtrPairB* allocator, uint count)
 	{
-		return (PictureEntry*)cqf(count * 16u);
+		return (PictureEntry*)AllocateHeap(count * 16u);
 	}
 
 	static Bucket.Link* AllocateLinks(NativePtrPairA* allocator, uint count)
 	{
-		return (Bucket.Link*)cqf(count * 8u);
+		return (Bucket.Link*)AllocateHeap(count * 8u);
 	}
 
 	static byte* AllocateBytes(NativeSlot* allocator, uint count)
 	{
-		return (byte*)cqf(count);
+		return (byte*)AllocateHeap(count);
 	}
 
 	static PictureEntry* CopyPictures(PictureInputIterator first, PictureInputIterator last, PictureEntry* destination, NativePtrPairB* allocator)
@@ -119,7 +119,7 @@ internal unsafe partial class Module1
 
 	static void InsertPictures(PictureList* list, PictureListPosition position, PictureInputIterator first, PictureInputIterator last, IteratorTag tag)
 	{
-		cqe((pj*)list, *(pe*)&position, *(oz*)&first, *(oz*)&last, default(mc));
+		InsertPictureEntries((H264PictureList*)list, *(H264PictureListPosition*)&position, *(H264PictureInputIterator*)&first, *(H264PictureInputIterator*)&last, default(IteratorCategory));
 	}
 
 	static void MoveBytesTagged(NativeBlock* block, byte* start, byte* end, ByteRange tag)
@@ -163,13 +163,13 @@ internal unsafe partial class Module1
 	}
 
 	// whether decoded YV12 / NV12 frames come upside down
-	internal static bool cpw(NativeVideoPipeline* pipeline)
+	internal static bool IsDecodedFrameFlipped(NativeVideoPipeline* pipeline)
 	{
 		return false;
 	}
 
 	// LoadLibrary of a codec module: there are none here
-	internal static NativeModuleHandle* cpy(char* path)
+	internal static NativeModuleHandle* LoadCodecModule(char* path)
 	{
 		return null;
 	}

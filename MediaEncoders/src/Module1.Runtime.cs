@@ -172,82 +172,82 @@ internal unsafe partial class Module1
 
 	#region heap
 	// operator new, malloc
-	internal static void* cqf(uint size)
+	internal static void* AllocateHeap(uint size)
 	{
 		return Marshal.AllocHGlobal((IntPtr)size).ToPointer();
 	}
 
 	internal static void* AllocateMemory(uint size)
 	{
-		return cqf(size);
+		return AllocateHeap(size);
 	}
 
 	internal static void* AllocateNative(uint size)
 	{
-		return cqf(size);
+		return AllocateHeap(size);
 	}
 
 	// calloc
-	internal static void* cqe(uint size, uint count)
+	internal static void* AllocateZeroed(uint size, uint count)
 	{
-		byte* block = (byte*)cqf(size * count);
+		byte* block = (byte*)AllocateHeap(size * count);
 		ClearBytes(block, (int)(size * count));
 		return block;
 	}
 
 	// operator delete, free
-	internal static void cqw(void* memory)
+	internal static void FreeHeap(void* memory)
 	{
 		Marshal.FreeHGlobal((IntPtr)memory);
 	}
 
-	internal static void cqw(long memory)
+	internal static void FreeHeap(long memory)
 	{
-		cqw((void*)memory);
+		FreeHeap((void*)memory);
 	}
 
-	internal static void cqe(void* memory)
+	internal static void FreeHeapBlock(void* memory)
 	{
-		cqw(memory);
+		FreeHeap(memory);
 	}
 
-	internal static void cqx(long memory)
+	internal static void FreeHeapAddress(long memory)
 	{
-		cqw((void*)memory);
+		FreeHeap((void*)memory);
 	}
 
 	internal static void DeleteMemory(void* memory)
 	{
-		cqw(memory);
+		FreeHeap(memory);
 	}
 
 	internal static void DeleteArray(void* memory)
 	{
-		cqw(memory);
+		FreeHeap(memory);
 	}
 
 	internal static void FreeNative(void* memory)
 	{
-		cqw(memory);
+		FreeHeap(memory);
 	}
 
 	internal static void FreeNativeMemory(void* memory)
 	{
-		cqw(memory);
+		FreeHeap(memory);
 	}
 
 	internal static void FreeArray(void* memory)
 	{
-		cqw(memory);
+		FreeHeap(memory);
 	}
 
 	internal static void FreeObject(void* memory)
 	{
-		cqw(memory);
+		FreeHeap(memory);
 	}
 
 	// placement delete: the memory stays with its owner
-	internal static void cpz(void* memory, void* place)
+	internal static void PlacementDelete(void* memory, void* place)
 	{
 	}
 
@@ -272,7 +272,7 @@ internal unsafe partial class Module1
 		return MemoryCopy(destination, destinationSize, source, count);
 	}
 
-	internal static int cqe(void* destination, uint destinationSize, void* source, uint count)
+	internal static int MoveMemoryBlock(void* destination, uint destinationSize, void* source, uint count)
 	{
 		return MoveMemory(destination, destinationSize, source, count);
 	}
@@ -300,7 +300,7 @@ internal unsafe partial class Module1
 			return null;
 		}
 		int length = StringLength(text);
-		char* copy = (char*)cqf((uint)(length + 1) * 2u);
+		char* copy = (char*)AllocateHeap((uint)(length + 1) * 2u);
 		Buffer.MemoryCopy(text, copy, (length + 1) * 2, (length + 1) * 2);
 		return copy;
 	}
@@ -317,7 +317,7 @@ internal unsafe partial class Module1
 
 	static void FreeStringBuffer(char* text)
 	{
-		cqw(text);
+		FreeHeap(text);
 	}
 
 	/// <summary>
@@ -364,10 +364,10 @@ internal unsafe partial class Module1
 		uint inlineCapacity = 16u / (uint)charSize - 1u;
 		if ((uint)count > *(uint*)(s + 24))
 		{
-			byte* grown = (byte*)cqf((uint)((count + 1) * charSize));
+			byte* grown = (byte*)AllocateHeap((uint)((count + 1) * charSize));
 			if (*(uint*)(s + 24) > inlineCapacity)
 			{
-				cqw((void*)*(nint*)(s + 4));
+				FreeHeap((void*)*(nint*)(s + 4));
 			}
 			*(nint*)(s + 4) = (nint)grown;
 			*(uint*)(s + 24) = (uint)count;
@@ -391,18 +391,18 @@ internal unsafe partial class Module1
 		byte* s = (byte*)text;
 		if (*(uint*)(s + 24) >= 16u / (uint)charSize)
 		{
-			cqw((void*)*(nint*)(s + 4));
+			FreeHeap((void*)*(nint*)(s + 4));
 		}
 		InitializeString(text, charSize);
 	}
 
 	// std::string: constructor, assignment from a C string, its characters
-	internal static void dar(AnsiString* text)
+	internal static void ConstructAnsiString(AnsiString* text)
 	{
 		InitializeString(text, 1);
 	}
 
-	internal static void cqg(AnsiString* text, sbyte* chars)
+	internal static void AssignAnsiString(AnsiString* text, sbyte* chars)
 	{
 		int count = 0;
 		while (chars[count] != 0)
@@ -419,30 +419,30 @@ internal unsafe partial class Module1
 
 	// std::wstring: constructor, assignment, construction from characters and by copy,
 	// destructor, comparison with a C string, its characters
-	internal static void czj(NativeStream* text)
+	internal static void ConstructWideString(NativeStream* text)
 	{
 		InitializeString(text, 2);
 	}
 
-	internal static void cqf(NativeStream* text, char* chars)
+	internal static void AssignWideString(NativeStream* text, char* chars)
 	{
 		AssignString(text, chars, StringLength(chars), 2);
 	}
 
-	internal static NativeStream* cqg(NativeStream* text, char* chars)
+	internal static NativeStream* ConstructWideStringFrom(NativeStream* text, char* chars)
 	{
 		InitializeString(text, 2);
-		cqf(text, chars);
+		AssignWideString(text, chars);
 		return text;
 	}
 
-	internal static void cqg(NativeStream* target, NativeStream* source)
+	internal static void CopyConstructWideString(NativeStream* target, NativeStream* source)
 	{
 		InitializeString(target, 2);
 		AssignString(target, StringChars(source, 2), *(int*)((byte*)source + 20), 2);
 	}
 
-	internal static void czi(NativeStream* text)
+	internal static void DestroyWideString(NativeStream* text)
 	{
 		DestroyString(text, 2);
 	}
@@ -457,7 +457,7 @@ internal unsafe partial class Module1
 		DestroyString(text, 2);
 	}
 
-	internal static bool cqe(NativeStream* text, char* chars)
+	internal static bool WideStringEquals(NativeStream* text, char* chars)
 	{
 		return new string((char*)StringChars(text, 2), 0, *(int*)((byte*)text + 20)) == new string(chars);
 	}

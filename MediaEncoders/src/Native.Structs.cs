@@ -9,8 +9,8 @@ using System.Runtime.InteropServices;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 
-internal struct aav { }
-internal struct aaz { }
+internal struct ListViewHandle { }
+internal struct NodeViewHandle { }
 public struct AnsiString { }
 internal struct AnsiStringHolder { }
 internal struct ArrayCopier { }
@@ -18,7 +18,7 @@ internal struct ArrayPointer { }
 internal struct ArrayWrapper { }
 internal struct AudioPacketRoot { }
 internal struct AudioSink { }
-internal struct ax { }
+internal struct FieldOrderCounts { }
 internal struct bi { }
 internal struct BitBuffer { }
 internal struct BitReader { }
@@ -78,7 +78,7 @@ internal struct ItemRecord { }
 internal struct ItemRef { }
 internal struct ItemStorage { }
 internal struct IteratorTag { }
-internal struct j { }
+internal struct CropWindow { }
 internal struct JoHandle { }
 internal struct LayerState { }
 internal struct LinkStorage { }
@@ -89,19 +89,19 @@ internal struct ListCache { }
 internal struct ListHandle { }
 internal struct LockGuard { }
 internal struct LockTarget { }
-internal struct lu { }
-internal struct lv { }
-internal struct lw { }
+internal struct LayerItem { }
+internal struct PictureParameterSet { }
+internal struct SequenceParameterSet { }
 internal struct ManagedObjectHandle { }
-internal struct mc { }
+internal struct IteratorCategory { }
 internal struct MemoryHolder { }
 internal struct MemoryRef { }
-internal struct mh { }
+internal struct LayerItemVector { }
 internal struct mj { }
 internal struct mk { }
-internal struct ml { }
-internal struct mm { }
-internal struct mn { }
+internal struct PictureItemVector { }
+internal struct PictureItem { }
+internal struct H264BucketVector { }
 internal struct ModuleAnchor { }
 internal struct ModuleLoader { }
 public struct NativeAudioRenderer { }
@@ -157,42 +157,42 @@ internal struct NodeBlockHolder { }
 internal struct NodeHandle { }
 internal struct NodeHolder { }
 internal struct NodeRef { }
-internal struct nr { }
+internal struct H264LinkVector { }
 internal struct ny { }
 internal struct ObjectRoot { }
 internal struct OutputBits { }
 internal struct OutputConfig { }
-[StructLayout(LayoutKind.Sequential, Size = 8)] internal struct oz { }
+[StructLayout(LayoutKind.Sequential, Size = 8)] internal struct H264PictureInputIterator { }
 internal struct PairCache { }
 internal struct PathHolder { }
-[StructLayout(LayoutKind.Sequential, Size = 8)] internal struct pe { }
-internal struct pg { }
-internal struct ph { }
+[StructLayout(LayoutKind.Sequential, Size = 8)] internal struct H264PictureListPosition { }
+internal struct H264PictureRange { }
+internal struct H264PictureEntry { }
 internal struct PictureEntry { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct PictureInputIterator { }
 internal struct PictureIterator { }
 internal struct PictureList { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct PictureListPosition { }
 internal struct PictureStorage { }
-internal struct pj { }
-internal struct pk { }
+internal struct H264PictureList { }
+internal struct H264PictureAllocator { }
 internal struct PocComparer { }
 internal struct PocStorage { }
 internal struct PointerTag { }
-internal struct pw { }
-internal struct pz { }
-[StructLayout(LayoutKind.Sequential, Size = 8)] internal struct qf { }
-internal struct qg { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct qh { }
-internal struct qj { }
-internal struct qk { }
-internal struct qp { }
+internal struct H264PictureIterator { }
+internal struct H264LinkIterator { }
+[StructLayout(LayoutKind.Sequential, Size = 8)] internal struct PocDistanceComparer { }
+internal struct SecondFieldComparer { }
+[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct LowerPocComparer { }
+internal struct MinPocAscendingComparer { }
+internal struct MinPocDescendingComparer { }
+internal struct H264BucketIterator { }
 internal struct qt { }
 internal struct Query { }
-internal struct qv { }
-internal struct qx { }
+internal struct PictureItemIterator { }
+internal struct HrdParameters { }
 internal struct RangeCursor { }
-public struct rd { }
+public struct ExportSource { }
 internal struct RecordData { }
 internal struct RecordList { }
 internal struct RecordStorage { }
@@ -203,9 +203,9 @@ internal struct ReleaseTarget { }
 internal struct ReleaseWrapper { }
 internal struct ResourceHandle { }
 internal struct ResourceHolder { }
-internal struct rf { }
+internal struct ExportVideoPin { }
 internal struct RingCounter { }
-internal struct rq { }
+internal struct IntelExportSink { }
 internal struct SampleEntry { }
 internal struct SampleEntryIterator { }
 internal struct SampleEntryList { }
@@ -242,15 +242,15 @@ internal struct ZeroTarget { }
 internal struct Bucket { internal struct Link { } }
 internal struct ComFactory { internal struct FactoryArgs { } }
 internal struct ComString { internal struct Data { } }
-internal struct DeviceState { internal struct yk { } }
+internal struct DeviceState { internal struct SubState { } }
 internal struct EncoderState { internal struct EncoderFlags { } }
 internal struct HandleBase { internal struct SegmentInfo { } }
 internal struct ListBlockOwner { internal struct BlockEntry { } }
 internal struct ListOwner { internal struct ListEntry { } }
-internal struct lp { internal struct ls { } internal struct lt { } }
-internal struct mo { internal struct mp { } }
+internal struct H264Parser { internal struct LayerData { } internal struct PictureData { } }
+internal struct H264Bucket { internal struct Link { } }
 internal struct NodeList { internal struct ListNode { } }
-internal struct od { internal struct oe { } }
+internal struct PocState { internal struct SliceFlags { } }
 internal struct ResourceOwner { internal struct ResourceEntry { } }
 internal struct YeRoot { internal struct YfKey { } }
 internal struct YvHolder { internal struct YvNode { } }

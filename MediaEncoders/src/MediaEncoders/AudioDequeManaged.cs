@@ -11,13 +11,13 @@ public partial class AudioDequeManaged : IDisposable
 
     public unsafe AudioDequeManaged(int max_count, uint freq, uint nchannels)
     {
-        DequeNative* memory = (DequeNative*)Module1.cqf(32u);
+        DequeNative* memory = (DequeNative*)Module1.AllocateHeap(32u);
         bool constructed = false;
         DequeNative* deque;
         try
         {
             if (memory != null) {
-                deque = Module1.cqe( memory, max_count );
+                deque = Module1.ConstructDeque( memory, max_count );
             } else {
                 deque = null;
             }
@@ -26,7 +26,7 @@ public partial class AudioDequeManaged : IDisposable
         finally
         {
             if (!constructed) {
-                Module1.cqw((void*)memory);
+                Module1.FreeHeap((void*)memory);
             }
         }
 
@@ -49,7 +49,7 @@ public partial class AudioDequeManaged : IDisposable
 
     public unsafe void pushBackSilence(int count)
     {
-        Module1.cyt(m_dq, count);
+        Module1.PushSilence(m_dq, count);
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public partial class AudioDequeManaged : IDisposable
             } else {
                 len = uint.MaxValue;
             }
-            packet.samples = (int*)Module1.cqf(len);
+            packet.samples = (int*)Module1.AllocateHeap(len);
         }
         catch (Exception e)
         {

@@ -73,7 +73,7 @@ namespace MediaEncoders
     public partial class DShowAVIEncoder : DShowEncoder, IDisposable
     {
         private unsafe NativePlayerContext* fileSinkPtr = null;
-        private unsafe rd* avmux_ptr_ = null;
+        private unsafe ExportSource* avmux_ptr_ = null;
         private unsafe HandleValue* mediaControl = null;
         private unsafe NativeAudioRenderer* mediaEvent = null;
 
@@ -179,7 +179,7 @@ namespace MediaEncoders
 
             // The native mux object keeps its video pin pointer 112 bytes in; when that pointer is
             // null the frame is skipped without error.
-            rf* pin = *(rf**)((byte*)avmux_ptr_ + 112);
+            ExportVideoPin* pin = *(ExportVideoPin**)((byte*)avmux_ptr_ + 112);
 
             if (null != pin)
             {
@@ -290,12 +290,12 @@ namespace MediaEncoders
         /// The native sink is owned by this object; it is released through DestroySink and then
         /// FreeObject, then set to null so that later release calls skip it.
         /// </summary>
-        private unsafe rq* nativeSink_ = null;
+        private unsafe IntelExportSink* nativeSink_ = null;
 
         /// <summary>
         /// Each subclass builds its graph from the given graph context and source object.
         /// </summary>
-        protected abstract unsafe void buildGraph(NativePlayerContext* graph, rd* source);
+        protected abstract unsafe void buildGraph(NativePlayerContext* graph, ExportSource* source);
 
         /// <summary>
         /// DestroySink runs before FreeObject, while the sink's memory is still allocated; the null
@@ -303,11 +303,11 @@ namespace MediaEncoders
         /// </summary>
         unsafe void FinalRelease()
         {
-            rq* sink = nativeSink_;
+            IntelExportSink* sink = nativeSink_;
 
             if (null != sink)
             {
-                rq* ptr = sink;
+                IntelExportSink* ptr = sink;
 
                 Module1.DestroySink(ptr);
                 Module1.FreeObject((void*)ptr);
@@ -371,11 +371,11 @@ namespace MediaEncoders
         {
             if (disposing)
             {
-                rq* sink = nativeSink_;
+                IntelExportSink* sink = nativeSink_;
 
                 if (null != sink)
                 {
-                    rq* ptr = sink;
+                    IntelExportSink* ptr = sink;
 
                     Module1.DestroySink(ptr);
                     Module1.FreeObject((void*)ptr);

@@ -13,9 +13,9 @@ namespace MediaEncoders
 {
     public abstract partial class DShowIntelMSDKEncoderBase
     {
-        protected unsafe rd* Source
+        protected unsafe ExportSource* Source
         {
-            get { return null == nativeSink_ ? null : *(rd**)((byte*)nativeSink_ + 8); }
+            get { return null == nativeSink_ ? null : *(ExportSource**)((byte*)nativeSink_ + 8); }
         }
 
         public override unsafe void begin(String output_path,
@@ -28,8 +28,8 @@ namespace MediaEncoders
             nativeSink_ = Module1.CreateSink();
             NativePlayerContext* graph = Module1.CreateExportGraph();
             *(NativePlayerContext**)nativeSink_ = graph;
-            rd* source = Module1.CreateExportSource(graph, true, src_width, src_height, src_fps, getInputVideoColorFormat(), HasAudio, src_num_channel, src_freq);
-            *(rd**)((byte*)nativeSink_ + 8) = source;
+            ExportSource* source = Module1.CreateExportSource(graph, true, src_width, src_height, src_fps, getInputVideoColorFormat(), HasAudio, src_num_channel, src_freq);
+            *(ExportSource**)((byte*)nativeSink_ + 8) = source;
 
             buildGraph(graph, source);
 
@@ -40,7 +40,7 @@ namespace MediaEncoders
         {
             Debug.Assert(null != Source);
 
-            rf* video_pin = *(rf**)((byte*)Source + 112);
+            ExportVideoPin* video_pin = *(ExportVideoPin**)((byte*)Source + 112);
 
             if (null != video_pin)
             {
@@ -81,7 +81,7 @@ namespace MediaEncoders
 
     public abstract partial class DShowIntelMSDKEncoder
     {
-        protected sealed override unsafe void buildGraph(NativePlayerContext* graph, rd* source)
+        protected sealed override unsafe void buildGraph(NativePlayerContext* graph, ExportSource* source)
         {
             NativeErrorInfo* video_encoder = null;
             NativeErrorInfo* audio_encoder = null;
@@ -203,7 +203,7 @@ namespace MediaEncoders
         /// The full-HD presets are interlaced; the sequence headers come back in a buffer of their
         /// own, whose address the parameter block keeps, so it is freed with the encoder's Dispose.
         /// </summary>
-        protected override unsafe void buildGraph(NativePlayerContext* graph, rd* source)
+        protected override unsafe void buildGraph(NativePlayerContext* graph, ExportSource* source)
         {
             ConfigBlock* config = Module1.CreateConfigBlock();
             byte* headers = aac_encoder_profile_path = (byte*)Module1.AllocateNative(256u);
@@ -230,7 +230,7 @@ namespace MediaEncoders
         /// <summary>
         /// A rate of zero leaves the bitrate to the encoder.
         /// </summary>
-        protected override unsafe void buildGraph(NativePlayerContext* graph, rd* source)
+        protected override unsafe void buildGraph(NativePlayerContext* graph, ExportSource* source)
         {
             ConfigBlock* config = Module1.CreateConfigBlock();
 
@@ -252,7 +252,7 @@ namespace MediaEncoders
         /// Video goes to a temporary H.264 file (the extra MP4Box input), audio to the temporary
         /// AAC file; the device's preset sets up the H.264 encoder.
         /// </summary>
-        protected override unsafe void buildGraph(NativePlayerContext* graph, rd* source)
+        protected override unsafe void buildGraph(NativePlayerContext* graph, ExportSource* source)
         {
             mp4Box_option = Module1.GetUniqueTempPath("device_video.264");
             audio_temp_path_ = Module1.GetUniqueTempPath("device_audio.aac");

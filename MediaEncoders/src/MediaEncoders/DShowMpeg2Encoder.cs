@@ -12,7 +12,7 @@ namespace MediaEncoders
     {
       
         private unsafe NativePlayerContext* fileSinkPtr_ = null;
-        private unsafe rd* avmux_ptr_ = null;
+        private unsafe ExportSource* avmux_ptr_ = null;
         private unsafe HandleValue* mediaControl_ = null;
         private unsafe NativeAudioRenderer* mediaEvent_ = null;
         private unsafe NativeErrorInfo* encoder_filter_ = null;
@@ -28,7 +28,7 @@ namespace MediaEncoders
 
             Debug.Assert(not_built != 0);
 
-            rf* video_pin = *(rf**)((byte*)avmux_ptr_ + 112);
+            ExportVideoPin* video_pin = *(ExportVideoPin**)((byte*)avmux_ptr_ + 112);
 
             if (null != video_pin)
             {

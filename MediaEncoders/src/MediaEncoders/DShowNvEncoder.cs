@@ -13,7 +13,7 @@ namespace MediaEncoders
     public partial class DShowNvEncoder : DShowEncoder, IDisposable
     {
         protected unsafe NativePlayerContext* graphBuilder = null;
-        protected unsafe rd* srcFilter = null;
+        protected unsafe ExportSource* srcFilter = null;
         protected unsafe HandleValue* mediaControl = null;
         protected unsafe NativeAudioRenderer* mediaEvent = null;
 
@@ -72,7 +72,7 @@ namespace MediaEncoders
 
             // The source filter holds its video pin pointer 112 bytes in; when that pointer is
             // null the frame is skipped.
-            rf* video_pin = *(rf**)((byte*)srcFilter + 112);
+            ExportVideoPin* video_pin = *(ExportVideoPin**)((byte*)srcFilter + 112);
 
             if (null != video_pin)
             {
@@ -241,7 +241,7 @@ namespace MediaEncoders
         /// These fields default to null; writeVideo asserts that avmux_ptr_ has been set.
         /// </summary>
         private unsafe NativePlayerContext* fileSinkPtr;
-        private unsafe rd* avmux_ptr_;
+        private unsafe ExportSource* avmux_ptr_;
         private unsafe HandleValue* mediaControl;
         private unsafe NativeAudioRenderer* mediaEvent;
 

@@ -9,16 +9,16 @@ public class UnManagedString
     public static unsafe void String2string(AnsiString* @out, string @in)
     {
         IntPtr hglobal = Marshal.StringToHGlobalAnsi(@in);
-        Module1.dar( @out );
-        Module1.cqg( @out, (sbyte*)hglobal.ToPointer());
+        Module1.ConstructAnsiString( @out );
+        Module1.AssignAnsiString( @out, (sbyte*)hglobal.ToPointer());
         Marshal.FreeHGlobal(hglobal);
     }
 
     public static unsafe void String2wstring(NativeStream* @out, string @in)
     {
         IntPtr hglobal = Marshal.StringToHGlobalUni(@in);
-        Module1.czj( @out );
-        Module1.cqf( @out, (char*)hglobal.ToPointer());
+        Module1.ConstructWideString( @out );
+        Module1.AssignWideString( @out, (char*)hglobal.ToPointer());
         Marshal.FreeHGlobal(hglobal);
     }
 }

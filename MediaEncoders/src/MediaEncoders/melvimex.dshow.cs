@@ -18,8 +18,8 @@ using System.Threading;
 
 /// <summary>
 /// A fixed 28-byte sequential layout whose contents managed code never reads directly: copying
-/// passes both pointers to cqg, and Release passes the pointer to czi. NativeCacheEntry calls
-/// Release before handing the pointer to cqw.
+/// passes both pointers to CopyConstructWideString, and Release passes the pointer to DestroyWideString. NativeCacheEntry calls
+/// Release before handing the pointer to FreeHeap.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size=28)]
 [NativeCppClass]
@@ -31,13 +31,13 @@ public unsafe struct NativeStream
   [SpecialName]
   public static unsafe void CopyFrom(NativeStream* target, NativeStream* source)
   {
-    global::Module1.cqg(target, source);
+    global::Module1.CopyConstructWideString(target, source);
   }
 
   [SpecialName]
   public static unsafe void Release(NativeStream* target)
   {
-    global::Module1.czi(target);
+    global::Module1.DestroyWideString(target);
   }
 };
 
@@ -64,7 +64,7 @@ public sealed partial class DShowCapture : IDisposable
     /// </summary>
     private bool isBusy = false;
     /// <summary>
-    /// TransferDeviceCommand stores the command here just before queueing csm with this instance,
+    /// TransferDeviceCommand stores the command here just before queueing DeviceCommandWork with this instance,
     /// so a later call can overwrite it only after isBusy is cleared.
     /// </summary>
     private CaptureDeviceMode pendingCommand = CaptureDeviceMode.Indetermination;
@@ -118,8 +118,8 @@ public sealed partial class DShowCapture : IDisposable
 
     /// <summary>
     /// Runs on a thread-pool thread and holds syncRoot for the whole native sequence. A chosen
-    /// video device gets the output path, then cpw, then the value 4296. An audio-only choice gets
-    /// the path with the bitrate index, then cpw. If a native call throws, isBusy keeps its value
+    /// video device gets the output path, then RunCaptureGraph, then the value 4296. An audio-only choice gets
+    /// the path with the bitrate index, then RunCaptureGraph. If a native call throws, isBusy keeps its value
     /// and the exception is passed to OnRenderingError instead of escaping the thread-pool thread.
     /// </summary>
     static unsafe void StartDeviceWork(object h)
@@ -141,14 +141,14 @@ public sealed partial class DShowCapture : IDisposable
         {
           if (dshowCapture.choosedVideoDevice != null)
           {
-            global::Module1.cqe(device, dshowCapture.outputFilePath);
-            global::Module1.cpw(device);
-            global::Module1.cqe(device, 4296);
+            global::Module1.SetCaptureOutputPath(device, dshowCapture.outputFilePath);
+            global::Module1.RunCaptureGraph(device);
+            global::Module1.SetCaptureTransportMode(device, 4296);
           }
           else if (dshowCapture.choosedAudioDevice != null)
           {
-            global::Module1.cqe(device, dshowCapture.outputFilePath, (uint) dshowCapture.bitrateIndex);
-            global::Module1.cpw(device);
+            global::Module1.SetCaptureAudioOutput(device, dshowCapture.outputFilePath, (uint) dshowCapture.bitrateIndex);
+            global::Module1.RunCaptureGraph(device);
           }
           // Resetting here means OnAnalyzedGrabInfo can only raise the event after fresh reports
           // arrive for the new setup.
@@ -214,30 +214,30 @@ public sealed partial class DShowCapture : IDisposable
     }
 
     /// <summary>
-    /// If the call after cqf(112u) throws, the pointer from cqf goes to cqw before the exception
-    /// propagates. A null result from cqf leaves the device pointer null, but the two list queries
+    /// If the call after AllocateHeap(112u) throws, the pointer from AllocateHeap goes to FreeHeap before the exception
+    /// propagates. A null result from AllocateHeap leaves the device pointer null, but the two list queries
     /// still run with it. The list built from ceo becomes the video list and the one from cby the
     /// audio list.
     /// </summary>
     public unsafe DShowCapture()
     {
-      global::NativeCaptureDevice* allocated = (global::NativeCaptureDevice*) global::Module1.cqf(112u);
+      global::NativeCaptureDevice* allocated = (global::NativeCaptureDevice*) global::Module1.AllocateHeap(112u);
       global::NativeCaptureDevice* device = null;
       bool constructed = false;
       try
       {
         if (allocated != null)
-          device = global::Module1.cqe(allocated, this);
+          device = global::Module1.ConstructCaptureDevice(allocated, this);
         constructed = true;
       }
       finally
       {
         if (!constructed)
-          global::Module1.cqw((void*) allocated);
+          global::Module1.FreeHeap((void*) allocated);
       }
       this.nativeDevice = device;
-      this.videoDevices = global::Module1.cqe(device, global::Module1.ceo);
-      this.audioDevices = global::Module1.cqe(this.nativeDevice, global::Module1.cby);
+      this.videoDevices = global::Module1.EnumerateCaptureDevices(device, global::Module1.ceo);
+      this.audioDevices = global::Module1.EnumerateCaptureDevices(this.nativeDevice, global::Module1.cby);
       this.isBusy = false;
       this.analyzedVideo = false;
       this.analyzedAudio = false;
@@ -316,7 +316,7 @@ public sealed partial class DShowCapture : IDisposable
     /// an unknown video name with a null audio name gives false. Once a name passes, both fields
     /// are overwritten before the device check, so a false result from a null device still changes
     /// the choice. When both names are valid, the video branch runs and the audio device is not
-    /// sent to cqe.
+    /// sent to SelectCaptureDevices.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool ChooseDevice(string video_device, string audio_device)
@@ -331,9 +331,9 @@ public sealed partial class DShowCapture : IDisposable
         if (this.nativeDevice == null)
           return false;
         if (video_device != null)
-          global::Module1.cqe(this.nativeDevice, (string) this.choosedVideoDevice, (string) null);
+          global::Module1.SelectCaptureDevices(this.nativeDevice, (string) this.choosedVideoDevice, (string) null);
         else if (audio_device != null)
-          global::Module1.cqe(this.nativeDevice, (string) this.choosedVideoDevice, (string) this.choosedAudioDevice);
+          global::Module1.SelectCaptureDevices(this.nativeDevice, (string) this.choosedVideoDevice, (string) this.choosedAudioDevice);
         else
           Debug.Assert(false);
         // outputFilePath is cleared so the queued StartDeviceWork passes a null path. The queued
@@ -357,7 +357,7 @@ public sealed partial class DShowCapture : IDisposable
     {
       if (this.isBusy)
         return;
-      WaitCallback waitCallback = new WaitCallback(DShowCapture.csm);
+      WaitCallback waitCallback = new WaitCallback(DShowCapture.DeviceCommandWork);
       this.isBusy = true;
       this.pendingCommand = cmd;
       ThreadPool.QueueUserWorkItem(waitCallback, (object) this);
@@ -391,7 +391,7 @@ public sealed partial class DShowCapture : IDisposable
         this.choosedAudioDevice = audio_device;
         if (this.nativeDevice == null)
           return;
-        global::Module1.cqe(this.nativeDevice, (string) this.choosedVideoDevice, (string) audio_device);
+        global::Module1.SelectCaptureDevices(this.nativeDevice, (string) this.choosedVideoDevice, (string) audio_device);
         this.isBusy = true;
         this.outputFilePath = file_path;
         this.bitrateIndex = bitrate_index;
@@ -415,7 +415,7 @@ public sealed partial class DShowCapture : IDisposable
       {
         if (this.nativeDevice == null)
           return;
-        global::Module1.cqe(this.nativeDevice, (string) this.choosedVideoDevice, (string) this.choosedAudioDevice);
+        global::Module1.SelectCaptureDevices(this.nativeDevice, (string) this.choosedVideoDevice, (string) this.choosedAudioDevice);
         this.isBusy = true;
         this.outputFilePath = file_path;
         ThreadPool.QueueUserWorkItem(new WaitCallback(StartDeviceWork), (object) this);
@@ -461,7 +461,7 @@ public sealed partial class DShowCapture : IDisposable
       Monitor.Enter(this.syncRoot);
       try
       {
-        global::Module1.cqe(this.nativeDevice, (string) this.choosedVideoDevice, (string) null);
+        global::Module1.SelectCaptureDevices(this.nativeDevice, (string) this.choosedVideoDevice, (string) null);
       }
       finally
       {
@@ -530,13 +530,13 @@ public sealed partial class DShowCapture : IDisposable
     }
 
     /// <summary>
-    /// Returns the boxed result of cqf, or null when there is no device, so callers must test for
+    /// Returns the boxed result of GetCaptureGrabInfo, or null when there is no device, so callers must test for
     /// null before unboxing.
     /// </summary>
     public unsafe ValueType GetGrabInfo()
     {
       if (this.nativeDevice != null)
-        return global::Module1.cqf(this.nativeDevice);
+        return global::Module1.GetCaptureGrabInfo(this.nativeDevice);
       else
         return (ValueType) null;
     }
@@ -548,7 +548,7 @@ public sealed partial class DShowCapture : IDisposable
     {
       ColorFmt colorFmt = ColorFmt.NV12;
       if (this.nativeDevice != null)
-        colorFmt = global::Module1.cqg(this.nativeDevice);
+        colorFmt = global::Module1.GetCaptureVideoFormat(this.nativeDevice);
       return colorFmt;
     }
 
@@ -557,7 +557,7 @@ public sealed partial class DShowCapture : IDisposable
     /// </summary>
     public unsafe void SetOutputTexture(Texture texture)
     {
-      global::Module1.cqe(this.nativeDevice, texture);
+      global::Module1.SetCaptureOutputTexture(this.nativeDevice, texture);
     }
 
     public event CaptureSourceOnRenderedVideoData OnRenderedVideoData
@@ -591,7 +591,7 @@ public sealed partial class DShowCapture : IDisposable
 
     public unsafe void SetOutputAudioPacket(AudioPacket packet)
     {
-      global::Module1.cqe(this.nativeDevice, packet);
+      global::Module1.SetCaptureOutputPacket(this.nativeDevice, packet);
     }
 
     public event CaptureSourceOnRenderedAudioData OnRenderedAudioData

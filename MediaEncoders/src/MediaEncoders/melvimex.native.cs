@@ -17,7 +17,7 @@ namespace MediaEncoders
         /// The command worker queued by TransferDeviceCommand: under syncRoot it sends the pending
         /// command's number to the device and clears isBusy; a failure goes to OnRenderingError.
         /// </summary>
-        static unsafe void csm(object h)
+        static unsafe void DeviceCommandWork(object h)
         {
             DShowCapture dshowCapture = h as DShowCapture;
             if (dshowCapture == null)
@@ -29,7 +29,7 @@ namespace MediaEncoders
             {
                 int command;
                 if (dshowCapture.nativeDevice != null && commandTable.TryGetValue(dshowCapture.pendingCommand, out command))
-                    global::Module1.cqe(dshowCapture.nativeDevice, command);
+                    global::Module1.SetCaptureTransportMode(dshowCapture.nativeDevice, command);
                 dshowCapture.isBusy = false;
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ namespace MediaEncoders
         {
             if (this.decoder != null)
             {
-                global::Module1.cqw(this.decoder);
+                global::Module1.FreeHeap(this.decoder);
                 this.decoder = null;
             }
         }

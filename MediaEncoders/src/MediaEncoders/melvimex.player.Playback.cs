@@ -98,11 +98,11 @@ namespace MediaEncoders
       Module1.ThrowIfFailed(DShow.CreateFilter("Filter Graph", &graph), "create the filter graph");
       playerContext = (NativePlayerContext*) graph;
 
-      NativeStream* source = (NativeStream*) Module1.cqf((uint) sizeof (NativeStream));
+      NativeStream* source = (NativeStream*) Module1.AllocateHeap((uint) sizeof (NativeStream));
       try
       {
         fixed (char* chars = path)
-          Module1.cqg(source, chars);
+          Module1.ConstructWideStringFrom(source, chars);
         VideoStreamType videoType;
         AudioStreamType audioType;
         NativePlayerContext* context = playerContext;
@@ -119,7 +119,7 @@ namespace MediaEncoders
       finally
       {
         NativeStream.Release(source);
-        Module1.cqw((void*) source);
+        Module1.FreeHeap((void*) source);
       }
 
       void* file;
@@ -162,7 +162,7 @@ namespace MediaEncoders
       {
         DShow.Release(renderer);
       }
-      byte* pipeline = (byte*) Module1.cqf(PipelineSize);
+      byte* pipeline = (byte*) Module1.AllocateHeap(PipelineSize);
       for (int i = 0; i < PipelineSize; i++)
         pipeline[i] = 0;
       // VIDEOINFOHEADER: AvgTimePerFrame at 40, the bitmap header's width, height and bit count
@@ -198,7 +198,7 @@ namespace MediaEncoders
       {
         DShow.Release(renderer);
       }
-      byte* stream = (byte*) Module1.cqf(AudioStreamSize);
+      byte* stream = (byte*) Module1.AllocateHeap(AudioStreamSize);
       for (int i = 0; i < AudioStreamSize; i++)
         stream[i] = 0;
       *(ushort*) (stream + 325) = 1;
@@ -497,10 +497,10 @@ namespace MediaEncoders
       {
         for (int slot = 600; slot <= 616; slot += 8)
           GCHandle.FromIntPtr(*(IntPtr*) ((byte*) videoPipeline + slot)).Free();
-        Module1.cqw(videoPipeline);
+        Module1.FreeHeap(videoPipeline);
       }
       if (audioStream != null)
-        Module1.cqw(audioStream);
+        Module1.FreeHeap(audioStream);
       if (audioQueue != null)
       {
         audioQueue.Dispose();

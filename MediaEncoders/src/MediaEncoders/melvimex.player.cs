@@ -4,7 +4,7 @@
  * holds pointers to native pipeline and audio objects. It reads their fields at fixed byte offsets
  * to report audio format, output timing, DXVA mode and interlacing, and it passes output textures
  * to native code through GCHandles stored in the pipeline. NativeCache keeps one NativeCacheEntry
- * per distinct path, so cpy runs once per path. DXVADecoderH264Managed wraps a native decoder
+ * per distinct path, so LoadCodecModule runs once per path. DXVADecoderH264Managed wraps a native decoder
  * built from a frame size and a frame duration.
  */
 using System;
@@ -281,7 +281,7 @@ public partial class DShowPlayer : IDisposable
   }
 
   /// <summary>
-  /// Only YV12 and NV12 media formats with a live pipeline consult cpw; every other format reports
+  /// Only YV12 and NV12 media formats with a live pipeline consult IsDecodedFrameFlipped; every other format reports
   /// false.
   /// </summary>
   public unsafe bool needsVerticalFlip
@@ -290,7 +290,7 @@ public partial class DShowPlayer : IDisposable
     get
     {
       if (this.videoPipeline != null && (this.mediaFormat == ColorFmt.YV12 || this.mediaFormat == ColorFmt.NV12))
-        return global::Module1.cpw(this.videoPipeline);
+        return global::Module1.IsDecodedFrameFlipped(this.videoPipeline);
       return false;
     }
   }
@@ -358,24 +358,24 @@ class NativeCacheEntry : IDisposable
   public unsafe NativeModuleHandle* moduleHandle = null;
 
   /// <summary>
-  /// The buffer from cqf is sized as NativeStream, 28 bytes. If cqg throws, the buffer goes to cqw
-  /// before the exception propagates. A null result from cqf leaves nativeString null.
+  /// The buffer from AllocateHeap is sized as NativeStream, 28 bytes. If ConstructWideStringFrom throws, the buffer goes to FreeHeap
+  /// before the exception propagates. A null result from AllocateHeap leaves nativeString null.
   /// </summary>
   public unsafe NativeCacheEntry(char* path, NativeModuleHandle* filter)
   {
     NativeStream* b1 = null;
-    NativeStream* b2 = (NativeStream*) global::Module1.cqf((uint) sizeof (NativeStream));
+    NativeStream* b2 = (NativeStream*) global::Module1.AllocateHeap((uint) sizeof (NativeStream));
     bool constructed = false;
     try
     {
       if (b2 != null)
-        b1 = global::Module1.cqg(b2, path);
+        b1 = global::Module1.ConstructWideStringFrom(b2, path);
       constructed = true;
     }
     finally
     {
       if (!constructed)
-        global::Module1.cqw((void*) b2);
+        global::Module1.FreeHeap((void*) b2);
     }
     this.nativeString = b1;
     this.moduleHandle = filter;
@@ -390,12 +390,12 @@ class NativeCacheEntry : IDisposable
     if (streamPtr == null)
       return;
     NativeStream.Release(streamPtr);
-    global::Module1.cqw((void*) streamPtr);
+    global::Module1.FreeHeap((void*) streamPtr);
     this.nativeString = null;
   }
 
   /// <summary>
-  /// NativeStream.Release runs before cqw on the same pointer, and the field is then cleared so a
+  /// NativeStream.Release runs before FreeHeap on the same pointer, and the field is then cleared so a
   /// second Dispose does nothing. With disposing false, nothing is released.
   /// </summary>
   protected virtual unsafe void ReleaseNativeResources([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -406,7 +406,7 @@ class NativeCacheEntry : IDisposable
       if (streamPtr != null)
       {
         NativeStream.Release(streamPtr);
-        global::Module1.cqw((void*) streamPtr);
+        global::Module1.FreeHeap((void*) streamPtr);
         this.nativeString = null;
       }
     }
@@ -429,7 +429,7 @@ class NativeCache
 
   /// <summary>
   /// The lookup and the insert happen under one lock on the list, so two threads asking for the
-  /// same new path call cpy only once. The first entry whose string matches under cqe wins. A
+  /// same new path call LoadCodecModule only once. The first entry whose string matches under WideStringEquals wins. A
   /// return from inside the loop still runs the finally block and releases the lock.
   /// </summary>
   public static unsafe NativeModuleHandle* ResolveModuleHandle(char* path)
@@ -440,12 +440,12 @@ class NativeCache
       Monitor.Enter((Object) NativeCache.entries);
       foreach (NativeCacheEntry cacheEntry in NativeCache.entries)
       {
-        if (global::Module1.cqe(cacheEntry.nativeString, path))
+        if (global::Module1.WideStringEquals(cacheEntry.nativeString, path))
         {
           return cacheEntry.moduleHandle;
         }
       }
-      NativeModuleHandle* eP2 = unchecked (global::Module1.cpy(path));
+      NativeModuleHandle* eP2 = unchecked (global::Module1.LoadCodecModule(path));
       NativeCache.entries.Add(new NativeCacheEntry(path, eP2));
       eP1 = eP2;
     }
@@ -480,14 +480,14 @@ public partial class DXVADecoderH264Managed
   unsafe global::NativeH264Decoder* decoder = null;
 
   /// <summary>
-  /// The buffer from cqf(296U) is set up by ConstructH264Decoder with the width, height and frame
-  /// duration. If that call throws, the buffer goes to cqw before the exception propagates, and
+  /// The buffer from AllocateHeap(296U) is set up by ConstructH264Decoder with the width, height and frame
+  /// duration. If that call throws, the buffer goes to FreeHeap before the exception propagates, and
   /// the decoder field stays null.
   /// </summary>
   public unsafe DXVADecoderH264Managed(int w, int h, long one_frame_time)
   {
     global::NativeH264Decoder* lkPtr1 = null;
-    global::NativeH264Decoder* lkPtr2 = (global::NativeH264Decoder*) global::Module1.cqf(296U);
+    global::NativeH264Decoder* lkPtr2 = (global::NativeH264Decoder*) global::Module1.AllocateHeap(296U);
     bool constructed = false;
     try
     {
@@ -498,7 +498,7 @@ public partial class DXVADecoderH264Managed
     finally
     {
       if (!constructed)
-        global::Module1.cqw((void*) lkPtr2);
+        global::Module1.FreeHeap((void*) lkPtr2);
     }
     this.decoder = lkPtr1;
   }
