@@ -130,7 +130,10 @@ namespace Tests
 				foreach (CaptureDeviceMode mode in new[] { CaptureDeviceMode.Stop, CaptureDeviceMode.FastForward, CaptureDeviceMode.Record, CaptureDeviceMode.PlaySlowestReverse })
 					send(mode);
 
-				// a sound input has no transport: commands reach nothing and its mode is unknown
+				// a sound input has no transport: commands reach nothing and its mode is unknown;
+				// beside a video name that no device has, the sound input is chosen alone
+				Assert.True(capture.ChooseDevice("Gone", "Mic"));
+				Wait(() => !capture.HasDeviceController());
 				Assert.True(capture.ChooseDevice(null, "Mic"));
 				Wait(() => !capture.HasDeviceController());
 				capture.TransferDeviceCommand(CaptureDeviceMode.Play);

@@ -313,7 +313,8 @@ public sealed partial class DShowCapture : IDisposable
 
     /// <summary>
     /// Returns false without changing anything when neither name is a key of its list. For example,
-    /// an unknown video name with a null audio name gives false. Once a name passes, both fields
+    /// an unknown video name with a null audio name gives false; beside a known audio name it counts
+    /// as none, so the audio device is chosen alone. Once a name passes, both fields
     /// are overwritten before the device check, so a false result from a null device still changes
     /// the choice. When both names are valid, the video branch runs and the audio device is not
     /// sent to SelectCaptureDevices.
@@ -321,6 +322,8 @@ public sealed partial class DShowCapture : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool ChooseDevice(string video_device, string audio_device)
     {
+      if (video_device != null && !this.videoDevices.ContainsKey(video_device))
+        video_device = (string) null;
       if ((video_device == null || !this.videoDevices.ContainsKey(video_device)) && (audio_device == null || !this.audioDevices.ContainsKey(audio_device)))
         return false;
       Monitor.Enter(this.syncRoot);
