@@ -198,8 +198,8 @@ internal unsafe partial class Module1
             *(int*)((nint)pThis + 344) = *(int*)((nint)pThis + 344) + nFramesCopying;
             if (bytes_to_play <= nFramesCopying)
                 SetEventHandle(*(int*)((nint)pThis + 316));
-            LeaveLock((LockGuard*)((nint)pThis + 268));
         }
+        LeaveLock((LockGuard*)((nint)pThis + 268));
     }
 
     internal static int QueryUnsupported(AudioSink* pThis, NativeErrorInfo* buf, NativeIoMode ticks)
