@@ -206,10 +206,10 @@ public sealed partial class MediaFoundationDecoder : melvimex.LocalFileSourceEle
         }
         else
         {
+            audioResetPending = audioResetPending | info.isSeeked;
             if ((decoder.HasAudioPacket()))
             {
                 packet = decoder.PopAudioPacket();
-                audioResetPending = audioResetPending | info.isSeeked;
                 if ((packet != null))
                 {
                     if ((audioResetPending))
