@@ -542,7 +542,14 @@ public sealed partial class WICDecoder : LocalFileSourceElement
 				return base.isResourceReady( schd );
 			}
 
-			cr_params.succeeded = true;
+			if( cr_params.succeeded == false )
+			{
+				ResourceRequest failed = cr_params;
+				OnClearInstanceResource();
+				if( failed.error != null )
+					throw failed.error;
+				throw new CouldNotPlayException( "picture create resource failed." );
+			}
 
 			ResourceRequest curr_state = cr_params;
 			vtx = curr_state.vertex;
